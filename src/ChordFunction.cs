@@ -1,0 +1,13 @@
+namespace Solrivik
+{
+    /// <summary>
+    /// Non is for chords with no function.
+    /// </summary>
+    public enum ChordFunction
+    {
+        Tonic,
+        SubDominant,
+        Dominant,
+        Non
+    }
+}

@@ -1,0 +1,85 @@
+namespace Solrivik
+{
+	public class Note
+	{
+		public volatile bool IsRest;
+		/// <summary>
+		/// 休符の場合は-1にします。
+		/// </summary>
+		public volatile int Key;
+		/// <summary>
+		/// 今の四分音符なら96です。
+		/// </summary>
+		public volatile int Length;
+		public volatile int Volume;
+		public volatile bool Selected;
+		public volatile bool Editing;
+
+		/// <summary>
+		/// Defaults to a quarter-note rest of 96 ticks.
+		/// </summary>
+		public void SetInitialValue()
+		{
+			IsRest = true;
+			Key = -1;
+			Length = 96;
+			Volume = 0;
+			Selected = false;
+			Editing = false;
+		}
+
+		public Note Clone()
+		{
+			var val = new Note();
+			val.IsRest = IsRest;
+			val.Key = Key;
+			val.Length = Length;
+			val.Volume = Volume;
+			val.Selected = Selected;
+			val.Editing = Editing;
+			return val;
+		}
+
+		public override bool Equals(object obj)
+		{
+			if (this == obj)
+				return true;
+
+			var val = obj as Note;
+			if (val == null)
+				return false;
+
+			return val.IsRest == IsRest &&
+				val.Key == Key &&
+				val.Length == Length &&
+				val.Volume == Volume &&
+				val.Selected == Selected &&
+				val.Editing == Editing;
+		}
+
+		/// <summary>
+		/// Ignores Selected and Editing, so selecting a note does not create an undo step.
+		/// </summary>
+		public bool OperationContentEquals(Note target)
+		{
+			if (this == target)
+				return true;
+
+			if (target == null)
+				return false;
+
+			return target.IsRest == IsRest &&
+				target.Key == Key &&
+				target.Length == Length &&
+				target.Volume == Volume;
+		}
+
+		/// <summary>
+		/// Only Key is hashed; equal notes always share a key, so this agrees with Equals.
+		/// </summary>
+		public override int GetHashCode()
+		{
+			return Key.GetHashCode();
+		}
+	}
+}

@@ -1,0 +1,26 @@
+namespace Solrivik;
+
+/// <summary>
+/// Values are lengths in ticks, with a quarter at 96. Triplets are two thirds of the plain length,
+/// so a twelfth is 32. Dotted lengths are one and a half times plain, so a dotted quarter is 144.
+/// </summary>
+public enum NoteType
+{
+    [Order(Value = 0)] Whole = 384,
+    [Order(Value = 1)] Half = 192,
+    [Order(Value = 2)] Quarter = 96,
+    [Order(Value = 3)] Eighth = 48,
+    [Order(Value = 4)] Sixteenth = 24,
+    [Order(Value = 5)] ThirtySecond = 12,
+    [Order(Value = 6)] SixtyFourth = 6,
+    [Order(Value = 7)] Twelfth = 32,
+    [Order(Value = 8)] TwentyFourth = 16,
+    [Order(Value = 9)] FortyEighth = 8,
+    [Order(Value = 10)] DottedWhole = 576,
+    [Order(Value = 11)] DottedHalf = 288,
+    [Order(Value = 12)] DottedQuarter = 144,
+    [Order(Value = 13)] DottedEighth = 72,
+    [Order(Value = 14)] DottedSixteenth = 36,
+    [Order(Value = 15)] DottedThirtySecond = 18,
+    [Order(Value = 16)] DottedSixtyFourth = 9,
+}

@@ -1,0 +1,40 @@
+using System;
+using System.Reflection;
+
+namespace Solrivik
+{
+	[AttributeUsage(AttributeTargets.Field, AllowMultiple = false)]
+	public class OrderAttribute : Attribute
+	{
+		public int Value { get; set; }
+	}
+
+	/// <summary>
+	/// Reads a value given by an attribute placed on an enum member.
+	/// </summary>
+	public static class EnumExtension
+	{
+		public static T GetAttrubute<T>(this Enum e) where T : Attribute
+		{
+			// Returns null when the member has no such attribute; a value that is not a defined
+			// member makes GetField return null and throws here.
+			var result = e.GetType().GetField(e.ToString()).GetCustomAttribute<T>();
+			if (result != null)
+				return result;
+			else
+				return null;
+		}
+
+		/// <summary>
+		/// Members without an Order attribute get 0, so they sort together.
+		/// </summary>
+		public static int GetOrder(this Enum enumKey)
+		{
+			var attr = GetAttrubute<OrderAttribute>(enumKey);
+			if (attr != null)
+				return attr.Value;
+			else
+				return 0;
+		}
+	}
+}

@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows;
+
+namespace Solrivik
+{
+	/// <summary>
+	/// A track of notes laid end to end; a note's position is the sum of the lengths of the notes
+	/// before it.
+	/// </summary>
+	public class Part
+	{
+		public string ID { get; set; } = string.Empty;
+		public volatile string Name = string.Empty;
+		public volatile PartType Type;
+		public volatile string Instrument = string.Empty;
+		public volatile Rgb Color = new Rgb();
+		public volatile bool Mute;
+		public volatile bool Imvisible;
+		public volatile List<Note> Notes = new List<Note>();
+		public volatile int Panpot;
+		public volatile int SizeWithoutTempo;
+		public volatile int SizeWithTempo;
+
+		public void SetID()
+		{
+			// A random file name serves as an ID string that is unlikely to repeat; it does not
+			// touch the file system.
+			ID = Path.GetRandomFileName();
+		}
+
+		public void SetInitialValue()
+		{
+			// Sets the name, type and instrument to defaults; Score.SetInitialValue then overrides
+			// the type and name.
+			Name = Resources.Get("NewPart");
+			Type = PartType.Chord;
+			Instrument = Resources.Get("SolrivikInternalSoundSource");
+			Color.SetInitialValue();
+			Mute = false;
+			Imvisible = false;
+			Panpot = 64;
+			SizeWithoutTempo = 0;
+			SizeWithTempo = 0;
+			Notes.Clear();
+			// Fills the part with 32 rests of 384 ticks, four quarter notes each, which is 32 bars
+			// of 4/4.
+			for (int i = 0; i < 32; i++)
+				Notes.Add(new Note() { IsRest = true, Key = -1, Length = 384, Volume = 0, Selected = false, Editing = false });
+		}
+
+		public Part Clone()
+		{
+			// Keeps the same ID, so a clone stays equal to its source under Equals.
+			var val = new Part() { ID = ID };
+			val.Name = Name;
+			val.Type = Type;
+			val.Instrument = Instrument;
+			val.Color = Color.Clone();
+			val.Mute = Mute;
+			val.Imvisible = Imvisible;
+			val.Panpot = Panpot;
+			val.SizeWithoutTempo = SizeWithoutTempo;
+			val.SizeWithTempo = SizeWithTempo;
+			val.Notes = new List<Note>();
+			foreach (var note in Notes)
+				val.Notes.Add(note.Clone());
+			return val;
+		}
+
+		public override bool Equals(object obj)
+		{
+			if (this == obj)
+				return true;
+
+			var val = obj as Part;
+			if (val == null)
+				return false;
+
+			if (val.ID != ID ||
+				val.Name != Name ||
+				val.Type != Type ||
+				val.Instrument != Instrument ||
+				!val.Color.Equals(Color) ||
+				val.Mute != Mute ||
+				val.Imvisible != Imvisible ||
+				val.Notes.Count != Notes.Count ||
+				val.Panpot != Panpot ||
+				val.SizeWithoutTempo != SizeWithoutTempo ||
+				val.SizeWithTempo != SizeWithTempo)
+				return false;
+
+			for (int i = 0; i < val.Notes.Count; i++)
+			{
+				if (!val.Notes[i].Equals(Notes[i])) return false;
+			}
+			return true;
+		}
+
+		public bool OperationContentEquals(Part target)
+		{
+			if (this == target)
+				return true;
+
+			if (target == null)
+				return false;
+
+			// Only name, type, color, panpot and notes count for undo; ID and the playback
+			// settings are ignored.
+			if (target.Name != Name ||
+				target.Type != Type ||
+				!target.Color.Equals(Color) ||
+				target.Notes.Count != Notes.Count ||
+				target.Panpot != Panpot)
+				return false;
+
+			for (int i = 0; i < target.Notes.Count; i++)
+			{
+				if (!target.Notes[i].OperationContentEquals(Notes[i])) return false;
+			}
+			return true;
+		}
+
+		public override int GetHashCode()
+		{
+			// Hashes only type and note keys; any part equal under Equals has the same type and
+			// keys, so the hash agrees.
+			var val = Type.GetHashCode();
+			foreach (var note in Notes)
+				val ^= note.GetHashCode();
+			return val;
+		}
+	}
+}

@@ -1,0 +1,47 @@
+namespace Solrivik
+{
+	/// <summary>
+	/// A mutable color, compared by value.
+	/// </summary>
+	public class Rgb
+	{
+		public volatile byte R;
+		public volatile byte G;
+		public volatile byte B;
+
+		public void SetInitialValue()
+		{
+			R = 0;
+			G = 0;
+			B = 0;
+		}
+
+		public Rgb Clone()
+		{
+			var val = new Rgb();
+			val.R = R;
+			val.G = G;
+			val.B = B;
+			return val;
+		}
+
+		public override bool Equals(object obj)
+		{
+			if (this == obj)
+				return true;
+
+			var val = obj as Rgb;
+			if (val == null)
+				return false;
+
+			return val.R == R && val.G == G && val.B == B;
+		}
+
+		public override int GetHashCode()
+		{
+			// XOR lets swapped channels collide, for example (255,0,0) and (0,0,255); this is
+			// allowed because only equal colors must share a hash.
+			return R.GetHashCode() ^ G.GetHashCode() ^ B.GetHashCode();
+		}
+	}
+}

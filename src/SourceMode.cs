@@ -1,0 +1,10 @@
+namespace Solrivik;
+
+/// <summary>
+/// Whether the source material is audio or MIDI.
+/// </summary>
+public enum SourceMode
+{
+    Wave,
+    Midi
+}

@@ -1,0 +1,211 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shapes;
+using System.Windows.Markup;
+
+namespace Solrivik
+{
+    public class SustainGenerateWindow : Window, System.Windows.Markup.IComponentConnector
+    {
+        public System.Windows.Forms.NumericUpDown spin;
+        internal StackPanel panel;
+        internal RoundButton buttonOk;
+        internal RoundButton buttonCancel;
+        private bool _contentLoaded;
+
+        public SustainGenerateWindow()
+        {
+            this.InitializeComponent();
+            Init();
+
+            spin.ValueChanged += (s, e) =>
+            {
+                while (panel.Children.Count > spin.Value) panel.Children.RemoveAt(panel.Children.Count - 1);
+                var submittedParts = new List<Part>();
+                foreach (var part in MainWindow.Model.Editor.Score.Parts) if (!part.Notes.Any(n => n.Selected)) submittedParts.Add(part);
+                while (spin.Value > panel.Children.Count && submittedParts.Count > 0)
+                {
+                    panel.Children.Add(PartToCombo(submittedParts, submittedParts.First()));
+                    submittedParts.RemoveAt(0);
+                }
+            };
+            buttonOk.Click += (s, e) =>
+            {
+                var destPartList = new List<Part>();
+                foreach (ComboBox combo in panel.Children)
+                {
+                    StackPanel fs = combo.SelectedItem as StackPanel;
+                    var mayDestPart = fs.Tag as Part;
+                    if (!destPartList.Any(p => p == mayDestPart)) destPartList.Add(mayDestPart);
+                }
+
+                var originalPart = MainWindow.Model.Editor.Score.Parts.First(p => p.Notes.Any(n => n.Selected));
+                //原本パートをdestに含める
+                destPartList.Insert(0, originalPart);
+
+                //データ配列化
+                var datas = new List<List<Note>>();
+                foreach (var dest in destPartList) datas.Add(BucketModel.PartToBucket(dest.Notes));
+
+                var index = 0;
+                var original = datas.First();
+
+                for (var n = 0; n < original.Count; n = BucketModel.GetNoteEndPosition(original, n) + 1)
+                {
+                    if (original[n] != null && original[n].Selected)
+                    {
+                        //配置
+                        var bound = BucketModel.GetNoteEndPosition(original, n);
+                        for (var i = n; i <= bound; i++)
+                        {
+                            datas[index][i] = original[i];
+                            //旧位置消す
+                            if (datas[index] != original) original[i] = null;
+                        }
+                        //次のパートへ
+                        index++;
+                        if (index == datas.Count) index = 0;
+                    }
+                }
+
+                //連続性（＾ｐ＾）
+                int endBound = -1;
+                endBound = original.Count - 1;
+                while (endBound >= 0)
+                {
+                    //十分の加算完了したら停止
+                    if (datas.Any(b => b[endBound] != null && b[endBound].Selected)) break;
+                    endBound--;
+                }
+                foreach (var data in datas)
+                {
+                    for (var i = 0; i < data.Count && i <= endBound; i++)
+                    {
+                        if (data[i] != null && data[i].Selected)
+                        {
+                            if (i + 1 < data.Count && data[i + 1] == null && i + 1 <= endBound)
+                            {
+                                data[i + 1] = data[i];
+                            }
+                        }
+                    }
+                }
+
+                //Bucketからパートに還元
+                for (var i = 0; i < destPartList.Count; i++) destPartList[i].Notes = BucketModel.BucketToPart(datas[i]);
+
+                this.Close();
+            };
+
+            buttonCancel.Click += (s, e) =>
+            {
+                this.Close();
+            };
+        }
+        private void Init()
+        {
+            var submittedParts = new List<Part>();
+            foreach (var part in MainWindow.Model.Editor.Score.Parts) if (!part.Notes.Any(n => n.Selected)) submittedParts.Add(part);
+            if (submittedParts.Count == 0)
+            {
+                return;
+            }
+            panel.Children.Add(PartToCombo(submittedParts, submittedParts.First()));
+        }
+
+        private ComboBox PartToCombo(List<Part> parts, Part selection)
+        {
+            var result = new ComboBox
+            {
+                VerticalAlignment = VerticalAlignment.Center,
+                Margin = new Thickness(0, 0, 0, 5),
+            };
+            StackPanel sSelection = null;
+            foreach (var part in parts)
+            {
+                var ellipse = new Ellipse
+                {
+                    Width = 10,
+                    Height = 10,
+                    Fill = GradationBrush.From(part.Color),
+                    Margin = new Thickness(0, 0, 5, 0),
+                    VerticalAlignment = VerticalAlignment.Center,
+                };
+                var partName = new TextBlock
+                {
+                    Text = part.Name + " / " + part.Instrument,
+                    VerticalAlignment = VerticalAlignment.Center,
+                };
+                var sp = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Children =
+                    {
+                        ellipse,
+                        partName,
+                    },
+                    Margin = new Thickness(0, 0, 0, 5),
+                    Tag = part,
+                };
+                if (part == selection) sSelection = sp;
+                result.Items.Add(sp);
+            }
+            result.SelectedItem = sSelection;
+            return result;
+        }
+        [System.Diagnostics.DebuggerNonUserCode()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+            _contentLoaded = true;
+            System.Uri resourceLocater = new System.Uri("/Solrivik;V2.0.0;component/sustaingeneratewindow.xaml", System.UriKind.Relative);
+
+#line 1 "..\..\..\UI\SustainGenerateWindow.xaml"
+            System.Windows.Application.LoadComponent(this, resourceLocater);
+
+#line default
+#line hidden
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
+        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler)
+        {
+            return System.Delegate.CreateDelegate(delegateType, this, handler);
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
+        {
+            switch (connectionId)
+            {
+                case 1:
+                    this.spin = ((System.Windows.Forms.NumericUpDown)(target));
+                    return;
+                case 2:
+                    this.panel = ((System.Windows.Controls.StackPanel)(target));
+                    return;
+                case 3:
+                    this.buttonOk = ((RoundButton)(target));
+                    return;
+                case 4:
+                    this.buttonCancel = ((RoundButton)(target));
+                    return;
+            }
+            this._contentLoaded = true;
+        }
+    }
+}

@@ -1,0 +1,131 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Shapes;
+using System.Windows.Media;
+using System.Windows.Markup;
+
+namespace Solrivik
+{
+    public class SwapWindow : Window, System.Windows.Markup.IComponentConnector
+    {
+        internal ComboBox combo;
+        internal RoundButton buttonOk;
+        internal RoundButton buttonCancel;
+        private bool _contentLoaded;
+
+        public SwapWindow()
+        {
+            this.InitializeComponent();
+
+            foreach (var part in MainWindow.Model.Editor.Score.Parts.Where(p => !p.Notes.Any(n => n.Selected)))
+            {
+                var ellipse = new Ellipse
+                {
+                    Width = 10,
+                    Height = 10,
+                    Fill = GradationBrush.From(part.Color),
+                    Margin = new Thickness(0, 0, 5, 0),
+                };
+                var partName = new TextBlock
+                {
+                    Text = part.Name + " / " + part.Instrument,
+                    VerticalAlignment = VerticalAlignment.Center,
+                };
+                var sp = new StackPanel
+                {
+                    Orientation = Orientation.Horizontal,
+                    Children =
+                    {
+                        ellipse,
+                        partName,
+                    },
+                    Tag = part,
+                };
+                combo.Items.Add(sp);
+            }
+            if (combo.Items.Count > 0) combo.SelectedIndex = 0;
+
+            buttonOk.Click += (s, e) =>
+            {
+                if (combo.SelectedIndex >= 0)
+                {
+                    var submittedPart = (combo.SelectedItem as StackPanel).Tag as Part;
+                    var data = BucketModel.PartToBucket(submittedPart.Notes);
+
+                    foreach (var part in MainWindow.Model.Editor.Score.Parts)
+                    {
+                        if (part != submittedPart)
+                        {
+                            var tmpData = BucketModel.PartToBucket(part.Notes);
+                            for (var i = 0; i < tmpData.Count; i++)
+                            {
+                                if (tmpData[i] != null && tmpData[i].Selected)
+                                {
+                                    var s = data[i];
+                                    data[i] = tmpData[i];
+                                    tmpData[i] = s;
+                                }
+                            }
+                            part.Notes = BucketModel.BucketToPart(tmpData);
+                        }
+                    }
+                    submittedPart.Notes = BucketModel.BucketToPart(data);
+                }
+                this.Close();
+            };
+            buttonCancel.Click += (s, e) =>
+            {
+                this.Close();
+            };
+        }
+        [System.Diagnostics.DebuggerNonUserCode()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
+        public void InitializeComponent()
+        {
+            if (_contentLoaded)
+            {
+                return;
+            }
+            _contentLoaded = true;
+            System.Uri resourceLocater = new System.Uri("/Solrivik;V2.0.0;component/swapwindow.xaml", System.UriKind.Relative);
+
+#line 1 "..\..\..\UI\SwapWindow.xaml"
+            System.Windows.Application.LoadComponent(this, resourceLocater);
+
+#line default
+#line hidden
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
+        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler)
+        {
+            return System.Delegate.CreateDelegate(delegateType, this, handler);
+        }
+
+        [System.Diagnostics.DebuggerNonUserCode()]
+        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
+        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
+        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
+        {
+            switch (connectionId)
+            {
+                case 1:
+                    this.combo = ((System.Windows.Controls.ComboBox)(target));
+                    return;
+                case 2:
+                    this.buttonOk = ((RoundButton)(target));
+                    return;
+                case 3:
+                    this.buttonCancel = ((RoundButton)(target));
+                    return;
+            }
+            this._contentLoaded = true;
+        }
+    }
+}

@@ -1,0 +1,287 @@
+using System;
+using System.IO;
+using System.Text;
+using System.Threading.Tasks;
+
+namespace Solrivik
+{
+    /// <summary>
+    /// Holds stereo audio as two equal-length 16-bit sample arrays; mono input is copied into both,
+    /// so writing always produces two channels.
+    /// </summary>
+    public class Wave
+    {
+        public FileHeader Header;
+        public short[] BodyLeft { get; set; } = new short[0];
+        public short[] BodyRight { get; set; } = new short[0];
+
+        public Wave()
+        {
+            InitHeaderByBody(44100);
+        }
+
+        /// <summary>
+        /// Rebuilds a 16-bit stereo PCM header for the given rate. Only the data size depends on
+        /// the bodies, so call this again after replacing them.
+        /// </summary>
+        public void InitHeaderByBody(int samplingRate)
+        {
+            Header.RiffHeader = "RIFF";
+            // This counts samples, not bytes. WriteToAsync recomputes the RIFF size from the byte
+            // buffer, so this field is not what gets written.
+            Header.FileSize = this.BodyLeft.Length + this.BodyRight.Length + 36;
+            Header.WaveHeader = "WAVE";
+            Header.FormatChunk = "fmt ";
+            Header.FormatChunkSize = 16;
+            Header.FormatID = 1;
+            Header.Channel = 2;
+            Header.SamplingRate = samplingRate;
+            // Two channels times two bytes per sample: at 44100 Hz that is 176400 bytes per
+            // second.
+            Header.BytePerSec = samplingRate * 2 * 2;
+            Header.BlockSize = 4;
+            Header.BitPerSample = 16;
+            Header.DataChunk = "data";
+            // Each sample is two bytes. For example, 1000 frames per channel give 2000 samples and
+            // 4000 bytes.
+            Header.DataChunkSize = (this.BodyLeft.Length + this.BodyRight.Length) * 2;
+            Header.PlayTimeMsec = 0;
+        }
+
+        /// <summary>
+        /// Reads RIFF, WAVE and the fmt and data chunks, skipping any other chunk. It stops once
+        /// both fmt and data have been seen, so chunks after them are never read.
+        /// </summary>
+        public static Wave ReadFrom(string filePath)
+        {
+            Wave i = new Wave();
+            using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            {
+                BinaryReader r = new BinaryReader(fs);
+                i.Header.RiffHeader = System.Text.Encoding.GetEncoding(20127).GetString(ReadBytes(r, 4));
+                i.Header.FileSize = BitConverter.ToInt32(ReadBytes(r, 4), 0);
+                i.Header.WaveHeader = System.Text.Encoding.GetEncoding(20127).GetString(ReadBytes(r, 4));
+                bool formatChunkCompleted = false;
+                bool dataChuhnkCompleted = false;
+                // A file lacking either chunk ends with the IOException from ReadBytes once the
+                // stream runs out, not with an endless loop.
+                while (!formatChunkCompleted || !dataChuhnkCompleted)
+                {
+                    string ck = Encoding.GetEncoding(20127).GetString(ReadBytes(r, 4));
+                    // The chunk id is compared case-insensitively, but the original spelling is
+                    // stored and written back.
+                    if (ck.ToLower() == "fmt ")
+                    {
+                        i.Header.FormatChunk = ck;
+                        i.Header.FormatChunkSize = BitConverter.ToInt32(ReadBytes(r, 4), 0);
+                        i.Header.FormatID = BitConverter.ToInt16(ReadBytes(r, 2), 0);
+                        i.Header.Channel = BitConverter.ToInt16(ReadBytes(r, 2), 0);
+                        i.Header.SamplingRate = BitConverter.ToInt32(ReadBytes(r, 4), 0);
+                        i.Header.BytePerSec = BitConverter.ToInt32(ReadBytes(r, 4), 0);
+                        i.Header.BlockSize = BitConverter.ToInt16(ReadBytes(r, 2), 0);
+                        i.Header.BitPerSample = BitConverter.ToInt16(ReadBytes(r, 2), 0);
+
+                        // Extended fmt chunks longer than 16 bytes carry extra fields. These are
+                        // skipped byte by byte so the next chunk id is read at the right offset.
+                        for (int j = 16; j < i.Header.FormatChunkSize; j++)
+                            ReadBytes(r, 1);
+
+                        formatChunkCompleted = true;
+                    }
+                    else if (ck.ToLower() == "data")
+                    {
+                        i.Header.DataChunk = ck;
+                        i.Header.DataChunkSize = BitConverter.ToInt32(ReadBytes(r, 4), 0);
+                        // This is bytes per frame. For example, 16-bit stereo gives 16 / 8 * 2 =
+                        // 4. A zero channel count or a sample width under 8 bits gives 0 and is
+                        // rejected.
+                        int frameSize = i.Header.BitPerSample / 8 * i.Header.Channel;
+                        // The size is checked against the bytes left in the stream before
+                        // allocating, so a forged size cannot demand a huge array.
+                        if (frameSize <= 0 || i.Header.DataChunkSize < 0 || i.Header.DataChunkSize > r.BaseStream.Length - r.BaseStream.Position)
+                            throw new InvalidDataException();
+                        // One slot per frame for both channels. A trailing partial frame is
+                        // dropped by integer division.
+                        i.BodyLeft = new short[i.Header.DataChunkSize / frameSize];
+                        i.BodyRight = new short[i.Header.DataChunkSize / frameSize];
+
+                        // Widths other than 8 and 16 bits leave the bodies zero-filled at the
+                        // computed length. Channel counts other than 1 or 2 do the same.
+                        if (i.Header.BitPerSample == 16)
+                        {
+                            byte[] data = ReadBytes(r, i.Header.DataChunkSize);
+                            if (i.Header.Channel == 1)
+                            {
+                                for (int j = 0, k = 0; j < data.Length && k < i.BodyLeft.Length; j += 2, k++)
+                                {
+                                    // Mono is duplicated into both channels so the rest of the
+                                    // program can always treat audio as stereo.
+                                    i.BodyLeft[k] = i.BodyRight[k] = BitConverter.ToInt16(data, j);
+                                }
+                            }
+                            else if (i.Header.Channel == 2)
+                            {
+                                for (int j = 0, k = 0; j < data.Length && k < i.BodyLeft.Length; j += 4, k++)
+                                {
+                                    i.BodyLeft[k] = BitConverter.ToInt16(data, j);
+                                }
+                                for (int j = 2, k = 0; j < data.Length && k < i.BodyRight.Length; j += 4, k++)
+                                {
+                                    i.BodyRight[k] = BitConverter.ToInt16(data, j);
+                                }
+                            }
+                        }
+                        else if (i.Header.BitPerSample == 8)
+                        {
+                            byte[] data = ReadBytes(r, i.Header.DataChunkSize);
+                            if (i.Header.Channel == 1)
+                            {
+                                for (int j = 0, k = 0; j < data.Length && k < i.BodyLeft.Length; j++, k++)
+                                {
+                                    // 8-bit PCM bytes are stored as-is (0 to 255) and are not
+                                    // rescaled to the 16-bit range.
+                                    i.BodyLeft[k] = i.BodyRight[k] = data[j];
+                                }
+                            }
+                            else if (i.Header.Channel == 2)
+                            {
+                                for (int j = 0, k = 0; j < data.Length && k < i.BodyLeft.Length; j += 2, k++)
+                                {
+                                    i.BodyLeft[k] = data[j];
+                                }
+                                for (int j = 1, k = 0; j < data.Length && k < i.BodyRight.Length; j += 2, k++)
+                                {
+                                    i.BodyRight[k] = data[j];
+                                }
+                            }
+                        }
+
+                        // Length in milliseconds. For example, 88200 frames at 44100 Hz give 2000.
+                        // A zero sampling rate makes the division yield Infinity or NaN before the
+                        // cast.
+                        i.Header.PlayTimeMsec = (int)((double)i.BodyLeft.Length / i.Header.SamplingRate * 1000);
+                        dataChuhnkCompleted = true;
+                    }
+                    else 
+                    {
+                        // An unknown chunk is skipped using its 4-byte size. Non-positive sizes
+                        // skip nothing, so the next 4 bytes are read as a chunk id.
+                        byte[] r2 = ReadBytes(r, 4);
+                        if (r2.Length == 4) 
+                        {
+                            int z = BitConverter.ToInt32(r2, 0);
+                            if (0 < z) 
+                                ReadBytes(r, z);
+                        }
+                    }
+                }
+            }
+            return i;
+        }
+
+        /// <summary>
+        /// Throws IOException instead of returning a short array, so a truncated file fails
+        /// immediately rather than parsing garbage.
+        /// </summary>
+        private static byte[] ReadBytes(BinaryReader binReader, int size)
+        {
+            if (0 <= size && binReader.BaseStream.Position + size <= binReader.BaseStream.Length)
+                return binReader.ReadBytes(size);
+            else
+                throw new IOException();
+        }
+
+        /// <summary>
+        /// Always writes interleaved 16-bit stereo. The sizes come from the body lengths, while the
+        /// format fields are copied from Header, so Header must describe 16-bit stereo for the
+        /// output to be consistent.
+        /// </summary>
+        public async Task WriteToAsync(Stream stream)
+        {
+            // This assumes BodyLeft and BodyRight are the same length. If Right is longer, its
+            // writes at stride 4 run past the buffer.
+            byte[] bytes = new byte[(BodyLeft.Length + BodyRight.Length) * 2];
+            // Bodyを半分に分けて各々スレッドで処理する
+
+            var t1 = Task.Run(() =>
+            {
+                for (int i = 0; i < BodyLeft.Length; i++)
+                {
+                    var byteArray = BitConverter.GetBytes(BodyLeft[i]);
+                    for (int j = 0; j < byteArray.Length; j++)
+                    {
+                        // Left samples go to byte offsets 0 and 1 of every 4-byte frame, and right
+                        // samples to 2 and 3. The two tasks therefore never write the same bytes.
+                        bytes[i * 2 * 2 + j] = byteArray[j];
+                    }
+                }
+            });
+            var t2 = Task.Run(() =>
+            {
+                for (int i = 0; i < BodyRight.Length; i++)
+                {
+                    var byteArray = BitConverter.GetBytes(BodyRight[i]);
+                    for (int j = 0; j < byteArray.Length; j++)
+                    {
+                        bytes[2 + i * 2 * 2 + j] = byteArray[j];
+                    }
+                }
+            });
+            await Task.WhenAll(t1, t2);
+
+            WriteString(stream, Header.RiffHeader);
+            // 36 is the header length after the size field up to the data bytes: 4 bytes for WAVE,
+            // 24 for the fmt chunk and 8 for the data chunk header.
+            WriteUint(stream, 4, (uint)bytes.Length + 36);
+            WriteString(stream, Header.WaveHeader);
+            WriteString(stream, Header.FormatChunk);
+            WriteUint(stream, 4, (uint)Header.FormatChunkSize);
+            WriteUint(stream, 2, (uint)Header.FormatID);
+            WriteUint(stream, 2, (uint)Header.Channel);
+            WriteUint(stream, 4, (uint)Header.SamplingRate);
+            WriteUint(stream, 4, (uint)Header.BytePerSec);
+            WriteUint(stream, 2, (uint)Header.BlockSize);
+            WriteUint(stream, 2, (uint)Header.BitPerSample);
+            WriteString(stream, Header.DataChunk);
+            WriteUint(stream, 4, (uint)bytes.Length);
+
+            stream.Write(bytes, 0, bytes.Length);
+        }
+
+        private static void WriteString(Stream stream, string s)
+        {
+            byte[] bs = Encoding.ASCII.GetBytes(s);
+            stream.Write(bs, 0, bs.Length);
+        }
+
+        private static void WriteUint(Stream stream, int length, uint value)
+        {
+            // GetBytes gives 4 little-endian bytes on the platforms .NET normally runs on. Writing
+            // only `length` bytes keeps the low bytes, which suits the 2-byte fields.
+            byte[] bytes = BitConverter.GetBytes(value);
+            stream.Write(bytes, 0, length);
+        }
+
+        /// <summary>
+        /// Mirrors the canonical 44-byte PCM header field order. PlayTimeMsec is computed and is
+        /// never written.
+        /// </summary>
+        public struct FileHeader
+        {
+            public string RiffHeader;
+            public int FileSize;
+            public string WaveHeader;
+            public string FormatChunk;
+            public int FormatChunkSize;
+            public short FormatID;
+            public short Channel;
+            public int SamplingRate;
+            public int BytePerSec;
+            public short BlockSize;
+            public short BitPerSample;
+            public string DataChunk; //＝"data"
+            public int DataChunkSize;
+            public int PlayTimeMsec;
+        }
+    }
+}
