@@ -24,6 +24,7 @@ namespace Solrivik
             // Replaces the merged dictionary at index 0 rather than adding one, so that entry must
             // already exist.
             Resources.MergedDictionaries[0] = dictionary;
+            Solrivik.Resources.Strings = dictionary;
         }
     }
 }

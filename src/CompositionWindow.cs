@@ -379,7 +379,7 @@ namespace Solrivik
                 // The preview tempo is set to 255 in place of the score tempo.
                 score.Tempos[0] = 255;
 
-                if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.BuiltIn)
+                if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.Wave)
                 {
                     // PlayWaveform
                     (short[] left, short[] right) = await Sound.ScoreToWaveformAsync(
@@ -702,7 +702,7 @@ namespace Solrivik
                 progressionReturningPart = selectedPart;
                 progressionReturningChord = selectedChord;
 
-                if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.BuiltIn)
+                if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.Wave)
                 {
                     // PlayWaveform
                     (short[] left, short[] right) = await Sound.ScoreToWaveformAsync(
@@ -959,7 +959,7 @@ namespace Solrivik
                 playingConfirm = true;
                 confirmScoreReturningPos = startPos;
 
-                if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.BuiltIn)
+                if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.Wave)
                 {
                     // PlayWaveform
                     (short[] left, short[] right) = await Sound.ScoreToWaveformAsync(

@@ -8,7 +8,7 @@ namespace Solrivik
 {
     public class ConsecutiveHiddenVerifier
     {
-        public static async Task<(ConsecutiveHiddenNotes, ConsecutiveHiddenNotes, ConsecutiveHiddenNotes, ConsecutiveHiddenNotes)> ExecuteAsync(Score target, MenubarModel mode, CancellationTokenSource token)
+        public static async Task<(ConsecutiveHiddenNotes Consecutive8, ConsecutiveHiddenNotes Consecutive5, ConsecutiveHiddenNotes Hidden8, ConsecutiveHiddenNotes Hidden5)> ExecuteAsync(Score target, MenubarModel mode, CancellationTokenSource token)
         {
             return await Task.Run(async () =>
             {

@@ -1,4 +1,5 @@
 using System.Linq;
+using Solrivik.Data;
 
 namespace Solrivik
 {
@@ -23,7 +24,7 @@ namespace Solrivik
 				// Internal mode lists the built-in instruments and then the internal source name
 				// as the last entry. This is the same name that the Play button in the sound
 				// setting window uses.
-				if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.Internal)
+				if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.Wave)
 				{
 					var list = Sound.Instruments.Select(i => i.Name).ToList();
 

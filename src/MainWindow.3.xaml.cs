@@ -21,7 +21,7 @@ namespace Solrivik
                 // Works on a clone, so the trimming and length padding below never change the
                 // score being edited.
                 var scoreExport = Model.Editor.Score.Clone();
-                string filter = Model.OtherSetting.SourceMode == SourceMode.Audio ?
+                string filter = Model.OtherSetting.SourceMode == SourceMode.Wave ?
                     Resources.Get( "AudioFilter" ) :
                     Resources.Get( "MidiFilter" );
 

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
+using Solrivik.Data;
 
 namespace Solrivik
 {
@@ -33,7 +34,7 @@ namespace Solrivik
 
 				// The undo snapshot is taken before any note changes, so the shift can be undone
 				// as one step.
-				await this.OperationStack.PushAsync();
+				await OperationStack.PushAsync();
 				bool canShift = true;
 				// The first pass only checks. If any selected note would reach 108 or above,
 				// nothing is shifted at all, so the selection keeps its intervals instead of being
@@ -123,7 +124,7 @@ namespace Solrivik
 					return;
 				}
 
-				await this.OperationStack.PushAsync();
+				await OperationStack.PushAsync();
 				bool canShift = true;
 				Parallel.ForEach(Model.Editor.Score.Parts, part =>
 				{
@@ -202,7 +203,7 @@ namespace Solrivik
 					return;
 				}
 
-				await this.OperationStack.PushAsync();
+				await OperationStack.PushAsync();
 				// The menu item's Tag carries the location of the note that was right-clicked.
 				Location location = (sender as MenuItem).Tag as Location;
 				var searchForTopBottomWindow = new SearchForTopBottomWindow
@@ -265,7 +266,7 @@ namespace Solrivik
 					return;
 				}
 
-				await this.OperationStack.PushAsync();
+				await OperationStack.PushAsync();
 				Location location = (sender as MenuItem).Tag as Location;
 				var searchForTopBottomWindow = new SearchForTopBottomWindow
 				{
@@ -325,7 +326,7 @@ namespace Solrivik
 					return;
 				}
 
-				await this.OperationStack.PushAsync();
+				await OperationStack.PushAsync();
 				Location location = (sender as MenuItem).Tag as Location;
 				int cursorPosition = 0;
 				// The cursor position is the sum of the lengths of the notes before the clicked

@@ -20,8 +20,6 @@ using System.ComponentModel;
 
 namespace Solrivik
 {
-	using Shortcut = ShortcutEditor.Shortcut;
-
 	/// <summary>
 	/// MainWindow.xaml の相互作用ロジック
 	/// </summary>

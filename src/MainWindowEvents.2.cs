@@ -537,7 +537,7 @@ namespace Solrivik {
                 }
                 Model.Editor.ChordSuggestion.SetInitialValue();
                 editorController.UpdateView();
-                if (Model.OtherSetting.SourceMode == SourceMode.Waveform) {
+                if (Model.OtherSetting.SourceMode == SourceMode.Wave) {
                     // Converts the start time to a sample index at 44100 samples per second.
                     // Example: 2.5 s gives sample 110250. Playback starts from a copy beginning at
                     // that sample.

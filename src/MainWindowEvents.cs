@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using Solrivik.Core;
 using Solrivik.Ust;
 #pragma warning disable CS1591
 

@@ -152,7 +152,7 @@ namespace Solrivik
         {
             // This reads the global setting on every call, so a file saved in one source mode and
             // loaded in the other is read through the other table.
-            if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.WinMM)
+            if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.Wave)
             {
                 switch (name)
                 {
@@ -780,7 +780,7 @@ namespace Solrivik
         /// </summary>
         private static string NumberToInstrumentName(int number)
         {
-            if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.WinMM)
+            if (MainWindow.Model.OtherSetting.SourceMode == SourceMode.Wave)
             {
                 switch (number)
                 {

@@ -1,3 +1,5 @@
+using Solrivik.Data;
+
 namespace Solrivik
 {
     /// <summary>

@@ -74,7 +74,7 @@ namespace Solrivik
                     }
                 }
 
-                if(MainWindow.Model.OtherSetting.SourceMode == SourceMode.WaveformSynthesis)
+                if(MainWindow.Model.OtherSetting.SourceMode == SourceMode.Wave)
                 {
                     (short[] left, short[] right) = await Sound.ScoreToWaveformAsync(score, new CancellationTokenSource());
                     await Sound.PlayWaveformAsync(left, right);

@@ -14,6 +14,7 @@ using System.Windows;
 using System.Windows.Interop;
 using Windows.Devices.Enumeration;
 using Windows.Devices.Midi;
+using Solrivik.Data;
 
 #pragma warning disable CA1416
 

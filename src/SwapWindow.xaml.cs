@@ -66,9 +66,9 @@ namespace Solrivik
                             {
                                 if (tmpData[i] != null && tmpData[i].Selected)
                                 {
-                                    var s = data[i];
+                                    var swapped = data[i];
                                     data[i] = tmpData[i];
-                                    tmpData[i] = s;
+                                    tmpData[i] = swapped;
                                 }
                             }
                             part.Notes = BucketModel.BucketToPart(tmpData);
