@@ -70,7 +70,7 @@ namespace Solrivik
                                 for (int i = 0; i < note.Length; i++)
                                 {
                                     //Echo生成先の長さが不足している場合は延長する
-                                    if (index + delay + i >= bucket.Count) { bucket.Add(null); }
+                                    while (index + delay + i >= bucket.Count) { bucket.Add(null); }
                                     bucket[index + delay + i] = n;
                                 }
                             }

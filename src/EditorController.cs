@@ -168,7 +168,9 @@ public class EditorController
 
     public const float PixsOfTick = 0.17f;
     public const float PixsOfNoteHeight = 8;
-    private volatile EditorHitTest hitTest = new EditorHitTest();
+    // Clicks test against the regions of the latest draw: EditorDrawable.Draw replaces its
+    // HitTest on every redraw, which runs after UpdateView has returned.
+    private EditorHitTest hitTest => (targetView.Drawable as EditorDrawable)?.HitTest ?? new EditorHitTest();
     private volatile int zoomTimes = 1;
     public int ZoomTimes
     {
@@ -201,10 +203,6 @@ public class EditorController
         }
 
         targetView.InvalidateVisual();
-
-        // The hit test is refreshed after each redraw, so later clicks test against the regions
-        // just drawn.
-        hitTest = (targetView.Drawable as EditorDrawable).HitTest;
 
         DrawCursor();
     }
@@ -538,6 +536,11 @@ public class EditorController
                             Selected = true,
                             Editing = false
                         };
+
+                        // The bucket is padded with nulls when the drawn note would end past its
+                        // end.
+                        while (bucket.Count < MainWindow.Model.Editor.InsertingNotePosition + MainWindow.Model.Editor.InsertingNoteLength)
+                            bucket.Add(null);
 
                         for (var i = 0; i < MainWindow.Model.Editor.InsertingNoteLength; i++)
                         {

@@ -161,7 +161,7 @@ public partial class MainWindow : Window
             // Only one tempo is allowed per tick.
             if (Model.Editor.Score.Tempos.ContainsKey(Model.Editor.Cursor))
             {
-                ShowMessage("LimitOver");
+                ShowMessage(Resources.Get("LimitOver"));
                 return;
             }
 

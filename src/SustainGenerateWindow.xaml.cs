@@ -12,14 +12,8 @@ using System.Windows.Markup;
 
 namespace Solrivik
 {
-    public class SustainGenerateWindow : Window, System.Windows.Markup.IComponentConnector
+    public partial class SustainGenerateWindow : Window
     {
-        public System.Windows.Forms.NumericUpDown spin;
-        internal StackPanel panel;
-        internal RoundButton buttonOk;
-        internal RoundButton buttonCancel;
-        private bool _contentLoaded;
-
         public SustainGenerateWindow()
         {
             this.InitializeComponent();
@@ -159,53 +153,6 @@ namespace Solrivik
             }
             result.SelectedItem = sSelection;
             return result;
-        }
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/Solrivik;V2.0.0;component/sustaingeneratewindow.xaml", System.UriKind.Relative);
-
-#line 1 "..\..\..\UI\SustainGenerateWindow.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-
-#line default
-#line hidden
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
-        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler)
-        {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.spin = ((System.Windows.Forms.NumericUpDown)(target));
-                    return;
-                case 2:
-                    this.panel = ((System.Windows.Controls.StackPanel)(target));
-                    return;
-                case 3:
-                    this.buttonOk = ((RoundButton)(target));
-                    return;
-                case 4:
-                    this.buttonCancel = ((RoundButton)(target));
-                    return;
-            }
-            this._contentLoaded = true;
         }
     }
 }

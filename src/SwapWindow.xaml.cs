@@ -11,13 +11,8 @@ using System.Windows.Markup;
 
 namespace Solrivik
 {
-    public class SwapWindow : Window, System.Windows.Markup.IComponentConnector
+    public partial class SwapWindow : Window
     {
-        internal ComboBox combo;
-        internal RoundButton buttonOk;
-        internal RoundButton buttonCancel;
-        private bool _contentLoaded;
-
         public SwapWindow()
         {
             this.InitializeComponent();
@@ -82,50 +77,6 @@ namespace Solrivik
             {
                 this.Close();
             };
-        }
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/Solrivik;V2.0.0;component/swapwindow.xaml", System.UriKind.Relative);
-
-#line 1 "..\..\..\UI\SwapWindow.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-
-#line default
-#line hidden
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
-        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler)
-        {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.combo = ((System.Windows.Controls.ComboBox)(target));
-                    return;
-                case 2:
-                    this.buttonOk = ((RoundButton)(target));
-                    return;
-                case 3:
-                    this.buttonCancel = ((RoundButton)(target));
-                    return;
-            }
-            this._contentLoaded = true;
         }
     }
 }

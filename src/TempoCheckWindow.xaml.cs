@@ -13,14 +13,8 @@ using System.Linq;
 
 namespace Solrivik
 {
-    public class TempoCheckWindow : System.Windows.Window, System.Windows.Markup.IComponentConnector
+    public partial class TempoCheckWindow : System.Windows.Window
     {
-        internal ComboBox combo;
-        internal RoundButton buttonExecute;
-        internal ListView listView;
-        internal RoundButton buttonClose;
-        private bool _contentLoaded;
-
         public TempoCheckWindow()
         {
             this.InitializeComponent();
@@ -68,7 +62,7 @@ namespace Solrivik
                             Beat currentBeat = null;
                             var n = 0;
                             var bar = 0;
-                            while (n < data.Count)
+                            while (n <= data.Count)
                             {
                                 if (MainWindow.Model.Editor.Score.Beats.TryGetValue(n, out var nextBeat)) currentBeat = nextBeat;
                                 if (n >= key)
@@ -103,53 +97,6 @@ namespace Solrivik
         {
             public int Bar { get; set; }
             public int Tick { get; set; }
-        }
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-            {
-                return;
-            }
-            _contentLoaded = true;
-            System.Uri resourceLocater = new System.Uri("/Solrivik;V2.0.0;component/tempocheckwindow.xaml", System.UriKind.Relative);
-
-#line 1 "..\..\..\UI\TempoCheckWindow.xaml"
-            System.Windows.Application.LoadComponent(this, resourceLocater);
-
-#line default
-#line hidden
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
-        internal System.Delegate _CreateDelegate(System.Type delegateType, string handler)
-        {
-            return System.Delegate.CreateDelegate(delegateType, this, handler);
-        }
-
-        [System.Diagnostics.DebuggerNonUserCode()]
-        [System.CodeDom.Compiler.GeneratedCodeAttribute("PresentationBuildTasks", "9.0.8.0")]
-        [System.ComponentModel.EditorBrowsableAttribute(System.ComponentModel.EditorBrowsableState.Never)]
-        void System.Windows.Markup.IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    this.combo = ((System.Windows.Controls.ComboBox)(target));
-                    return;
-                case 2:
-                    this.buttonExecute = ((RoundButton)(target));
-                    return;
-                case 3:
-                    this.listView = ((System.Windows.Controls.ListView)(target));
-                    return;
-                case 4:
-                    this.buttonClose = ((RoundButton)(target));
-                    return;
-            }
-            this._contentLoaded = true;
         }
     }
 }

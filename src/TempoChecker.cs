@@ -24,7 +24,7 @@ namespace Solrivik
                     var bar = 0;
                     // Bars are walked from tick 0; once n reaches key, bar - 1 is the bar that
                     // began before it. A key exactly on a bar start reports the bar before.
-                    while (n < partData.Count)
+                    while (n <= partData.Count)
                     {
                         if (beats.TryGetValue(n, out var nextBeat)) currentBeat = nextBeat;
                         if (n >= key)
