@@ -406,6 +406,11 @@ namespace Solrivik
 					else
 					{
 						var txt = TxtFile.Load(dialog.FileName);
+						// The text holds no colours, so each part gets a new one, as an import does.
+						foreach (var part in txt.Score.Parts)
+						{
+							part.Color = PartColor.Generate();
+						}
 						Model.Editor.Score = txt.Score;
 					}
 				}

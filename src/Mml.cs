@@ -75,7 +75,8 @@ namespace Solrivik
             var bucket = BucketModel.PartToBucket(part.Notes);
 
             // When the bucket ends in silence, the trailing rest is dropped. It is kept up to the
-            // last tempo change, though, so that tempo still gets written.
+            // last tempo change, though, so that tempo still gets written: end goes one past the
+            // change's tick, but not past the bucket.
             var end = bucket.Count - 1;
             if (bucket.Count > 0)
             {
@@ -86,7 +87,7 @@ namespace Solrivik
             }
             foreach (var pair in tempos)
             {
-                end = Math.Max(pair.Value, end);
+                end = Math.Max(Math.Min(pair.Key + 1, bucket.Count), end);
             }
 
             // The loop advances by whole notes or rests. The next index is always one past the end
