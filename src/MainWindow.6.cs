@@ -981,17 +981,17 @@ namespace Solrivik
 				// sound source.
 				if (Sound.Instruments.Count == 0)
 				{
-					Model.OtherSetting.DefaultInstrumentWave = Resources.Get("SolrivikInternalSoundSource");
+					Model.OtherSetting.DefaultInstrumentWave = Solrivik.Resources.Get("SolrivikInternalSoundSource");
 					foreach (var part in Model.Editor.Score.Parts)
 					{
-						part.Instrument = Resources.Get("SolrivikInternalSoundSource");
+						part.Instrument = Solrivik.Resources.Get("SolrivikInternalSoundSource");
 					}
 				}
 				else
 				{
 					// The internal source is always kept as it is. Any other default becomes the
 					// first loaded instrument unless its name is still among the loaded ones.
-					if (Model.OtherSetting.DefaultInstrumentWave != Resources.Get("SolrivikInternalSoundSource"))
+					if (Model.OtherSetting.DefaultInstrumentWave != Solrivik.Resources.Get("SolrivikInternalSoundSource"))
 					{
 						var defaultInstrume = Model.OtherSetting.DefaultInstrumentWave;
 						Model.OtherSetting.DefaultInstrumentWave = Sound.Instruments.First().Name;
@@ -1006,7 +1006,7 @@ namespace Solrivik
 					}
 					foreach (var part in Model.Editor.Score.Parts)
 					{
-						if (part.Instrument != Resources.Get("SolrivikInternalSoundSource"))
+						if (part.Instrument != Solrivik.Resources.Get("SolrivikInternalSoundSource"))
 						{
 							var assignedInstrument = part.Instrument;
 							// A part whose instrument is no longer loaded falls back to the

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Windows;
+using Solrivik.Ust;
 using System.Windows.Controls;
 using System.Windows.Threading;
 

@@ -28,7 +28,7 @@ namespace SkiaSharp.Views.WPF
 
     /// <summary>
     /// A WPF element that, on every render, lets OnPaintSurface draw on a SkiaSharp surface of the
-    /// element's size in device pixels and shows the result.
+    /// element's size and shows the result.
     /// </summary>
     public class SKElement : FrameworkElement
     {
@@ -38,17 +38,17 @@ namespace SkiaSharp.Views.WPF
         {
             base.OnRender(drawingContext);
 
-            var dpi = VisualTreeHelper.GetDpi(this);
-            int width = (int)(RenderSize.Width * dpi.DpiScaleX);
-            int height = (int)(RenderSize.Height * dpi.DpiScaleY);
+            // The surface has the element's size in device-independent units, the units that
+            // OnPaintSurface draws in, so what is drawn lines up with the element.
+            int width = (int)RenderSize.Width;
+            int height = (int)RenderSize.Height;
             if (width <= 0 || height <= 0)
                 return;
 
-            // The bitmap is kept while the pixel size and DPI stay the same.
-            if (bitmap == null || bitmap.PixelWidth != width || bitmap.PixelHeight != height
-                || bitmap.DpiX != dpi.PixelsPerInchX || bitmap.DpiY != dpi.PixelsPerInchY)
+            // The bitmap is kept while the size stays the same.
+            if (bitmap == null || bitmap.PixelWidth != width || bitmap.PixelHeight != height)
             {
-                bitmap = new WriteableBitmap(width, height, dpi.PixelsPerInchX, dpi.PixelsPerInchY, PixelFormats.Pbgra32, null);
+                bitmap = new WriteableBitmap(width, height, 96, 96, PixelFormats.Pbgra32, null);
             }
 
             bitmap.Lock();
