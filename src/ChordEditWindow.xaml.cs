@@ -49,12 +49,32 @@ public partial class ChordEditWindow:Window {
     }
     private void ShowContents(Chord chord){
         panel.Children.Clear();
+        // Every combo, the root's included, rebuilds the chord when it changes.
+        SelectionChangedEventHandler rebuild=(s,e)=>{
+            chord.Distances.Clear();
+            // Rebuilds the chord from the combo boxes. The root is raised in octaves to at
+            // least 48, and each later note is raised until it lies above the previous one, so
+            // every distance is from 1 to 12.
+            int nextChordRoot=(panel.Children[0] as ComboBox).SelectedIndex;
+            // A loop like this stops only if ToUpperOcturve increases its argument.
+            for(;nextChordRoot<48;nextChordRoot=Pitch.ToUpperOcturve(nextChordRoot));
+            chord.Root=nextChordRoot;
+            int current=nextChordRoot;
+            for(int j=1;j<panel.Children.Count;j++){
+                int next=(panel.Children[j] as ComboBox).SelectedIndex;
+                for(;next<=current;next=Pitch.ToUpperOcturve(next));
+                int dist=next-current;
+                chord.Distances.Add(dist);
+                current=next;
+            }
+        };
         var children=panel.Children;
         var rootCombo=new ComboBox();
         rootCombo.ItemsSource=new string[]{"C","Db","D","Eb","E","F","Gb","G","Ab","A","Bb","B"};
         rootCombo.SelectedIndex=Pitch.ToRelativeKey(chord.Root);
         rootCombo.Margin=new Thickness(0,2,2,0);
         rootCombo.Width=50;
+        rootCombo.SelectionChanged+=rebuild;
         children.Add(rootCombo);
         var key=chord.Root;
         for(int i=0;i<chord.Distances.Count;i++){
@@ -66,24 +86,7 @@ public partial class ChordEditWindow:Window {
             combo.Width=50;
             var c=combo;
             panel.Children.Add(c);
-            c.SelectionChanged+=(s,e)=>{
-                chord.Distances.Clear();
-                // Rebuilds the chord from the combo boxes. The root is raised in octaves to at
-                // least 48, and each later note is raised until it lies above the previous one, so
-                // every distance is from 1 to 12.
-                int nextChordRoot=(panel.Children[0] as ComboBox).SelectedIndex;
-                // A loop like this stops only if ToUpperOcturve increases its argument.
-                for(;nextChordRoot<48;nextChordRoot=Pitch.ToUpperOcturve(nextChordRoot));
-                chord.Root=nextChordRoot;
-                int current=nextChordRoot;
-                for(int j=1;j<panel.Children.Count;j++){
-                    int next=(panel.Children[j] as ComboBox).SelectedIndex;
-                    for(;next<=current;next=Pitch.ToUpperOcturve(next));
-                    int dist=next-current;
-                    chord.Distances.Add(dist);
-                    current=next;
-                }
-            };
+            c.SelectionChanged+=rebuild;
             key=nextKey;
         }
     }

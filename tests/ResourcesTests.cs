@@ -21,4 +21,14 @@ public class ResourcesTests
         Assert.Equal($"{Resources.Get("KeyC")} ({Resources.Get("KeyDFixed")})", Pitch.ToName(2, true, 10));
         Assert.Throws<KeyNotFoundException>(() => Resources.Get("NoSuchKey"));
     }
+
+    [Fact]
+    public void MmlParseGivesPartsWithTheirNotesAndTheDefaultTempo()
+    {
+        StringTable.Load();
+        var parts = Mml.Parse("MML@v10o4c4e4g4,o3c1;", out var tempos);
+        Assert.Equal(2, parts.Count);
+        Assert.Equal([48, 52, 55], parts[0].Notes.Where(n => !n.IsRest).Select(n => n.Key));
+        Assert.Equal(120, tempos[0]);
+    }
 }
