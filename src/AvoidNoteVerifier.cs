@@ -82,11 +82,11 @@ public class AvoidNoteVerifier
 
     private static bool IsAvoidNote(Note mayChordTone, Note mayAvoidNote, int transposeToC)
     {
-        // The degree of the chord tone is taken in the detected key; a note one semitone above it
-        // counts as avoid.
+        // The degree of the chord tone is taken in the detected key, numbered from 1 as Degree
+        // gives it (E, G and B in C major); a note one semitone above it counts as avoid.
         return Degree.GetValue(mayChordTone.Key, transposeToC) switch
         {
-            2 or 4 or 6 => mayAvoidNote.Key - 1 == mayChordTone.Key,
+            3 or 5 or 7 => mayAvoidNote.Key - 1 == mayChordTone.Key,
             _ => false
         };
     }

@@ -183,7 +183,7 @@ namespace Solrivik
         /// </summary>
         public volatile bool IsBaseConstituent;
         /// <summary>
-        /// 音が楽譜の調における何度にあたるか。-1ならば半音以外、0なら主音、1なら上主音、といったように値が増えていく。
+        /// 音が楽譜の調における何度にあたるか。-1ならば音階外の音、1なら主音、2なら上主音、といったように値が増えていく。
         /// </summary>
         public volatile int Degree;
 

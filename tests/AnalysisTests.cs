@@ -1,0 +1,69 @@
+using Xunit;
+
+namespace Solrivik.Tests;
+
+public class AnalysisTests
+{
+    private const int C = 60, E = 64, F = 65, G = 67;
+
+    /// <summary>
+    /// A default score (4/4, tempo 120) with the given notes set over the first rests of the parts.
+    /// </summary>
+    private static Score ScoreWith(params (int part, int index, int key, bool selected)[] notes)
+    {
+        StringTable.Load();
+        var score = new Score();
+        score.SetInitialValue();
+        foreach (var (part, index, key, selected) in notes)
+            score.Parts[part].Notes[index] = new Note { Key = key, Length = 384, Volume = 100, Selected = selected };
+        return score;
+    }
+
+    private static MenubarModel Menu()
+    {
+        var menu = new MenubarModel();
+        menu.SetInitialValue();
+        return menu;
+    }
+
+    [Theory]
+    [InlineData(F, true)]
+    [InlineData(G, false)]
+    public async Task AvoidNoteFlagsTheSemitoneAboveTheThirdInCMajor(int melody, bool flagged)
+    {
+        var score = ScoreWith((0, 0, melody, false), (1, 0, E, false));
+        var menu = Menu();
+        menu.CheckAvoidNote = true;
+
+        var avoids = await AvoidNoteVerifier.ExecuteAsync(score, menu, KeyDetectionMode.CMajor, new());
+
+        Assert.Equal(flagged ? [melody] : [], avoids.Locations.Select(l => l.Key));
+    }
+
+    [Fact]
+    public async Task DegreeRulerMarksTheThirdAboveAndBelowTheOneSelectedNote()
+    {
+        var menu = Menu();
+        menu.DegreeRulerEnabled = true;
+
+        var one = await DegreeRuler.ExecuteAsync(ScoreWith((0, 1, C, true)), menu, 0, new());
+        var two = await DegreeRuler.ExecuteAsync(ScoreWith((0, 1, C, true), (0, 2, E, true)), menu, 0, new());
+
+        Assert.Equal([(E, 384), (E - 12, 384)], one.Locations.Select(l => (l.Key, l.Start)));
+        Assert.Empty(two.Locations);
+    }
+
+    [Fact]
+    public async Task AutoCompleteOffersChordsHoldingTheBarsNoteJustBelowIt()
+    {
+        var candidates = await AutoComplete.ExecuteAsync(ScoreWith((0, 0, E, false)), 0, 0, -1, new());
+
+        Assert.Contains(candidates, c => c.Name == "m" && c.Keys[0] % 12 == 9);
+        Assert.Contains(candidates, c => c.Name == "M" && c.Keys[0] % 12 == 0);
+        Assert.All(candidates, c =>
+        {
+            Assert.Equal(E, c.CenterKey);
+            Assert.InRange(c.Keys.Max(), E - 12, E - 1);
+        });
+    }
+}

@@ -1,0 +1,63 @@
+using Xunit;
+
+namespace Solrivik.Tests;
+
+public class ChordDataTests
+{
+    private static string Shipped(string name) => Path.Combine(AppContext.BaseDirectory, name);
+
+    [Fact]
+    public void ShippedChordsLoadEveryLineWithItsInversionsAndOmissions()
+    {
+        var lines = File.ReadAllLines(Shipped("chords.wsg")).Skip(2);
+        var chords = ChordSettingFile.Load(Shipped("chords.wsg")).Content.Chords;
+
+        // A line with an unknown pitch name is dropped whole, so every name coming back means every pitch was read.
+        Assert.Equal(lines.Select(l => l.Split(',')[1]), chords.Select(c => c.Base.Name));
+        Assert.Contains(chords, c => c.Base.IsFavorite);
+        // Two qualities with one shape would leave detection to the first of them.
+        Assert.Equal(chords.Count, chords.Select(c => string.Join(",", c.Base.Distances)).Distinct().Count());
+        Assert.All(chords, c =>
+        {
+            Assert.Equal(0, c.Base.Root);
+            Assert.InRange(c.Base.Distances.Sum(), 1, 11);
+            Assert.Equal(c.Base.Distances.Count, c.Inversions.Count);
+            Assert.Equal(c.Base.Distances.Count > 2, c.Ommits.Count > 0);
+        });
+    }
+
+    [Fact]
+    public void ShippedProgressionsLoadEveryChordNamedAsTheDetectorPrintsIt()
+    {
+        var lines = File.ReadAllLines(Shipped("progressions.wsg"));
+        var progressions = ProgressionSettingFile.Load(Shipped("progressions.wsg")).Content.Progressions;
+        var qualities = ChordSettingFile.Load(Shipped("chords.wsg")).Content.Chords.Select(c => c.Base);
+
+        Assert.Equal(lines.Count(l => l == "progression"), progressions.Count);
+        var chords = progressions.SelectMany(p => p.Chords).ToList();
+        // A chord with an unknown root is skipped, one with an unknown note loses a distance.
+        Assert.Equal(lines.Count(l => l == "chord"), chords.Count);
+        Assert.All(chords, c =>
+        {
+            var quality = qualities.Single(q => q.Distances.SequenceEqual(c.Distances)).Name;
+            // With OmmitM on (the default) the detector drops the "M" of a major triad.
+            Assert.Equal(Pitch.ToChordRootName(c.Root) + (quality == "M" ? "" : " " + quality), c.Name);
+        });
+    }
+
+    [Fact]
+    public void ChordsFileLoadsAFavouriteWithItsInversionsAndNothingUnderAWrongHeader()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllLines(file, ["format", "2.0.0", "F,M,C,E,G"]);
+        var chord = Assert.Single(ChordSettingFile.Load(file).Content.Chords);
+        File.WriteAllLines(file, ["format", "1.0.0", "F,M,C,E,G"]);
+        var wrongHeader = ChordSettingFile.Load(file).Content.Chords;
+        File.Delete(file);
+
+        Assert.True(chord.Base.IsFavorite);
+        Assert.Equal([4, 3], chord.Base.Distances);
+        Assert.Equal([[3, 5], [5, 4]], chord.Inversions.Select(i => i.Distances));
+        Assert.Empty(wrongHeader);
+    }
+}
