@@ -76,6 +76,7 @@ namespace Solrivik
         private static volatile IMidiOutPort? midioutPort;
 
         private static volatile string tempFilePath = "";
+        private static Timer? closeTimer;
 
         private static readonly SemaphoreSlim semaphore = new(1, 1);
 
@@ -840,7 +841,10 @@ namespace Solrivik
                     catch { }
                 };
                 var timingTable = await TimingTable.FromAsync(score, new());
-                var timer = new Timer(callback, null, (uint)(timingTable.Seconds[cursor] * 1000 + 1000), Timeout.Infinite);
+                // Closes a second after the rest of the song, from the cursor to its end, has played;
+                // the field keeps the timer alive until it fires.
+                closeTimer?.Dispose();
+                closeTimer = new Timer(callback, null, (uint)(Math.Max(0, timingTable.EndTime - timingTable.Seconds[cursor]) * 1000 + 1000), Timeout.Infinite);
             }
             finally
             {
