@@ -1,6 +1,5 @@
 using System.Text;
 using Solrivik.Data;
-using Xunit;
 
 namespace Solrivik.Tests;
 
