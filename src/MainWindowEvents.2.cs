@@ -3,7 +3,6 @@ using System.Windows;
 using Solrivik.Ust;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Solrivik.Ust;
 
 
 

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Text;
 using Solrivik.Ust;
-using Xunit;
 
 namespace Solrivik.Tests;
 
@@ -26,18 +25,10 @@ public class UstTests
     private static string WriteUst(params (int Length, int NoteNum, string Lyric)[] notes)
         => WriteUst(Encoding.ASCII, ["[#SETTING]", "Tempo=100"], notes);
 
-    private static Score DefaultScore()
-    {
-        var score = new Score();
-        score.SetInitialValue();
-        return score;
-    }
-
     [Fact]
     public void ImportAddsAMelodyPartWithLyricsAsCommentsAndTheFileTempo()
     {
-        StringTable.Load();
-        var score = DefaultScore();
+        var score = Scores.New(Scores.Part(PartType.Chord, (-1, 384)));
 
         UstFile.Load(WriteUst((480, 60, "a"), (240, 60, "R"), (240, 62, "i"))).AddTo(score, new Part(), 10);
 
@@ -54,8 +45,7 @@ public class UstTests
     [Fact]
     public void ATempoTheUserSetIsKept()
     {
-        StringTable.Load();
-        var score = DefaultScore();
+        var score = Scores.New(Scores.Part(PartType.Chord, (-1, 384)));
         score.Tempos[384] = 90;
 
         UstFile.Load(WriteUst((480, 60, "a"))).AddTo(score, new Part(), 10);
