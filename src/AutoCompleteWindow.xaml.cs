@@ -65,6 +65,16 @@ public partial class AutoCompleteWindow : Window
         var keys = new List<int>(chord.Keys);
         // The preview includes the center note, which Keys lacks.
         keys.Add(chord.CenterKey);
+        await PlayKeysAsync(keys);
+    }
+
+    /// <summary>
+    /// Sounds the keys together at the default volume and centre panpot, with the first Melody
+    /// part's instrument, or the source mode's default when there is none. The chord search
+    /// windows preview through it too.
+    /// </summary>
+    internal static async Task PlayKeysAsync(List<int> keys)
+    {
         var volumes = new List<int>();
         foreach (var _ in keys)
             volumes.Add(MainWindow.Model.Editor.DefaultVolume);
@@ -98,37 +108,8 @@ public partial class AutoCompleteWindow : Window
         foreach (var part in MainWindow.Model.Editor.Score.Parts)
             if (part.Type != PartType.Melody) partsCount++;
 
-        // One non-Melody part is needed per chord key; missing ones are cloned from the first
-        // Melody part, or from the first part if there is none.
-        if (partsCount < chord.Keys.Count)
-        {
-            var template = MainWindow.Model.Editor.Score.Parts.First().Clone();
-            foreach (var part in MainWindow.Model.Editor.Score.Parts)
-                if (part.Type == PartType.Melody)
-                {
-                    template = part.Clone();
-                    break;
-                }
-
-            template.Type = PartType.Chord;
-            template.Mute = false;
-            template.Notes.Clear();
-            template.Color = PartColor.Generate();
-            template.Name = Resources.Get("NewPart");
-            template.Panpot = 64;
-            template.Imvisible = false;
-            for (var i = 0; i < chord.Keys.Count - partsCount; i++)
-            {
-                var newPart = template.Clone();
-                newPart.SetID();
-                newPart.Color = PartColor.Generate();
-                MainWindow.Model.Editor.Score.Parts.Add(newPart);
-            }
-
-            // Gives the new empty parts the same length as the longest part so the bar can be
-            // written into them.
-            BucketModel.CeilingPartsLengthToLongest(MainWindow.Model.Editor.Score);
-        }
+        // One non-Melody part is needed per chord key; missing ones are added as Chord parts.
+        ChordWriter.AddChordParts(MainWindow.Model.Editor.Score, chord.Keys.Count - partsCount, PartColor.Generate);
 
         var candidateParts = new List<Part>();
         foreach (var part in MainWindow.Model.Editor.Score.Parts)
@@ -147,17 +128,7 @@ public partial class AutoCompleteWindow : Window
                     MainWindow.Model.Editor.Score);
             var barlen = MainWindow.Model.Editor.Score.Beats[MainWindow.Model.Editor.Score.Beats.Keys
                 .LastOrDefault(t => t < MainWindow.Model.Editor.Cursor)].ToBarSizeInTick();
-            var note = new Note
-            {
-                IsRest = false,
-                Key = key,
-                Length = 1,
-                Volume = MainWindow.Model.Editor.DefaultVolume
-            };
-            var bucket = BucketModel.PartToBucket(candidatePart.Notes);
-            for (var j = cursorToTick; j < cursorToTick + barlen; j++)
-                bucket[j] = note;
-            candidatePart.Notes = BucketModel.BucketToPart(bucket);
+            ChordWriter.WriteNote(candidatePart, key, MainWindow.Model.Editor.DefaultVolume, cursorToTick, barlen);
         }
 
         Close();

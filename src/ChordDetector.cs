@@ -143,6 +143,14 @@ public class ChordDetector {
         }
         return true;
     }
+    /// <summary>
+    /// The chord's name as the detector prints it: the root key's name, then the chord's name
+    /// after a space. With ommitM a major triad's "M" is left out, so C with "M" prints "C".
+    /// </summary>
+    public static string ToChordName(int rootKey,string chordName,bool ommitM){
+        if(ommitM&&chordName=="M")chordName="";
+        return Pitch.ToChordRootName(rootKey)+(chordName!=""?" "+chordName:chordName);
+    }
     private static ChordDetectionResult CreateResult(Chord chord,List<Location> chordMatch,Chord basicChord,List<Location> basicChordMatch,List<Location> allNotes,Location root,EditorModel target,int transposeToC,List<Chord> chords,MenubarModel menubar,CancellationTokenSource token){
         foreach(var note in allNotes){
             // Notes that double a matched pitch class in another octave also count as members. For
@@ -162,9 +170,7 @@ public class ChordDetector {
                 if(candidate.Name==chord.Name&&Matches(candidate,rotatedMatch,rotatedMin,target,out var result)){
                     var contents=new List<ChordContent>();
                     foreach(var location in allNotes)contents.Add(new ChordContent(){Location=location,IsConstituent=chordMatch.Contains(location),IsBaseConstituent=basicChordMatch.Contains(location),Degree=Degree.GetValue(target.Score.Parts[location.Part].Notes[location.Index].Key,transposeToC)});
-                    string chordName=candidate.Name;
-                    if(menubar.OmmitM&&chordName=="M")chordName="";
-                    return new ChordDetectionResult(){Name=Pitch.ToChordRootName(target.Score.Parts[rotatedMin.Part].Notes[rotatedMin.Index].Key)+(chordName!=""?" "+chordName:chordName),DenominatorName=Pitch.ToChordRootName(target.Score.Parts[root.Part].Notes[root.Index].Key),InversionNth=candidate.InversionNth,BaseName=basicChord==null?"---":basicChord.Name,Function=ChordFunctionDetector.GetValue(target.Score.Parts[root.Part].Notes[root.Index].Key,transposeToC),Contents=contents};
+                    return new ChordDetectionResult(){Name=ToChordName(target.Score.Parts[rotatedMin.Part].Notes[rotatedMin.Index].Key,candidate.Name,menubar.OmmitM),DenominatorName=Pitch.ToChordRootName(target.Score.Parts[root.Part].Notes[root.Index].Key),InversionNth=candidate.InversionNth,BaseName=basicChord==null?"---":basicChord.Name,Function=ChordFunctionDetector.GetValue(target.Score.Parts[root.Part].Notes[root.Index].Key,transposeToC),Contents=contents};
                 }
             }
             // Returns null if no chord of the same name fits the rotated notes.
@@ -172,8 +178,6 @@ public class ChordDetector {
         }
         var noteContents=new List<ChordContent>();
         foreach(var location in allNotes)noteContents.Add(new ChordContent(){Location=location,IsConstituent=chordMatch.Contains(location),IsBaseConstituent=basicChordMatch.Contains(location),Degree=Degree.GetValue(target.Score.Parts[location.Part].Notes[location.Index].Key,transposeToC)});
-        string baseName=chord!=null?chord.Name:"";
-        if(menubar.OmmitM&&baseName=="M")baseName="";
-        return new ChordDetectionResult(){Name=chord==null?"---":Pitch.ToChordRootName(target.Score.Parts[root.Part].Notes[root.Index].Key)+(baseName!=""?" "+baseName:baseName),DenominatorName=null,InversionNth=chord==null?-1:chord.InversionNth,BaseName=basicChord==null?"---":basicChord.Name,Function=ChordFunctionDetector.GetValue(target.Score.Parts[root.Part].Notes[root.Index].Key,transposeToC),Contents=noteContents};
+        return new ChordDetectionResult(){Name=chord==null?"---":ToChordName(target.Score.Parts[root.Part].Notes[root.Index].Key,chord.Name,menubar.OmmitM),DenominatorName=null,InversionNth=chord==null?-1:chord.InversionNth,BaseName=basicChord==null?"---":basicChord.Name,Function=ChordFunctionDetector.GetValue(target.Score.Parts[root.Part].Notes[root.Index].Key,transposeToC),Contents=noteContents};
     }
 }
