@@ -17,11 +17,11 @@ public partial class TransposeWindow : Window
 
         buttonOk.Click += (_, _) =>
         {
-            // Nothing moves when a key would leave the keyboard; the window stays open for another
-            // choice.
+            // Nothing moves when a key would leave the keyboard; the window says the limit is
+            // reached, as zooming and undo do, and stays open for another choice.
             if (!Transposer.Transpose(MainWindow.Model.Editor.Score, (int)comboSemitones.SelectedItem))
             {
-                MessageBox.Show(this, Resources.Get("CannotExecute"), Resources.Get("Warning"), MessageBoxButton.OK,
+                MessageBox.Show(this, Resources.Get("LimitOver"), Resources.Get("Warning"), MessageBoxButton.OK,
                     MessageBoxImage.Warning);
                 return;
             }

@@ -7,7 +7,7 @@ public class ChordSearchTests
     /// <summary>
     /// A chord dictionary loaded as the program loads chords.wsg, from a temporary file.
     /// </summary>
-    internal static ChordSettingModel LoadChords(params string[] lines)
+    private static ChordSettingModel LoadChords(params string[] lines)
     {
         var path = Path.GetTempFileName();
         try
@@ -21,29 +21,6 @@ public class ChordSearchTests
         }
     }
 
-    /// <summary>
-    /// A score in 4/4 at tempo 120 holding the parts.
-    /// </summary>
-    internal static Score MakeScore(params Part[] parts)
-    {
-        var score = new Score();
-        score.Beats.Add(0, new Beat { Numerator = Numerator._4, Denominator = Denominator._4 });
-        score.Tempos.Add(0, 120);
-        score.Parts.AddRange(parts);
-        return score;
-    }
-
-    /// <summary>
-    /// A part of notes laid end to end; key -1 is a rest.
-    /// </summary>
-    internal static Part MakePart(PartType type, params (int Key, int Length)[] notes)
-    {
-        var part = new Part { Type = type };
-        foreach (var (key, length) in notes)
-            part.Notes.Add(new Note { IsRest = key < 0, Key = key, Length = length, Volume = 100 });
-        return part;
-    }
-
     private static readonly ChordSettingModel Chords = LoadChords("N,M,C,E,G", "N,m,C,Eb,G");
 
     /// <summary>
@@ -55,7 +32,7 @@ public class ChordSearchTests
     [Fact]
     public void FitsToAll_ListsTheChordsHoldingEverySoundingNote()
     {
-        var score = MakeScore(MakePart(PartType.Melody, (52, 384)), MakePart(PartType.Chord, (48, 384)));
+        var score = Scores.New(Scores.Part(PartType.Melody, (52, 384)), Scores.Part(PartType.Chord, (48, 384)));
 
         var names = Names(ChordSearch.Find(score, 0, new SearchCondition(), Chords, 0));
 
@@ -67,7 +44,7 @@ public class ChordSearchTests
     [Fact]
     public void DiatonicOnly_DropsChordsWithABlackKey()
     {
-        var score = MakeScore(MakePart(PartType.Melody, (59, 384)), MakePart(PartType.Chord, (52, 384)));
+        var score = Scores.New(Scores.Part(PartType.Melody, (59, 384)), Scores.Part(PartType.Chord, (52, 384)));
 
         var all = Names(ChordSearch.Find(score, 0, new SearchCondition { DiatonicOnly = false }, Chords, 0));
         var diatonic = Names(ChordSearch.Find(score, 0, new SearchCondition { DiatonicOnly = true }, Chords, 0));
@@ -80,7 +57,7 @@ public class ChordSearchTests
     [Fact]
     public void ForTop_PutsTheTargetNoteOnTop()
     {
-        var score = MakeScore(MakePart(PartType.Melody, (55, 384)), MakePart(PartType.Chord, (48, 384)));
+        var score = Scores.New(Scores.Part(PartType.Melody, (55, 384)), Scores.Part(PartType.Chord, (48, 384)));
 
         var found = ChordSearch.Find(score, new Location { Part = 0, Index = 0 }, true, new SearchCondition(), Chords, 0);
 
@@ -91,8 +68,8 @@ public class ChordSearchTests
     [Fact]
     public void TargetNoteStartFromCursor_LeavesOutNotesHeldFromBefore()
     {
-        var score = MakeScore(MakePart(PartType.Melody, (50, 384)),
-            MakePart(PartType.Chord, (-1, 192), (52, 192)), MakePart(PartType.Chord, (-1, 192), (48, 192)));
+        var score = Scores.New(Scores.Part(PartType.Melody, (50, 384)),
+            Scores.Part(PartType.Chord, (-1, 192), (52, 192)), Scores.Part(PartType.Chord, (-1, 192), (48, 192)));
 
         var startingHere = Names(ChordSearch.Find(score, 192, new SearchCondition(), Chords, 0));
         var allSounding = Names(ChordSearch.Find(score, 192, new SearchCondition { TargetNoteStartFromCursor = false }, Chords, 0));
@@ -105,7 +82,7 @@ public class ChordSearchTests
     public void FunctionAndDiatonicOnly_ReadTheChordInTheSongsKey()
     {
         // A song in G: TransposeToC 5 moves it into C, so D major is its dominant.
-        var score = MakeScore(MakePart(PartType.Melody, (-1, 384)));
+        var score = Scores.New(Scores.Part(PartType.Melody, (-1, 384)));
         var condition = new SearchCondition { Function = ChordFunction.Dominant };
 
         var names = Names(ChordSearch.Find(score, 0, condition, Chords, 5));
@@ -117,8 +94,7 @@ public class ChordSearchTests
     [Fact]
     public void Insert_WritesTheMissingTonesOverTheTargetNotesIntoANewChordPart()
     {
-        StringTable.Load();
-        var score = MakeScore(MakePart(PartType.Melody, (64, 192), (-1, 192)), MakePart(PartType.Chord, (48, 384)));
+        var score = Scores.New(Scores.Part(PartType.Melody, (64, 192), (-1, 192)), Scores.Part(PartType.Chord, (48, 384)));
         var condition = new SearchCondition();
         var chord = ChordSearch.Find(score, 0, condition, Chords, 0).First(c => c.Keys.SequenceEqual(new[] { 48, 52, 55 }));
 

@@ -1,5 +1,4 @@
 using Xunit;
-using static Solrivik.Tests.ChordSearchTests;
 
 namespace Solrivik.Tests;
 
@@ -10,7 +9,7 @@ public class TransposeAndProgressionTests
     [Fact]
     public void Transpose_MovesEveryNote()
     {
-        var score = MakeScore(MakePart(PartType.Melody, (60, 96), (64, 96), (-1, 96), (67, 96)));
+        var score = Scores.New(Scores.Part(PartType.Melody, (60, 96), (64, 96), (-1, 96), (67, 96)));
 
         Assert.True(Transposer.Transpose(score, 2));
 
@@ -20,7 +19,7 @@ public class TransposeAndProgressionTests
     [Fact]
     public void Transpose_OutOfRange_ChangesNothing()
     {
-        var score = MakeScore(MakePart(PartType.Melody, (60, 96), (5, 96)));
+        var score = Scores.New(Scores.Part(PartType.Melody, (60, 96), (5, 96)));
 
         Assert.False(Transposer.Transpose(score, -12));
 
@@ -30,7 +29,7 @@ public class TransposeAndProgressionTests
     [Fact]
     public void Transpose_WithASelection_MovesOnlyTheSelectedNotes()
     {
-        var score = MakeScore(MakePart(PartType.Melody, (60, 96), (64, 96)), MakePart(PartType.Chord, (5, 192)));
+        var score = Scores.New(Scores.Part(PartType.Melody, (60, 96), (64, 96)), Scores.Part(PartType.Chord, (5, 192)));
         score.Parts[0].Notes[1].Selected = true;
 
         // Key 5 is not selected, so going down an octave is allowed.
@@ -52,8 +51,7 @@ public class TransposeAndProgressionTests
     [Fact]
     public void WriteProgression_AddsChordPartsAndBars()
     {
-        StringTable.Load();
-        var score = MakeScore(MakePart(PartType.Melody, (72, 768)), MakePart(PartType.Chord, (-1, 768)));
+        var score = Scores.New(Scores.Part(PartType.Melody, (72, 768)), Scores.Part(PartType.Chord, (-1, 768)));
         var progression = new ChordProgression { Chords = { MakeChord(48, 4, 3), MakeChord(55, 4, 3) } };
 
         ProgressionWriter.Write(score, progression, 1, 1, 80, () => new Rgb());
@@ -70,8 +68,8 @@ public class TransposeAndProgressionTests
     [Fact]
     public void WriteProgression_RestsInChordPartsAChordDoesNotUse()
     {
-        var score = MakeScore(MakePart(PartType.Chord, (60, 1536)), MakePart(PartType.Chord, (60, 1536)),
-            MakePart(PartType.Chord, (60, 1536)), MakePart(PartType.Chord, (60, 1536)));
+        var score = Scores.New(Scores.Part(PartType.Chord, (60, 1536)), Scores.Part(PartType.Chord, (60, 1536)),
+            Scores.Part(PartType.Chord, (60, 1536)), Scores.Part(PartType.Chord, (60, 1536)));
         var progression = new ChordProgression { Chords = { MakeChord(48, 4, 3, 3), MakeChord(53, 4, 3) } };
 
         ProgressionWriter.Write(score, progression, 0, 2, 80, () => new Rgb());
