@@ -55,7 +55,8 @@ public class ChordWriter
     /// </summary>
     public static void WriteNote(Part part, int key, int volume, int start, int length)
     {
-        var note = key < 0 ? null : new Note { IsRest = false, Key = key, Length = 1, Volume = volume };
+        // A rest is a null slot in the bucket.
+        Note note = key < 0 ? null! : new Note { IsRest = false, Key = key, Length = 1, Volume = volume };
         var bucket = BucketModel.PartToBucket(part.Notes);
         for (var j = start; j < start + length; j++)
             bucket[j] = note;
