@@ -74,9 +74,8 @@ namespace Solrivik
                 {
                     Chord chord = this.model.Chords[i].Base;
                     // ChordEditWindow lifts the root to 48 or above, but ChordExploder expects a
-                    // root of 0..11; and a comma would split the name in chords.wsg.
+                    // root of 0..11.
                     chord.Root = Pitch.ToRelativeKey(chord.Root);
-                    chord.Name = chord.Name.Replace(",", "");
                     // The inversions and omissions are made again from the edited base.
                     this.model.Chords[i] = ChordExploder.Explode(chord);
                 }
