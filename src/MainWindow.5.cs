@@ -38,7 +38,7 @@ public partial class MainWindow : Window
             // The thumb's left edge plus the drag offset; half the cursor width is added below so
             // its centre marks the tick.
             var left = Canvas.GetLeft(cursor) + e.HorizontalChange;
-            var editorWidth = canvasEditor.Width - rectKeyPadding.Height;
+            var editorWidth = canvasCursor.Width - rectKeyPadding.Height;
             // The first part's length in ticks is the width of the whole score.
             var scoreWidth = BucketModel.CountTotalTicks(Model.Editor.Score.Parts.First());
             var position = left + cursor.Width / 2;
