@@ -25,14 +25,12 @@ public class ProgressionWriter
         ChordWriter.AddChordParts(score, chords.Max(c => c.Count) - score.Parts.Count(p => p.Type == PartType.Chord),
             newColor);
 
-        // The last bar written must exist and be whole; AppendBars adds bars of the last beat.
+        // The last bar written must exist and be whole: the parts are padded to whole bars, then
+        // AppendBars adds bars of the last beat.
         var lastBar = bar + chords.Count * barsPerChord - 1;
+        BucketModel.CeilingPartsLengthToBarSize(score);
         while (BucketModel.BarToTick(lastBar, score) < 0)
             BucketModel.AppendBars(1, score);
-        var shortage = ChordWriter.GetBarEnd(score, lastBar) - BucketModel.CountTotalTicks(score.Parts.First());
-        if (shortage > 0)
-            foreach (var part in score.Parts)
-                part.Notes.Add(new Note { IsRest = true, Key = -1, Length = shortage, Volume = 0 });
 
         var parts = score.Parts.Where(p => p.Type == PartType.Chord).ToList();
         for (var i = 0; i < chords.Count; i++)
