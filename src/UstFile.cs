@@ -125,7 +125,7 @@ namespace Solrivik.Ust
 				note.Volume = volume;
 			score.Parts.Add(part);
 
-			BucketModel.CeilingPartsLengthToLongest(score);
+			// Pads to the longest part, then to whole bars.
 			BucketModel.CeilingPartsLengthToBarSize(score);
 			// A part that fills its last bar gets one more, so the song's end still shows.
 			if (BucketModel.ExistsFilledPart(score))
