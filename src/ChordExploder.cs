@@ -140,8 +140,10 @@ namespace Solrivik
             foreach (Chord inversion in chord.Inversions)
             {
                 keys = ToKeys(inversion.Distances.ToList(), inversion.Root);
-                // The upper-octave form is only tried when the plain degree is not present.
-                if (keys.Remove(degrees) || keys.Remove(Pitch.ToUpperOcturve(degrees)))
+                // These keys count from the inversion's lowest tone, so the degree is counted
+                // from it too.
+                int lowest = ToKeys(chord.Base.Distances, chord.Base.Root)[inversion.InversionNth];
+                if (keys.Remove(Pitch.ToRelativeKey(degrees - lowest)))
                 {
                     chord.Ommits.Add(new Chord
                     {

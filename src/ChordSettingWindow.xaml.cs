@@ -73,9 +73,9 @@ namespace Solrivik
                 for (int i = 0; i < this.model.Chords.Count; i++)
                 {
                     Chord chord = this.model.Chords[i].Base;
-                    // ChordEditWindow lifts the root to 48 or above, but ChordExploder expects a
-                    // root of 0..11.
-                    chord.Root = Pitch.ToRelativeKey(chord.Root);
+                    // The dictionary holds shapes from C, as the saved file has them: ChordExploder
+                    // counts the omitted degrees from C.
+                    chord.Root = 0;
                     // The inversions and omissions are made again from the edited base.
                     this.model.Chords[i] = ChordExploder.Explode(chord);
                 }

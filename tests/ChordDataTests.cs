@@ -21,7 +21,7 @@ public class ChordDataTests
         {
             Assert.Equal(0, c.Base.Root);
             Assert.InRange(c.Base.Distances.Sum(), 1, 11);
-            Assert.Equal(c.Base.Distances.Count, c.Inversions.Count);
+            Assert.Equal(c.Base.Distances.Count > 1 ? c.Base.Distances.Count : 0, c.Inversions.Count);
             Assert.Equal(c.Base.Distances.Count > 2, c.Ommits.Count > 0);
         });
     }
@@ -59,5 +59,18 @@ public class ChordDataTests
         Assert.Equal([4, 3], chord.Base.Distances);
         Assert.Equal([[3, 5], [5, 4]], chord.Inversions.Select(i => i.Distances));
         Assert.Empty(wrongHeader);
+    }
+
+    [Fact]
+    public void OmissionsOfAnInversionNameTheToneTheyLeaveOut()
+    {
+        var file = Path.GetTempFileName();
+        File.WriteAllLines(file, ["format", "2.0.0", "F,7,C,E,G,Bb"]);
+        var chord = Assert.Single(ChordSettingFile.Load(file).Content.Chords);
+        File.Delete(file);
+
+        // The first inversion is E G Bb C: each label names the tone that is left out.
+        var firstInversion = chord.Ommits.Where(o => o.InversionNth == 1).Take(4).Select(o => o.Name + " " + string.Join(",", o.Distances));
+        Assert.Equal(["7 -Root 3,3", "7 -3rd 3,2", "7 -5th 6,2", "7 -7th 3,5"], firstInversion);
     }
 }
