@@ -65,13 +65,14 @@ namespace Solrivik
                     var start = position;
                     position += note.Length;
                     var velocity = note.IsRest ? (byte)0 : Sound.VelocityTable[note.Volume];
-                    if (velocity == 0 || position <= cursor)
+                    var key = Pitch.ToUpperOcturve(Pitch.ToUpperOcturve(note.Key));
+                    // The top keys of the roll would pass note 127: they have no MIDI note.
+                    if (velocity == 0 || position <= cursor || key > 127)
                     {
                         continue;
                     }
-                    var key = (byte)Pitch.ToUpperOcturve(Pitch.ToUpperOcturve(note.Key));
-                    track.Add((Math.Max(0, start - cursor), new byte[] { (byte)(0x90 | channel), key, velocity }));
-                    track.Add((position - cursor, new byte[] { (byte)(0x80 | channel), key, velocity }));
+                    track.Add((Math.Max(0, start - cursor), new byte[] { (byte)(0x90 | channel), (byte)key, velocity }));
+                    track.Add((position - cursor, new byte[] { (byte)(0x80 | channel), (byte)key, velocity }));
                 }
                 midi.tracks.Add(track);
             }

@@ -40,4 +40,18 @@ public class MidiFileTests
 
         Assert.Equal(expected, MidiFile.Create(score, 48).ToBytes());
     }
+
+    [Fact]
+    public void LeavesOutTheNotesAboveMidiNote127()
+    {
+        var part = Scores.Part(PartType.Melody, (60, 96), (105, 96));
+        part.Instrument = "Violin";
+        part.Panpot = 64;
+        // Key 105 would be note 129, a byte with the high bit set where a data byte belongs.
+        byte[] expected = [.. "MThd"u8, 0, 0, 0, 6, 0, 1, 0, 2, 0, 96,
+            .. Track(0, 0xFF, 0x51, 3, 0x07, 0xA1, 0x20, 0, 0xFF, 0x58, 4, 4, 2, 24, 8),
+            .. Track(0, 0xC0, 40, 0, 0xB0, 10, 64, 0, 0x90, 84, 91, 96, 0x80, 84, 91)];
+
+        Assert.Equal(expected, MidiFile.Create(Scores.New(part), 0).ToBytes());
+    }
 }

@@ -35,8 +35,12 @@ public class ScoreFileTests
             .Select((type, i) => new Part { Type = type, Name = i.ToString() }).ToList();
 
         var tracks = Track.Generate(score);
+        // As an MML import or a .mmi file types them: the first channel, with the tempo, is filled.
+        score.Parts = score.Parts.Take(3).Select(p => new Part { Type = PartType.Chord, Name = p.Name }).ToList();
+        var chordsOnly = Track.Generate(score);
 
         static string Slots(Track t) => string.Join(",", new[] { t.Melody, t.Chord1, t.Chord2, t.Chorus }.Select(p => p?.Name ?? "-"));
-        Assert.Equal(["3,0,1,4", "-,2,-,-"], tracks.Select(Slots));
+        Assert.Equal(["3,0,1,4", "2,-,-,-"], tracks.Select(Slots));
+        Assert.Equal(["0,1,2,-"], chordsOnly.Select(Slots));
     }
 }
