@@ -275,6 +275,8 @@ namespace Solrivik
                         break;
                     default: throw new InvalidOperationException();
                 }
+                selectedPart = 0;
+                selectedChord = 0;
 
                 UpdateView();
             }
@@ -327,6 +329,7 @@ namespace Solrivik
                         chords.RemoveAt(chords.Count - 1);
                     }
                 }
+                selectedChord = Math.Min(selectedChord, lengthCount - 1);
 
                 UpdateView();
             }

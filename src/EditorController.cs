@@ -291,13 +291,11 @@ public class EditorController
                         // with PixsOfTick 0.17, ZoomTimes 1 and a NoteType of 240, a cell is 40.8
                         // px wide, so X = 100 gives Truncate(2.45) = 2 and a tick of 480.
                         var initialTick = (int)Math.Round(lengthForAlign * Math.Truncate(p.X / lengthForAlign) / (PixsOfTick * ZoomTimes) / noteTypeValue, MidpointRounding.AwayFromZero) * noteTypeValue;
-                        // Rounds Y to the nearest row boundary, with halves rounding up. For
-                        // example, Y = 20 gives Round(2.5) = 3 and a height of 24.
-                        var height = PixsOfNoteHeight * Math.Round(p.Y / PixsOfNoteHeight, MidpointRounding.AwayFromZero);
-                        // Row 0 at the top is key 107 and the bottom row is key 0. With the height
-                        // of 24 above, the key is 108 - 3 - 1 = 104. The clamps that follow keep
-                        // the key within the 108 rows.
-                        var initialKey = 108 - (int)(height / PixsOfNoteHeight) - 1;
+                        // The row under the pointer: row 0 at the top is key 107 and the bottom
+                        // row is key 0, as EditorDrawable.KeyToY draws them. For example, Y = 20
+                        // is in row 2, key 105. The clamps that follow keep the key within the
+                        // 108 rows.
+                        var initialKey = 107 - (int)Math.Truncate(p.Y / PixsOfNoteHeight);
 
                         if (initialKey < 0)
                             initialKey = 0;
@@ -862,8 +860,7 @@ public class EditorController
                 }
 
                 {
-                    var height = PixsOfNoteHeight * Math.Round(p.Y / PixsOfNoteHeight, MidpointRounding.AwayFromZero);
-                    var key = 108 - (int)(height / PixsOfNoteHeight) - 1;
+                    var key = 107 - (int)Math.Truncate(p.Y / PixsOfNoteHeight);
                     if (key < 0)
                         key = 0;
                     if (key >= 108)

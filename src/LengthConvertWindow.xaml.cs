@@ -25,8 +25,7 @@ public partial class LengthConvertWindow : Window
 					note.Length = Convert(note.Length);
 				}
 			}
-			// The entry at tick 0 is copied unscaled so the score always keeps a starting beat and
-			// tempo.
+			// The beat at tick 0 is copied so the score always keeps a starting beat.
 			var beats = new SortedDictionary<int, Beat>
 			{
 				{ 0, MainWindow.Model.Editor.Score.Beats[0] }
@@ -39,11 +38,9 @@ public partial class LengthConvertWindow : Window
 				beats.TryAdd(tick, beat.Value);
 			}
 			MainWindow.Model.Editor.Score.Beats = beats;
-			var tempos = new SortedDictionary<int, int>
-			{
-				{ 0, MainWindow.Model.Editor.Score.Tempos[0] }
-			};
-			foreach (var tempo in MainWindow.Model.Editor.Score.Tempos.Skip(1))
+			// Tick 0 stays at 0, so the starting tempo is kept, scaled as the others.
+			var tempos = new SortedDictionary<int, int>();
+			foreach (var tempo in MainWindow.Model.Editor.Score.Tempos)
 			{
 				int tick = Convert(tempo.Key);
 				int value = Convert(tempo.Value);
