@@ -122,7 +122,8 @@ namespace Solrivik
         /// </summary>
         private static void ExplodeOmmits(ExplodedChord chord, int degrees, string nth)
         {
-            List<int> keys = ToKeys(chord.Base.Distances, chord.Base.Root);
+            List<int> baseKeys = ToKeys(chord.Base.Distances, chord.Base.Root);
+            List<int> keys = baseKeys.ToList();
             // List.Remove drops only the first match, and only when the degree appears exactly as
             // a relative key.
             if (keys.Remove(degrees))
@@ -140,10 +141,9 @@ namespace Solrivik
             foreach (Chord inversion in chord.Inversions)
             {
                 keys = ToKeys(inversion.Distances.ToList(), inversion.Root);
-                // These keys count from the inversion's lowest tone, so the degree is counted
-                // from it too.
-                int lowest = ToKeys(chord.Base.Distances, chord.Base.Root)[inversion.InversionNth];
-                if (keys.Remove(Pitch.ToRelativeKey(degrees - lowest)))
+                // These keys count from the inversion's lowest tone, the base's key at
+                // InversionNth, so the degree is counted from it too.
+                if (keys.Remove(Pitch.ToRelativeKey(degrees - baseKeys[inversion.InversionNth])))
                 {
                     chord.Ommits.Add(new Chord
                     {
