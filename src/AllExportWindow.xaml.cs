@@ -348,10 +348,12 @@ namespace Solrivik
                     textMessage.Text = Solrivik.Resources.Get("ExportCompleted") + MainWindow.Model.ExportSetting.Tracks[selectedTrackIndex].Name;
 
                     // Advancing after each export lets repeated clicks copy the tracks one by one;
-                    // the last track stays selected.
+                    // the last track stays selected. A selected part belonged to the track left
+                    // behind, so the selection drops it.
                     if (selectedTrackIndex + 1 < MainWindow.Model.ExportSetting.Tracks.Count)
                     {
                         selectedTrackIndex++;
+                        selectedPartIndex = -1;
                         InitView();
                     }
                 }
@@ -419,6 +421,11 @@ namespace Solrivik
                 }
                 else
                 {
+                    if (listViewPart.SelectedIndex < 0)
+                    {
+                        return;
+                    }
+
                     // Exports one part as event text, with no tempo list.
                     var mml = Mml.ToMmlEvent(MainWindow.Model.Editor.Score.Parts[listViewPart.SelectedIndex], true);
                     try

@@ -218,22 +218,23 @@ namespace Solrivik
                         }
                         alivingMessages.Clear();
                     }
-
-                    // MCIコマンドは別スレッドからは送信できないので、UIスレッドから送信する。
-                    try
-                    {
-                        MainWindow.Instance.Dispatcher.Invoke(() =>
-                        {
-                            mciSendString("stop " + Path.GetFileNameWithoutExtension(tempFilePath), null, 0, IntPtr.Zero);
-                            mciSendString("close " + Path.GetFileNameWithoutExtension(tempFilePath), null, 0, IntPtr.Zero);
-                        });
-                        if (File.Exists(tempFilePath))
-                        {
-                            File.Delete(tempFilePath);
-                        }
-                    }
-                    catch { }
                 }
+
+                // MCIコマンドは別スレッドからは送信できないので、UIスレッドから送信する。
+                // The MCI sequencer plays without the MIDI out port, so this runs without one too.
+                try
+                {
+                    MainWindow.Instance.Dispatcher.Invoke(() =>
+                    {
+                        mciSendString("stop " + Path.GetFileNameWithoutExtension(tempFilePath), null, 0, IntPtr.Zero);
+                        mciSendString("close " + Path.GetFileNameWithoutExtension(tempFilePath), null, 0, IntPtr.Zero);
+                    });
+                    if (File.Exists(tempFilePath))
+                    {
+                        File.Delete(tempFilePath);
+                    }
+                }
+                catch { }
             });
         }
 
@@ -248,7 +249,7 @@ namespace Solrivik
 
                 if (mode == SourceMode.Wave)
                 {
-                    _ = Task.Run(async () =>
+                    await Task.Run(async () =>
                     {
                         var strengths = PanpotToStrength(panpot);
                         var l = PrepareNoteSoundSource(key, volume, instrument, seconds, strengths.leftStrength);
@@ -274,8 +275,11 @@ namespace Solrivik
                         await Task.Delay((int)(seconds * 1000));
                         lock (alivingMessages)
                         {
-                            midioutPort.SendMessage(new MidiNoteOffMessage(message.Channel, message.Note, message.Velocity));
-                            alivingMessages.Remove((message, end));
+                            // A stop has already sent this note-off; a second one would cut a newer note on the same key.
+                            if (alivingMessages.Remove((message, end)))
+                            {
+                                midioutPort.SendMessage(new MidiNoteOffMessage(message.Channel, message.Note, message.Velocity));
+                            }
                         }
                     });
                 }
@@ -655,7 +659,7 @@ namespace Solrivik
 
                 if (mode == SourceMode.Wave)
                 {
-                    _ = Task.Run(async () =>
+                    await Task.Run(async () =>
                     {
                         var buf = PrepareChordSoundSource(keys, volumes, instruments, 2, panpots);
                         await PlayWaveImpl(buf.leftWaveform, buf.rightWaveform);
@@ -668,15 +672,17 @@ namespace Solrivik
                         var messages = new List<(MidiNoteOnMessage message, DateTime end)>();
                         for (var i = 0; i < keys.Count; i++)
                         {
-                            if (i > 15) // channel
+                            // Channel 9 (the tenth) is the General MIDI percussion channel, so it is skipped.
+                            var channel = (byte)(i < 9 ? i : i + 1);
+                            if (channel > 15)
                             {
                                 break;
                             }
 
-                            midioutPort.SendMessage(new MidiProgramChangeMessage((byte)i, (byte)MidiProgramTable.NameToProgram(instruments[i])));
-                            midioutPort.SendMessage(new MidiControlChangeMessage((byte)i, 10, (byte)panpots[i]));
+                            midioutPort.SendMessage(new MidiProgramChangeMessage(channel, (byte)MidiProgramTable.NameToProgram(instruments[i])));
+                            midioutPort.SendMessage(new MidiControlChangeMessage(channel, 10, (byte)panpots[i]));
 
-                            var message = new MidiNoteOnMessage((byte)i, (byte)Pitch.ToUpperOcturve(Pitch.ToUpperOcturve(keys[i])), VelocityTable[volumes[i]]);
+                            var message = new MidiNoteOnMessage(channel, (byte)Pitch.ToUpperOcturve(Pitch.ToUpperOcturve(keys[i])), VelocityTable[volumes[i]]);
                             var now = DateTime.Now;
                             var end = now.AddSeconds(2);
                             lock (alivingMessages)
@@ -818,13 +824,15 @@ namespace Solrivik
 
                 tempFilePath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName().Replace(".", "_") + ".mid");
                 var alias = Path.GetFileNameWithoutExtension(tempFilePath);
+                // The timer's callback deletes this file, not the one of a later playback.
+                var filePath = tempFilePath;
 
                 var midi = MidiFile.Create(score, cursor);
                 File.WriteAllBytes(tempFilePath, midi.ToBytes());
 
                 MainWindow.Instance.Dispatcher.Invoke(() =>
                 {
-                    mciSendString("open " + tempFilePath + " alias " + alias, null, 0, IntPtr.Zero);
+                    mciSendString("open \"" + tempFilePath + "\" alias " + alias, null, 0, IntPtr.Zero);
                     mciSendString("play " + alias, null, 0, IntPtr.Zero);
                 });
 
@@ -836,7 +844,7 @@ namespace Solrivik
                         {
                             mciSendString("close " + alias, null, 0, IntPtr.Zero);
                         });
-                        File.Delete(tempFilePath);
+                        File.Delete(filePath);
                     }
                     catch { }
                 };

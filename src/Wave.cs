@@ -164,14 +164,15 @@ namespace Solrivik
                     }
                     else 
                     {
-                        // An unknown chunk is skipped using its 4-byte size. Non-positive sizes
-                        // skip nothing, so the next 4 bytes are read as a chunk id.
+                        // An unknown chunk is skipped using its 4-byte size, plus the pad byte
+                        // that follows an odd size. Non-positive sizes skip nothing, so the next
+                        // 4 bytes are read as a chunk id.
                         byte[] r2 = ReadBytes(r, 4);
                         if (r2.Length == 4) 
                         {
                             int z = BitConverter.ToInt32(r2, 0);
                             if (0 < z) 
-                                ReadBytes(r, z);
+                                ReadBytes(r, z + z % 2);
                         }
                     }
                 }
@@ -235,7 +236,8 @@ namespace Solrivik
             WriteUint(stream, 4, (uint)bytes.Length + 36);
             WriteString(stream, Header.WaveHeader);
             WriteString(stream, Header.FormatChunk);
-            WriteUint(stream, 4, (uint)Header.FormatChunkSize);
+            // Only the 16 bytes of the plain PCM fields follow, whatever size the read chunk had.
+            WriteUint(stream, 4, 16);
             WriteUint(stream, 2, (uint)Header.FormatID);
             WriteUint(stream, 2, (uint)Header.Channel);
             WriteUint(stream, 4, (uint)Header.SamplingRate);

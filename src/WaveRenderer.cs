@@ -52,7 +52,7 @@ namespace Solrivik
                 using var g = System.Drawing.Graphics.FromImage(bitmap);
 
                 // 下絵を描く
-                var brush = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.Rectangle(0, 0, Width, Height), System.Drawing.Color.FromArgb(0xff, 0x34, 0x34, 0x32), System.Drawing.Color.FromArgb(0xff, 0x20, 0x20, 0x1E), System.Drawing.Drawing2D.LinearGradientMode.Vertical);
+                using var brush = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.Rectangle(0, 0, Width, Height), System.Drawing.Color.FromArgb(0xff, 0x34, 0x34, 0x32), System.Drawing.Color.FromArgb(0xff, 0x20, 0x20, 0x1E), System.Drawing.Drawing2D.LinearGradientMode.Vertical);
                 g.FillRectangle(brush, 0, 0, Width, Height);
 
                 g.DrawLine(System.Drawing.Pens.Blue, 120, 0, 120, 35);
@@ -139,7 +139,7 @@ namespace Solrivik
                 using var g = System.Drawing.Graphics.FromImage(bitmap);
 
                 // 下絵を描く
-                var brush = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.Rectangle(0, 0, Width, Height), System.Drawing.Color.FromArgb(0xff, 0x34, 0x34, 0x32), System.Drawing.Color.FromArgb(0xff, 0x20, 0x20, 0x1E), System.Drawing.Drawing2D.LinearGradientMode.Vertical);
+                using var brush = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.Rectangle(0, 0, Width, Height), System.Drawing.Color.FromArgb(0xff, 0x34, 0x34, 0x32), System.Drawing.Color.FromArgb(0xff, 0x20, 0x20, 0x1E), System.Drawing.Drawing2D.LinearGradientMode.Vertical);
                 g.FillRectangle(brush, 0, 0, Width, Height);
 
                 if (token.IsCancellationRequested)

@@ -74,6 +74,23 @@ public class SoundTests
     }
 
     [Fact]
+    public async Task WaveReadWithLongFmtChunkWritesAReadableFile()
+    {
+        // An 18-byte fmt chunk, as some tools write it: the PCM fields and a zero extra size.
+        var path = Path.GetTempFileName();
+        File.WriteAllBytes(path, Chunk("RIFF", Encoding.ASCII.GetBytes("WAVE"),
+            Chunk("fmt ", Shorts(1, 2), Ints(44100, 176400), Shorts(4, 16, 0)), Chunk("data", Shorts(100, -100, 200, -200))));
+        var wave = Wave.ReadFrom(path);
+        using (var stream = File.Create(path))
+            await wave.WriteToAsync(stream);
+        var written = Wave.ReadFrom(path);
+        File.Delete(path);
+
+        Assert.Equal([100, 200], written.BodyLeft);
+        Assert.Equal([-100, -200], written.BodyRight);
+    }
+
+    [Fact]
     public void ToneSettingFileRoundTrip()
     {
         var model = new InternalSoundSettingModel();
