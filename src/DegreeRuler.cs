@@ -80,10 +80,15 @@ namespace Solrivik {
                         }
                         break;
                     case 4:
-                        // The fourth is always five semitones and the octave is always twelve; no
-                        // key check is made for these.
-                        result.Locations.Add(new() { Key = pitch + 5, Start = start, Length = length });
-                        result.Locations.Add(new() { Key = pitch + 5 - 12, Start = start, Length = length });
+                        // The fourth takes five semitones, or six where five would leave the key
+                        // (from the key's fourth step).
+                        if(Pitch.IsSharp(pitch + transposeToC + 5)) {
+                            result.Locations.Add(new() { Key = pitch + 6, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 6 - 12, Start = start, Length = length });
+                        } else {
+                            result.Locations.Add(new() { Key = pitch + 5, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 5 - 12, Start = start, Length = length });
+                        }
                         break;
                     case 5:
                         if(Pitch.IsSharp(pitch + transposeToC + 6)) {
@@ -113,8 +118,8 @@ namespace Solrivik {
                         }
                         break;
                     case 8:
-                        // Both locations are placed a full octave from the note, one above and one
-                        // below.
+                        // The octave is always twelve semitones, so no key check is made. Both
+                        // locations are placed a full octave from the note, one above and one below.
                         result.Locations.Add(new() { Key = pitch + 12, Start = start, Length = length });
                         result.Locations.Add(new() { Key = pitch - 12, Start = start, Length = length });
                         break;

@@ -127,7 +127,7 @@ namespace Solrivik
                 return instance;
             }
 
-            public NodeMatrix? Except(NodeMatrix right, CancellationTokenSource token)
+            public NodeMatrix? Except(NodeMatrix right, CancellationTokenSource token, IEqualityComparer<Node>? comparer = null)
             {
                 int rows = 108;
                 // The two matrices may differ in width; the result is as wide as the wider one.
@@ -200,8 +200,9 @@ namespace Solrivik
                             return;
                         }
                         // Enumerable.Except also drops duplicates within the left cell, so two
-                        // notes with equal volume on one key and tick collapse to one node.
-                        var except = left[row, col].Except(other[row, col]);
+                        // notes with equal volume on one key and tick collapse to one node. With no
+                        // comparer, nodes match by volume.
+                        var except = left[row, col].Except(other[row, col], comparer);
                         NodeCollection list = [];
                         foreach (Node node in except)
                         {
@@ -314,7 +315,7 @@ namespace Solrivik
                 };
             }
 
-            private class Comparator : IEqualityComparer<Node>
+            public class Comparator : IEqualityComparer<Node>
             {
                 public bool Equals(Node? x, Node? y)
                 {
@@ -464,9 +465,9 @@ namespace Solrivik
                     }
                     this.Dispatcher.Invoke(() => progress.Value = 7);
                     // remove holds nodes from the old score, while modify holds the current
-                    // score's nodes with a different volume. Any removed node whose volume equals
-                    // a modified node's volume in the same cell is dropped too.
-                    remove = remove.Except(modify, token);
+                    // score's nodes with a different volume, so they are matched by part and start
+                    // tick, as modify was found.
+                    remove = remove.Except(modify, token, new NodeMatrix.Comparator());
                     if (token.IsCancellationRequested)
                     {
                         return;
@@ -494,11 +495,13 @@ namespace Solrivik
                 canvasTempoCurrent.Width = canvasScoreCurrent.Width;
 
                 List<Difference>? differences = null;
+                // The hits are gathered apart and added on the UI thread, where clicks read them.
+                List<Hit> extracted = [];
 
                 await Task.Run(() =>
                 {
                     this.Dispatcher.Invoke(() => progress.Value = 8);
-                    differences = ExtractModifications(modify, old, hits, token);
+                    differences = ExtractModifications(modify, old, extracted, token);
                     if (token.IsCancellationRequested)
                     {
                         IsCanceled = true;
@@ -527,6 +530,7 @@ namespace Solrivik
                     return;
                 }
 
+                hits.AddRange(extracted);
                 // Differences past the end of the first part are hidden, because the roll and bar
                 // numbers are sized from that part. Sorting by tick keeps the list in score order.
                 this.listView.ItemsSource = differences.Where(d => d.Tick <= BucketModel.CountTotalTicks(score.Parts.First())).OrderBy(d => d.Tick);

@@ -99,8 +99,8 @@ namespace Solrivik
 
 			scalingCanvas.Scale(1f, 1f);
 
-			// The drawing area uses the element's Width and Height, not the surface's pixel size.
-			Drawable.Draw(scalingCanvas, new RectF(0, 0, (float)Width, (float)Height));
+			// The drawing area uses the element's laid-out size, not the surface's pixel size.
+			Drawable.Draw(scalingCanvas, new RectF(0, 0, (float)ActualWidth, (float)ActualHeight));
 		}
 	}
 }

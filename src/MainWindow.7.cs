@@ -47,14 +47,13 @@ namespace Solrivik
         /// </summary>
         private async void WindowLoaded(object s, RoutedEventArgs e)
         {
+            // The backup is restored first, so the initial undo entry holds the restored score.
+            RestoreBackupIfNeedAsync();
             // This is awaited so an initial undo entry exists before any handler or shortcut can
             // change the score.
             await OperationStack.PushAsync();
             InstallEvents();
             InstallShortcuts();
-            // This call is not awaited, so the analyses below may start before the backup restore
-            // finishes.
-            RestoreBackupIfNeedAsync();
             // The drawable reads Model.Editor directly, so it must be set before UpdateView
             // renders.
             graphicsView.Drawable = new EditorDrawable() { Source = Model.Editor };

@@ -242,11 +242,16 @@ namespace Solrivik
 		/// </summary>
 		/// <param name="sender">呼出元オブジェクト</param>
 		/// <param name="e">引数</param>
-		private async void WindowClosing(object? sender, CancelEventArgs e)
+		private void WindowClosing(object? sender, CancelEventArgs e)
 		{
 			// semaphoreEvent makes sure only one window-level handler runs at a time, so closing
-			// cannot overlap a running open or save.
-			await semaphoreEvent.WaitAsync();
+			// cannot overlap a running open or save. Cancel must be set before this handler
+			// returns, so while another handler holds the semaphore the close is refused.
+			if (!semaphoreEvent.Wait(0))
+			{
+				e.Cancel = true;
+				return;
+			}
 			try
 			{
 				// 保存が必要な場合、確認メッセージを表示

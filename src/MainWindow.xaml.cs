@@ -107,6 +107,10 @@ namespace Solrivik
             // タイムラインが表示された状態でメインウィンドウを展開
             Loaded += async (_, _) =>
             {
+                // クラッシュ前のデータがあれば復元
+                // (before the first action is recorded, so undo cannot step back past the backup)
+                RestoreBackupIfNeedAsync();
+
                 // 最初のアクションを記録
                 await OperationStack.PushAsync();
 
@@ -115,9 +119,6 @@ namespace Solrivik
 
                 // アプリにショートカットキーを登録
                 InstallShortcuts();
-
-                // クラッシュ前のデータがあれば復元
-                RestoreBackupIfNeedAsync();
 
                 // 楽譜の描画を開始
                 graphicsView.Drawable = new EditorDrawable { Source = Model.Editor };

@@ -69,7 +69,7 @@ public class OperationStack
                     Score = MainWindow.Model.Editor.Score.Clone(),
                     Cursor = MainWindow.Model.Editor.Cursor,
                     ActivePart = MainWindow.Model.Editor.ActivePart,
-                    HorizontalOffset = MainWindow.Instance.scrollScore.HorizontalOffset
+                    HorizontalOffset = MainWindow.Instance.Dispatcher.Invoke(() => MainWindow.Instance.scrollScore.HorizontalOffset)
                 });
 
                 // Entries equal to the live score are dropped without being applied. Otherwise one
@@ -151,7 +151,7 @@ public class OperationStack
                     Score = MainWindow.Model.Editor.Score.Clone(),
                     Cursor = MainWindow.Model.Editor.Cursor,
                     ActivePart = MainWindow.Model.Editor.ActivePart,
-                    HorizontalOffset = MainWindow.Instance.scrollScore.HorizontalOffset
+                    HorizontalOffset = MainWindow.Instance.Dispatcher.Invoke(() => MainWindow.Instance.scrollScore.HorizontalOffset)
                 });
 
                 while (OperationStack.redoStack.Count > 0)
@@ -225,7 +225,7 @@ public class OperationStack
                 Score = MainWindow.Model.Editor.Score.Clone(),
                 Cursor = MainWindow.Model.Editor.Cursor,
                 ActivePart = MainWindow.Model.Editor.ActivePart,
-                HorizontalOffset = MainWindow.Instance.scrollScore.HorizontalOffset
+                HorizontalOffset = MainWindow.Instance.Dispatcher.Invoke(() => MainWindow.Instance.scrollScore.HorizontalOffset)
             });
 
             // Caps the history at 512 entries by dropping the oldest. Since one entry is added per

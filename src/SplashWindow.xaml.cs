@@ -15,9 +15,11 @@ namespace Solrivik
         {
             this.InitializeComponent();
             var forceClose = false;
-            this.Loaded += (s, e) =>
+            this.Loaded += async (s, e) =>
             {
-                Task.Run(new Action(() =>
+                // Awaited so that an exception from the action is rethrown on the UI thread once
+                // the window has closed, and is not lost on the task.
+                await Task.Run(new Action(() =>
                 {
                     try
                     {

@@ -24,6 +24,8 @@ namespace Solrivik
                 while (panel.Children.Count > spin.Value) panel.Children.RemoveAt(panel.Children.Count - 1);
                 var submittedParts = new List<Part>();
                 foreach (var part in MainWindow.Model.Editor.Score.Parts) if (!part.Notes.Any(n => n.Selected)) submittedParts.Add(part);
+                // Parts already chosen in the remaining combos are not offered again.
+                foreach (ComboBox combo in panel.Children) submittedParts.Remove((combo.SelectedItem as StackPanel).Tag as Part);
                 while (spin.Value > panel.Children.Count && submittedParts.Count > 0)
                 {
                     panel.Children.Add(PartToCombo(submittedParts, submittedParts.First()));

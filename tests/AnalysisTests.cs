@@ -53,6 +53,20 @@ public class AnalysisTests
         Assert.Empty(two.Locations);
     }
 
+    [Theory]
+    [InlineData(C, F)]
+    [InlineData(F, F + 6)]
+    public async Task DegreeRulerFourthStaysInTheKey(int selected, int fourth)
+    {
+        var menu = Menu();
+        menu.DegreeRulerEnabled = true;
+        menu.RulerDegree = 4;
+
+        var ruler = await DegreeRuler.ExecuteAsync(ScoreWith((0, 1, selected, true)), menu, 0, new());
+
+        Assert.Equal([fourth, fourth - 12], ruler.Locations.Select(l => l.Key));
+    }
+
     [Fact]
     public async Task AutoCompleteOffersChordsHoldingTheBarsNoteJustBelowIt()
     {
