@@ -128,12 +128,12 @@ public partial class ChorusGenerateWindow : Window
             }
             else
             {
-                return (0 < sharp && sharp < 108) ? sharp : srcKey;
+                return (0 <= sharp && sharp < 108) ? sharp : srcKey;
             }
         }
         else
         {
-            return (0 < near && near < 108) ? near : srcKey;
+            return (0 <= near && near < 108) ? near : srcKey;
         }
     }
 }

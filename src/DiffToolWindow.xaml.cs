@@ -829,7 +829,7 @@ namespace Solrivik
             // The brush is one pixel wide and one note high and tiles vertically, so every note
             // row gets the same shading. The colour is the part's colour darkened to a tenth and a
             // thirtieth.
-            var brush = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(0, 0, 1, (int)pixsNoteHeight),
+            using var brush = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(0, 0, 1, (int)pixsNoteHeight),
                                                                 Color.FromArgb(90, part.Color.R / 10, part.Color.G / 10, part.Color.B / 10),
                                                                 Color.FromArgb(90, part.Color.R / 30, part.Color.G / 30, part.Color.B / 30),
                                                                 System.Drawing.Drawing2D.LinearGradientMode.Vertical);
@@ -858,13 +858,13 @@ namespace Solrivik
 
         private static void RenderDifferences(NodeMatrix add, NodeMatrix remove, NodeMatrix modify, float pixsTick, float pixsNoteHeight, Graphics g)
         {
-            var addBrush = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(0, 0, 1, (int)KeyToY(0, pixsNoteHeight)),
+            using var addBrush = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(0, 0, 1, (int)KeyToY(0, pixsNoteHeight)),
                                                                 Color.FromArgb(200, 255, 10, 10), Color.FromArgb(200, 85, 3, 3),
                                                                 System.Drawing.Drawing2D.LinearGradientMode.Vertical);
-            var removeBrush = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(0, 0, 1, (int)KeyToY(0, pixsNoteHeight)),
+            using var removeBrush = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(0, 0, 1, (int)KeyToY(0, pixsNoteHeight)),
                                                                 Color.FromArgb(200, 10, 10, 255), Color.FromArgb(200, 3, 3, 85),
                                                                 System.Drawing.Drawing2D.LinearGradientMode.Vertical);
-            var modifyBrush = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(0, 0, 1, (int)KeyToY(0, pixsNoteHeight)),
+            using var modifyBrush = new System.Drawing.Drawing2D.LinearGradientBrush(new Rectangle(0, 0, 1, (int)KeyToY(0, pixsNoteHeight)),
                                                                 Color.FromArgb(200, 10, 255, 10), Color.FromArgb(200, 3, 85, 3),
                                                                 System.Drawing.Drawing2D.LinearGradientMode.Vertical);
 

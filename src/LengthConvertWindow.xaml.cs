@@ -76,6 +76,11 @@ public partial class LengthConvertWindow : Window
 	/// </summary>
 	private int Convert(int length)
 	{
+		// Tick 0, the score's start, stays at 0.
+		if (length == 0)
+		{
+			return 0;
+		}
 		if (combo.SelectedIndex == 0)
 		{
 			length /= 3;

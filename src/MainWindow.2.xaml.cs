@@ -294,12 +294,12 @@ namespace Solrivik
             Dispatcher.Invoke(() =>
             {
                 textTitle.Text = Model.SongProperty.Title;
-                // Minutes are truncated and seconds rounded up, so 59.2 s shows as "00:60" rather
-                // than carrying over into the next minute.
+                // The time is rounded up to whole seconds before it is split, so 59.2 s shows as
+                // "01:00".
                 textCurrentTime.Text =
-                    $"{Math.Truncate(Model.SongProperty.CurrentSeconds / 60):00}:{Math.Ceiling(Model.SongProperty.CurrentSeconds % 60):00}";
+                    $"{Math.Truncate(Math.Ceiling(Model.SongProperty.CurrentSeconds) / 60):00}:{Math.Ceiling(Model.SongProperty.CurrentSeconds) % 60:00}";
                 textTotalTime.Text =
-                    $"{Math.Truncate(Model.SongProperty.TotalSeconds / 60):00}:{Math.Ceiling(Model.SongProperty.TotalSeconds % 60):00}";
+                    $"{Math.Truncate(Math.Ceiling(Model.SongProperty.TotalSeconds) / 60):00}:{Math.Ceiling(Model.SongProperty.TotalSeconds) % 60:00}";
 
                 // The combo box items must follow the KeyMode enum order, because the enum value
                 // is used directly as the index.

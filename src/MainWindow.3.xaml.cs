@@ -397,15 +397,16 @@ namespace Solrivik
 
         /// <summary>
         /// Puts the selected notes on the clipboard as text. Only parts that contain a selection
-        /// are included, and each part stays separate.
+        /// are included, and each part stays separate. Returns false when the clipboard refused
+        /// the text.
         /// </summary>
-        private static void MenuCopyClickedImpl()
+        private static bool MenuCopyClickedImpl()
         {
             // 選択された範囲をクリップボードに転写する
             var partsToText = new List<Part>();
 
             // コピー対象が存在しないなら何もしない
-            if ( AnyNoteSelected() == false ) return;
+            if ( AnyNoteSelected() == false ) return true;
             
             // 選択された範囲が存在するパートをコピーする
             foreach (var part in Model.Editor.Score.Parts)
@@ -452,7 +453,8 @@ namespace Solrivik
                     System.Windows.Clipboard.SetText( Mml.ToMml( partsToText, cutMode, false ) );
                 }
             }
-            catch (System.Runtime.InteropServices.ExternalException) { /* no operation. */ }
+            catch (System.Runtime.InteropServices.ExternalException) { return false; }
+            return true;
         }
 
         /// <summary>
@@ -467,8 +469,8 @@ namespace Solrivik
                 // Undo の取得を行う
                 await OperationStack.PushAsync();
 
-                // 選択された範囲をコピーする
-                MenuCopyClickedImpl();
+                // 選択された範囲をコピーする (nothing is erased when the clipboard refused it)
+                if (!MenuCopyClickedImpl()) return;
 
                 // 選択された範囲を休符化する
                 Parallel.ForEach( Model.Editor.Score.Parts, part =>

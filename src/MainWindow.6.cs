@@ -749,7 +749,7 @@ namespace Solrivik
 				});
 			}
 
-			this.loudnessToken = token;
+			this.loudnessToken = null;
 		}
 
 		/// <summary>

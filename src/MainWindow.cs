@@ -498,7 +498,7 @@ namespace Solrivik
 			await semaphoreEvent.WaitAsync();
 			try
 			{
-				MenuSaveAsClickedImpl();
+				await MenuSaveAsClickedImpl();
 			}
 			finally
 			{
@@ -510,7 +510,7 @@ namespace Solrivik
 		/// The caller holds semaphoreEvent when this is called. The method does not acquire it
 		/// itself.
 		/// </summary>
-		private async void MenuSaveAsClickedImpl()
+		private async Task MenuSaveAsClickedImpl()
 		{
 			// ファイル保存ダイアログを設定
 			System.Windows.Forms.SaveFileDialog dialog = new()
@@ -603,7 +603,7 @@ namespace Solrivik
 				if (lastSavedFileName == null)
 				{
 					// まだ「名前を付けて保存」を実行していない場合
-					MenuSaveAsClickedImpl();
+					await MenuSaveAsClickedImpl();
 					return;
 				}
 
