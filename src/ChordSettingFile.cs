@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -24,7 +25,8 @@ namespace Solrivik
                     {
                         sw.Write(chord.Base.IsFavorite ?  "F" : "N"); // F = Favorite, N = Normal
                         sw.Write(",");
-                        sw.Write(chord.Base.Name);
+                        // A name holding a comma is written in quotes, so Load can join it again.
+                        sw.Write(chord.Base.Name.Contains(',') ? "\"" + chord.Base.Name + "\"" : chord.Base.Name);
                         // Pitches are written from root 0, so the first pitch written is always C.
                         foreach (int key in ToKeys(chord.Base.Distances, 0))
                         {
@@ -76,6 +78,10 @@ namespace Solrivik
                     while ((line = sr.ReadLine()) != null)
                     {
                         string[] values = line.Split(',');
+                        // A quoted name (see Save) was split at its own commas: its pieces are
+                        // joined again, without the quotes.
+                        int close = values.Length > 2 && values[1].StartsWith('"') ? Array.FindIndex(values, 2, v => v.EndsWith('"')) : -1;
+                        if (close > 0) values = [values[0], string.Join(",", values[1..(close + 1)])[1..^1], .. values[(close + 1)..]];
                         // A line needs at least the flag, the name and two pitches.
                         if (values.Length >= 4)
                         {
@@ -139,20 +145,20 @@ namespace Solrivik
         }
 
         /// <summary>
-        /// Unlike ChordExploder.ToDistances, a repeated pitch is passed through
-        /// Pitch.ToUpperOcturve before its gap is taken.
+        /// Unlike ChordExploder.ToDistances, the pitches keep their written order: each is raised
+        /// by octaves above the one before, so a chord wider than an octave comes back whole.
         /// </summary>
         private static List<int> ToDistances(List<int> keys)
         {
             List<int> distances = new List<int>();
 
-            List<int> tmp = keys.OrderBy(x => x).ToList();
+            List<int> tmp = keys.ToList();
 
             int before = tmp.First();
             for (int n = 1; n < tmp.Count; n++)
             {
                 int current = tmp[n];
-                if (current == before) current = Pitch.ToUpperOcturve(current);
+                while (current <= before) current = Pitch.ToUpperOcturve(current);
                 int d = current - before;
                 distances.Add(d);
                 before = current;

@@ -373,7 +373,8 @@ namespace Solrivik
                 {
                     return; // ignore event
                 }
-                if (listView.SelectedItem is not ChordProgression prog)
+                // A progression with no chords has nothing to play.
+                if (listView.SelectedItem is not ChordProgression prog || prog.Chords.Count == 0)
                 {
                     return;
                 }
@@ -1178,8 +1179,12 @@ namespace Solrivik
                 {
                     Description += c.Name + " - ";
                 }
-                // This removes the trailing separator, so chords C, G and Am read "C - G - Am".
-                Description = Description.Remove(Description.Length - " - ".Length);
+                // This removes the trailing separator, so chords C, G and Am read "C - G - Am"; a
+                // progression with no chords reads "".
+                if (Description.Length > 0)
+                {
+                    Description = Description.Remove(Description.Length - " - ".Length);
+                }
             }
         }
         private class ChordPanel : TextBlock

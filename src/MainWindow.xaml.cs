@@ -255,7 +255,16 @@ namespace Solrivik
         private static void SaveSettings()
         {
             new ChordSettingFile { Content = Model.ChordSetting }.Save();
-            new ProgressionSettingFile { Content = Model.ProgressionSetting }.Save();
+            try
+            {
+                new ProgressionSettingFile { Content = Model.ProgressionSetting }.Save();
+            }
+            catch (Exception ex)
+            {
+                // A failed save is reported, so the progressions are not taken for kept; the
+                // other settings are still saved.
+                MessageBox.Show(Instance, ex.Message, Solrivik.Resources.Get("Error"), MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             new ToneSettingFile { Content = Model.InternalSoundSetting }.Save();
             new OtherSettingFile
             {

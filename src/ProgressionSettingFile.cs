@@ -16,89 +16,84 @@ namespace Solrivik
 
         public void Save()
         {
-            // Any I/O or data error is swallowed; a failed save leaves a partial or untouched file
-            // with no report.
-            try
+            // An I/O or data error reaches the caller, which reports it; the file may then be
+            // partial or untouched.
+            using (var wr = new StreamWriter(FileName))
             {
-                using (var wr = new StreamWriter(FileName))
+                // Format
+                wr.WriteLine("format");
+                wr.WriteLine("2.0.0");
+
+                // Content
+                foreach (var prog in Content.Progressions)
                 {
-                    // Format
-                    wr.WriteLine("format");
-                    wr.WriteLine("2.0.0");
-
-                    // Content
-                    foreach (var prog in Content.Progressions)
+                    wr.WriteLine("progression");
+                    wr.WriteLine(prog.Name);
+                    // The chord count is written so Load knows how many three-line chord
+                    // records follow.
+                    wr.WriteLine(prog.Chords.Count);
+                    foreach (var chord in prog.Chords)
                     {
-                        wr.WriteLine("progression");
-                        wr.WriteLine(prog.Name);
-                        // The chord count is written so Load knows how many three-line chord
-                        // records follow.
-                        wr.WriteLine(prog.Chords.Count);
-                        foreach (var chord in prog.Chords)
-                        {
-                            wr.WriteLine("chord");
-                            wr.WriteLine(chord.Name);
+                        wr.WriteLine("chord");
+                        wr.WriteLine(chord.Name);
 
-                            int key;
-                            // Only the pitch class of the root is stored; its octave is lost and
-                            // Load puts every root back in octave 4 (48..59).
-                            var key1 = Pitch.ToRelativeKey(chord.Root);
-                            switch (key1)
+                        int key;
+                        // Only the pitch class of the root is stored; its octave is lost and
+                        // Load puts every root back in octave 4 (48..59).
+                        var key1 = Pitch.ToRelativeKey(chord.Root);
+                        switch (key1)
+                        {
+                            case 0: wr.Write("C"); break;
+                            case 1: wr.Write("Db"); break;
+                            case 2: wr.Write("D"); break;
+                            case 3: wr.Write("Eb"); break;
+                            case 4: wr.Write("E"); break;
+                            case 5: wr.Write("F"); break;
+                            case 6: wr.Write("Gb"); break;
+                            case 7: wr.Write("G"); break;
+                            case 8: wr.Write("Ab"); break;
+                            case 9: wr.Write("A"); break;
+                            case 10: wr.Write("Bb"); break;
+                            case 11: wr.Write("B"); break;
+                            // In a switch inside foreach, continue moves on to the next chord,
+                            // skipping its line break, but ToRelativeKey only returns 0..11.
+                            default: continue;
+                        }
+                        key = chord.Root;
+                        foreach (var distance in chord.Distances)
+                        {
+                            int key2 = key + distance;
+                            // Raises each note until it is strictly above the previous one, so
+                            // the stored pitch classes rebuild a rising stack; a distance of 0
+                            // or 12 is written as the same note name again.
+                            while (key2 <= key)
+                                key2 = Pitch.ToUpperOcturve(key2);
+                            var key3 = Pitch.ToRelativeKey(key2);
+                            switch (key3)
                             {
-                                case 0: wr.Write("C"); break;
-                                case 1: wr.Write("Db"); break;
-                                case 2: wr.Write("D"); break;
-                                case 3: wr.Write("Eb"); break;
-                                case 4: wr.Write("E"); break;
-                                case 5: wr.Write("F"); break;
-                                case 6: wr.Write("Gb"); break;
-                                case 7: wr.Write("G"); break;
-                                case 8: wr.Write("Ab"); break;
-                                case 9: wr.Write("A"); break;
-                                case 10: wr.Write("Bb"); break;
-                                case 11: wr.Write("B"); break;
-                                // In a switch inside foreach, continue moves on to the next chord,
-                                // skipping its line break, but ToRelativeKey only returns 0..11.
+                                case 0: wr.Write(",C"); break;
+                                case 1: wr.Write(",Db"); break;
+                                case 2: wr.Write(",D"); break;
+                                case 3: wr.Write(",Eb"); break;
+                                case 4: wr.Write(",E"); break;
+                                case 5: wr.Write(",F"); break;
+                                case 6: wr.Write(",Gb"); break;
+                                case 7: wr.Write(",G"); break;
+                                case 8: wr.Write(",Ab"); break;
+                                case 9: wr.Write(",A"); break;
+                                case 10: wr.Write(",Bb"); break;
+                                case 11: wr.Write(",B"); break;
+                                // Skips the rest of this interval without advancing key.
                                 default: continue;
                             }
-                            key = chord.Root;
-                            foreach (var distance in chord.Distances)
-                            {
-                                int key2 = key + distance;
-                                // Raises each note until it is strictly above the previous one, so
-                                // the stored pitch classes rebuild a rising stack; a distance of 0
-                                // or 12 is written as the same note name again.
-                                while (key2 <= key)
-                                    key2 = Pitch.ToUpperOcturve(key2);
-                                var key3 = Pitch.ToRelativeKey(key2);
-                                switch (key3)
-                                {
-                                    case 0: wr.Write(",C"); break;
-                                    case 1: wr.Write(",Db"); break;
-                                    case 2: wr.Write(",D"); break;
-                                    case 3: wr.Write(",Eb"); break;
-                                    case 4: wr.Write(",E"); break;
-                                    case 5: wr.Write(",F"); break;
-                                    case 6: wr.Write(",Gb"); break;
-                                    case 7: wr.Write(",G"); break;
-                                    case 8: wr.Write(",Ab"); break;
-                                    case 9: wr.Write(",A"); break;
-                                    case 10: wr.Write(",Bb"); break;
-                                    case 11: wr.Write(",B"); break;
-                                    // Skips the rest of this interval without advancing key.
-                                    default: continue;
-                                }
-                                key = key2;
-                            }
-                            // One line per chord: root followed by comma-separated note names,
-                            // e.g. C,E,G for root 0 with distances 4,3.
-                            wr.WriteLine();
+                            key = key2;
                         }
+                        // One line per chord: root followed by comma-separated note names,
+                        // e.g. C,E,G for root 0 with distances 4,3.
+                        wr.WriteLine();
                     }
                 }
-
             }
-            catch { }
         }
 
         #endregion
@@ -144,8 +139,9 @@ namespace Solrivik
                             if (strDistances == null) return setting; // CHORD Distances
 
                             var distanceStrings = strDistances.Split(',');
-                            // A line with only a root and no further notes ends loading.
-                            if (distanceStrings.Length < 2) return setting; // Distances
+                            // An empty line ends loading; a root alone, as Save writes a chord with
+                            // no distances, is a chord with no distances.
+                            if (strDistances.Length == 0) return setting; // Distances
                             // Roots come back in octave 4: "Eb" gives 48 + 3 = 51.
                             int root = 48; // For backward compatibility
                             switch (distanceStrings[0].ToLower())

@@ -29,15 +29,15 @@ namespace Solrivik
             this.buttonPlay.Click += async (object s, RoutedEventArgs e) =>
             {
                 int index = this.selections.FindIndex(r => r.IsChecked == true);
-                if (index < 0) return;
+                // A progression with no chords has nothing to play.
+                if (index < 0 || this.model.Progressions[index].Chords.Count == 0) return;
 
                 Score score = new Score();
                 score.SetInitialValue();
                 score.Parts.Clear();
 
                 // One part per chord tone: the root plus the longest Distances list. Chords with
-                // fewer tones leave the higher parts as rests for that bar. Max throws if the
-                // progression has no chords.
+                // fewer tones leave the higher parts as rests for that bar.
                 int maxDistance = this.model.Progressions[index].Chords.Max(c => c.Distances.Count) + 1;
                 int barLength = this.model.Progressions[index].Chords.Count;
 
@@ -292,6 +292,9 @@ namespace Solrivik
                 if (TryImportVersion1X(dialog.SelectedPath) == false)
                 {
                     ProgressionSettingFile setting = ProgressionSettingFile.Load(System.IO.Path.Combine(dialog.SelectedPath, "progressions.wsg"));
+                    // A file that neither loader reads gives no progressions: it is reported and
+                    // the current ones stay.
+                    if (setting.Content.Progressions.Count == 0) throw new Exception(Resources.Get("FileBroken"));
                     this.model.Progressions = setting.Content.Progressions;
                     ShowContents(0);
                 }
@@ -299,7 +302,7 @@ namespace Solrivik
             catch (Exception ex)
             {
                 // Any read or parse failure from either importer is reported here; the
-                // progressions may already have been cleared by the 1.X attempt.
+                // progressions are left as they were.
                 MessageBox.Show(this, ex.Message, Resources.Get("Error"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -307,11 +310,9 @@ namespace Solrivik
         // Version 1.Xのコード進行設定ファイルの読み込み
         private bool TryImportVersion1X(string selectedPath)
         {
-            // Clears the working copy before any format check, so a file that is rejected here
-            // still leaves the list empty; the caller then replaces the list from the newer
-            // loader, and if that throws, the dialog keeps showing the emptied state until
-            // ShowContents runs again.
-            this.model.Progressions.Clear();
+            // The progressions are read into a list of their own, which replaces the working
+            // copy only once the whole file is read; a file rejected here leaves it untouched.
+            List<ChordProgression> progressions = new List<ChordProgression>();
             using (StreamReader reader = new StreamReader(Path.Combine(selectedPath, "progressions.wsg")))
             {
                 string? line; // Header
@@ -382,9 +383,10 @@ namespace Solrivik
                         }
                         progression.Chords.Add(newChord);
                     }
-                    this.model.Progressions.Add(progression);
+                    progressions.Add(progression);
                 }
             }
+            this.model.Progressions = progressions;
             ShowContents(0);
             return true;
         }

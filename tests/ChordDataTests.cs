@@ -72,5 +72,44 @@ public class ChordDataTests
         // The first inversion is E G Bb C: each label names the tone that is left out.
         var firstInversion = chord.Ommits.Where(o => o.InversionNth == 1).Take(4).Select(o => o.Name + " " + string.Join(",", o.Distances));
         Assert.Equal(["7 -Root 3,3", "7 -3rd 3,2", "7 -5th 6,2", "7 -7th 3,5"], firstInversion);
+        // Each inversion and omission stacks its distances on its root, its own lowest tone, so
+        // it sounds tones of C7 only.
+        Assert.All(chord.Inversions.Concat(chord.Ommits), c =>
+            Assert.Subset(new HashSet<int> { 0, 4, 7, 10 }, ChordWriter.ToKeys(c.Root, c.Distances).Select(Pitch.ToRelativeKey).ToHashSet()));
+    }
+
+    [Fact]
+    public void SettingsFilesLoadWhatTheySavedAndAFailedSaveIsNotSilent()
+    {
+        // Both files are saved under their names in the working folder, so a folder of its own is
+        // taken for them.
+        var before = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
+        try
+        {
+            var chords = new ChordSettingModel();
+            chords.Chords.Add(ChordExploder.Explode(new Chord { Name = "7,9", Distances = { 4, 3, 3, 4 } }));
+            new ChordSettingFile { Content = chords }.Save();
+            var ninth = Assert.Single(ChordSettingFile.Load().Content.Chords).Base;
+            Assert.Equal("7,9", ninth.Name);
+            Assert.Equal([4, 3, 3, 4], ninth.Distances);
+
+            // A lone root, then a whole progression after it.
+            var progressions = new ProgressionSettingModel();
+            progressions.Progressions.Add(new ChordProgression { Name = "I", Chords = { new Chord { Name = "C", Root = 48 } } });
+            progressions.Progressions.Add(new ChordProgression { Name = "V", Chords = { new Chord { Name = "G", Root = 55, Distances = { 4, 3 } } } });
+            new ProgressionSettingFile { Content = progressions }.Save();
+            Assert.Equal(progressions, ProgressionSettingFile.Load().Content);
+
+            File.Delete(ProgressionSettingFile.FileName);
+            Directory.CreateDirectory(ProgressionSettingFile.FileName);
+            Assert.ThrowsAny<Exception>(() => new ProgressionSettingFile { Content = progressions }.Save());
+        }
+        finally
+        {
+            var folder = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(before);
+            Directory.Delete(folder, true);
+        }
     }
 }
