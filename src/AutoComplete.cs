@@ -20,13 +20,18 @@ public class AutoComplete
         await Task.Delay(0);
         var absoluteHistogram = MakeHistogramAbsolute(score, cursor);
         // The stored center note is kept in the original key, unlike the transposed one used for
-        // the lookup below.
-        var relativeCenterNote = centerNote == -1 ? DetermineCenterNote(absoluteHistogram) : centerNote;
+        // the lookup below; a picked one is set once its pitch class is known.
+        var relativeCenterNote = centerNote;
 
         var relativeHistogram = TransposeToC(MakeHistogramRelative(absoluteHistogram), transposeToC);
         var transposedCenterNote = centerNote == -1
             ? DetermineCenterNote(relativeHistogram)
             : Pitch.ToRelativeKey(centerNote + transposeToC);
+        // The picked center key is the most frequent key of the picked pitch class, so it is the
+        // note the chords were chosen around.
+        if (centerNote == -1)
+            relativeCenterNote = DetermineCenterNote(absoluteHistogram
+                .Where(p => Pitch.ToRelativeKey(p.Key + transposeToC) == transposedCenterNote).ToDictionary());
         // Every pitch class in the bar except the center note counts as a candidate, each once,
         // whatever its frequency.
         var candidateNotes = GetCandidateNotes(relativeHistogram, transposedCenterNote);
@@ -80,10 +85,10 @@ public class AutoComplete
     private static Dictionary<int, int> MakeHistogramAbsolute(Score score, int cursor)
     {
         // Start tick of the bar holding the cursor, and the bar length from the last beat change
-        // strictly before the cursor. A cursor at tick 0 has no earlier key, so it relies on the
-        // default of 0 being present in Beats.
+        // at or before the cursor, so a change at the cursor's bar start counts. LastOrDefault
+        // falls back to 0, which relies on the default beat at 0 being present in Beats.
         var cursorToTick = BucketModel.BarToTick(BucketModel.TickToBar(cursor, score), score);
-        var barlen = score.Beats[score.Beats.Keys.LastOrDefault(t => t < cursor)].ToBarSizeInTick();
+        var barlen = score.Beats[score.Beats.Keys.LastOrDefault(t => t <= cursor)].ToBarSizeInTick();
         var histogram = new Dictionary<int, int>();
 
         // NoScale parts are left out, so their keys never count in the histogram.
@@ -222,7 +227,7 @@ public class AutoComplete
     private static List<CompletionCandidate> AdjustHeight(List<CompletionCandidate> candidates, Score score, int cursor)
     {
         var cursorToTick = BucketModel.BarToTick(BucketModel.TickToBar(cursor, score), score);
-        var barlen = score.Beats[score.Beats.Keys.LastOrDefault(t => t < cursor)].ToBarSizeInTick();
+        var barlen = score.Beats[score.Beats.Keys.LastOrDefault(t => t <= cursor)].ToBarSizeInTick();
         // Despite its name this ends up as the lowest key in the bar, starting from 108 when the
         // bar is empty.
         var highestNote = 108;

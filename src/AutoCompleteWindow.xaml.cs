@@ -30,7 +30,7 @@ public partial class AutoCompleteWindow : Window
             var transposeToC = MainWindow.Model.SongProperty.TransposeToC;
             var centerNote = -1;
             var cursorToTick = BucketModel.BarToTick(BucketModel.TickToBar(cursor, score), score);
-            var barlen = score.Beats[score.Beats.Keys.LastOrDefault(t => t < cursor)].ToBarSizeInTick();
+            var barlen = score.Beats[score.Beats.Keys.LastOrDefault(t => t <= cursor)].ToBarSizeInTick();
             // The break leaves only the current part, so a selected note in a later part overrides
             // earlier ones. With no selection the center stays -1 and is picked from the
             // histogram.
@@ -127,7 +127,7 @@ public partial class AutoCompleteWindow : Window
                     BucketModel.TickToBar(MainWindow.Model.Editor.Cursor, MainWindow.Model.Editor.Score),
                     MainWindow.Model.Editor.Score);
             var barlen = MainWindow.Model.Editor.Score.Beats[MainWindow.Model.Editor.Score.Beats.Keys
-                .LastOrDefault(t => t < MainWindow.Model.Editor.Cursor)].ToBarSizeInTick();
+                .LastOrDefault(t => t <= MainWindow.Model.Editor.Cursor)].ToBarSizeInTick();
             ChordWriter.WriteNote(candidatePart, key, MainWindow.Model.Editor.DefaultVolume, cursorToTick, barlen);
         }
 

@@ -27,12 +27,13 @@ namespace Solrivik
                     // The lift is kept in keys, so the next inversion builds on this one.
                     keys[n - 1] = Pitch.ToUpperOcturve(keys[n - 1]);
 
+                    // The distances count from the lowest key, so the root is that tone.
                     explodedChord.Inversions.Add(new Chord
                     {
                         Name = explodedChord.Base.Name,
                         IsFavorite = explodedChord.Base.IsFavorite,
                         InversionNth = n,
-                        Root = Pitch.ToRelativeKey(keys.First()),
+                        Root = Pitch.ToRelativeKey(keys.Min()),
                         Distances = ToDistances(keys)
                     });
                 }
@@ -57,7 +58,8 @@ namespace Solrivik
                 List<Chord> ommitInversions = new List<Chord>();
                 foreach (Chord ommit in explodedChord.Ommits)
                 {
-                    List<int> keys = ToKeys(ommit.Distances, ommit.Root);
+                    // Counted from the omission's lowest tone, its root, as 0.
+                    List<int> keys = ToKeys(ommit.Distances, 0);
                     for (int n = 1; n <= ommit.Distances.Count; n++)
                     {
                         keys[n - 1] = Pitch.ToUpperOcturve(keys[n - 1]);
@@ -67,7 +69,7 @@ namespace Solrivik
                             Name = ommit.Name,
                             IsFavorite = ommit.IsFavorite,
                             InversionNth = n,
-                            Root = Pitch.ToRelativeKey(keys.First()),
+                            Root = Pitch.ToRelativeKey(ommit.Root + keys.Min()),
                             Distances = ToDistances(keys)
                         });
                     }
@@ -133,14 +135,14 @@ namespace Solrivik
                     Name = chord.Base.Name + " -" + nth,
                     IsFavorite = chord.Base.IsFavorite,
                     InversionNth = 0,
-                    Root = chord.Base.Root,
+                    Root = Pitch.ToRelativeKey(keys.Min()),
                     Distances = ToDistances(keys)
                 });
             }
 
             foreach (Chord inversion in chord.Inversions)
             {
-                keys = ToKeys(inversion.Distances.ToList(), inversion.Root);
+                keys = ToKeys(inversion.Distances.ToList(), 0);
                 // These keys count from the inversion's lowest tone, the base's key at
                 // InversionNth, so the degree is counted from it too.
                 if (keys.Remove(Pitch.ToRelativeKey(degrees - baseKeys[inversion.InversionNth])))
@@ -150,7 +152,8 @@ namespace Solrivik
                         Name = inversion.Name + " -" + nth,
                         IsFavorite = inversion.IsFavorite,
                         InversionNth = inversion.InversionNth,
-                        Root = inversion.Root,
+                        // The root is the lowest tone left, the inversion's own if it stays.
+                        Root = Pitch.ToRelativeKey(inversion.Root + keys.Min()),
                         Distances = ToDistances(keys)
                     });
                 }

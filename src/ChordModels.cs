@@ -49,9 +49,8 @@ namespace Solrivik
             this.BaseName = "-";
             this.Function = ChordFunction.Non;
             this.Contents.Clear();
-            // NaN never equals itself, so once Loudness is reset, Equals returns false even
-            // against a clone, except on the reference check. Code that tests for "unchanged" with
-            // Equals will always see a change after a reset.
+            // NaN means no loudness yet; Equals compares it with double.Equals, which takes NaN
+            // as equal to NaN.
             this.Loudness = double.NaN;
             this.WaveImage = null;
             this.SpectrImage = null;
@@ -128,7 +127,7 @@ namespace Solrivik
                 target.BaseName == this.BaseName &&
                 target.Function == this.Function &&
                 target.Contents.Count == this.Contents.Count&&
-                target.Loudness==this.Loudness&&
+                target.Loudness.Equals(this.Loudness)&&
                 target.WaveImage==this.WaveImage&&
                 target.SpectrImage==this.SpectrImage
             );

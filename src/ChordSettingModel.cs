@@ -214,9 +214,8 @@ namespace Solrivik
 
         public override int GetHashCode()
         {
-            // Name must not be null. Reset and the default keep it so only if callers never assign
-            // null.
-            int result = this.Name.GetHashCode() 
+            // A Name never set is null and hashes as 0.
+            int result = (this.Name?.GetHashCode() ?? 0)
                 ^ this.InversionNth.GetHashCode() 
                 ^ this.IsFavorite.GetHashCode()
                 ^ this.Root.GetHashCode();

@@ -36,11 +36,11 @@ public class ChordSuggestioner
             // its initial values.
             if (mode.SuggestionMode == ChordSuggestionMode.Intersect)
             {
-                GetIntersectChords(target, setting, notes, mode, transposeToC, result, token);
+                result = GetIntersectChords(target, setting, notes, mode, transposeToC, result, token);
             }
             else if (mode.SuggestionMode == ChordSuggestionMode.Stacked)
             {
-                GetStackedChords(target, setting, notes, mode, transposeToC, result, token);
+                result = GetStackedChords(target, setting, notes, mode, transposeToC, result, token);
             }
 
             return result;

@@ -28,6 +28,10 @@ namespace Solrivik
                 // for null before reading any result.
                 if (token.IsCancellationRequested)
                     return (null!, null!, null!, null!);
+                // With no part that has a scale there is no voice to compare, and the checks below
+                // step along the first bucket.
+                if (buckerts.Count == 0)
+                    return (new ConsecutiveHiddenNotes(), new ConsecutiveHiddenNotes(), new ConsecutiveHiddenNotes(), new ConsecutiveHiddenNotes());
                 // Parallel octave and fifth checks are independent, so they run side by side.
                 var taskConsecutive8 = VerifyConsecutive8Async(buckerts, mode, token);
                 var taskConsecutive5 = VerifyConsecutive5Async(buckerts, mode, token);

@@ -89,9 +89,9 @@ namespace Solrivik
                                         {
                                             int beginpos = k;
                                             // The clash runs from the later start to the earlier
-                                            // of the two ends. With j=4 and length 4, and k=6 and
-                                            // length 5, this gives Min(8, 11) - 6 + 1 = 3.
-                                            int length = Math.Min(j + notelength, k + noterightlength) - beginpos + 1;
+                                            // of the two ends, both exclusive. With j=4 and length
+                                            // 4, and k=6 and length 5, this gives Min(8, 11) - 6 = 2.
+                                            int length = Math.Min(j + notelength, k + noterightlength) - beginpos;
 
                                             // The higher key always goes in Key1, so a pair found
                                             // from either part comes out in the same order for the

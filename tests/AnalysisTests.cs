@@ -80,4 +80,21 @@ public class AnalysisTests
             Assert.InRange(c.Keys.Max(), E - 12, E - 1);
         });
     }
+
+    [Fact]
+    public async Task AutoCompleteCentersOnTheBarsMostHeldPitchClassInTheBarsOwnTime()
+    {
+        // C4 and C5 together outlast E4: the chords are chosen around C, and the center key is a C.
+        var octaves = Scores.New(Scores.Part(PartType.Melody, (48, 96), (60, 96), (52, 150), (-1, 42)));
+        var aroundC = await AutoComplete.ExecuteAsync(octaves, 0, 0, -1, new());
+        Assert.NotEmpty(aroundC);
+        Assert.All(aroundC, c => Assert.Equal(48, c.CenterKey));
+
+        // A 3/4 bar starting at the cursor holds E alone; the C after it lies in the next bar.
+        var threeFour = Scores.New(Scores.Part(PartType.Melody, (-1, 384), (52, 96), (-1, 192), (48, 288)));
+        threeFour.Beats[384] = new Beat { Numerator = Numerator._3, Denominator = Denominator._4 };
+        var aroundE = await AutoComplete.ExecuteAsync(threeFour, 384, 0, -1, new());
+        Assert.NotEmpty(aroundE);
+        Assert.All(aroundE, c => Assert.Equal(52, c.CenterKey));
+    }
 }

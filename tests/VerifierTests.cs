@@ -21,6 +21,11 @@ public class VerifierTests
         var none = await ConsecutiveHiddenVerifier.ExecuteAsync(contrary, Scores.AllChecks(), new CancellationTokenSource());
         Assert.Empty(none.Consecutive8.Locations);
         Assert.Empty(none.Consecutive5.Locations);
+
+        // Drums alone: no voice to compare, so nothing is found.
+        var drums = Scores.New(Scores.Part(PartType.NoScale, (36, 96), (38, 96)));
+        var nothing = await ConsecutiveHiddenVerifier.ExecuteAsync(drums, Scores.AllChecks(), new CancellationTokenSource());
+        Assert.Empty(nothing.Hidden8.Locations);
     }
 
     [Fact]
@@ -29,7 +34,8 @@ public class VerifierTests
         var second = Scores.New(Scores.Part(PartType.Melody, (50, 96)), Scores.Part(PartType.Chord, (48, 96)));
         var found = await DissonantVerifier.ExecuteAsync(second, Scores.AllChecks(), new CancellationTokenSource());
         var location = Assert.Single(found.Locations);
-        Assert.Equal((50, 48), (location.Key1, location.Key2));
+        // The clash lasts as long as the two notes, 96 ticks.
+        Assert.Equal((50, 48, 0, 96), (location.Key1, location.Key2, location.Start, location.Length));
 
         var third = Scores.New(Scores.Part(PartType.Melody, (52, 96)), Scores.Part(PartType.Chord, (48, 96)));
         Assert.Empty((await DissonantVerifier.ExecuteAsync(third, Scores.AllChecks(), new CancellationTokenSource())).Locations);
