@@ -2,6 +2,8 @@ using Xunit;
 
 namespace Solrivik.Tests;
 
+// Saves by relative name in a working folder of its own, so it runs apart from SoundTests.
+[Collection("Working folder")]
 public class ChordDataTests
 {
     private static string Shipped(string name) => Path.Combine(AppContext.BaseDirectory, name);

@@ -3,6 +3,8 @@ using Solrivik.Data;
 
 namespace Solrivik.Tests;
 
+// Saves tone.wsg by relative name, so it runs apart from ChordDataTests, which changes the working folder.
+[Collection("Working folder")]
 public class SoundTests
 {
     private static byte[] Chunk(string id, params byte[][] parts)
