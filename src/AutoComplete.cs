@@ -19,19 +19,17 @@ public class AutoComplete
         // never checked.
         await Task.Delay(0);
         var absoluteHistogram = MakeHistogramAbsolute(score, cursor);
-        // The stored center note is kept in the original key, unlike the transposed one used for
-        // the lookup below; a picked one is set once its pitch class is known.
-        var relativeCenterNote = centerNote;
-
         var relativeHistogram = TransposeToC(MakeHistogramRelative(absoluteHistogram), transposeToC);
         var transposedCenterNote = centerNote == -1
             ? DetermineCenterNote(relativeHistogram)
             : Pitch.ToRelativeKey(centerNote + transposeToC);
-        // The picked center key is the most frequent key of the picked pitch class, so it is the
-        // note the chords were chosen around.
-        if (centerNote == -1)
-            relativeCenterNote = DetermineCenterNote(absoluteHistogram
-                .Where(p => Pitch.ToRelativeKey(p.Key + transposeToC) == transposedCenterNote).ToDictionary());
+        // The stored center note is kept in the original key, unlike the transposed one used for
+        // the lookup. A picked one is the most frequent key of the picked pitch class, so it is
+        // the note the chords were chosen around.
+        var relativeCenterNote = centerNote == -1
+            ? DetermineCenterNote(absoluteHistogram
+                .Where(p => Pitch.ToRelativeKey(p.Key + transposeToC) == transposedCenterNote).ToDictionary())
+            : centerNote;
         // Every pitch class in the bar except the center note counts as a candidate, each once,
         // whatever its frequency.
         var candidateNotes = GetCandidateNotes(relativeHistogram, transposedCenterNote);
