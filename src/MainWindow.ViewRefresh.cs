@@ -45,7 +45,7 @@ namespace Solrivik
                     // 0.17 pixels per tick at zoom 1, so a 1920-tick bar at zoom 2 is 0.17 * 1920
                     // * 2 = 652.8 pixels wide. If no signature exists at tick 0, beat is still
                     // null here and this line throws.
-                    float barSizeDrawn = 0.17f * beat.ToBarSizeInTick() * editorController.ZoomTimes;
+                    float barSizeDrawn = EditorController.PixsOfTick * beat.ToBarSizeInTick() * editorController.ZoomTimes;
 
                     gridBarNumber.ColumnDefinitions.Add(new ColumnDefinition() { Width = new GridLength(barSizeDrawn) });
 
@@ -106,15 +106,15 @@ namespace Solrivik
 
                 // The canvas width uses the same scale as the bar ruler plus the key padding, so
                 // the comment markers scroll in step with the bars.
-                canvasComment.Width = (BucketModel.CountTotalTicks(Model.Editor.Score.Parts.First()) * 0.17f * editorController.ZoomTimes) + rectKeyPadding.Height;
+                canvasComment.Width = (BucketModel.CountTotalTicks(Model.Editor.Score.Parts.First()) * EditorController.PixsOfTick * editorController.ZoomTimes) + rectKeyPadding.Height;
 
                 foreach (KeyValuePair<int, string> c in Model.Editor.Score.Comments)
                 {
                     // Shifted 4 pixels left so the 8-pixel-wide triangle marker is centred on the
                     // comment's tick.
-                    double left = (c.Key * 0.17f * editorController.ZoomTimes) - 4;
+                    double left = (c.Key * EditorController.PixsOfTick * editorController.ZoomTimes) - 4;
 
-                    Polygon allow = new()
+                    Polygon marker = new()
                     {
                         Stroke = Brushes.Gray,
                         Fill = Brushes.SkyBlue,
@@ -138,21 +138,21 @@ namespace Solrivik
                         }
                     };
                     // The three points draw a downward-pointing triangle 8 pixels wide and 8 high.
-                    allow.Points.Add(new Point(0, 0));
-                    allow.Points.Add(new Point(8, 0));
-                    allow.Points.Add(new Point(4, 8));
+                    marker.Points.Add(new Point(0, 0));
+                    marker.Points.Add(new Point(8, 0));
+                    marker.Points.Add(new Point(4, 8));
 
-                    Canvas.SetTop(allow, 0);
-                    Canvas.SetLeft(allow, left);
-                    _ = canvasComment.Children.Add(allow);
+                    Canvas.SetTop(marker, 0);
+                    Canvas.SetLeft(marker, left);
+                    _ = canvasComment.Children.Add(marker);
 
-                    allow.MouseEnter += (s, e) =>
+                    marker.MouseEnter += (s, e) =>
                     {
-                        allow.Fill = Brushes.SlateGray;
+                        marker.Fill = Brushes.SlateGray;
                     };
-                    allow.MouseLeave += (s, e) =>
+                    marker.MouseLeave += (s, e) =>
                     {
-                        allow.Fill = Brushes.SkyBlue;
+                        marker.Fill = Brushes.SkyBlue;
                     };
 
                     TextBlock text = new()
@@ -207,11 +207,11 @@ namespace Solrivik
             {
                 canvasTempo.Children.Clear();
 
-                canvasTempo.Width = (BucketModel.CountTotalTicks(Model.Editor.Score.Parts.First()) * 0.17f * editorController.ZoomTimes) + rectKeyPadding.Height;
+                canvasTempo.Width = (BucketModel.CountTotalTicks(Model.Editor.Score.Parts.First()) * EditorController.PixsOfTick * editorController.ZoomTimes) + rectKeyPadding.Height;
 
                 foreach (KeyValuePair<int, int> t in Model.Editor.Score.Tempos)
                 {
-                    EditorTempo et = new()
+                    EditorTempo tempoMark = new()
                     {
                         Tempo = t.Value,
                         Tick = t.Key,
@@ -241,12 +241,12 @@ namespace Solrivik
                         }
                     };
 
-                    Canvas.SetTop(et, 0);
+                    Canvas.SetTop(tempoMark, 0);
                     // The 4-pixel shift matches the comment markers, so a tempo and a comment at
                     // the same tick line up.
-                    Canvas.SetLeft(et, (t.Key * 0.17f * editorController.ZoomTimes) - 4);
+                    Canvas.SetLeft(tempoMark, (t.Key * EditorController.PixsOfTick * editorController.ZoomTimes) - 4);
 
-                    _ = canvasTempo.Children.Add(et);
+                    _ = canvasTempo.Children.Add(tempoMark);
                 }
             }));
         }
@@ -254,7 +254,7 @@ namespace Solrivik
         {
             Dispatcher.Invoke(new Action(() =>
             {
-                canvasCursor.Width = (BucketModel.CountTotalTicks(Model.Editor.Score.Parts.First()) * 0.17f * editorController.ZoomTimes) + rectKeyPadding.Height;
+                canvasCursor.Width = (BucketModel.CountTotalTicks(Model.Editor.Score.Parts.First()) * EditorController.PixsOfTick * editorController.ZoomTimes) + rectKeyPadding.Height;
 
                 // The cursor control is created once and then reused; later calls only move it,
                 // which keeps its context menu and any attached state.
@@ -278,7 +278,7 @@ namespace Solrivik
                         }
                     });
                 }
-                float left = Model.Editor.Cursor * 0.17f * editorController.ZoomTimes;
+                float left = Model.Editor.Cursor * EditorController.PixsOfTick * editorController.ZoomTimes;
 
                 Canvas.SetTop(canvasCursor.Children[0], 0);
                 // Offset by 5 pixels so the cursor shape is centred on the cursor tick.
