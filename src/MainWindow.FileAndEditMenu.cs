@@ -75,7 +75,7 @@ namespace Solrivik
                             var wave = new Wave { BodyLeft = left, BodyRight = right };
                             // The header is built from the sample bodies at 44100 Hz. This matches
                             // the sample rate requested from the converter below.
-                            wave.InitHeaderByBody( 44100 );
+                            wave.InitHeaderByBody( SoundDriver.Frequency );
                             using (var stream = new StreamWriter( tmpFile ))
                             {
                                 // Writes to the underlying stream directly. The flush before
@@ -136,11 +136,11 @@ namespace Solrivik
                 if (Model.Editor.Score.OperationContentEquals( savedState ) == false)
                 {
                     // Answering No leaves the application running with the score untouched.
-                    var r = System.Windows.MessageBox.Show( this, Resources.Get( "NotSavedWarn" ), Resources.Get( "Question" ),
+                    var answer = System.Windows.MessageBox.Show( this, Resources.Get( "NotSavedWarn" ), Resources.Get( "Question" ),
                         System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question );
 
                     // 「はい」 を選択した場合はアプリケーションを終了する
-                    if (r == System.Windows.MessageBoxResult.Yes)
+                    if (answer == System.Windows.MessageBoxResult.Yes)
                     {
                         SaveSettings();
                         // Environment.Exit ends the process here, so the code after it in this
@@ -435,7 +435,7 @@ namespace Solrivik
             try
             {
                 // A single part is written as an event string. Two or more parts go through ToMml
-                // with an empty cut map for each part.
+                // with an empty tempo map for each part.
                 if (partsToText.Count == 1)
                 {
                     // The score itself is not changed. Only the clones have been altered.
@@ -444,13 +444,13 @@ namespace Solrivik
                 else if (partsToText.Count >= 2)
                 {
                     // ToMml takes one map per part, and all of them are left empty here.
-                    var cutMode = new List<SortedDictionary<int, int>>();
+                    var temposPerPart = new List<SortedDictionary<int, int>>();
                     for (int i = 0; i < partsToText.Count; i++)
                     {
-                        cutMode.Add( new SortedDictionary<int, int>() );
+                        temposPerPart.Add( new SortedDictionary<int, int>() );
                     }
 
-                    System.Windows.Clipboard.SetText( Mml.ToMml( partsToText, cutMode, false ) );
+                    System.Windows.Clipboard.SetText( Mml.ToMml( partsToText, temposPerPart, false ) );
                 }
             }
             catch (System.Runtime.InteropServices.ExternalException) { return false; }
@@ -541,7 +541,7 @@ namespace Solrivik
                 var partList = new List<Part>();
                 // Parse replaces this map through its out parameter, so the initial instance is
                 // never used.
-                var cutMode = new SortedDictionary<int, int>();
+                var tempos = new SortedDictionary<int, int>();
 
                 // クリップボードから文字列データを取り出してパースを行う
                 try
@@ -551,7 +551,7 @@ namespace Solrivik
 
                     // Any parse failure is reported as a message and leaves the score unchanged
                     // after the undo snapshot.
-                    partList = Mml.Parse( clipboard, out cutMode );
+                    partList = Mml.Parse( clipboard, out tempos );
                 }
                 catch (Exception ex)
                 {
@@ -570,24 +570,24 @@ namespace Solrivik
 
                     // Source and target are both converted to tick buckets, so pasting is a
                     // slot-by-slot overwrite.
-                    var buckets = BucketModel.PartToBucket( notes );
-                    var bucket = BucketModel.PartToBucket( Model.Editor.Score.Parts[ Model.Editor.ActivePart ].Notes );
+                    var sourceBucket = BucketModel.PartToBucket( notes );
+                    var targetBucket = BucketModel.PartToBucket( Model.Editor.Score.Parts[ Model.Editor.ActivePart ].Notes );
                     var iCursor = Model.Editor.Cursor;
 
-                    for (int i = 0; i < buckets.Count; i++)
+                    for (int i = 0; i < sourceBucket.Count; i++)
                     {
                         // Null source slots leave the existing target content in place. The cursor
                         // still advances, which keeps the spacing between pasted notes.
-                        if (buckets[i] != null)
+                        if (sourceBucket[i] != null)
                         {
-                            while (iCursor >= bucket.Count) bucket.Add( null );
+                            while (iCursor >= targetBucket.Count) targetBucket.Add( null );
                             // The target grows with nulls when the paste runs past its end.
-                            bucket[iCursor] = buckets[i];
+                            targetBucket[iCursor] = sourceBucket[i];
                         }
                         iCursor++;
                     }
 
-                    Model.Editor.Score.Parts[Model.Editor.ActivePart].Notes = BucketModel.BucketToPart( bucket );
+                    Model.Editor.Score.Parts[Model.Editor.ActivePart].Notes = BucketModel.BucketToPart( targetBucket );
                 }
                 else if (partList.Count >= 2)
                 {
@@ -642,19 +642,19 @@ namespace Solrivik
                         while (bucket.Count > 0 && bucket.Last() == null)
                             bucket.RemoveAt( bucket.Count - 1 );
 
-                        var bucket2 = BucketModel.PartToBucket( Model.Editor.Score.Parts[ partNth ].Notes );
+                        var targetBucket = BucketModel.PartToBucket( Model.Editor.Score.Parts[ partNth ].Notes );
                         var iCursor = Model.Editor.Cursor;
 
                         for (int i = 0; i < bucket.Count; i++)
                         {
                             if (bucket[i] != null)
                             {
-                                while (iCursor >= bucket2.Count) bucket2.Add( null );
-                                bucket2[iCursor] = bucket[i];
+                                while (iCursor >= targetBucket.Count) targetBucket.Add( null );
+                                targetBucket[iCursor] = bucket[i];
                             }
                             iCursor++;
                         }
-                        Model.Editor.Score.Parts[ partNth ].Notes = BucketModel.BucketToPart( bucket2 );
+                        Model.Editor.Score.Parts[ partNth ].Notes = BucketModel.BucketToPart( targetBucket );
                     }
                     );
                 }
