@@ -74,11 +74,11 @@ public partial class MainWindow : Window
 
         try
         {
-            foreach (NoteType index in Enum.GetValues(typeof(NoteType)))
+            foreach (NoteType noteType in Enum.GetValues(typeof(NoteType)))
             {
-                if (index.GetOrder() == comboNoteLength.SelectedIndex)
+                if (noteType.GetOrder() == comboNoteLength.SelectedIndex)
                 {
-                    Model.Editor.NoteType = index;
+                    Model.Editor.NoteType = noteType;
                     return;
                 }
             }
@@ -385,8 +385,7 @@ public partial class MainWindow : Window
                     }
                     for (var index = 0; index < bucketFrom.Count; index++)
                     {
-                        var b = bucketFrom[index];
-                        if (b != null && b.Selected)
+                        if (bucketFrom[index] != null && bucketFrom[index].Selected)
                         {
                             bucketFrom[index] = null;
                         }
@@ -467,7 +466,7 @@ public partial class MainWindow : Window
                 {
                     Parallel.ForEach(part.Notes, note =>
                     {
-                        if (!note.IsRest && note.Selected && (note.Key + 1) >= 108)
+                        if (!note.IsRest && note.Selected && (note.Key + 1) >= Pitch.NumKeys)
                         {
                             canShift = false;
                             return;
