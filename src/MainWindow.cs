@@ -144,9 +144,8 @@ namespace Solrivik
 					// The typed foreach throws InvalidCastException if any child of gridBarNumber
 					// is not a TextBlock. Context menu item 0 is change and item 1 is remove; this
 					// order must match where the menus are built.
-					var ui = (FrameworkElement)item;
-					(ui.ContextMenu.Items[0] as MenuItem).Click -= ChangeBeatClicked;
-					(ui.ContextMenu.Items[1] as MenuItem).Click -= RemoveBeatClicked;
+					(item.ContextMenu.Items[0] as MenuItem).Click -= ChangeBeatClicked;
+					(item.ContextMenu.Items[1] as MenuItem).Click -= RemoveBeatClicked;
 				}
 
 				// コメント管理
