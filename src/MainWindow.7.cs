@@ -48,7 +48,7 @@ namespace Solrivik
         private async void WindowLoaded(object s, RoutedEventArgs e)
         {
             // The backup is restored first, so the initial undo entry holds the restored score.
-            RestoreBackupIfNeedAsync();
+            RestoreBackupIfNeeded();
             // This is awaited so an initial undo entry exists before any handler or shortcut can
             // change the score.
             await OperationStack.PushAsync();

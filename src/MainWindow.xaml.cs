@@ -109,7 +109,7 @@ namespace Solrivik
             {
                 // クラッシュ前のデータがあれば復元
                 // (before the first action is recorded, so undo cannot step back past the backup)
-                RestoreBackupIfNeedAsync();
+                RestoreBackupIfNeeded();
 
                 // 最初のアクションを記録
                 await OperationStack.PushAsync();
@@ -183,7 +183,7 @@ namespace Solrivik
         /// The backup file is deleted whether the user accepts or declines, so a crash backup is
         /// offered only once.
         /// </summary>
-        private void RestoreBackupIfNeedAsync()
+        private void RestoreBackupIfNeeded()
         {
             try
             {
