@@ -42,21 +42,21 @@ namespace Solrivik
 		/// </summary>
 		public AppModel Clone()
 		{
-			var val = new AppModel();
+			var clone = new AppModel();
 
-			val.Menubar = Menubar.Clone();
-			val.Toolbar = Toolbar.Clone();
-			val.Keyboard = Keyboard.Clone();
-			val.Editor = Editor.Clone();
-			val.SongProperty = SongProperty.Clone();
-			val.ChordProperty = ChordProperty.Clone();
-			val.ChordSetting = ChordSetting.Clone();
-			val.ProgressionSetting = ProgressionSetting.Clone();
-			val.InternalSoundSetting = InternalSoundSetting.Clone();
-			val.OtherSetting = OtherSetting.Clone();
-			val.ExportSetting = ExportSetting.Clone();
+			clone.Menubar = Menubar.Clone();
+			clone.Toolbar = Toolbar.Clone();
+			clone.Keyboard = Keyboard.Clone();
+			clone.Editor = Editor.Clone();
+			clone.SongProperty = SongProperty.Clone();
+			clone.ChordProperty = ChordProperty.Clone();
+			clone.ChordSetting = ChordSetting.Clone();
+			clone.ProgressionSetting = ProgressionSetting.Clone();
+			clone.InternalSoundSetting = InternalSoundSetting.Clone();
+			clone.OtherSetting = OtherSetting.Clone();
+			clone.ExportSetting = ExportSetting.Clone();
 
-			return val;
+			return clone;
 		}
 
 		public override bool Equals(object obj)
@@ -64,21 +64,21 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as AppModel;
-			if (val == null)
+			var other = obj as AppModel;
+			if (other == null)
 				return false;
 
-			return val.Menubar.Equals(Menubar) &&
-				val.Toolbar.Equals(Toolbar) &&
-				val.Keyboard.Equals(Keyboard) &&
-				val.Editor.Equals(Editor) &&
-				val.SongProperty.Equals(SongProperty) &&
-				val.ChordProperty.Equals(ChordProperty) &&
-				val.ChordSetting.Equals(ChordSetting) &&
-				val.ProgressionSetting.Equals(ProgressionSetting) &&
-				val.InternalSoundSetting.Equals(InternalSoundSetting) &&
-				val.OtherSetting.Equals(OtherSetting) &&
-				val.ExportSetting.Equals(ExportSetting);
+			return other.Menubar.Equals(Menubar) &&
+				other.Toolbar.Equals(Toolbar) &&
+				other.Keyboard.Equals(Keyboard) &&
+				other.Editor.Equals(Editor) &&
+				other.SongProperty.Equals(SongProperty) &&
+				other.ChordProperty.Equals(ChordProperty) &&
+				other.ChordSetting.Equals(ChordSetting) &&
+				other.ProgressionSetting.Equals(ProgressionSetting) &&
+				other.InternalSoundSetting.Equals(InternalSoundSetting) &&
+				other.OtherSetting.Equals(OtherSetting) &&
+				other.ExportSetting.Equals(ExportSetting);
 		}
 
 		/// <summary>

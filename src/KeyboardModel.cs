@@ -13,8 +13,7 @@ namespace Solrivik
 
 		public KeyboardModel Clone()
 		{
-			var val = new KeyboardModel();
-			return val;
+			return new KeyboardModel();
 		}
 
 		public override bool Equals(object obj)
@@ -22,8 +21,8 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as KeyboardModel;
-			if (val == null)
+			var other = obj as KeyboardModel;
+			if (other == null)
 				return false;
 
 			return true;

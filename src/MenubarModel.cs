@@ -48,23 +48,23 @@ namespace Solrivik
 
 		public MenubarModel Clone()
 		{
-			var val = new MenubarModel();
-			val.SuggestionMode = SuggestionMode;
-			val.SuggestFavariteChordOnly = SuggestFavariteChordOnly;
-			val.SuggestDiatonicChordOnly = SuggestDiatonicChordOnly;
-			val.DegreeRulerEnabled = DegreeRulerEnabled;
-			val.RulerDegree = RulerDegree;
-			val.IsMovableDo = IsMovableDo;
-			val.OnChord = OnChord;
-			val.OmmitM = OmmitM;
-			val.CheckDissonance = CheckDissonance;
-			val.CheckChromaticNote = CheckChromaticNote;
-			val.CheckAvoidNote = CheckAvoidNote;
-			val.CheckConsecutive8 = CheckConsecutive8;
-			val.CheckConsecutive5 = CheckConsecutive5;
-			val.CheckHidden8 = CheckHidden8;
-			val.CheckHidden5 = CheckHidden5;
-			return val;
+			var clone = new MenubarModel();
+			clone.SuggestionMode = SuggestionMode;
+			clone.SuggestFavariteChordOnly = SuggestFavariteChordOnly;
+			clone.SuggestDiatonicChordOnly = SuggestDiatonicChordOnly;
+			clone.DegreeRulerEnabled = DegreeRulerEnabled;
+			clone.RulerDegree = RulerDegree;
+			clone.IsMovableDo = IsMovableDo;
+			clone.OnChord = OnChord;
+			clone.OmmitM = OmmitM;
+			clone.CheckDissonance = CheckDissonance;
+			clone.CheckChromaticNote = CheckChromaticNote;
+			clone.CheckAvoidNote = CheckAvoidNote;
+			clone.CheckConsecutive8 = CheckConsecutive8;
+			clone.CheckConsecutive5 = CheckConsecutive5;
+			clone.CheckHidden8 = CheckHidden8;
+			clone.CheckHidden5 = CheckHidden5;
+			return clone;
 		}
 
 		public override bool Equals(object obj)
@@ -72,25 +72,25 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as MenubarModel;
-			if (val == null)
+			var other = obj as MenubarModel;
+			if (other == null)
 				return false;
 
-			return val.SuggestionMode == SuggestionMode &&
-				val.SuggestFavariteChordOnly == SuggestFavariteChordOnly &&
-				val.SuggestDiatonicChordOnly == SuggestDiatonicChordOnly &&
-				val.DegreeRulerEnabled == DegreeRulerEnabled &&
-				val.RulerDegree == RulerDegree &&
-				val.IsMovableDo == IsMovableDo &&
-				val.OnChord == OnChord &&
-				val.OmmitM == OmmitM &&
-				val.CheckDissonance == CheckDissonance &&
-				val.CheckChromaticNote == CheckChromaticNote &&
-				val.CheckAvoidNote == CheckAvoidNote &&
-				val.CheckConsecutive8 == CheckConsecutive8 &&
-				val.CheckConsecutive5 == CheckConsecutive5 &&
-				val.CheckHidden8 == CheckHidden8 &&
-				val.CheckHidden5 == CheckHidden5;
+			return other.SuggestionMode == SuggestionMode &&
+				other.SuggestFavariteChordOnly == SuggestFavariteChordOnly &&
+				other.SuggestDiatonicChordOnly == SuggestDiatonicChordOnly &&
+				other.DegreeRulerEnabled == DegreeRulerEnabled &&
+				other.RulerDegree == RulerDegree &&
+				other.IsMovableDo == IsMovableDo &&
+				other.OnChord == OnChord &&
+				other.OmmitM == OmmitM &&
+				other.CheckDissonance == CheckDissonance &&
+				other.CheckChromaticNote == CheckChromaticNote &&
+				other.CheckAvoidNote == CheckAvoidNote &&
+				other.CheckConsecutive8 == CheckConsecutive8 &&
+				other.CheckConsecutive5 == CheckConsecutive5 &&
+				other.CheckHidden8 == CheckHidden8 &&
+				other.CheckHidden5 == CheckHidden5;
 		}
 
 		/// <summary>

@@ -16,9 +16,9 @@ namespace Solrivik
 
 		public ToolbarModel Clone()
 		{
-			var val = new ToolbarModel();
-			val.Playing = Playing;
-			return val;
+			var clone = new ToolbarModel();
+			clone.Playing = Playing;
+			return clone;
 		}
 
 		public override bool Equals(object obj)
@@ -26,11 +26,11 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as ToolbarModel;
-			if (val == null)
+			var other = obj as ToolbarModel;
+			if (other == null)
 				return false;
 
-			return val.Playing == Playing;
+			return other.Playing == Playing;
 		}
 
 		/// <summary>
