@@ -16,19 +16,19 @@ namespace Solrivik
             {
                 // The four lists are filled in step, so the same index refers to the same note in
                 // each one.
-                List<int> keySide = [], volume = [];
-                List<string> channel = [];
+                List<int> chord = [], volume = [];
+                List<string> instrument = [];
                 List<int> panpot = [];
                 if (Model.Toolbar.Playing) { ShowMessage(Resources.Get("CannotExecute")); return; }
                 foreach (NoteAndLocation nal in BucketModel.GetNotesOnCursor(Model.Editor))
                 {
                     Part? part = PartOf(nal.Location);
                     if (part != null && !part.Mute)
-                    { keySide.Add(nal.Note.Key); volume.Add(nal.Note.Volume); channel.Add(part.Instrument); panpot.Add(part.Panpot); }
+                    { chord.Add(nal.Note.Key); volume.Add(nal.Note.Volume); instrument.Add(part.Instrument); panpot.Add(part.Panpot); }
                 }
                 // Awaited while the event lock is held, so no other handled event runs until the
                 // chord call returns.
-                await Sound.PlayChordAsync(keySide, volume, channel, panpot);
+                await Sound.PlayChordAsync(chord, volume, instrument, panpot);
             }
             finally
             {
