@@ -62,16 +62,15 @@ public partial class MainWindow : Window
 
                 UpdateViewCursor();
 
-                var notandlocs = BucketModel.GetNotesOnCursor(Model.Editor);
-                foreach (var notandloc in notandlocs)
+                foreach (var noteAndLocation in BucketModel.GetNotesOnCursor(Model.Editor))
                 {
                     // Notes in muted parts, or with no resolvable part, are left out of the
                     // preview.
-                    var part = PartOf(notandloc.Location);
+                    var part = PartOf(noteAndLocation.Location);
                     if (part != null && !part.Mute)
                     {
-                        chord.Add(notandloc.Note.Key);
-                        volume.Add(notandloc.Note.Volume);
+                        chord.Add(noteAndLocation.Note.Key);
+                        volume.Add(noteAndLocation.Note.Volume);
                         instrument.Add(part.Instrument);
                         panpot.Add(part.Panpot);
                     }
@@ -297,7 +296,7 @@ public partial class MainWindow : Window
             var scoreWidth = BucketModel.CountTotalTicks(Model.Editor.Score.Parts.First());
             // Converts the click to ticks using a canvas width of scoreWidth × 0.17 × ZoomTimes.
             // For example, 3840 ticks at zoom 1 gives 652.8 px, so x = 163.2 maps to tick 960.
-            var position = e.GetPosition(canvasCursor).X / (scoreWidth * 0.17f * editorController.ZoomTimes) * scoreWidth;
+            var position = e.GetPosition(canvasCursor).X / (scoreWidth * EditorController.PixsOfTick * editorController.ZoomTimes) * scoreWidth;
             var rounded = Math.Round(position / (int)Model.Editor.NoteType, MidpointRounding.AwayFromZero) * (int)Model.Editor.NoteType;
             // As with dragging, a snap at the very end is stepped back one note length.
             if (rounded >= scoreWidth)
@@ -337,14 +336,13 @@ public partial class MainWindow : Window
                 List<string> instrument = [];
                 List<int> panpot = [];
 
-                var notandlocs = BucketModel.GetNotesOnCursor(Model.Editor);
-                foreach (var notandloc in notandlocs)
+                foreach (var noteAndLocation in BucketModel.GetNotesOnCursor(Model.Editor))
                 {
-                    var part = PartOf(notandloc.Location);
+                    var part = PartOf(noteAndLocation.Location);
                     if (part != null && !part.Mute)
                     {
-                        chord.Add(notandloc.Note.Key);
-                        volume.Add(notandloc.Note.Volume);
+                        chord.Add(noteAndLocation.Note.Key);
+                        volume.Add(noteAndLocation.Note.Volume);
                         instrument.Add(part.Instrument);
                         panpot.Add(part.Panpot);
                     }
