@@ -285,7 +285,7 @@ namespace Solrivik {
                     // a cursor at 960 with zoom 2 is at offset 326.4, less half the viewport
                     // width. This runs after UpdateViewEditor so the new content width is already
                     // in place.
-                    scrollScore.ScrollToHorizontalOffset(Model.Editor.Cursor*0.17f*editorController.ZoomTimes-scrollScore.ViewportWidth/2);
+                    scrollScore.ScrollToHorizontalOffset(Model.Editor.Cursor*EditorController.PixsOfTick*editorController.ZoomTimes-scrollScore.ViewportWidth/2);
                 }else{
                     ShowMessage(Resources.Get("LimitOver"));
                 }
@@ -314,7 +314,7 @@ namespace Solrivik {
                     }finally{
                         semaphoreView.Release();
                     }
-                    scrollScore.ScrollToHorizontalOffset(Model.Editor.Cursor*0.17f*editorController.ZoomTimes-scrollScore.ViewportWidth/2);
+                    scrollScore.ScrollToHorizontalOffset(Model.Editor.Cursor*EditorController.PixsOfTick*editorController.ZoomTimes-scrollScore.ViewportWidth/2);
                 }else{
                     ShowMessage(Resources.Get("LimitOver"));
                 }
