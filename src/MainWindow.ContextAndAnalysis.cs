@@ -45,7 +45,7 @@ namespace Solrivik
 					{
 						// Rests are skipped because their Key is not a pitch. A note at 96 fails
 						// the check, since 96 + 12 = 108.
-						if (!note.IsRest && note.Selected && note.Key + 12 >= 108)
+						if (!note.IsRest && note.Selected && note.Key + Pitch.NumKeysInOcturve >= Pitch.NumKeys)
 						{
 							// Several threads may write here, but they only ever write false, so
 							// the outcome does not depend on their order.
@@ -62,7 +62,7 @@ namespace Solrivik
 						{
 							if (!note.IsRest && note.Selected)
 							{
-								note.Key += 12;
+								note.Key += Pitch.NumKeysInOcturve;
 							}
 						}
 					}
@@ -132,7 +132,7 @@ namespace Solrivik
 					{
 						// A selected note below 12 blocks the whole downward shift, so no key goes
 						// below 0.
-						if (!note.IsRest && note.Selected && note.Key - 12 < 0)
+						if (!note.IsRest && note.Selected && note.Key - Pitch.NumKeysInOcturve < 0)
 						{
 							// Every thread only writes false, so the race between writers cannot
 							// change the result.
@@ -149,7 +149,7 @@ namespace Solrivik
 						{
 							if (!note.IsRest && note.Selected)
 							{
-								note.Key -= 12;
+								note.Key -= Pitch.NumKeysInOcturve;
 							}
 						});
 					});
@@ -469,13 +469,13 @@ namespace Solrivik
 
 			var token = new CancellationTokenSource();
 			this.timeCalculationToken = token;
-			var tempoList = await TimingTable.FromAsync(Model.Editor.Score.Clone(), token);
-			if (tempoList != null)
+			var timingTable = await TimingTable.FromAsync(Model.Editor.Score.Clone(), token);
+			if (timingTable != null)
 			{
 				// The cursor is used as an index into Seconds, so the table must hold an entry for
 				// every cursor position.
-				Model.SongProperty.CurrentSeconds = tempoList.Seconds[Model.Editor.Cursor];
-				Model.SongProperty.TotalSeconds = tempoList.EndTime;
+				Model.SongProperty.CurrentSeconds = timingTable.Seconds[Model.Editor.Cursor];
+				Model.SongProperty.TotalSeconds = timingTable.EndTime;
 				await this.Dispatcher.Invoke(async () =>
 				{
 					await this.semaphoreView.WaitAsync();
@@ -516,11 +516,11 @@ namespace Solrivik
 			this.suggestionToken = token;
 			var currentEditor = Model.Editor.Clone();
 			var currentChordSetting = Model.ChordSetting.Clone();
-			var currentMenty = Model.Menubar.Clone();
+			var currentMenubar = Model.Menubar.Clone();
 			int transposeToC = Model.SongProperty.TransposeToC;
 			// The editor, chord settings and menu state are cloned together so the suggestion sees
 			// one consistent snapshot.
-			var chordSuggestion = await ChordSuggestioner.ExecuteAsync(currentEditor, currentChordSetting, currentMenty, transposeToC, token);
+			var chordSuggestion = await ChordSuggestioner.ExecuteAsync(currentEditor, currentChordSetting, currentMenubar, transposeToC, token);
 			if (chordSuggestion != null)
 			{
 				Model.Editor.ChordSuggestion = chordSuggestion;
@@ -559,8 +559,8 @@ namespace Solrivik
 			var currentEditor = Model.Editor.Clone();
 			var currentChordSetting = Model.ChordSetting.Clone();
 			int transposeToC = Model.SongProperty.TransposeToC;
-			var currentMenty = Model.Menubar.Clone();
-			var result = await ChordDetector.ExecuteAsync(currentEditor, currentChordSetting, transposeToC, currentMenty, token);
+			var currentMenubar = Model.Menubar.Clone();
+			var result = await ChordDetector.ExecuteAsync(currentEditor, currentChordSetting, transposeToC, currentMenubar, token);
 			if (result != null)
 			{
 				bool changed;
@@ -823,10 +823,10 @@ namespace Solrivik
 			var currentScore = Model.Editor.Score.Clone();
 			var currentMenu = Model.Menubar.Clone();
 			int transposeToC = Model.SongProperty.TransposeToC;
-			var req = await DegreeRuler.ExecuteAsync(currentScore, currentMenu, transposeToC, token);
-			if (req != null)
+			var rulerResult = await DegreeRuler.ExecuteAsync(currentScore, currentMenu, transposeToC, token);
+			if (rulerResult != null)
 			{
-				Model.Editor.RulerResult = req;
+				Model.Editor.RulerResult = rulerResult;
 				await this.Dispatcher.Invoke(async () =>
 				{
 					await this.semaphoreView.WaitAsync();
@@ -857,17 +857,17 @@ namespace Solrivik
 
 			var token = new CancellationTokenSource();
 			this.mmlMeasureToken = token;
-			var req = await MmlMeasure.ExecuteAsync(Model.Editor.Score.Clone(), token);
-			if (req != null)
+			var measures = await MmlMeasure.ExecuteAsync(Model.Editor.Score.Clone(), token);
+			if (measures != null)
 			{
 				// Sizes are written back by index and only for parts covered by the result, so a
 				// part added while measuring keeps its old sizes.
 				for (int i = 0; i < Model.Editor.Score.Parts.Count; ++i)
 				{
-					if (i < req.Count)
+					if (i < measures.Count)
 					{
-						Model.Editor.Score.Parts[i].SizeWithoutTempo = req[i].SizeWithoutTempo;
-						Model.Editor.Score.Parts[i].SizeWithTempo = req[i].SizeWithTempo;
+						Model.Editor.Score.Parts[i].SizeWithoutTempo = measures[i].SizeWithoutTempo;
+						Model.Editor.Score.Parts[i].SizeWithTempo = measures[i].SizeWithTempo;
 					}
 				}
 
@@ -993,11 +993,11 @@ namespace Solrivik
 					// first loaded instrument unless its name is still among the loaded ones.
 					if (Model.OtherSetting.DefaultInstrumentWave != Solrivik.Resources.Get("SolrivikInternalSoundSource"))
 					{
-						var defaultInstrume = Model.OtherSetting.DefaultInstrumentWave;
+						var defaultInstrument = Model.OtherSetting.DefaultInstrumentWave;
 						Model.OtherSetting.DefaultInstrumentWave = Sound.Instruments.First().Name;
 						foreach (var instrument in Sound.Instruments)
 						{
-							if (instrument.Name == defaultInstrume)
+							if (instrument.Name == defaultInstrument)
 							{
 								Model.OtherSetting.DefaultInstrumentWave = instrument.Name;
 								break;
@@ -1029,14 +1029,14 @@ namespace Solrivik
 			{
 				foreach (var part in Model.Editor.Score.Parts)
 				{
-					var instrume = part.Instrument;
+					var assignedInstrument = part.Instrument;
 					// In Midi mode every part is checked against the program table. Names not in
 					// the table become the Midi default.
 					part.Instrument = Model.OtherSetting.DefaultInstrumentMidi;
 
 					foreach (var name in MidiProgramTable.Contents)
 					{
-						if (name == instrume)
+						if (name == assignedInstrument)
 						{
 							part.Instrument = name;
 							break;
