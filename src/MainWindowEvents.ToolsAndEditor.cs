@@ -542,7 +542,7 @@ namespace Solrivik {
                     // Converts the start time to a sample index at 44100 samples per second.
                     // Example: 2.5 s gives sample 110250. Playback starts from a copy beginning at
                     // that sample.
-                    var startIndex = (int)(timeTable.Seconds[startCursor] * 44100.0);
+                    var startIndex = (int)(timeTable.Seconds[startCursor] * SoundDriver.Frequency);
                     var fastWaveformL = new short[Model.SongProperty.WaveformL!.Length - startIndex];
                     Array.Copy(Model.SongProperty.WaveformL, startIndex, fastWaveformL, 0, fastWaveformL.Length);
                     var fastWaveformR = new short[Model.SongProperty.WaveformR!.Length - startIndex];
@@ -564,12 +564,12 @@ namespace Solrivik {
                         // The loop stops when Playing is cleared by pause or stop, or when the
                         // wall-clock time passes the length of the remaining audio.
                         while (Model.Toolbar.Playing && DateTime.Now <= endTime) {
-                            var erapsedSeconds = (DateTime.Now - startTime).TotalSeconds;
+                            var elapsedSeconds = (DateTime.Now - startTime).TotalSeconds;
                             // Maps the elapsed time back to a tick: the last tick whose start time
                             // is at or before elapsed time plus the start offset. Example:
                             // starting at 2.0 s, 1.5 s later this looks for the last tick at or
                             // before 3.5 s.
-                            var resultSeconds = timeTable.Seconds.Last((double seconds) => seconds <= erapsedSeconds + timeTable.Seconds[startCursor]);
+                            var resultSeconds = timeTable.Seconds.Last((double seconds) => seconds <= elapsedSeconds + timeTable.Seconds[startCursor]);
                             // IndexOf returns the first tick with that time, so ticks that share
                             // one time resolve to the earliest of them.
                             var resultCursor = timeTable.Seconds.IndexOf(resultSeconds);
