@@ -22,7 +22,7 @@ namespace Solrivik
                 Note? n = NoteOf(location);
                 if (n == null) return ret;
 
-                TextBlock tb1 = new()
+                TextBlock volumeLabel = new()
                 { Text = Resources.Get("Volume"), Margin = new(0, 0, 5, 0) };
 
                 TextBlock tbNumber = new()
@@ -34,69 +34,69 @@ namespace Solrivik
                 { Minimum = 0, Maximum = 15, TickFrequency = 1, IsSnapToTickEnabled = true, Value = n.Volume, Width = 150, Margin = new(0, 0, 5, 0), Tag = location, IsEnabled = !Model.Toolbar.Playing };
                 sldVolume.ValueChanged += ContextVolumeChanged;
 
-                StackPanel sp1 = new() { Orientation = Orientation.Horizontal };
-                sp1.Children.Add(tb1); sp1.Children.Add(sldVolume); sp1.Children.Add(tbNumber);
-                ret.Add(sp1);
+                StackPanel volumeRow = new() { Orientation = Orientation.Horizontal };
+                volumeRow.Children.Add(volumeLabel); volumeRow.Children.Add(sldVolume); volumeRow.Children.Add(tbNumber);
+                ret.Add(volumeRow);
 
                 ret.Add(new Separator());
 
-                MenuItem mi0 = new()
+                MenuItem selectAllItem = new()
                 { Header = Resources.Get("SelectAll"), IsEnabled = !Model.Toolbar.Playing };
-                mi0.Click += MenuSelectAllClicked;
-                mi0.Icon = new Image() { Source = Resources.GetIcon("selectAllMenu.png") };
-                ret.Add(mi0);
+                selectAllItem.Click += MenuSelectAllClicked;
+                selectAllItem.Icon = new Image() { Source = Resources.GetIcon("selectAllMenu.png") };
+                ret.Add(selectAllItem);
 
-                MenuItem mi1 = new()
+                MenuItem selectPartItem = new()
                 { Header = Resources.Get("SelectPart"), Tag = location, IsEnabled = !Model.Toolbar.Playing };
-                mi1.Click += ContextSelectPartClicked;
-                mi1.Icon = new Image() { Source = Resources.GetIcon("selectPart.png") };
-                ret.Add(mi1);
+                selectPartItem.Click += ContextSelectPartClicked;
+                selectPartItem.Icon = new Image() { Source = Resources.GetIcon("selectPart.png") };
+                ret.Add(selectPartItem);
 
-                MenuItem mi1_2 = new()
+                MenuItem selectBeforeItem = new()
                 { Header = Resources.Get("SelectBefore"), Tag = location, IsEnabled = !Model.Toolbar.Playing };
-                mi1_2.Click += ContextSelectBeforeClicked;
-                mi1_2.Icon = new Image() { Source = Resources.GetIcon("selectBefore.png") };
-                ret.Add(mi1_2);
+                selectBeforeItem.Click += ContextSelectBeforeClicked;
+                selectBeforeItem.Icon = new Image() { Source = Resources.GetIcon("selectBefore.png") };
+                ret.Add(selectBeforeItem);
 
-                MenuItem mi1_3 = new()
+                MenuItem selectAfterItem = new()
                 { Header = Resources.Get("SelectAfter"), Tag = location, IsEnabled = !Model.Toolbar.Playing };
-                mi1_3.Click += ContextSelectAfterClicked;
-                mi1_3.Icon = new Image() { Source = Resources.GetIcon("selectAfter.png") };
-                ret.Add(mi1_3);
+                selectAfterItem.Click += ContextSelectAfterClicked;
+                selectAfterItem.Icon = new Image() { Source = Resources.GetIcon("selectAfter.png") };
+                ret.Add(selectAfterItem);
 
-                MenuItem mi2 = new()
+                MenuItem deselectItem = new()
                 { Header = Resources.Get("Deselect"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi2.Click += MenuDeselectClicked;
-                mi2.Icon = new Image() { Source = Resources.GetIcon("deselectMenu.png") };
-                ret.Add(mi2);
+                deselectItem.Click += MenuDeselectClicked;
+                deselectItem.Icon = new Image() { Source = Resources.GetIcon("deselectMenu.png") };
+                ret.Add(deselectItem);
 
                 ret.Add(new Separator());
 
                 // Copy stays enabled during playback because it does not modify the score; every
                 // other editing item is disabled while playing.
-                MenuItem mi5 = new()
+                MenuItem copyItem = new()
                 { Header = Resources.Get("Copy"), IsEnabled = AnyNoteSelected() };
-                mi5.Click += MenuCopyClicked;
-                mi5.Icon = new Image() { Source = Resources.GetIcon("copyMenu.png") };
-                ret.Add(mi5);
+                copyItem.Click += MenuCopyClicked;
+                copyItem.Icon = new Image() { Source = Resources.GetIcon("copyMenu.png") };
+                ret.Add(copyItem);
 
-                MenuItem mi4 = new()
+                MenuItem cutItem = new()
                 { Header = Resources.Get("Cut"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi4.Click += MenuCutClicked;
-                mi4.Icon = new Image() { Source = Resources.GetIcon("cutMenu.png") };
-                ret.Add(mi4);
+                cutItem.Click += MenuCutClicked;
+                cutItem.Icon = new Image() { Source = Resources.GetIcon("cutMenu.png") };
+                ret.Add(cutItem);
 
-                MenuItem mi3 = new()
+                MenuItem pasteItem = new()
                 { Header = Resources.Get("Paste"), IsEnabled = !Model.Toolbar.Playing };
-                mi3.Click += MenuPasteClicked;
-                mi3.Icon = new Image() { Source = Resources.GetIcon("pasteMenu.png") };
-                ret.Add(mi3);
+                pasteItem.Click += MenuPasteClicked;
+                pasteItem.Icon = new Image() { Source = Resources.GetIcon("pasteMenu.png") };
+                ret.Add(pasteItem);
 
-                MenuItem mi6 = new()
+                MenuItem deleteItem = new()
                 { Header = Resources.Get("Delete"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi6.Click += MenuDeleteClicked;
-                mi6.Icon = new Image() { Source = Resources.GetIcon("deleteMenu.png") };
-                ret.Add(mi6);
+                deleteItem.Click += MenuDeleteClicked;
+                deleteItem.Icon = new Image() { Source = Resources.GetIcon("deleteMenu.png") };
+                ret.Add(deleteItem);
 
                 ret.Add(new Separator());
 
@@ -104,50 +104,50 @@ namespace Solrivik
                 // by position; this holds only while the part list is unchanged.
                 for (var i = 0; i < Model.Editor.Score.Parts.Count; i++)
                 {
-                    MenuItem mi7 = new()
+                    MenuItem partChangeItem = new()
                     { Header = string.Format(Resources.Get("PartChange"), Model.Editor.Score.Parts[i].Name) };
-                    mi7.Icon = new Ellipse() { Fill = GradationBrush.From(Model.Editor.Score.Parts[i].Color), Width = 10, Height = 10 };
-                    mi7.Tag = i;
-                    mi7.IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing;
-                    mi7.Click += ContextPartChangeClicked;
-                    ret.Add(mi7);
+                    partChangeItem.Icon = new Ellipse() { Fill = GradationBrush.From(Model.Editor.Score.Parts[i].Color), Width = 10, Height = 10 };
+                    partChangeItem.Tag = i;
+                    partChangeItem.IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing;
+                    partChangeItem.Click += ContextPartChangeClicked;
+                    ret.Add(partChangeItem);
                 }
 
                 ret.Add(new Separator());
 
-                MenuItem mi8 = new()
+                MenuItem shiftUpItem = new()
                 { Header = Resources.Get("ShiftUp"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi8.Click += ContextShiftUpClicked;
-                ret.Add(mi8);
-                MenuItem mi9 = new()
+                shiftUpItem.Click += ContextShiftUpClicked;
+                ret.Add(shiftUpItem);
+                MenuItem shiftDownItem = new()
                 { Header = Resources.Get("ShiftDown"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi9.Click += ContextShiftDownClicked;
-                ret.Add(mi9);
-                MenuItem mi10 = new()
+                shiftDownItem.Click += ContextShiftDownClicked;
+                ret.Add(shiftDownItem);
+                MenuItem octaveUpItem = new()
                 { Header = Resources.Get("OctaveUp"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi10.Click += ContextOctaveUpClicked;
-                ret.Add(mi10);
-                MenuItem mi11 = new()
+                octaveUpItem.Click += ContextOctaveUpClicked;
+                ret.Add(octaveUpItem);
+                MenuItem octaveDownItem = new()
                 { Header = Resources.Get("OctaveDown"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi11.Click += ContextOctaveDownClicked;
-                ret.Add(mi11);
+                octaveDownItem.Click += ContextOctaveDownClicked;
+                ret.Add(octaveDownItem);
 
                 ret.Add(new Separator());
 
                 // These search items carry the clicked location, so they work from that note even
                 // when nothing is selected.
-                MenuItem mi12 = new()
+                MenuItem searchAsHighestItem = new()
                 { Header = Resources.Get("SearchAsHighest"), Tag = location, IsEnabled = !Model.Toolbar.Playing };
-                mi12.Click += ContextSearchAsHighestClicked;
-                ret.Add(mi12);
-                MenuItem mi13 = new()
+                searchAsHighestItem.Click += ContextSearchAsHighestClicked;
+                ret.Add(searchAsHighestItem);
+                MenuItem searchAsLowestItem = new()
                 { Header = Resources.Get("SearchAsLowest"), Tag = location, IsEnabled = !Model.Toolbar.Playing };
-                mi13.Click += ContextSearchAsLowestClicked;
-                ret.Add(mi13);
-                MenuItem mi14 = new()
+                searchAsLowestItem.Click += ContextSearchAsLowestClicked;
+                ret.Add(searchAsLowestItem);
+                MenuItem searchChordMatchesItem = new()
                 { Header = Resources.Get("SearchChordMatches"), Tag = location, IsEnabled = !Model.Toolbar.Playing };
-                mi14.Click += SearchChordMatchClicked;
-                ret.Add(mi14);
+                searchChordMatchesItem.Click += SearchChordMatchClicked;
+                ret.Add(searchChordMatchesItem);
 
                 return ret;
             }
@@ -168,67 +168,67 @@ namespace Solrivik
             try
             {
                 List<UIElement> ret = [];
-                MenuItem mi0 = new()
+                MenuItem selectAllItem = new()
                 { Header = Resources.Get("SelectAll"), IsEnabled = !Model.Toolbar.Playing };
-                mi0.Click += MenuSelectAllClicked;
-                mi0.Icon = new Image() { Source = Resources.GetIcon("selectAllMenu.png") };
-                ret.Add(mi0);
+                selectAllItem.Click += MenuSelectAllClicked;
+                selectAllItem.Icon = new Image() { Source = Resources.GetIcon("selectAllMenu.png") };
+                ret.Add(selectAllItem);
 
-                MenuItem mi2 = new()
+                MenuItem deselectItem = new()
                 { Header = Resources.Get("Deselect"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi2.Click += MenuDeselectClicked;
-                mi2.Icon = new Image() { Source = Resources.GetIcon("deselectMenu.png") };
-                ret.Add(mi2);
+                deselectItem.Click += MenuDeselectClicked;
+                deselectItem.Icon = new Image() { Source = Resources.GetIcon("deselectMenu.png") };
+                ret.Add(deselectItem);
 
                 ret.Add(new Separator());
 
-                MenuItem mi5 = new()
+                MenuItem copyItem = new()
                 { Header = Resources.Get("Copy"), IsEnabled = AnyNoteSelected() };
-                mi5.Click += MenuCopyClicked;
-                mi5.Icon = new Image() { Source = Resources.GetIcon("copyMenu.png") };
-                ret.Add(mi5);
+                copyItem.Click += MenuCopyClicked;
+                copyItem.Icon = new Image() { Source = Resources.GetIcon("copyMenu.png") };
+                ret.Add(copyItem);
 
-                MenuItem mi4 = new()
+                MenuItem cutItem = new()
                 { Header = Resources.Get("Cut"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi4.Click += MenuCutClicked;
-                mi4.Icon = new Image() { Source = Resources.GetIcon("cutMenu.png") };
-                ret.Add(mi4);
+                cutItem.Click += MenuCutClicked;
+                cutItem.Icon = new Image() { Source = Resources.GetIcon("cutMenu.png") };
+                ret.Add(cutItem);
 
-                MenuItem mi3 = new()
+                MenuItem pasteItem = new()
                 { Header = Resources.Get("Paste"), IsEnabled = !Model.Toolbar.Playing };
-                mi3.Click += MenuPasteClicked;
-                mi3.Icon = new Image() { Source = Resources.GetIcon("pasteMenu.png") };
-                ret.Add(mi3);
+                pasteItem.Click += MenuPasteClicked;
+                pasteItem.Icon = new Image() { Source = Resources.GetIcon("pasteMenu.png") };
+                ret.Add(pasteItem);
 
-                MenuItem mi6 = new()
+                MenuItem deleteItem = new()
                 { Header = Resources.Get("Delete"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi6.Click += MenuDeleteClicked;
-                mi6.Icon = new Image() { Source = Resources.GetIcon("deleteMenu.png") };
-                ret.Add(mi6);
+                deleteItem.Click += MenuDeleteClicked;
+                deleteItem.Icon = new Image() { Source = Resources.GetIcon("deleteMenu.png") };
+                ret.Add(deleteItem);
 
                 ret.Add(new Separator());
 
                 for (var i = 0; i < Model.Editor.Score.Parts.Count; i++)
                 {
-                    MenuItem mi7 = new()
+                    MenuItem partChangeItem = new()
                     { Header = string.Format(Resources.Get("PartChange"), Model.Editor.Score.Parts[i].Name) };
-                    mi7.Icon = new Ellipse() { Fill = GradationBrush.From(Model.Editor.Score.Parts[i].Color), Width = 10, Height = 10 };
-                    mi7.Tag = i;
-                    mi7.IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing;
-                    mi7.Click += ContextPartChangeClicked;
-                    ret.Add(mi7);
+                    partChangeItem.Icon = new Ellipse() { Fill = GradationBrush.From(Model.Editor.Score.Parts[i].Color), Width = 10, Height = 10 };
+                    partChangeItem.Tag = i;
+                    partChangeItem.IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing;
+                    partChangeItem.Click += ContextPartChangeClicked;
+                    ret.Add(partChangeItem);
                 }
 
                 ret.Add(new Separator());
 
-                MenuItem mi8 = new()
+                MenuItem shiftUpItem = new()
                 { Header = Resources.Get("ShiftUp"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi8.Click += ContextShiftUpClicked;
-                ret.Add(mi8);
-                MenuItem mi9 = new()
+                shiftUpItem.Click += ContextShiftUpClicked;
+                ret.Add(shiftUpItem);
+                MenuItem shiftDownItem = new()
                 { Header = Resources.Get("ShiftDown"), IsEnabled = AnyNoteSelected() && !Model.Toolbar.Playing };
-                mi9.Click += ContextShiftDownClicked;
-                ret.Add(mi9);
+                shiftDownItem.Click += ContextShiftDownClicked;
+                ret.Add(shiftDownItem);
 
                 return ret;
             }
