@@ -662,8 +662,7 @@ namespace Solrivik {
                     return;
                 }
                 await OperationStack.PushAsync();
-                var transposeWindow = new TransposeWindow(){Owner = this};
-                transposeWindow.ShowDialog();
+                new TransposeWindow(){Owner = this}.ShowDialog();
                 await semaphoreView.WaitAsync();
                 try {
                     UninstallEvents();
@@ -696,8 +695,7 @@ namespace Solrivik {
                     return;
                 }
                 await OperationStack.PushAsync();
-                var swapWindow = new SwapWindow(){Owner=this};
-                swapWindow.ShowDialog();
+                new SwapWindow(){Owner=this}.ShowDialog();
                 await semaphoreView.WaitAsync();
                 try {
                     UninstallEvents();
@@ -737,8 +735,7 @@ namespace Solrivik {
                     return;
                 }
                 await OperationStack.PushAsync();
-                var sustainGenerateWindow = new SustainGenerateWindow(){Owner=this};
-                sustainGenerateWindow.ShowDialog();
+                new SustainGenerateWindow(){Owner=this}.ShowDialog();
                 await semaphoreView.WaitAsync();
                 try {
                     UninstallEvents();
@@ -778,8 +775,7 @@ namespace Solrivik {
                     return;
                 }
                 await OperationStack.PushAsync();
-                var echoGenerateWindow = new EchoGenerateWindow(){Owner=this};
-                echoGenerateWindow.ShowDialog();
+                new EchoGenerateWindow(){Owner=this}.ShowDialog();
                 await semaphoreView.WaitAsync();
                 try {
                     UninstallEvents();
