@@ -112,8 +112,7 @@ namespace Solrivik
                 await OperationStack.PushAsync();
                 // The dialog is given the tick and applies any change itself. The view is
                 // refreshed even if the dialog is cancelled.
-                TempoInputWindow tiw = new((int)((sender as MenuItem)!.Tag)) { Owner = this };
-                tiw.ShowDialog();
+                new TempoInputWindow((int)((sender as MenuItem)!.Tag)) { Owner = this }.ShowDialog();
                 await semaphoreView.WaitAsync();
                 try { UninstallEvents(); try { UpdateViewTempos(); } finally { InstallEvents(); } }
                 finally { semaphoreView.Release(); }
@@ -134,8 +133,7 @@ namespace Solrivik
             {
                 if (Model.Toolbar.Playing) { ShowMessage(Resources.Get("CannotExecute")); return; }
                 await OperationStack.PushAsync();
-                TempoAllChangeWindow taw = new() { Owner = this };
-                taw.ShowDialog();
+                new TempoAllChangeWindow() { Owner = this }.ShowDialog();
                 await semaphoreView.WaitAsync();
                 try { UninstallEvents(); try { UpdateViewTempos(); } finally { InstallEvents(); } }
                 finally { semaphoreView.Release(); }
