@@ -331,7 +331,7 @@ namespace Solrivik
                     // Only the first part is checked for tempo changes that will be ignored. A
                     // result of 0 or more is the bar shown in the warning. Answering No cancels
                     // the export and leaves the selection unchanged.
-                    var bar = TempoChecker.GeBarOfInvalidTempo(parts[0], tempos[0], MainWindow.Model.Editor.Score.Beats);
+                    var bar = TempoChecker.GetBarOfInvalidTempo(parts[0], tempos[0], MainWindow.Model.Editor.Score.Beats);
                     if (bar >= 0 && MessageBox.Show(MainWindow.Instance, string.Format(Solrivik.Resources.Get("TempoIgnoreWarn"), bar), Solrivik.Resources.Get("Question"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                     {
                         return;
@@ -370,7 +370,7 @@ namespace Solrivik
                     var chorus = autoTracks[listViewAuto.SelectedIndex].Chorus;
                     if (chorus is null)
                     {
-                        var melodyBar = melody is not null ? TempoChecker.GeBarOfInvalidTempo(melody, MainWindow.Model.Editor.Score.Tempos, MainWindow.Model.Editor.Score.Beats) : -1;
+                        var melodyBar = melody is not null ? TempoChecker.GetBarOfInvalidTempo(melody, MainWindow.Model.Editor.Score.Tempos, MainWindow.Model.Editor.Score.Beats) : -1;
                         if (melodyBar >= 0 && MessageBox.Show(MainWindow.Instance, string.Format(Solrivik.Resources.Get("TempoIgnoreWarn"), melodyBar), Solrivik.Resources.Get("Question"), MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                         {
                             return;
@@ -388,8 +388,8 @@ namespace Solrivik
                     }
                     else
                     {
-                        var melodyBar = melody is not null ? TempoChecker.GeBarOfInvalidTempo(melody, MainWindow.Model.Editor.Score.Tempos, MainWindow.Model.Editor.Score.Beats) : -1;
-                        var chorusBar = chorus is not null ? TempoChecker.GeBarOfInvalidTempo(chorus, MainWindow.Model.Editor.Score.Tempos, MainWindow.Model.Editor.Score.Beats) : -1;
+                        var melodyBar = melody is not null ? TempoChecker.GetBarOfInvalidTempo(melody, MainWindow.Model.Editor.Score.Tempos, MainWindow.Model.Editor.Score.Beats) : -1;
+                        var chorusBar = chorus is not null ? TempoChecker.GetBarOfInvalidTempo(chorus, MainWindow.Model.Editor.Score.Tempos, MainWindow.Model.Editor.Score.Beats) : -1;
                         // Warns once, using the later bar: melody 3 and chorus 12 gives 12. A
                         // result of -1 from both means no warning.
                         var bar = Math.Max(melodyBar, chorusBar);

@@ -7,7 +7,7 @@ namespace Solrivik
     public class TempoChecker
     {
         //不正な位置を小節として返す。-1は正常を表す
-        public static int GeBarOfInvalidTempo(Part part,SortedDictionary<int, int> tempos, SortedDictionary<int, Beat> beats) 
+        public static int GetBarOfInvalidTempo(Part part,SortedDictionary<int, int> tempos, SortedDictionary<int, Beat> beats) 
         {
             // Stays -1 when no tempo key falls strictly inside a note; only the first offending
             // key is reported.

@@ -56,10 +56,10 @@ public class VerifierTests
         // Bar 0 is empty, bar 1 holds a whole note; a tempo change at its third beat falls inside it.
         var score = Scores.New(Scores.Part(PartType.Melody, (-1, 384), (48, 384)));
         score.Tempos[384 + 192] = 100;
-        Assert.Equal(1, TempoChecker.GeBarOfInvalidTempo(score.Parts[0], score.Tempos, score.Beats));
+        Assert.Equal(1, TempoChecker.GetBarOfInvalidTempo(score.Parts[0], score.Tempos, score.Beats));
 
         score.Tempos.Remove(384 + 192);
         score.Tempos[384] = 100;
-        Assert.Equal(-1, TempoChecker.GeBarOfInvalidTempo(score.Parts[0], score.Tempos, score.Beats));
+        Assert.Equal(-1, TempoChecker.GetBarOfInvalidTempo(score.Parts[0], score.Tempos, score.Beats));
     }
 }
