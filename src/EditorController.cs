@@ -138,10 +138,10 @@ public class EditorController
 
     public event Func<int, int, string, int, Task> PlayRequired;
 
-    protected async Task OnPlayRequired(int key, int length, string instrument, int panport)
+    protected async Task OnPlayRequired(int key, int volume, string instrument, int panpot)
     {
         if (PlayRequired != null)
-            await PlayRequired(key, length, instrument, panport);
+            await PlayRequired(key, volume, instrument, panpot);
     }
 
     public event Func<Location, Task<List<UIElement>>> NoteContextMenuOpening;
@@ -194,7 +194,7 @@ public class EditorController
             // The canvas width comes from the total tick length of the first part only.
             var width = PixsOfTick * duration * ZoomTimes;
             // 108 key rows of 8 px each give 864, the same height the cursor line spans.
-            var height = PixsOfNoteHeight * 108;
+            var height = PixsOfNoteHeight * Pitch.NumKeys;
             if (targetCanvas.Width != width) targetCanvas.Width = width;
             if (targetCanvas.Height != height) targetCanvas.Height = height;
 
@@ -299,7 +299,7 @@ public class EditorController
 
                         if (initialKey < 0)
                             initialKey = 0;
-                        if (initialKey >= 108)
+                        if (initialKey >= Pitch.NumKeys)
                             initialKey = 107;
 
                         MainWindow.Model.Editor.InsertingNotePosition = initialTick;
@@ -756,8 +756,8 @@ public class EditorController
             // click hits a note and the background items otherwise.
             if (!rangeSelected)
             {
-                var unit = e.GetPosition(targetView);
-                var test = hitTest.TestsNoteHit(unit.X, unit.Y);
+                var p = e.GetPosition(targetView);
+                var test = hitTest.TestsNoteHit(p.X, p.Y);
 
                 List<UIElement> items;
                 if (test != null)
@@ -838,8 +838,8 @@ public class EditorController
         {
             // The left 70% of a note's region moves the note, and the right 30% resizes it.
             // MouseLeftButtonDown reads the resulting cursor to decide which drag to start.
-            var resizeArea = new Rect(test.Region.X, test.Region.Y, test.Region.Width * 0.7, test.Region.Height);
-            if (resizeArea.Contains(p.X, p.Y))
+            var moveArea = new Rect(test.Region.X, test.Region.Y, test.Region.Width * 0.7, test.Region.Height);
+            if (moveArea.Contains(p.X, p.Y))
                 targetView.Cursor = Cursors.SizeAll;
             else
                 targetView.Cursor = Cursors.SizeWE;
@@ -863,7 +863,7 @@ public class EditorController
                     var key = 107 - (int)Math.Truncate(p.Y / PixsOfNoteHeight);
                     if (key < 0)
                         key = 0;
-                    if (key >= 108)
+                    if (key >= Pitch.NumKeys)
                         key = 107;
 
                     var noteTypeValue = (int)MainWindow.Model.Editor.NoteType;
@@ -915,13 +915,13 @@ public class EditorController
             var needsToUpdateView = false;
             await Task.Run(async () =>
             {
-                int keyCount = 108;
+                int keyCount = Pitch.NumKeys;
                 // This is the key row under the original press, computed with truncation and not
                 // rounding, so the offset is measured in whole rows.
-                var keyDelta = keyCount - (int)Math.Truncate(lastLeftDownPoint.Value.Y / PixsOfNoteHeight) - 1;
+                var pressedKey = keyCount - (int)Math.Truncate(lastLeftDownPoint.Value.Y / PixsOfNoteHeight) - 1;
                 // The number of rows moved since the press. It is positive when the pointer goes
                 // up, because higher rows are higher keys.
-                var keyOffset = keyCount - (int)Math.Truncate(p.Y / PixsOfNoteHeight) - 1 - keyDelta;
+                var keyOffset = keyCount - (int)Math.Truncate(p.Y / PixsOfNoteHeight) - 1 - pressedKey;
 
                 var lengthForAlign = PixsOfTick * ZoomTimes * (int)MainWindow.Model.Editor.NoteType;
                 // The tick of the cell where the drag started. The next line measures the offset
@@ -940,7 +940,7 @@ public class EditorController
                         if (token.IsCancellationRequested) return;
                         var keyFinal = n.InitialKey + keyOffset;
 
-                        if (keyFinal < 0 || keyFinal >= 108)
+                        if (keyFinal < 0 || keyFinal >= Pitch.NumKeys)
                             withinScreen = false;
                         if (n.InitialPosition + tickOffset < 0)
                             withinScreen = false;
