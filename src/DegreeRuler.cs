@@ -9,14 +9,14 @@ namespace Solrivik {
     public class DegreeRuler {
         public static async Task<RulerResult> ExecuteAsync(
             Score model,
-            MenubarModel mode,
+            MenubarModel menubar,
             int transposeToC,
             System.Threading.CancellationTokenSource token) {
             return await Task.Run(() => {
                 var result = new RulerResult();
                 result.SetInitialValue();
 
-                if(!mode.DegreeRulerEnabled) {
+                if(!menubar.DegreeRulerEnabled) {
                     return result;
                 }
 
@@ -55,8 +55,7 @@ namespace Solrivik {
                     return null;
                 }
 
-                var offset = mode.RulerDegree;
-                switch(offset) {
+                switch(menubar.RulerDegree) {
                     case 2:
                         // For each degree, the code checks whether the next semitone above the
                         // minor interval, shifted by transposeToC, falls on a sharp key. If it
@@ -138,7 +137,7 @@ namespace Solrivik {
                     while(l.Key < 0) {
                         l.Key = Pitch.ToUpperOcturve(l.Key);
                     }
-                    while(l.Key >= 108) {
+                    while(l.Key >= Pitch.NumKeys) {
                         l.Key = Pitch.ToLowerOcturve(l.Key);
                     }
                 }
