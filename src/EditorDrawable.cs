@@ -53,13 +53,13 @@ public class EditorDrawable : IDrawable
 
         float width = PixsOfTick * EntireLength;
         // The grid covers keys 0 to 107, each one note-height tall.
-        float height = 108 * PixsOfNoteHeight;
+        float height = Pitch.NumKeys * PixsOfNoteHeight;
 
         // 背景色を塗りつぶす
         canvas.StrokeColor = Colors.Black;
         canvas.StrokeSize = 1;
 
-        for (int key = 0; key < 108; key++)
+        for (int key = 0; key < Pitch.NumKeys; key++)
         {
             var bounds = new RectF(0, KeyToY(key, PixsOfNoteHeight), width, PixsOfNoteHeight);
             if (bounds.IntersectsWith(dirtyRect))
@@ -70,7 +70,7 @@ public class EditorDrawable : IDrawable
         }
 
         // 横線
-        for (int key = 0; key < 108; key++)
+        for (int key = 0; key < Pitch.NumKeys; key++)
         {
             // The half-pixel offset centres a 1-pixel line on the row boundary.
             var linePosY = KeyToY(key, PixsOfNoteHeight) - 0.5f;
@@ -86,7 +86,7 @@ public class EditorDrawable : IDrawable
         for (int c = 0; c < 9; c++)
         {
             // Lines sit at the bottom edge of each key that is a multiple of 12.
-            var linePosY = KeyToY(c * 12, PixsOfNoteHeight) + PixsOfNoteHeight - 0.5f;
+            var linePosY = KeyToY(c * Pitch.NumKeysInOcturve, PixsOfNoteHeight) + PixsOfNoteHeight - 0.5f;
             var bounds = new RectF(0, linePosY, width, 1);
             if (bounds.IntersectsWith(dirtyRect))
             {
@@ -101,9 +101,9 @@ public class EditorDrawable : IDrawable
         for (int tick = 0; tick < EntireLength;)
         {
             // A beat change only takes effect when a bar starts exactly at its tick.
-            if (Source.Score.Beats.TryGetValue(tick, out var v))
+            if (Source.Score.Beats.TryGetValue(tick, out var nextBeat))
             {
-                beat = v;
+                beat = nextBeat;
             }
 
             // 小節中の拍数に合わせて拍線を引く
@@ -129,9 +129,9 @@ public class EditorDrawable : IDrawable
         {
             // Reuses the beat left over from the loop above and restarts the walk of beat changes
             // from tick 0.
-            if (Source.Score.Beats.TryGetValue(localTick, out var v2))
+            if (Source.Score.Beats.TryGetValue(localTick, out var nextBeat))
             {
-                beat = v2;
+                beat = nextBeat;
             }
 
             float linePosX = localTick * PixsOfTick - 0.5f;
@@ -153,7 +153,7 @@ public class EditorDrawable : IDrawable
     /// </summary>
     private static float KeyToY(int key, float pixsNoteHeight)
     {
-        return (108 - key) * pixsNoteHeight - pixsNoteHeight;
+        return (Pitch.NumKeys - key) * pixsNoteHeight - pixsNoteHeight;
     }
 
     /// <summary>
