@@ -72,10 +72,10 @@ public class EditorCursor : Thumb
         grid.AppendChild(canvas);
 
         // コントロールのテンプレートを作成
-        var tempplate = new ControlTemplate();
-        tempplate.VisualTree = grid;
+        var template = new ControlTemplate();
+        template.VisualTree = grid;
 
-        return tempplate;
+        return template;
     }
 
     #endregion
