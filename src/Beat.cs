@@ -16,10 +16,10 @@ namespace Solrivik
 
 		public Beat Clone()
 		{
-			var val = new Beat();
-			val.Numerator = Numerator;
-			val.Denominator = Denominator;
-			return val;
+			var clone = new Beat();
+			clone.Numerator = Numerator;
+			clone.Denominator = Denominator;
+			return clone;
 		}
 
 		public override bool Equals(object obj)
@@ -27,11 +27,11 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as Beat;
-			if (val == null)
+			var other = obj as Beat;
+			if (other == null)
 				return false;
 
-			return val.Numerator == Numerator && val.Denominator == Denominator;
+			return other.Numerator == Numerator && other.Denominator == Denominator;
 		}
 
 		public override int GetHashCode()
@@ -44,30 +44,30 @@ namespace Solrivik
 		/// </summary>
 		public int ToBarSizeInTick()
 		{
-			int val;
+			int beatLength;
 			switch (Denominator)
 			{
 				case Denominator._1:
-					val = 384;
+					beatLength = (int)NoteType.Whole;
 					break;
 
 				case Denominator._2:
-					val = 192;
+					beatLength = (int)NoteType.Half;
 					break;
 				case Denominator._4:
-					val = 96;
+					beatLength = (int)NoteType.Quarter;
 					break;
 				case Denominator._8:
-					val = 48;
+					beatLength = (int)NoteType.Eighth;
 					break;
 				case Denominator._16:
-					val = 24;
+					beatLength = (int)NoteType.Sixteenth;
 					break;
 				case Denominator._32:
-					val = 12;
+					beatLength = (int)NoteType.ThirtySecond;
 					break;
 				case Denominator._64:
-					val = 6;
+					beatLength = (int)NoteType.SixtyFourth;
 					break;
 				// Any Denominator value not listed throws, rather than returning a bar length of
 				// 0.
@@ -76,7 +76,7 @@ namespace Solrivik
 			}
 			// The cast uses the enum's underlying value, so each Numerator member must equal its
 			// beat count.
-			return val * (int)Numerator;
+			return beatLength * (int)Numerator;
 		}
 	}
 }
