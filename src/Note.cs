@@ -22,7 +22,7 @@ namespace Solrivik
 		{
 			IsRest = true;
 			Key = -1;
-			Length = 96;
+			Length = (int)NoteType.Quarter;
 			Volume = 0;
 			Selected = false;
 			Editing = false;
@@ -30,14 +30,14 @@ namespace Solrivik
 
 		public Note Clone()
 		{
-			var val = new Note();
-			val.IsRest = IsRest;
-			val.Key = Key;
-			val.Length = Length;
-			val.Volume = Volume;
-			val.Selected = Selected;
-			val.Editing = Editing;
-			return val;
+			var clone = new Note();
+			clone.IsRest = IsRest;
+			clone.Key = Key;
+			clone.Length = Length;
+			clone.Volume = Volume;
+			clone.Selected = Selected;
+			clone.Editing = Editing;
+			return clone;
 		}
 
 		public override bool Equals(object obj)
@@ -45,16 +45,16 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as Note;
-			if (val == null)
+			var other = obj as Note;
+			if (other == null)
 				return false;
 
-			return val.IsRest == IsRest &&
-				val.Key == Key &&
-				val.Length == Length &&
-				val.Volume == Volume &&
-				val.Selected == Selected &&
-				val.Editing == Editing;
+			return other.IsRest == IsRest &&
+				other.Key == Key &&
+				other.Length == Length &&
+				other.Volume == Volume &&
+				other.Selected == Selected &&
+				other.Editing == Editing;
 		}
 
 		/// <summary>
