@@ -18,11 +18,11 @@ namespace Solrivik
 
 		public Rgb Clone()
 		{
-			var val = new Rgb();
-			val.R = R;
-			val.G = G;
-			val.B = B;
-			return val;
+			var clone = new Rgb();
+			clone.R = R;
+			clone.G = G;
+			clone.B = B;
+			return clone;
 		}
 
 		public override bool Equals(object obj)
@@ -30,11 +30,11 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as Rgb;
-			if (val == null)
+			var other = obj as Rgb;
+			if (other == null)
 				return false;
 
-			return val.R == R && val.G == G && val.B == B;
+			return other.R == R && other.G == G && other.B == B;
 		}
 
 		public override int GetHashCode()
