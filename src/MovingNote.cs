@@ -31,18 +31,18 @@ namespace Solrivik
 		/// </summary>
 		public new MovingNote Clone()
 		{
-			var val = new MovingNote();
-			val.Editing = Editing;
-			val.IsRest = IsRest;
-			val.Key = Key;
-			val.Length = Length;
-			val.Selected = Selected;
-			val.Volume = Volume;
-			val.InitialKey = InitialKey;
-			val.InitialPosition = InitialPosition;
-			val.InitialLength = InitialLength;
-			val.StartPosition = StartPosition;
-			return val;
+			var clone = new MovingNote();
+			clone.Editing = Editing;
+			clone.IsRest = IsRest;
+			clone.Key = Key;
+			clone.Length = Length;
+			clone.Selected = Selected;
+			clone.Volume = Volume;
+			clone.InitialKey = InitialKey;
+			clone.InitialPosition = InitialPosition;
+			clone.InitialLength = InitialLength;
+			clone.StartPosition = StartPosition;
+			return clone;
 		}
 
 		/// <summary>
@@ -52,13 +52,13 @@ namespace Solrivik
 		{
 			if (base.Equals(obj))
 			{
-				var val = obj as MovingNote;
-				if (val != null)
+				var other = obj as MovingNote;
+				if (other != null)
 				{
-					return val.InitialKey == InitialKey &&
-						val.InitialPosition == InitialPosition &&
-						val.InitialLength == InitialLength &&
-						val.StartPosition == StartPosition;
+					return other.InitialKey == InitialKey &&
+						other.InitialPosition == InitialPosition &&
+						other.InitialLength == InitialLength &&
+						other.StartPosition == StartPosition;
 				}
 			}
 			return false;
