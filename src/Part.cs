@@ -53,20 +53,20 @@ namespace Solrivik
 		public Part Clone()
 		{
 			// Keeps the same ID, so a clone stays equal to its source under Equals.
-			var val = new Part() { ID = ID };
-			val.Name = Name;
-			val.Type = Type;
-			val.Instrument = Instrument;
-			val.Color = Color.Clone();
-			val.Mute = Mute;
-			val.Imvisible = Imvisible;
-			val.Panpot = Panpot;
-			val.SizeWithoutTempo = SizeWithoutTempo;
-			val.SizeWithTempo = SizeWithTempo;
-			val.Notes = new List<Note>();
+			var clone = new Part() { ID = ID };
+			clone.Name = Name;
+			clone.Type = Type;
+			clone.Instrument = Instrument;
+			clone.Color = Color.Clone();
+			clone.Mute = Mute;
+			clone.Imvisible = Imvisible;
+			clone.Panpot = Panpot;
+			clone.SizeWithoutTempo = SizeWithoutTempo;
+			clone.SizeWithTempo = SizeWithTempo;
+			clone.Notes = new List<Note>();
 			foreach (var note in Notes)
-				val.Notes.Add(note.Clone());
-			return val;
+				clone.Notes.Add(note.Clone());
+			return clone;
 		}
 
 		public override bool Equals(object obj)
@@ -74,26 +74,26 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as Part;
-			if (val == null)
+			var other = obj as Part;
+			if (other == null)
 				return false;
 
-			if (val.ID != ID ||
-				val.Name != Name ||
-				val.Type != Type ||
-				val.Instrument != Instrument ||
-				!val.Color.Equals(Color) ||
-				val.Mute != Mute ||
-				val.Imvisible != Imvisible ||
-				val.Notes.Count != Notes.Count ||
-				val.Panpot != Panpot ||
-				val.SizeWithoutTempo != SizeWithoutTempo ||
-				val.SizeWithTempo != SizeWithTempo)
+			if (other.ID != ID ||
+				other.Name != Name ||
+				other.Type != Type ||
+				other.Instrument != Instrument ||
+				!other.Color.Equals(Color) ||
+				other.Mute != Mute ||
+				other.Imvisible != Imvisible ||
+				other.Notes.Count != Notes.Count ||
+				other.Panpot != Panpot ||
+				other.SizeWithoutTempo != SizeWithoutTempo ||
+				other.SizeWithTempo != SizeWithTempo)
 				return false;
 
-			for (int i = 0; i < val.Notes.Count; i++)
+			for (int i = 0; i < other.Notes.Count; i++)
 			{
-				if (!val.Notes[i].Equals(Notes[i])) return false;
+				if (!other.Notes[i].Equals(Notes[i])) return false;
 			}
 			return true;
 		}
@@ -126,10 +126,10 @@ namespace Solrivik
 		{
 			// Hashes only type and note keys; any part equal under Equals has the same type and
 			// keys, so the hash agrees.
-			var val = Type.GetHashCode();
+			var hash = Type.GetHashCode();
 			foreach (var note in Notes)
-				val ^= note.GetHashCode();
-			return val;
+				hash ^= note.GetHashCode();
+			return hash;
 		}
 	}
 }
