@@ -60,21 +60,21 @@ namespace Solrivik
 
 		public Score Clone()
 		{
-			var val = new Score();
+			var clone = new Score();
 
 			foreach (var part in Parts)
-				val.Parts.Add(part.Clone());
+				clone.Parts.Add(part.Clone());
 
 			foreach (var beat in Beats)
-				val.Beats.Add(beat.Key, beat.Value.Clone());
+				clone.Beats.Add(beat.Key, beat.Value.Clone());
 
 			foreach (var tempo in Tempos)
-				val.Tempos.Add(tempo.Key, tempo.Value);
+				clone.Tempos.Add(tempo.Key, tempo.Value);
 
 			foreach (var comment in Comments)
-				val.Comments.Add(comment.Key, comment.Value);
+				clone.Comments.Add(comment.Key, comment.Value);
 
-			return val;
+			return clone;
 		}
 
 		public override bool Equals(object obj)
@@ -82,44 +82,44 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as Score;
-			if (val == null)
+			var other = obj as Score;
+			if (other == null)
 				return false;
 
 			// Counts are checked first so the index loops below cannot run past the end of either
 			// list.
-			if (val.Parts.Count != Parts.Count ||
-				val.Beats.Count != Beats.Count ||
-				val.Tempos.Count != Tempos.Count ||
-				val.Comments.Count != Comments.Count)
+			if (other.Parts.Count != Parts.Count ||
+				other.Beats.Count != Beats.Count ||
+				other.Tempos.Count != Tempos.Count ||
+				other.Comments.Count != Comments.Count)
 				return false;
 
-			for (int i = 0; i < val.Parts.Count; i++)
+			for (int i = 0; i < other.Parts.Count; i++)
 			{
-				if (!val.Parts[i].Equals(Parts[i])) return false;
+				if (!other.Parts[i].Equals(Parts[i])) return false;
 			}
 
 			// Sorted dictionaries list entries in key order, so comparing by index checks that
 			// keys and values match.
-			var valSortedBeats = val.Beats.ToList();
+			var otherBeats = other.Beats.ToList();
 			var beats = Beats.ToList();
-			for (int i = 0; i < valSortedBeats.Count; i++)
+			for (int i = 0; i < otherBeats.Count; i++)
 			{
-				if (!valSortedBeats[i].Equals(beats[i])) return false;
+				if (!otherBeats[i].Equals(beats[i])) return false;
 			}
 
-			var valSortedTempos = val.Tempos.ToList();
+			var otherTempos = other.Tempos.ToList();
 			var tempos = Tempos.ToList();
-			for (int i = 0; i < valSortedTempos.Count; i++)
+			for (int i = 0; i < otherTempos.Count; i++)
 			{
-				if (!valSortedTempos[i].Equals(tempos[i])) return false;
+				if (!otherTempos[i].Equals(tempos[i])) return false;
 			}
 
-			var valSortedComments = val.Comments.ToList();
+			var otherComments = other.Comments.ToList();
 			var comments = Comments.ToList();
-			for (int i = 0; i < valSortedComments.Count; i++)
+			for (int i = 0; i < otherComments.Count; i++)
 			{
-				if (!valSortedComments[i].Equals(comments[i])) return false;
+				if (!otherComments[i].Equals(comments[i])) return false;
 			}
 			return true;
 		}
@@ -145,25 +145,25 @@ namespace Solrivik
 				if (!Parts[i].OperationContentEquals(target.Parts[i])) return false;
 			}
 
-			var valSortedBeats = target.Beats.ToList();
+			var targetBeats = target.Beats.ToList();
 			var beats = Beats.ToList();
-			for (int i = 0; i < valSortedBeats.Count; i++)
+			for (int i = 0; i < targetBeats.Count; i++)
 			{
-				if (!valSortedBeats[i].Equals(beats[i])) return false;
+				if (!targetBeats[i].Equals(beats[i])) return false;
 			}
 
-			var valSortedTempos = target.Tempos.ToList();
+			var targetTempos = target.Tempos.ToList();
 			var tempos = Tempos.ToList();
-			for (int i = 0; i < valSortedTempos.Count; i++)
+			for (int i = 0; i < targetTempos.Count; i++)
 			{
-				if (!valSortedTempos[i].Equals(tempos[i])) return false;
+				if (!targetTempos[i].Equals(tempos[i])) return false;
 			}
 
-			var valSortedComments = target.Comments.ToList();
+			var targetComments = target.Comments.ToList();
 			var comments = Comments.ToList();
-			for (int i = 0; i < valSortedComments.Count; i++)
+			for (int i = 0; i < targetComments.Count; i++)
 			{
-				if (!valSortedComments[i].Equals(comments[i])) return false;
+				if (!targetComments[i].Equals(comments[i])) return false;
 			}
 			return true;
 		}
@@ -174,10 +174,10 @@ namespace Solrivik
 		/// </summary>
 		public override int GetHashCode()
 		{
-			var val = 0;
+			var hash = 0;
 			foreach (var part in Parts)
-				val ^= part.GetHashCode();
-			return val;
+				hash ^= part.GetHashCode();
+			return hash;
 		}
 	}
 }
