@@ -77,43 +77,43 @@ namespace Solrivik
 
 		public EditorModel Clone()
 		{
-			var val = new EditorModel();
-			val.Score = Score.Clone();
-			val.Cursor = Cursor;
-			val.ActivePart = ActivePart;
-			val.NoteType = NoteType;
-			val.DefaultVolume = DefaultVolume;
-			val.InsertingNoteKey = InsertingNoteKey;
-			val.InsertingNotePosition = InsertingNotePosition;
-			val.InsertingNoteLength = InsertingNoteLength;
-			val.ResizingNoteInitialLength = ResizingNoteInitialLength;
-			val.ResizingNoteKey = ResizingNoteKey;
-			val.ResizingNoteLength = ResizingNoteLength;
-			val.ResizingNotePosition = ResizingNotePosition;
-			val.RangeSelectionP1 = RangeSelectionP1;
-			val.RangeSelectionP2 = RangeSelectionP2;
-			val.ChordSuggestion = ChordSuggestion.Clone();
-			val.DissonantChords = DissonantChords.Clone();
-			val.ChromaticNotes = ChromaticNotes.Clone();
-			val.AvoidNotes = AvoidNotes.Clone();
-			val.Consecutive8 = Consecutive8.Clone();
-			val.Consecutive5 = Consecutive5.Clone();
-			val.Hidden8 = Hidden8.Clone();
-			val.Hidden5 = Hidden5.Clone();
-			val.RulerResult = RulerResult.Clone();
+			var clone = new EditorModel();
+			clone.Score = Score.Clone();
+			clone.Cursor = Cursor;
+			clone.ActivePart = ActivePart;
+			clone.NoteType = NoteType;
+			clone.DefaultVolume = DefaultVolume;
+			clone.InsertingNoteKey = InsertingNoteKey;
+			clone.InsertingNotePosition = InsertingNotePosition;
+			clone.InsertingNoteLength = InsertingNoteLength;
+			clone.ResizingNoteInitialLength = ResizingNoteInitialLength;
+			clone.ResizingNoteKey = ResizingNoteKey;
+			clone.ResizingNoteLength = ResizingNoteLength;
+			clone.ResizingNotePosition = ResizingNotePosition;
+			clone.RangeSelectionP1 = RangeSelectionP1;
+			clone.RangeSelectionP2 = RangeSelectionP2;
+			clone.ChordSuggestion = ChordSuggestion.Clone();
+			clone.DissonantChords = DissonantChords.Clone();
+			clone.ChromaticNotes = ChromaticNotes.Clone();
+			clone.AvoidNotes = AvoidNotes.Clone();
+			clone.Consecutive8 = Consecutive8.Clone();
+			clone.Consecutive5 = Consecutive5.Clone();
+			clone.Hidden8 = Hidden8.Clone();
+			clone.Hidden5 = Hidden5.Clone();
+			clone.RulerResult = RulerResult.Clone();
 
 			// The inner lists and their notes are copied one by one so that dragging in the copy
 			// cannot change this instance.
-			val.MovingParts.Clear();
+			clone.MovingParts.Clear();
 			foreach (var parts in MovingParts)
 			{
 				var notes = new List<MovingNote>();
 				foreach (var note in parts)
 					notes.Add(note.Clone());
-				val.MovingParts.Add(notes);
+				clone.MovingParts.Add(notes);
 			}
 
-			return val;
+			return clone;
 		}
 
 		public override bool Equals(object obj)
@@ -121,46 +121,46 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as EditorModel;
-			if (val == null)
+			var other = obj as EditorModel;
+			if (other == null)
 				return false;
 
-			if (!val.Score.Equals(Score) ||
-				val.Cursor != Cursor ||
-				val.ActivePart != ActivePart ||
-				val.NoteType != NoteType ||
-				val.DefaultVolume != DefaultVolume ||
-				val.InsertingNoteKey != InsertingNoteKey ||
-				val.InsertingNotePosition != InsertingNotePosition ||
-				val.InsertingNoteLength != InsertingNoteLength ||
-				val.ResizingNoteKey != ResizingNoteKey ||
-				val.ResizingNotePosition != ResizingNotePosition ||
-				val.ResizingNoteInitialLength != ResizingNoteInitialLength ||
-				val.ResizingNoteLength != ResizingNoteLength ||
-				val.MovingParts.Count != MovingParts.Count ||
-				(val.RangeSelectionP1.HasValue != RangeSelectionP1.HasValue) ||
-				(val.RangeSelectionP1.HasValue && RangeSelectionP1.HasValue && !val.RangeSelectionP1.Equals(RangeSelectionP1)) ||
-				(val.RangeSelectionP2.HasValue != RangeSelectionP2.HasValue) ||
-				(val.RangeSelectionP2.HasValue && RangeSelectionP2.HasValue && !val.RangeSelectionP2.Equals(RangeSelectionP2)) ||
-				!val.ChordSuggestion.Equals(ChordSuggestion) ||
-				!val.DissonantChords.Equals(DissonantChords) ||
-				!val.ChromaticNotes.Equals(ChromaticNotes) ||
-				!val.AvoidNotes.Equals(AvoidNotes) ||
-				!val.Consecutive8.Equals(Consecutive8) ||
-				!val.Consecutive5.Equals(Consecutive5) ||
-				!val.Hidden8.Equals(Hidden8) ||
-				!val.Hidden5.Equals(Hidden5) ||
-				!val.RulerResult.Equals(RulerResult))
+			if (!other.Score.Equals(Score) ||
+				other.Cursor != Cursor ||
+				other.ActivePart != ActivePart ||
+				other.NoteType != NoteType ||
+				other.DefaultVolume != DefaultVolume ||
+				other.InsertingNoteKey != InsertingNoteKey ||
+				other.InsertingNotePosition != InsertingNotePosition ||
+				other.InsertingNoteLength != InsertingNoteLength ||
+				other.ResizingNoteKey != ResizingNoteKey ||
+				other.ResizingNotePosition != ResizingNotePosition ||
+				other.ResizingNoteInitialLength != ResizingNoteInitialLength ||
+				other.ResizingNoteLength != ResizingNoteLength ||
+				other.MovingParts.Count != MovingParts.Count ||
+				(other.RangeSelectionP1.HasValue != RangeSelectionP1.HasValue) ||
+				(other.RangeSelectionP1.HasValue && RangeSelectionP1.HasValue && !other.RangeSelectionP1.Equals(RangeSelectionP1)) ||
+				(other.RangeSelectionP2.HasValue != RangeSelectionP2.HasValue) ||
+				(other.RangeSelectionP2.HasValue && RangeSelectionP2.HasValue && !other.RangeSelectionP2.Equals(RangeSelectionP2)) ||
+				!other.ChordSuggestion.Equals(ChordSuggestion) ||
+				!other.DissonantChords.Equals(DissonantChords) ||
+				!other.ChromaticNotes.Equals(ChromaticNotes) ||
+				!other.AvoidNotes.Equals(AvoidNotes) ||
+				!other.Consecutive8.Equals(Consecutive8) ||
+				!other.Consecutive5.Equals(Consecutive5) ||
+				!other.Hidden8.Equals(Hidden8) ||
+				!other.Hidden5.Equals(Hidden5) ||
+				!other.RulerResult.Equals(RulerResult))
 				return false;
 
-			for (int i = 0; i < val.MovingParts.Count; i++)
+			for (int i = 0; i < other.MovingParts.Count; i++)
 			{
-				if (val.MovingParts[i].Count != MovingParts[i].Count)
+				if (other.MovingParts[i].Count != MovingParts[i].Count)
 					return false;
 
-				for (int j = 0; j < val.MovingParts[i].Count; j++)
+				for (int j = 0; j < other.MovingParts[i].Count; j++)
 				{
-					if (!val.MovingParts[i][j].Equals(MovingParts[i][j])) return false;
+					if (!other.MovingParts[i][j].Equals(MovingParts[i][j])) return false;
 				}
 			}
 			return true;
