@@ -18,11 +18,7 @@ namespace Solrivik
 		{
 			// Returns null when the member has no such attribute; a value that is not a defined
 			// member makes GetField return null and throws here.
-			var result = e.GetType().GetField(e.ToString()).GetCustomAttribute<T>();
-			if (result != null)
-				return result;
-			else
-				return null;
+			return e.GetType().GetField(e.ToString()).GetCustomAttribute<T>();
 		}
 
 		/// <summary>
