@@ -32,9 +32,9 @@ namespace Solrivik
                     return null;
                 }
                 if (model.Tempos.TryGetValue(tick, out var nextTempo)) currentTempo = nextTempo;
-                var bpm = (double)120 / currentTempo;
+                var tempoRatio = (double)120 / currentTempo;
                 // At tempo 120 a tick lasts 0.0052083 s; at tempo 60 it lasts 0.0104167 s.
-                var deltaSec = 0.005208333333333333 * bpm;
+                var deltaSec = 0.005208333333333333 * tempoRatio;
                 timingTable.Seconds.Add(sec);
                 sec += deltaSec;
             }
