@@ -59,7 +59,7 @@ namespace Solrivik
             {
                 // The 108 rows are the key range used throughout this file; note.Key indexes a row
                 // directly, so a key outside 0..107 would throw.
-                int rows = 108;
+                int rows = Pitch.NumKeys;
                 // Each part may have a different length, so the matrix is as wide as the longest
                 // part. Max throws on a score with no parts.
                 int cols = score.Parts.Max(p => BucketModel.CountTotalTicks(p));
@@ -129,7 +129,7 @@ namespace Solrivik
 
             public NodeMatrix? Except(NodeMatrix right, CancellationTokenSource token, IEqualityComparer<Node>? comparer = null)
             {
-                int rows = 108;
+                int rows = Pitch.NumKeys;
                 // The two matrices may differ in width; the result is as wide as the wider one.
                 // Columns past the narrower matrix stay empty on that side.
                 int cols = Math.Max(this.Elements.GetLength(1), right.Elements.GetLength(1));
@@ -226,7 +226,7 @@ namespace Solrivik
 
             public NodeMatrix? IntersectByPartAndTick(NodeMatrix right, CancellationTokenSource token)
             {
-                int rows = 108;
+                int rows = Pitch.NumKeys;
                 int cols = Math.Max(this.Elements.GetLength(1), right.Elements.GetLength(1));
 
                 NodeCollection[,] left = new NodeCollection[rows, cols];
@@ -379,18 +379,15 @@ namespace Solrivik
             {
                 if (dialog.FileName.ToLower().EndsWith(".wdf"))
                 {
-                    WdfFile wdf = WdfFile.Load(dialog.FileName);
-                    old = wdf.Score;
+                    old = WdfFile.Load(dialog.FileName).Score;
                 }
                 else if (dialog.FileName.ToLower().EndsWith(".mmi"))
                 {
-                    MmiFile mmi = MmiFile.Load(dialog.FileName);
-                    old = mmi.Score;
+                    old = MmiFile.Load(dialog.FileName).Score;
                 }
                 else
                 {
-                    TxtFile txt = TxtFile.Load(dialog.FileName);
-                    old = txt.Score;
+                    old = TxtFile.Load(dialog.FileName).Score;
                 }
             }
             catch (Exception ex)
@@ -781,7 +778,7 @@ namespace Solrivik
             // One pixel per tick times the scale sets the bitmap width. A 10000-tick part gives a
             // 1700 px wide image, and the key range gives 864 px of height.
             float width = SCROLLVIEWER_SCALE * BucketModel.CountTotalTicks(MainWindow.Model.Editor.Score.Parts.First());
-            float height = RECT_HEIGHT * 108;
+            float height = RECT_HEIGHT * Pitch.NumKeys;
 
             // Drawing runs off the UI thread with GDI+, and only the conversion to a WPF
             // BitmapSource happens back on the UI thread.
@@ -834,16 +831,16 @@ namespace Solrivik
                                                                 Color.FromArgb(90, part.Color.R / 30, part.Color.G / 30, part.Color.B / 30),
                                                                 System.Drawing.Drawing2D.LinearGradientMode.Vertical);
 
-            int start = 0;
+            int index = 0;
             int tick = 0;
 
-            for (; start < part.Notes.Count; start++)
+            for (; index < part.Notes.Count; index++)
             {
-                if (!part.Notes[start].IsRest)
+                if (!part.Notes[index].IsRest)
                 {
                     float x = tick * pixsTick;
-                    float y = KeyToY(part.Notes[start].Key, pixsNoteHeight);
-                    float width = part.Notes[start].Length * pixsTick;
+                    float y = KeyToY(part.Notes[index].Key, pixsNoteHeight);
+                    float width = part.Notes[index].Length * pixsTick;
                     float space = 2;
                     // Each note is drawn as two half-ellipses 4 px wide joined by a rectangle,
                     // which gives rounded ends. Notes shorter than 4 px come out with a negative
@@ -852,7 +849,7 @@ namespace Solrivik
                     g.FillRectangle(brush, x + space, y, width - 2 * space, pixsNoteHeight);
                     g.FillPie(brush, x + width - 2 * space, y, space * 2, pixsNoteHeight, 270, 180);
                 }
-                tick += part.Notes[start].Length;
+                tick += part.Notes[index].Length;
             }
         }
 
@@ -1011,7 +1008,7 @@ namespace Solrivik
             this.lineCursorCurrent.X1 = offset;
             this.lineCursorCurrent.Y1 = 0;
             this.lineCursorCurrent.X2 = offset;
-            this.lineCursorCurrent.Y2 = RECT_HEIGHT * 108;
+            this.lineCursorCurrent.Y2 = RECT_HEIGHT * Pitch.NumKeys;
         }
 
         private static void RenderBackground(Score score, float pixsTick, float pixsNoteHeight, Graphics g)
@@ -1020,14 +1017,14 @@ namespace Solrivik
             // width is taken from.
             int ticks = score.Parts.First().Notes.Sum(n => n.Length);
             float width = pixsTick * ticks;
-            float height = 108 * pixsNoteHeight;
+            float height = Pitch.NumKeys * pixsNoteHeight;
 
-            for (int key = 0; key < 108; key++)
+            for (int key = 0; key < Pitch.NumKeys; key++)
             {
                 Brush brush = Pitch.IsSharp(key) ? Brushes.LightGray : Brushes.WhiteSmoke;
                 g.FillRectangle(brush, 0, KeyToY(key, pixsNoteHeight), width, pixsNoteHeight);
             }
-            for (int row = 0; row < 108; row++)
+            for (int row = 0; row < Pitch.NumKeys; row++)
             {
                 // Lines are drawn half a pixel up so they fall on pixel boundaries between rows.
                 float y = (KeyToY(row, pixsNoteHeight) - 0.5f);
@@ -1037,7 +1034,7 @@ namespace Solrivik
             {
                 // One black line per twelve keys marks the bottom edge of each octave, nine
                 // octaves over 108 keys.
-                float y = (KeyToY(row * 12, pixsNoteHeight) + pixsNoteHeight - 0.5f);
+                float y = (KeyToY(row * Pitch.NumKeysInOcturve, pixsNoteHeight) + pixsNoteHeight - 0.5f);
                 g.DrawLine(Pens.Black, 0, y, width, y);
             }
 
@@ -1074,7 +1071,7 @@ namespace Solrivik
         {
             // Key 107 maps to y 0 and key 0 to the bottom row. With 8 px rows, key 0 is at (108 −
             // 0) × 8 − 8 = 856.
-            return (108 - key) * pixsNoteHeight - pixsNoteHeight;
+            return (Pitch.NumKeys - key) * pixsNoteHeight - pixsNoteHeight;
         }
     }
 }
