@@ -19,8 +19,8 @@ public partial class ChorusGenerateWindow : Window
         foreach (Part part in MainWindow.Model.Editor.Score.Parts.Where(p => !p.Notes.Any(n => n.Selected)))
         {
             Ellipse ellipse = new Ellipse() { Width = 10, Height = 10, Fill = GradationBrush.From(part.Color), Margin = new Thickness(0, 0, 5, 0) };
-            TextBlock short_name = new TextBlock() { Text = part.Name + " / " + part.Instrument, VerticalAlignment = System.Windows.VerticalAlignment.Center };
-            comboPart.Items.Add(new StackPanel() { Orientation = Orientation.Horizontal, Children = { ellipse, short_name }, Tag = part });
+            TextBlock partName = new TextBlock() { Text = part.Name + " / " + part.Instrument, VerticalAlignment = System.Windows.VerticalAlignment.Center };
+            comboPart.Items.Add(new StackPanel() { Orientation = Orientation.Horizontal, Children = { ellipse, partName }, Tag = part });
         }
         if (comboPart.Items.Count > 0)
         {
@@ -124,16 +124,16 @@ public partial class ChorusGenerateWindow : Window
             if (!Pitch.IsSharp(near + MainWindow.Model.SongProperty.TransposeToC))
             {
                 // Out-of-range results keep the source key unchanged rather than being clamped.
-                return (0 <= near && near < 108) ? near : srcKey;
+                return (0 <= near && near < Pitch.NumKeys) ? near : srcKey;
             }
             else
             {
-                return (0 <= sharp && sharp < 108) ? sharp : srcKey;
+                return (0 <= sharp && sharp < Pitch.NumKeys) ? sharp : srcKey;
             }
         }
         else
         {
-            return (0 <= near && near < 108) ? near : srcKey;
+            return (0 <= near && near < Pitch.NumKeys) ? near : srcKey;
         }
     }
 }
