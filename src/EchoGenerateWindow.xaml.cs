@@ -20,11 +20,11 @@ namespace Solrivik
             // the part it is copied from.
             foreach (Part part in from Part p in MainWindow.Model.Editor.Score.Parts where !p.Notes.Any(n => n.Selected) select p)
             {
-                Ellipse ellip = new Ellipse() { Width = 10, Height = 10 };
-                ellip.Fill = GradationBrush.From(part.Color);
-                ellip.Margin = new Thickness(0, 0, 5, 0);
+                Ellipse ellipse = new Ellipse() { Width = 10, Height = 10 };
+                ellipse.Fill = GradationBrush.From(part.Color);
+                ellipse.Margin = new Thickness(0, 0, 5, 0);
                 TextBlock text = new TextBlock() { Text = part.Name + " / " + part.Instrument, VerticalAlignment = VerticalAlignment.Center };
-                comboPart.Items.Add(new StackPanel() { Orientation = Orientation.Horizontal, Children = { ellip, text }, Tag = part });
+                comboPart.Items.Add(new StackPanel() { Orientation = Orientation.Horizontal, Children = { ellipse, text }, Tag = part });
             }
 
             if (comboPart.Items.Count > 0)
@@ -55,10 +55,10 @@ namespace Solrivik
 
                     // The first part holding a selected note is the source; selected notes in
                     // later parts are ignored.
-                    Part selectPart = MainWindow.Model.Editor.Score.Parts.First(p => p.Notes.Any(n => n.Selected));
+                    Part sourcePart = MainWindow.Model.Editor.Score.Parts.First(p => p.Notes.Any(n => n.Selected));
 
                     int index = 0;
-                    foreach (Note note in selectPart.Notes)
+                    foreach (Note note in sourcePart.Notes)
                     {
                         if (!note.IsRest)
                         {
