@@ -50,8 +50,7 @@ namespace Solrivik
             // value 64.
             sliderPanpot.ValueChanged += delegate
             {
-                var val = (int)sliderPanpot.Value;
-                textPanpot.Text = ToPanpotString(val);
+                textPanpot.Text = ToPanpotString((int)sliderPanpot.Value);
             };
             textPanpot.Text = ToPanpotString(64);
         }
