@@ -10,31 +10,31 @@ namespace Solrivik
     {
         #region Initialize
 
-        int part;
+        int partIndex;
         Rgb color;
 
         /// <summary>
-        /// part is an index into Score.Parts; it is read here and again on OK, so the list must not
+        /// partIndex is an index into Score.Parts; it is read here and again on OK, so the list must not
         /// shift while the dialog is open.
         /// </summary>
-        public PartConfigWindow(int part)
+        public PartConfigWindow(int partIndex)
         {
             // XAML
             InitializeComponent();
 
-            this.part = part;
+            this.partIndex = partIndex;
 
             // Edits go to this local copy and reach the part only on OK, so Cancel leaves the
             // colour as it was.
-            color = MainWindow.Model.Editor.Score.Parts[part].Color;
+            color = MainWindow.Model.Editor.Score.Parts[partIndex].Color;
 
 
             // Name
-            textName.Text = MainWindow.Model.Editor.Score.Parts[part].Name;
+            textName.Text = MainWindow.Model.Editor.Score.Parts[partIndex].Name;
 
 
             // Part type
-            switch (MainWindow.Model.Editor.Score.Parts[part].Type)
+            switch (MainWindow.Model.Editor.Score.Parts[partIndex].Type)
             {
                 case PartType.Melody: radioMelody.IsChecked = true; break;
                 case PartType.Root: radioRoot.IsChecked = true; break;
@@ -49,7 +49,7 @@ namespace Solrivik
             comboInstrument.ItemsSource = Instruments.All;
             // Selection is made by the stored instrument string; if it is not in Instruments.All
             // nothing is selected and OK's ToString call on SelectedItem fails.
-            comboInstrument.SelectedItem = MainWindow.Model.Editor.Score.Parts[part].Instrument;
+            comboInstrument.SelectedItem = MainWindow.Model.Editor.Score.Parts[partIndex].Instrument;
 
 
             // Color
@@ -66,14 +66,13 @@ namespace Solrivik
 
 
             // Panpot
-            sliderPanpot.Value = MainWindow.Model.Editor.Score.Parts[part].Panpot;
+            sliderPanpot.Value = MainWindow.Model.Editor.Score.Parts[partIndex].Panpot;
             // Only fires on change, so the initial label is set separately from the stored panpot.
             sliderPanpot.ValueChanged += delegate
             {
-                var val = (int)sliderPanpot.Value;
-                textPanpot.Text = ToPanpotString(val);
+                textPanpot.Text = ToPanpotString((int)sliderPanpot.Value);
             };
-            textPanpot.Text = ToPanpotString(MainWindow.Model.Editor.Score.Parts[part].Panpot);
+            textPanpot.Text = ToPanpotString(MainWindow.Model.Editor.Score.Parts[partIndex].Panpot);
         }
 
         /// <summary>
@@ -94,7 +93,7 @@ namespace Solrivik
         {
             // Changes are written straight onto the existing Part object; its ID, visibility and
             // mute flags are left untouched.
-            var part = MainWindow.Model.Editor.Score.Parts[this.part];
+            var part = MainWindow.Model.Editor.Score.Parts[this.partIndex];
             part.Name = textName.Text;
             part.Type =
                 radioMelody.IsChecked == true ? PartType.Melody :
