@@ -22,14 +22,14 @@ namespace Solrivik
             spin.ValueChanged += (s, e) =>
             {
                 while (panel.Children.Count > spin.Value) panel.Children.RemoveAt(panel.Children.Count - 1);
-                var submittedParts = new List<Part>();
-                foreach (var part in MainWindow.Model.Editor.Score.Parts) if (!part.Notes.Any(n => n.Selected)) submittedParts.Add(part);
+                var candidateParts = new List<Part>();
+                foreach (var part in MainWindow.Model.Editor.Score.Parts) if (!part.Notes.Any(n => n.Selected)) candidateParts.Add(part);
                 // Parts already chosen in the remaining combos are not offered again.
-                foreach (ComboBox combo in panel.Children) submittedParts.Remove((combo.SelectedItem as StackPanel).Tag as Part);
-                while (spin.Value > panel.Children.Count && submittedParts.Count > 0)
+                foreach (ComboBox combo in panel.Children) candidateParts.Remove((combo.SelectedItem as StackPanel).Tag as Part);
+                while (spin.Value > panel.Children.Count && candidateParts.Count > 0)
                 {
-                    panel.Children.Add(PartToCombo(submittedParts, submittedParts.First()));
-                    submittedParts.RemoveAt(0);
+                    panel.Children.Add(PartToCombo(candidateParts, candidateParts.First()));
+                    candidateParts.RemoveAt(0);
                 }
             };
             buttonOk.Click += (s, e) =>
@@ -37,8 +37,7 @@ namespace Solrivik
                 var destPartList = new List<Part>();
                 foreach (ComboBox combo in panel.Children)
                 {
-                    StackPanel fs = combo.SelectedItem as StackPanel;
-                    var mayDestPart = fs.Tag as Part;
+                    var mayDestPart = (combo.SelectedItem as StackPanel).Tag as Part;
                     if (!destPartList.Any(p => p == mayDestPart)) destPartList.Add(mayDestPart);
                 }
 
@@ -47,11 +46,11 @@ namespace Solrivik
                 destPartList.Insert(0, originalPart);
 
                 //データ配列化
-                var datas = new List<List<Note>>();
-                foreach (var dest in destPartList) datas.Add(BucketModel.PartToBucket(dest.Notes));
+                var buckets = new List<List<Note>>();
+                foreach (var dest in destPartList) buckets.Add(BucketModel.PartToBucket(dest.Notes));
 
                 var index = 0;
-                var original = datas.First();
+                var original = buckets.First();
 
                 for (var n = 0; n < original.Count; n = BucketModel.GetNoteEndPosition(original, n) + 1)
                 {
@@ -61,41 +60,40 @@ namespace Solrivik
                         var bound = BucketModel.GetNoteEndPosition(original, n);
                         for (var i = n; i <= bound; i++)
                         {
-                            datas[index][i] = original[i];
+                            buckets[index][i] = original[i];
                             //旧位置消す
-                            if (datas[index] != original) original[i] = null;
+                            if (buckets[index] != original) original[i] = null;
                         }
                         //次のパートへ
                         index++;
-                        if (index == datas.Count) index = 0;
+                        if (index == buckets.Count) index = 0;
                     }
                 }
 
                 //連続性（＾ｐ＾）
-                int endBound = -1;
-                endBound = original.Count - 1;
+                int endBound = original.Count - 1;
                 while (endBound >= 0)
                 {
                     //十分の加算完了したら停止
-                    if (datas.Any(b => b[endBound] != null && b[endBound].Selected)) break;
+                    if (buckets.Any(b => b[endBound] != null && b[endBound].Selected)) break;
                     endBound--;
                 }
-                foreach (var data in datas)
+                foreach (var bucket in buckets)
                 {
-                    for (var i = 0; i < data.Count && i <= endBound; i++)
+                    for (var i = 0; i < bucket.Count && i <= endBound; i++)
                     {
-                        if (data[i] != null && data[i].Selected)
+                        if (bucket[i] != null && bucket[i].Selected)
                         {
-                            if (i + 1 < data.Count && data[i + 1] == null && i + 1 <= endBound)
+                            if (i + 1 < bucket.Count && bucket[i + 1] == null && i + 1 <= endBound)
                             {
-                                data[i + 1] = data[i];
+                                bucket[i + 1] = bucket[i];
                             }
                         }
                     }
                 }
 
                 //Bucketからパートに還元
-                for (var i = 0; i < destPartList.Count; i++) destPartList[i].Notes = BucketModel.BucketToPart(datas[i]);
+                for (var i = 0; i < destPartList.Count; i++) destPartList[i].Notes = BucketModel.BucketToPart(buckets[i]);
 
                 this.Close();
             };
@@ -107,13 +105,13 @@ namespace Solrivik
         }
         private void Init()
         {
-            var submittedParts = new List<Part>();
-            foreach (var part in MainWindow.Model.Editor.Score.Parts) if (!part.Notes.Any(n => n.Selected)) submittedParts.Add(part);
-            if (submittedParts.Count == 0)
+            var candidateParts = new List<Part>();
+            foreach (var part in MainWindow.Model.Editor.Score.Parts) if (!part.Notes.Any(n => n.Selected)) candidateParts.Add(part);
+            if (candidateParts.Count == 0)
             {
                 return;
             }
-            panel.Children.Add(PartToCombo(submittedParts, submittedParts.First()));
+            panel.Children.Add(PartToCombo(candidateParts, candidateParts.First()));
         }
 
         private ComboBox PartToCombo(List<Part> parts, Part selection)
