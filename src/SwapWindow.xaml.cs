@@ -49,12 +49,12 @@ namespace Solrivik
             {
                 if (combo.SelectedIndex >= 0)
                 {
-                    var submittedPart = (combo.SelectedItem as StackPanel).Tag as Part;
-                    var data = BucketModel.PartToBucket(submittedPart.Notes);
+                    var targetPart = (combo.SelectedItem as StackPanel).Tag as Part;
+                    var data = BucketModel.PartToBucket(targetPart.Notes);
 
                     foreach (var part in MainWindow.Model.Editor.Score.Parts)
                     {
-                        if (part != submittedPart)
+                        if (part != targetPart)
                         {
                             var tmpData = BucketModel.PartToBucket(part.Notes);
                             for (var i = 0; i < tmpData.Count; i++)
@@ -69,7 +69,7 @@ namespace Solrivik
                             part.Notes = BucketModel.BucketToPart(tmpData);
                         }
                     }
-                    submittedPart.Notes = BucketModel.BucketToPart(data);
+                    targetPart.Notes = BucketModel.BucketToPart(data);
                 }
                 this.Close();
             };
