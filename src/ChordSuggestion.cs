@@ -25,12 +25,12 @@ namespace Solrivik
 
 		public ChordSuggestion Clone()
 		{
-			var val = new ChordSuggestion();
-			val.Start = Start;
-			val.Length = Length;
+			var clone = new ChordSuggestion();
+			clone.Start = Start;
+			clone.Length = Length;
 			foreach (var node in Nodes)
-				val.Nodes.Add(node.Clone());
-			return val;
+				clone.Nodes.Add(node.Clone());
+			return clone;
 		}
 
 		public override bool Equals(object obj)
@@ -38,17 +38,17 @@ namespace Solrivik
 			if (this == obj)
 				return true;
 
-			var val = obj as ChordSuggestion;
-			if (val == null)
+			var other = obj as ChordSuggestion;
+			if (other == null)
 				return false;
 
 			// Nodes are compared only after the counts match, so the index loop cannot go out of
 			// range.
-			if (val.Start == Start && val.Length == Length && val.Nodes.Count == Nodes.Count)
+			if (other.Start == Start && other.Length == Length && other.Nodes.Count == Nodes.Count)
 			{
-				for (int i = 0; i < val.Nodes.Count; i++)
+				for (int i = 0; i < other.Nodes.Count; i++)
 				{
-					if (!val.Nodes[i].Equals(Nodes[i])) return false;
+					if (!other.Nodes[i].Equals(Nodes[i])) return false;
 				}
 				return true;
 			}
