@@ -68,20 +68,20 @@ public class ChordDetector {
     /// </summary>
     private static Location FindRoot(EditorModel target,List<Location> notes){
         int min=int.MaxValue;
-        Location group=null;
+        Location root=null;
         foreach(var note in notes){
             if(target.Score.Parts[note.Part].Type==PartType.Root){
                 if(target.Score.Parts[note.Part].Notes[note.Index].Key<min){
                     min=target.Score.Parts[note.Part].Notes[note.Index].Key;
-                    group=note;
+                    root=note;
                 }
             }
         }
         if(min==int.MaxValue)foreach(var note in notes)if(target.Score.Parts[note.Part].Notes[note.Index].Key<min){
                 min=target.Score.Parts[note.Part].Notes[note.Index].Key;
-                group=note;
+                root=note;
             }
-        return group;
+        return root;
     }
     /// <summary>
     /// Orders chords by more distances first. Within the same size, a base comes before its
@@ -121,11 +121,11 @@ public class ChordDetector {
         var selected=new HashSet<Location>(){root};
         int currentKey=target.Score.Parts[root.Part].Notes[root.Index].Key;
         foreach(var distance in chord.Distances){
-            int currentIndex=currentKey+distance;
+            int idealKey=currentKey+distance;
             bool found=false;
-            foreach(var kv in Pitch.GetPerfect8thKeys(currentIndex)){
+            foreach(var key in Pitch.GetPerfect8thKeys(idealKey)){
                 foreach(var note in notes)
-                    if(target.Score.Parts[note.Part].Notes[note.Index].Key==kv&&!selected.Contains(note)){
+                    if(target.Score.Parts[note.Part].Notes[note.Index].Key==key&&!selected.Contains(note)){
                         found=true;
                         result.Add(note);
                         selected.Add(note);
@@ -139,7 +139,7 @@ public class ChordDetector {
             }
             // Continues from the ideal key, not the matched one, so distances stay relative to the
             // chord shape whatever octave was used.
-            currentKey=currentIndex;
+            currentKey=idealKey;
         }
         return true;
     }
@@ -155,8 +155,8 @@ public class ChordDetector {
         foreach(var note in allNotes){
             // Notes that double a matched pitch class in another octave also count as members. For
             // example, 60 and 72 share 60 % 12 == 72 % 12.
-            if(chordMatch.Any(c=>target.Score.Parts[c.Part].Notes[c.Index].Key%12==target.Score.Parts[note.Part].Notes[note.Index].Key%12)&&!chordMatch.Contains(note))chordMatch.Add(note);
-            if(basicChordMatch.Any(c=>target.Score.Parts[c.Part].Notes[c.Index].Key%12==target.Score.Parts[note.Part].Notes[note.Index].Key%12)&&!basicChordMatch.Contains(note))basicChordMatch.Add(note);
+            if(chordMatch.Any(c=>target.Score.Parts[c.Part].Notes[c.Index].Key%Pitch.NumKeysInOcturve==target.Score.Parts[note.Part].Notes[note.Index].Key%Pitch.NumKeysInOcturve)&&!chordMatch.Contains(note))chordMatch.Add(note);
+            if(basicChordMatch.Any(c=>target.Score.Parts[c.Part].Notes[c.Index].Key%Pitch.NumKeysInOcturve==target.Score.Parts[note.Part].Notes[note.Index].Key%Pitch.NumKeysInOcturve)&&!basicChordMatch.Contains(note))basicChordMatch.Add(note);
         }
         if(token.IsCancellationRequested)return null;
         // Applies the on-chord (slash) form when the option is on, the lowest member is the root,
