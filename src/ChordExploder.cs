@@ -104,12 +104,12 @@ namespace Solrivik
         {
             List<int> distances = new List<int>();
 
-            List<int> tmp = keys.OrderBy(x => x).ToList();
+            List<int> sorted = keys.OrderBy(x => x).ToList();
 
-            int before = tmp.First();
-            for (int n = 1; n < tmp.Count; n++)
+            int before = sorted.First();
+            for (int n = 1; n < sorted.Count; n++)
             {
-                int current = tmp[n];
+                int current = sorted[n];
                 int d = current - before;
                 distances.Add(d);
                 before = current;
