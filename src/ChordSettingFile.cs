@@ -152,12 +152,10 @@ namespace Solrivik
         {
             List<int> distances = new List<int>();
 
-            List<int> tmp = keys.ToList();
-
-            int before = tmp.First();
-            for (int n = 1; n < tmp.Count; n++)
+            int before = keys.First();
+            for (int n = 1; n < keys.Count; n++)
             {
-                int current = tmp[n];
+                int current = keys[n];
                 while (current <= before) current = Pitch.ToUpperOcturve(current);
                 int d = current - before;
                 distances.Add(d);
