@@ -55,11 +55,11 @@ public partial class ChordEditWindow:Window {
             // Rebuilds the chord from the combo boxes. The root is raised in octaves to at
             // least 48, and each later note is raised until it lies above the previous one, so
             // every distance is from 1 to 12.
-            int nextChordRoot=(panel.Children[0] as ComboBox).SelectedIndex;
+            int root=(panel.Children[0] as ComboBox).SelectedIndex;
             // A loop like this stops only if ToUpperOcturve increases its argument.
-            for(;nextChordRoot<48;nextChordRoot=Pitch.ToUpperOcturve(nextChordRoot));
-            chord.Root=nextChordRoot;
-            int current=nextChordRoot;
+            for(;root<48;root=Pitch.ToUpperOcturve(root));
+            chord.Root=root;
+            int current=root;
             for(int j=1;j<panel.Children.Count;j++){
                 int next=(panel.Children[j] as ComboBox).SelectedIndex;
                 for(;next<=current;next=Pitch.ToUpperOcturve(next));
@@ -68,14 +68,13 @@ public partial class ChordEditWindow:Window {
                 current=next;
             }
         };
-        var children=panel.Children;
         var rootCombo=new ComboBox();
         rootCombo.ItemsSource=new string[]{"C","Db","D","Eb","E","F","Gb","G","Ab","A","Bb","B"};
         rootCombo.SelectedIndex=Pitch.ToRelativeKey(chord.Root);
         rootCombo.Margin=new Thickness(0,2,2,0);
         rootCombo.Width=50;
         rootCombo.SelectionChanged+=rebuild;
-        children.Add(rootCombo);
+        panel.Children.Add(rootCombo);
         var key=chord.Root;
         for(int i=0;i<chord.Distances.Count;i++){
             var nextKey=key+chord.Distances[i];
@@ -84,9 +83,8 @@ public partial class ChordEditWindow:Window {
             combo.SelectedIndex=Pitch.ToRelativeKey(nextKey);
             combo.Margin=new Thickness(0,2,2,0);
             combo.Width=50;
-            var c=combo;
-            panel.Children.Add(c);
-            c.SelectionChanged+=rebuild;
+            panel.Children.Add(combo);
+            combo.SelectionChanged+=rebuild;
             key=nextKey;
         }
     }
