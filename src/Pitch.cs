@@ -142,23 +142,23 @@ namespace Solrivik
 					case 11: fixed_do = Resources.Get("KeyB"); break;
 				}
 
-				string relative = "";
+				string absolute = "";
 				switch (ToRelativeKey(key))
 				{
-					case 0: relative = Resources.Get("KeyCFixed"); break;
-					case 1: relative = Resources.Get("KeyCSharpFixed"); break;
-					case 2: relative = Resources.Get("KeyDFixed"); break;
-					case 3: relative = Resources.Get("KeyDSharpFixed"); break;
-					case 4: relative = Resources.Get("KeyEFixed"); break;
-					case 5: relative = Resources.Get("KeyFFixed"); break;
-					case 6: relative = Resources.Get("KeyFSharpFixed"); break;
-					case 7: relative = Resources.Get("KeyGFixed"); break;
-					case 8: relative = Resources.Get("KeyGSharpFixed"); break;
-					case 9: relative = Resources.Get("KeyAFixed"); break;
-					case 10: relative = Resources.Get("KeyASharpFixed"); break;
-					case 11: relative = Resources.Get("KeyBFixed"); break;
+					case 0: absolute = Resources.Get("KeyCFixed"); break;
+					case 1: absolute = Resources.Get("KeyCSharpFixed"); break;
+					case 2: absolute = Resources.Get("KeyDFixed"); break;
+					case 3: absolute = Resources.Get("KeyDSharpFixed"); break;
+					case 4: absolute = Resources.Get("KeyEFixed"); break;
+					case 5: absolute = Resources.Get("KeyFFixed"); break;
+					case 6: absolute = Resources.Get("KeyFSharpFixed"); break;
+					case 7: absolute = Resources.Get("KeyGFixed"); break;
+					case 8: absolute = Resources.Get("KeyGSharpFixed"); break;
+					case 9: absolute = Resources.Get("KeyAFixed"); break;
+					case 10: absolute = Resources.Get("KeyASharpFixed"); break;
+					case 11: absolute = Resources.Get("KeyBFixed"); break;
 				}
-				return $"{fixed_do} ({relative})";
+				return $"{fixed_do} ({absolute})";
 			}
         }
 
