@@ -142,15 +142,15 @@ public class ChordSuggestioner
             }
 
             // 省略型で試す
-            foreach (Chord omittion in config.Ommits)
+            foreach (Chord omission in config.Ommits)
             {
                 // 個数が合わなければスキップ
-                if (omittion.Distances.Count == pressedKeyCount)
+                if (omission.Distances.Count == pressedKeyCount)
                 {
-                    if (omittion.IsFavorite || !mode.SuggestFavariteChordOnly)
+                    if (omission.IsFavorite || !mode.SuggestFavariteChordOnly)
                     {
                         // このコードは成立しているか
-                        if (Matches(omittion, notes, root, target, out int key))
+                        if (Matches(omission, notes, root, target, out int key))
                         {
                             if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transposeToC)))
                             {
@@ -165,7 +165,7 @@ public class ChordSuggestioner
                                     // of every earlier chord.
                                     if (result.Nodes.Where(n => n.Key == suggestionKey).Count() == 0)
                                     {
-                                        result.Nodes.Add(new SuggestionNode() { Name = omittion.Name, Key = suggestionKey, IsFavorite = omittion.IsFavorite });
+                                        result.Nodes.Add(new SuggestionNode() { Name = omission.Name, Key = suggestionKey, IsFavorite = omission.IsFavorite });
                                     }
                                 }
                             }
@@ -209,41 +209,40 @@ public class ChordSuggestioner
     }
 
     /// <summary>
-    /// Picks the lowest note on a Root part; if no such note exists, the lowest of all notes. The
-    /// variable named highest always holds the lowest key seen. Returns null only for an empty
-    /// list.
+    /// Picks the lowest note on a Root part; if no such note exists, the lowest of all notes.
+    /// Returns null only for an empty list.
     /// </summary>
     private static Location FindRoot(EditorModel target, List<Location> notes)
     {
         // ルートトラック上の音符を見つける
-        int highest = int.MaxValue;
-        Location highestLocation = null;
+        int lowest = int.MaxValue;
+        Location lowestLocation = null;
         foreach (Location loc in notes)
         {
             if (target.Score.Parts[loc.Part].Type == PartType.Root)
             {
-                if (target.Score.Parts[loc.Part].Notes[loc.Index].Key < highest)
+                if (target.Score.Parts[loc.Part].Notes[loc.Index].Key < lowest)
                 {
-                    highest = target.Score.Parts[loc.Part].Notes[loc.Index].Key;
-                    highestLocation = loc;
+                    lowest = target.Score.Parts[loc.Part].Notes[loc.Index].Key;
+                    lowestLocation = loc;
                 }
             }
         }
 
-        if (highest == int.MaxValue)
+        if (lowest == int.MaxValue)
         {
             // ルートの音符がなかったので、単純に一番低い音符にする。
             foreach (Location loc in notes)
             {
-                if (target.Score.Parts[loc.Part].Notes[loc.Index].Key < highest)
+                if (target.Score.Parts[loc.Part].Notes[loc.Index].Key < lowest)
                 {
-                    highest = target.Score.Parts[loc.Part].Notes[loc.Index].Key;
-                    highestLocation = loc;
+                    lowest = target.Score.Parts[loc.Part].Notes[loc.Index].Key;
+                    lowestLocation = loc;
                 }
             }
         }
 
-        return highestLocation;
+        return lowestLocation;
     }
 
 
@@ -253,24 +252,24 @@ public class ChordSuggestioner
     /// and not yet used. The first candidate that completes the walk wins, so a candidate is
     /// reported even when the existing notes alone already complete the chord.
     /// </summary>
-    private static bool Matches(Chord chord, List<Location> notes, Location root, EditorModel target, out int suggentedKey)
+    private static bool Matches(Chord chord, List<Location> notes, Location root, EditorModel target, out int suggestedKey)
     {
         // 音符のキー一覧
-        List<int> middle = new List<int>();
+        List<int> noteKeys = new List<int>();
         foreach (Location note in notes)
         {
-            middle.Add(target.Score.Parts[note.Part].Notes[note.Index].Key);
+            noteKeys.Add(target.Score.Parts[note.Part].Notes[note.Index].Key);
         }
 
         // 12通りのキーを調べる
         for (int testKey = 0; testKey < 12; testKey++)
         {
             // ルートの音符は確認済みとする
-            HashSet<int> checkedNotesOffset = new HashSet<int>();
+            HashSet<int> checkedKeys = new HashSet<int>();
             // The root counts as used from the start, so a distance can never be satisfied by the
             // root itself.
-            checkedNotesOffset.Add(target.Score.Parts[root.Part].Notes[root.Index].Key);
-            List<int> tested = new List<int>(middle);
+            checkedKeys.Add(target.Score.Parts[root.Part].Notes[root.Index].Key);
+            List<int> tested = new List<int>(noteKeys);
             tested.Add(testKey);
 
             // 各度数を足して調べてゆく。
@@ -292,10 +291,10 @@ public class ChordSuggestioner
                     foreach (int registeredKey in tested)
                     {
                         // すでに登録は完了している
-                        if (registeredKey == allowedKey && !checkedNotesOffset.Contains(registeredKey))
+                        if (registeredKey == allowedKey && !checkedKeys.Contains(registeredKey))
                         {
                             found = true;
-                            checkedNotesOffset.Add(registeredKey);
+                            checkedKeys.Add(registeredKey);
                             break;
                         }
                     }
@@ -319,13 +318,13 @@ public class ChordSuggestioner
 
             if (success)
             {
-                suggentedKey = testKey;
+                suggestedKey = testKey;
                 return true;
             }
         }
 
         // -1 is returned only with false and must not be used as a key.
-        suggentedKey = -1;
+        suggestedKey = -1;
         return false;
     }
 
@@ -358,8 +357,7 @@ public class ChordSuggestioner
             }
         }
 
-        List<Location> middle = new List<Location>() { root };
-        Location soft = root;
+        List<Location> rootNotes = new List<Location>() { root };
 
         // 登録されているコードで処理する
         foreach (ExplodedChord config in setting.Chords)
@@ -376,7 +374,7 @@ public class ChordSuggestioner
                 // ベースとなるコード表記がチェックを通っているかしらべる
                 if (config.Base.IsFavorite || !mode.SuggestFavariteChordOnly)
                 {
-                    if (Matches(config.Base, middle, soft, target, out int key))
+                    if (Matches(config.Base, rootNotes, root, target, out int key))
                     {
                         if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transposeToC)))
                         {
@@ -401,7 +399,7 @@ public class ChordSuggestioner
                     if (inversion.IsFavorite || !mode.SuggestFavariteChordOnly)
                     {
                         // このコードは成立しているか
-                        if (Matches(inversion, middle, soft, target, out int key))
+                        if (Matches(inversion, rootNotes, root, target, out int key))
                         {
                             if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transposeToC)))
                             {
@@ -419,15 +417,15 @@ public class ChordSuggestioner
             }
 
             // 省略型で試す
-            foreach (Chord omittion in config.Ommits)
+            foreach (Chord omission in config.Ommits)
             {
                 // 個数が合わなければスキップ
-                if (omittion.Distances.Count == 1)
+                if (omission.Distances.Count == 1)
                 {
-                    if (omittion.IsFavorite || !mode.SuggestFavariteChordOnly)
+                    if (omission.IsFavorite || !mode.SuggestFavariteChordOnly)
                     {
                         // このコードは成立しているか
-                        if (Matches(omittion, middle, soft, target, out int key))
+                        if (Matches(omission, rootNotes, root, target, out int key))
                         {
                             if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transposeToC)))
                             {
@@ -436,7 +434,7 @@ public class ChordSuggestioner
 
                                 foreach (int suggestionKey in keys)
                                 {
-                                    result.Nodes.Add(new SuggestionNode() { Name = omittion.Name, Key = suggestionKey, IsFavorite = omittion.IsFavorite });
+                                    result.Nodes.Add(new SuggestionNode() { Name = omission.Name, Key = suggestionKey, IsFavorite = omission.IsFavorite });
                                 }
                             }
                         }
