@@ -60,7 +60,7 @@ public class ChordSuggestioner
         }
 
         // 鍵盤の打鍵状態を記録し、何個の鍵盤が押されているかカウントする。
-        bool[] isKeyDown = new bool[12];
+        bool[] isKeyDown = new bool[Pitch.NumKeysInOcturve];
         foreach (Location note in notes)
         {
             isKeyDown[Pitch.ToRelativeKey(target.Score.Parts[note.Part].Notes[note.Index].Key)] = true;
@@ -262,7 +262,7 @@ public class ChordSuggestioner
         }
 
         // 12通りのキーを調べる
-        for (int testKey = 0; testKey < 12; testKey++)
+        for (int testKey = 0; testKey < Pitch.NumKeysInOcturve; testKey++)
         {
             // ルートの音符は確認済みとする
             HashSet<int> checkedKeys = new HashSet<int>();
