@@ -99,15 +99,15 @@ public class ChordDetector {
         chords=chords.OrderByDescending(c=>c.Item1.Distances.Count).ToList();
         // First throws if setting has no chords.
         int max=chords.First().Item1.Distances.Count;
-        for(int partCursor=0;partCursor<chords.Count;){
+        for(int groupStart=0;groupStart<chords.Count;){
             int length=0;
-            for(;partCursor+length<chords.Count&&chords[partCursor].Item1.Distances.Count==chords[partCursor+length].Item1.Distances.Count;length++)
+            for(;groupStart+length<chords.Count&&chords[groupStart].Item1.Distances.Count==chords[groupStart+length].Item1.Distances.Count;length++)
                 ;
-            var part=new List<(Chord,int)>();
-            for(int j=partCursor;j<partCursor+length;j++)part.Add((chords[j].Item1,chords[j].Item2));
-            part=part.OrderBy(c=>c.Item2).ToList();
-            result.AddRange(part.Select(c=>c.Item1));
-            partCursor+=length;
+            var group=new List<(Chord,int)>();
+            for(int j=groupStart;j<groupStart+length;j++)group.Add((chords[j].Item1,chords[j].Item2));
+            group=group.OrderBy(c=>c.Item2).ToList();
+            result.AddRange(group.Select(c=>c.Item1));
+            groupStart+=length;
         }
         return result;
     }
