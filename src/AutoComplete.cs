@@ -26,7 +26,7 @@ public class AutoComplete
         // The stored center note is kept in the original key, unlike the transposed one used for
         // the lookup. A picked one is the most frequent key of the picked pitch class, so it is
         // the note the chords were chosen around.
-        var relativeCenterNote = centerNote == -1
+        var storedCenterNote = centerNote == -1
             ? DetermineCenterNote(absoluteHistogram
                 .Where(p => Pitch.ToRelativeKey(p.Key + transposeToC) == transposedCenterNote).ToDictionary())
             : centerNote;
@@ -45,7 +45,7 @@ public class AutoComplete
                         transposedCenterNote),
                     transposeToC),
                 score, cursor),
-            relativeCenterNote);
+            storedCenterNote);
     }
 
     /// <summary>
@@ -85,7 +85,7 @@ public class AutoComplete
         // Start tick of the bar holding the cursor, and the bar length from the last beat change
         // at or before the cursor, so a change at the cursor's bar start counts. LastOrDefault
         // falls back to 0, which relies on the default beat at 0 being present in Beats.
-        var cursorToTick = BucketModel.BarToTick(BucketModel.TickToBar(cursor, score), score);
+        var barStartTick = BucketModel.BarToTick(BucketModel.TickToBar(cursor, score), score);
         var barlen = score.Beats[score.Beats.Keys.LastOrDefault(t => t <= cursor)].ToBarSizeInTick();
         var histogram = new Dictionary<int, int>();
 
@@ -95,7 +95,7 @@ public class AutoComplete
             var notes = BucketModel.PartToBucket(part.Notes);
             // Each tick of a held note is counted, so the counts weight by duration; the bound on
             // notes.Count stops at a part shorter than the bar.
-            for (var j = cursorToTick; j < cursorToTick + barlen && j < notes.Count; j++)
+            for (var j = barStartTick; j < barStartTick + barlen && j < notes.Count; j++)
             {
                 if (notes[j] == null) continue;
                 var key = notes[j].Key;
@@ -224,18 +224,17 @@ public class AutoComplete
 
     private static List<CompletionCandidate> AdjustHeight(List<CompletionCandidate> candidates, Score score, int cursor)
     {
-        var cursorToTick = BucketModel.BarToTick(BucketModel.TickToBar(cursor, score), score);
+        var barStartTick = BucketModel.BarToTick(BucketModel.TickToBar(cursor, score), score);
         var barlen = score.Beats[score.Beats.Keys.LastOrDefault(t => t <= cursor)].ToBarSizeInTick();
-        // Despite its name this ends up as the lowest key in the bar, starting from 108 when the
-        // bar is empty.
-        var highestNote = 108;
+        // The lowest key in the bar, starting from 108 when the bar is empty.
+        var lowestNote = 108;
         foreach (var part in score.Parts.Where(p => p.Type != PartType.NoScale))
         {
             var notes = BucketModel.PartToBucket(part.Notes);
-            for (var j = cursorToTick; j < cursorToTick + barlen && j < notes.Count; j++)
+            for (var j = barStartTick; j < barStartTick + barlen && j < notes.Count; j++)
             {
                 if (notes[j] == null) continue;
-                highestNote = System.Math.Min(highestNote, notes[j].Key);
+                lowestNote = System.Math.Min(lowestNote, notes[j].Key);
             }
         }
 
@@ -250,7 +249,7 @@ public class AutoComplete
         // Moves the whole chord up by octaves while one more octave would keep its top below the
         // lowest bar note, leaving it just under the existing notes.
         foreach (var candidate in candidates)
-            while (Pitch.ToUpperOcturve(candidate.Keys.Max()) < highestNote)
+            while (Pitch.ToUpperOcturve(candidate.Keys.Max()) < lowestNote)
                 for (var i = 0; i < candidate.Keys.Count; i++)
                     candidate.Keys[i] = Pitch.ToUpperOcturve(candidate.Keys[i]);
 
