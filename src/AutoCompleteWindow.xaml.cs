@@ -29,7 +29,7 @@ public partial class AutoCompleteWindow : Window
             var cursor = MainWindow.Model.Editor.Cursor;
             var transposeToC = MainWindow.Model.SongProperty.TransposeToC;
             var centerNote = -1;
-            var cursorToTick = BucketModel.BarToTick(BucketModel.TickToBar(cursor, score), score);
+            var barStartTick = BucketModel.BarToTick(BucketModel.TickToBar(cursor, score), score);
             var barlen = score.Beats[score.Beats.Keys.LastOrDefault(t => t <= cursor)].ToBarSizeInTick();
             // The break leaves only the current part, so a selected note in a later part overrides
             // earlier ones. With no selection the center stays -1 and is picked from the
@@ -37,7 +37,7 @@ public partial class AutoCompleteWindow : Window
             foreach (var part in score.Parts)
             {
                 var notes = BucketModel.PartToBucket(part.Notes);
-                for (var j = cursorToTick; j < cursorToTick + barlen && j < notes.Count; j++)
+                for (var j = barStartTick; j < barStartTick + barlen && j < notes.Count; j++)
                 {
                     if (notes[j] == null || !notes[j].Selected) continue;
                     centerNote = notes[j].Key;
@@ -45,9 +45,9 @@ public partial class AutoCompleteWindow : Window
                 }
             }
 
-            var completes =
+            var candidates =
                 await AutoComplete.ExecuteAsync(score, cursor, transposeToC, centerNote, new CancellationTokenSource());
-            foreach (var c in completes) listView.Items.Add(new ListItem(c));
+            foreach (var c in candidates) listView.Items.Add(new ListItem(c));
         };
         listView.SelectionChanged += async (_, _) => await PlayChord();
         listView.MouseDoubleClick += (_, _) => InsertChordAndClose();
@@ -122,13 +122,13 @@ public partial class AutoCompleteWindow : Window
             var candidatePart = candidateParts.First();
             candidateParts.RemoveAt(0);
 
-            var cursorToTick =
+            var barStartTick =
                 BucketModel.BarToTick(
                     BucketModel.TickToBar(MainWindow.Model.Editor.Cursor, MainWindow.Model.Editor.Score),
                     MainWindow.Model.Editor.Score);
             var barlen = MainWindow.Model.Editor.Score.Beats[MainWindow.Model.Editor.Score.Beats.Keys
                 .LastOrDefault(t => t <= MainWindow.Model.Editor.Cursor)].ToBarSizeInTick();
-            ChordWriter.WriteNote(candidatePart, key, MainWindow.Model.Editor.DefaultVolume, cursorToTick, barlen);
+            ChordWriter.WriteNote(candidatePart, key, MainWindow.Model.Editor.DefaultVolume, barStartTick, barlen);
         }
 
         Close();
