@@ -14,14 +14,14 @@ namespace Solrivik
             {
                 // One bucket per part that has a scale; column is the bucket's position in this
                 // list, so it can index buckets directly later.
-                var buckerts = new List<(List<Note> buckert, int column)>();
+                var buckets = new List<(List<Note> bucket, int column)>();
                 int column = 0;
                 foreach (var m in target.Parts)
                 {
                     // NoScale parts are skipped entirely, so they never count as a voice in any
                     // check.
                     if (m.Type != PartType.NoScale)
-                        buckerts.Add((BucketModel.PartToBucket(m.Notes), column++));
+                        buckets.Add((BucketModel.PartToBucket(m.Notes), column++));
                 }
 
                 // Cancellation yields a tuple of nulls rather than throwing; callers must check
@@ -30,24 +30,24 @@ namespace Solrivik
                     return (null!, null!, null!, null!);
                 // With no part that has a scale there is no voice to compare, and the checks below
                 // step along the first bucket.
-                if (buckerts.Count == 0)
+                if (buckets.Count == 0)
                     return (new ConsecutiveHiddenNotes(), new ConsecutiveHiddenNotes(), new ConsecutiveHiddenNotes(), new ConsecutiveHiddenNotes());
                 // Parallel octave and fifth checks are independent, so they run side by side.
-                var taskConsecutive8 = VerifyConsecutive8Async(buckerts, mode, token);
-                var taskConsecutive5 = VerifyConsecutive5Async(buckerts, mode, token);
+                var taskConsecutive8 = VerifyConsecutive8Async(buckets, mode, token);
+                var taskConsecutive5 = VerifyConsecutive5Async(buckets, mode, token);
                 await Task.WhenAll(taskConsecutive8, taskConsecutive5);
 
                 if (token.IsCancellationRequested)
                     return (null!, null!, null!, null!);
                 // The hidden checks need the finished parallel results to drop locations already
                 // reported as parallels, so they start only after both parallel tasks complete.
-                var taskHiden8 = VerifyHidden8Async(buckerts, mode, taskConsecutive8.Result, token);
-                var taskHiden5 = VerifyHidden5Async(buckerts, mode, taskConsecutive5.Result, token);
-                await Task.WhenAll(taskHiden8, taskHiden5);
+                var taskHidden8 = VerifyHidden8Async(buckets, mode, taskConsecutive8.Result, token);
+                var taskHidden5 = VerifyHidden5Async(buckets, mode, taskConsecutive5.Result, token);
+                await Task.WhenAll(taskHidden8, taskHidden5);
 
                 if (token.IsCancellationRequested)
                     return (null!, null!, null!, null!);
-                return (taskConsecutive8.Result, taskConsecutive5.Result, taskHiden8.Result, taskHiden5.Result);
+                return (taskConsecutive8.Result, taskConsecutive5.Result, taskHidden8.Result, taskHidden5.Result);
             });
         }
 
@@ -56,7 +56,7 @@ namespace Solrivik
         /// at step i that are again octave-related at step i + 1. Each location marks the second
         /// interval.
         /// </summary>
-        private static async Task<ConsecutiveHiddenNotes> VerifyConsecutive8Async(List<(List<Note> buckert, int column)> buckets, MenubarModel mode, CancellationTokenSource token)
+        private static async Task<ConsecutiveHiddenNotes> VerifyConsecutive8Async(List<(List<Note> bucket, int column)> buckets, MenubarModel mode, CancellationTokenSource token)
         {
             return await Task.Run(() =>
             {
@@ -66,17 +66,17 @@ namespace Solrivik
 
                 // Every bucket is assumed to be at least as long as the first; stepping stops one
                 // short of the end because step i + 1 is read.
-                for (int i = 0; i < buckets.First().buckert.Count - 1; i++)
+                for (int i = 0; i < buckets.First().bucket.Count - 1; i++)
                 {
                     if (token.IsCancellationRequested)
                         return null!;
-                    var column = new List<(Note note, int buckertIndex)>();
+                    var column = new List<(Note note, int bucketIndex)>();
                     foreach (var m in buckets)
                     {
                         // Null entries are skipped, so only voices sounding at this step are
                         // paired.
-                        if (m.buckert[i] is not null)
-                            column.Add((m.buckert[i], m.column));
+                        if (m.bucket[i] is not null)
+                            column.Add((m.bucket[i], m.column));
                     }
 
                     var joinsCurrent = MathUtil.Combination(column, 2).Select(x => x.ToArray()).ToList();
@@ -90,11 +90,11 @@ namespace Solrivik
                         int small = Pitch.ToKeyInOcturve4(m[0].note.Key);
                         int large = Pitch.ToKeyInOcturve4(m[1].note.Key);
 
-                        var column2 = new List<(Note note, int buckertIndex)>();
+                        var column2 = new List<(Note note, int bucketIndex)>();
                         foreach (var m2 in buckets)
                         {
-                            if (m2.buckert[i + 1] is not null)
-                                column2.Add((m2.buckert[i + 1], m2.column));
+                            if (m2.bucket[i + 1] is not null)
+                                column2.Add((m2.bucket[i + 1], m2.column));
                         }
                         // A voice holding the same key into the next step is treated as sustained,
                         // so the pair cannot form a parallel.
@@ -112,7 +112,7 @@ namespace Solrivik
                                 continue;
                             // Both pairs must join the same two voices in either order; otherwise
                             // two unrelated octaves would match.
-                            if ((m[0].buckertIndex == m2[0].buckertIndex && m[1].buckertIndex == m2[1].buckertIndex) || (m[0].buckertIndex == m2[1].buckertIndex && m[1].buckertIndex == m2[0].buckertIndex))
+                            if ((m[0].bucketIndex == m2[0].bucketIndex && m[1].bucketIndex == m2[1].bucketIndex) || (m[0].bucketIndex == m2[1].bucketIndex && m[1].bucketIndex == m2[0].bucketIndex))
                             {
                                 result.Locations.Add(new ConsecutiveHiddenLocation()
                                 {
@@ -120,8 +120,8 @@ namespace Solrivik
                                     Key2 = m2[1].note.Key,
                                     Start1 = i + 1,
                                     Start2 = i + 1,
-                                    Length1 = BucketModel.GetNoteEndPosition(buckets[m2[0].buckertIndex].buckert, i + 1) - (i + 1) + 1,
-                                    Length2 = BucketModel.GetNoteEndPosition(buckets[m2[1].buckertIndex].buckert, i + 1) - (i + 1) + 1,
+                                    Length1 = BucketModel.GetNoteEndPosition(buckets[m2[0].bucketIndex].bucket, i + 1) - (i + 1) + 1,
+                                    Length2 = BucketModel.GetNoteEndPosition(buckets[m2[1].bucketIndex].bucket, i + 1) - (i + 1) + 1,
                                 });
                             }
                         }
@@ -135,7 +135,7 @@ namespace Solrivik
         /// Reports parallel fifths with the same shape as the octave check, using a reduced
         /// interval of 7 semitones.
         /// </summary>
-        private static async Task<ConsecutiveHiddenNotes> VerifyConsecutive5Async(List<(List<Note> buckert, int column)> buckets, MenubarModel mode, CancellationTokenSource token)
+        private static async Task<ConsecutiveHiddenNotes> VerifyConsecutive5Async(List<(List<Note> bucket, int column)> buckets, MenubarModel mode, CancellationTokenSource token)
         {
             return await Task.Run(() =>
             {
@@ -143,15 +143,15 @@ namespace Solrivik
                 if (!mode.CheckConsecutive5)
                     return result;
 
-                for (int i = 0; i < buckets.First().buckert.Count - 1; i++)
+                for (int i = 0; i < buckets.First().bucket.Count - 1; i++)
                 {
                     if (token.IsCancellationRequested)
                         return null!;
-                    var column = new List<(Note note, int buckertIndex)>();
+                    var column = new List<(Note note, int bucketIndex)>();
                     foreach (var m in buckets)
                     {
-                        if (m.buckert[i] is not null)
-                            column.Add((m.buckert[i], m.column));
+                        if (m.bucket[i] is not null)
+                            column.Add((m.bucket[i], m.column));
                     }
 
                     var joinsCurrent = MathUtil.Combination(column, 2).Select(x => x.ToArray()).ToList();
@@ -177,11 +177,11 @@ namespace Solrivik
                             small = Pitch.ToLowerOcturve(small);
                         }
 
-                        var column2 = new List<(Note note, int buckertIndex)>();
+                        var column2 = new List<(Note note, int bucketIndex)>();
                         foreach (var m2 in buckets)
                         {
-                            if (m2.buckert[i + 1] is not null)
-                                column2.Add((m2.buckert[i + 1], m2.column));
+                            if (m2.bucket[i + 1] is not null)
+                                column2.Add((m2.bucket[i + 1], m2.column));
                         }
                         // A reduced gap of 7 means a fifth or a compound fifth.
                         if (Math.Max(small, large) - Math.Min(small, large) != 7 || IsSuspending(m[0], column2) || IsSuspending(m[1], column2))
@@ -208,7 +208,7 @@ namespace Solrivik
                             }
                             if (Math.Max(small2, large2) - Math.Min(small2, large2) != 7)
                                 continue;
-                            if ((m[0].buckertIndex == m2[0].buckertIndex && m[1].buckertIndex == m2[1].buckertIndex) || (m[0].buckertIndex == m2[1].buckertIndex && m[1].buckertIndex == m2[0].buckertIndex))
+                            if ((m[0].bucketIndex == m2[0].bucketIndex && m[1].bucketIndex == m2[1].bucketIndex) || (m[0].bucketIndex == m2[1].bucketIndex && m[1].bucketIndex == m2[0].bucketIndex))
                             {
                                 result.Locations.Add(new ConsecutiveHiddenLocation()
                                 {
@@ -216,8 +216,8 @@ namespace Solrivik
                                     Key2 = m2[1].note.Key,
                                     Start1 = i + 1,
                                     Start2 = i + 1,
-                                    Length1 = BucketModel.GetNoteEndPosition(buckets[m2[0].buckertIndex].buckert, i + 1) - (i + 1) + 1,
-                                    Length2 = BucketModel.GetNoteEndPosition(buckets[m2[1].buckertIndex].buckert, i + 1) - (i + 1) + 1,
+                                    Length1 = BucketModel.GetNoteEndPosition(buckets[m2[0].bucketIndex].bucket, i + 1) - (i + 1) + 1,
+                                    Length2 = BucketModel.GetNoteEndPosition(buckets[m2[1].bucketIndex].bucket, i + 1) - (i + 1) + 1,
                                 });
                             }
                         }
@@ -231,9 +231,9 @@ namespace Solrivik
         /// True when the voice at the next step holds the same key, matched by bucket index, not by
         /// position in the list.
         /// </summary>
-        private static bool IsSuspending((Note note, int buckertIndex) key, List<(Note note, int buckertIndex)> column)
+        private static bool IsSuspending((Note note, int bucketIndex) key, List<(Note note, int bucketIndex)> column)
         {
-            var target = column.Where(c => c.buckertIndex == key.buckertIndex);
+            var target = column.Where(c => c.bucketIndex == key.bucketIndex);
             if (target.Any() && target.First().note.Key == key.note.Key)
                 return true;
             return false;
@@ -243,7 +243,7 @@ namespace Solrivik
         /// Hidden octaves: the outer voices move in the same direction into an octave while the top
         /// voice leaps by at least 3 semitones.
         /// </summary>
-        private static async Task<ConsecutiveHiddenNotes> VerifyHidden8Async(List<(List<Note> buckert, int column)> buckets, MenubarModel mode, ConsecutiveHiddenNotes consecutiveResult, CancellationTokenSource token)
+        private static async Task<ConsecutiveHiddenNotes> VerifyHidden8Async(List<(List<Note> bucket, int column)> buckets, MenubarModel mode, ConsecutiveHiddenNotes consecutiveResult, CancellationTokenSource token)
         {
             return await Task.Run(() =>
             {
@@ -251,14 +251,14 @@ namespace Solrivik
                 if (!mode.CheckHidden8)
                     return result;
 
-                for (int i = 0; i < buckets.First().buckert.Count - 1; i++)
+                for (int i = 0; i < buckets.First().bucket.Count - 1; i++)
                 {
                     if (token.IsCancellationRequested)
                         return null!;
-                    var (sopranoCurrent, sopranoCurrentBuckert) = GetSoprano(buckets, i);
-                    var (bassCurrent, bassCurrentBuckert) = GetBass(buckets, i);
-                    var (sopranoAfter, sopranoAfterBuckert) = GetSoprano(buckets, i + 1);
-                    var (bassAfter, bassAfterBuckert) = GetBass(buckets, i + 1);
+                    var (sopranoCurrent, sopranoCurrentBucket) = GetSoprano(buckets, i);
+                    var (bassCurrent, bassCurrentBucket) = GetBass(buckets, i);
+                    var (sopranoAfter, sopranoAfterBucket) = GetSoprano(buckets, i + 1);
+                    var (bassAfter, bassAfterBucket) = GetBass(buckets, i + 1);
                     // Any silent outer voice at either step skips this step.
                     if (sopranoCurrent is not null && bassCurrent is not null && sopranoAfter is not null && bassAfter is not null)
                     {
@@ -279,7 +279,7 @@ namespace Solrivik
                                 break;
                             if (Pitch.ToKeyInOcturve4(sopranoAfter.Key) != Pitch.ToKeyInOcturve4(bassAfter.Key))
                                 break;
-                            var location = new ConsecutiveHiddenLocation { Key1 = sopranoAfter.Key, Key2 = bassAfter.Key, Start1 = i + 1, Start2 = i + 1, Length1 = BucketModel.GetNoteEndPosition(buckets[sopranoAfterBuckert].buckert, i + 1) - (i + 1) + 1, Length2 = BucketModel.GetNoteEndPosition(buckets[bassAfterBuckert].buckert, i + 1) - (i + 1) + 1 };
+                            var location = new ConsecutiveHiddenLocation { Key1 = sopranoAfter.Key, Key2 = bassAfter.Key, Start1 = i + 1, Start2 = i + 1, Length1 = BucketModel.GetNoteEndPosition(buckets[sopranoAfterBucket].bucket, i + 1) - (i + 1) + 1, Length2 = BucketModel.GetNoteEndPosition(buckets[bassAfterBucket].bucket, i + 1) - (i + 1) + 1 };
                             // Relies on ConsecutiveHiddenLocation equality; an entry already found
                             // as a parallel is not reported twice.
                             if (consecutiveResult.Locations.Contains(location))
@@ -296,7 +296,7 @@ namespace Solrivik
         /// Hidden fifths: the same test as hidden octaves, ending on a reduced fifth between
         /// soprano and bass.
         /// </summary>
-        private static async Task<ConsecutiveHiddenNotes> VerifyHidden5Async(List<(List<Note> buckert, int column)> buckets, MenubarModel mode, ConsecutiveHiddenNotes consecutiveResult, CancellationTokenSource token)
+        private static async Task<ConsecutiveHiddenNotes> VerifyHidden5Async(List<(List<Note> bucket, int column)> buckets, MenubarModel mode, ConsecutiveHiddenNotes consecutiveResult, CancellationTokenSource token)
         {
             return await Task.Run(() =>
             {
@@ -304,14 +304,14 @@ namespace Solrivik
                 if (!mode.CheckHidden5)
                     return result;
 
-                for (int i = 0; i < buckets.First().buckert.Count - 1; i++)
+                for (int i = 0; i < buckets.First().bucket.Count - 1; i++)
                 {
                     if (token.IsCancellationRequested)
                         return null!;
-                    var (sopranoCurrent, sopranoCurrentBuckert) = GetSoprano(buckets, i);
-                    var (bassCurrent, bassCurrentBuckert) = GetBass(buckets, i);
-                    var (sopranoAfter, sopranoAfterBuckert) = GetSoprano(buckets, i + 1);
-                    var (bassAfter, bassAfterBuckert) = GetBass(buckets, i + 1);
+                    var (sopranoCurrent, sopranoCurrentBucket) = GetSoprano(buckets, i);
+                    var (bassCurrent, bassCurrentBucket) = GetBass(buckets, i);
+                    var (sopranoAfter, sopranoAfterBucket) = GetSoprano(buckets, i + 1);
+                    var (bassAfter, bassAfterBucket) = GetBass(buckets, i + 1);
                     if (sopranoCurrent is not null && bassCurrent is not null && sopranoAfter is not null && bassAfter is not null)
                     {
                         do
@@ -334,7 +334,7 @@ namespace Solrivik
                             key1 = Pitch.ToUpperOcturve(key1);
                             if (key1 - key2 != 7)
                                 break;
-                            var location = new ConsecutiveHiddenLocation { Key1 = sopranoAfter.Key, Key2 = bassAfter.Key, Start1 = i + 1, Start2 = i + 1, Length1 = BucketModel.GetNoteEndPosition(buckets[sopranoAfterBuckert].buckert, i + 1) - (i + 1) + 1, Length2 = BucketModel.GetNoteEndPosition(buckets[bassAfterBuckert].buckert, i + 1) - (i + 1) + 1 };
+                            var location = new ConsecutiveHiddenLocation { Key1 = sopranoAfter.Key, Key2 = bassAfter.Key, Start1 = i + 1, Start2 = i + 1, Length1 = BucketModel.GetNoteEndPosition(buckets[sopranoAfterBucket].bucket, i + 1) - (i + 1) + 1, Length2 = BucketModel.GetNoteEndPosition(buckets[bassAfterBucket].bucket, i + 1) - (i + 1) + 1 };
                             if (consecutiveResult.Locations.Contains(location))
                                 break;
                             result.Locations.Add(location);
@@ -349,16 +349,16 @@ namespace Solrivik
         /// Highest sounding key at cursor and its bucket index; on ties the first bucket wins, and
         /// (null, -1) is returned when all are silent.
         /// </summary>
-        private static (Note? note, int bucketIndex) GetSoprano(List<(List<Note> buckert, int column)> buckets, int cursor)
+        private static (Note? note, int bucketIndex) GetSoprano(List<(List<Note> bucket, int column)> buckets, int cursor)
         {
             Note? result = null;
             int tmpBucketIndex = -1;
             int max = -1;
             for (int i = 0; i < buckets.Count; i++)
             {
-                if (buckets[i].buckert[cursor] is not null && buckets[i].buckert[cursor].Key > max)
+                if (buckets[i].bucket[cursor] is not null && buckets[i].bucket[cursor].Key > max)
                 {
-                    result = buckets[i].buckert[cursor];
+                    result = buckets[i].bucket[cursor];
                     tmpBucketIndex = i;
                     max = result.Key;
                 }
@@ -370,16 +370,16 @@ namespace Solrivik
         /// <summary>
         /// Lowest sounding key at cursor, with the same tie and silence rules as GetSoprano.
         /// </summary>
-        private static (Note? note, int bucketIndex) GetBass(List<(List<Note> buckert, int column)> buckets, int cursor)
+        private static (Note? note, int bucketIndex) GetBass(List<(List<Note> bucket, int column)> buckets, int cursor)
         {
             Note? result = null;
             int tmpBucketIndex = -1;
             int min = int.MaxValue;
             for (int i = 0; i < buckets.Count; i++)
             {
-                if (buckets[i].buckert[cursor] is not null && buckets[i].buckert[cursor].Key < min)
+                if (buckets[i].bucket[cursor] is not null && buckets[i].bucket[cursor].Key < min)
                 {
-                    result = buckets[i].buckert[cursor];
+                    result = buckets[i].bucket[cursor];
                     tmpBucketIndex = i;
                     min = result.Key;
                 }
@@ -391,9 +391,9 @@ namespace Solrivik
         /// <summary>
         /// True when the two keys are at least minDistance semitones apart in either direction.
         /// </summary>
-        private static bool IsJumping(int prevoous, int next, int minDistance)
+        private static bool IsJumping(int previous, int next, int minDistance)
         {
-            return Math.Max(prevoous, next) - Math.Min(prevoous, next) >= minDistance;
+            return Math.Max(previous, next) - Math.Min(previous, next) >= minDistance;
         }
 
         private static bool IsRising(int previous, int next)
