@@ -306,8 +306,7 @@ namespace Solrivik
             {
                 int lengthCount = 8;
 
-                int lengthSelect = comboLength.SelectedIndex;
-                switch (lengthSelect)
+                switch (comboLength.SelectedIndex)
                 {
                     case 0: lengthCount = 8; break;
                     case 1: lengthCount = 16; break;
@@ -595,16 +594,16 @@ namespace Solrivik
                     {
                         keys.Add(keys.Last() + d);
                     }
-                    List<int> lens = [];
+                    List<int> volumes = [];
                     List<string> instr = [];
                     List<int> pan = [];
                     foreach (int k in keys)
                     {
-                        lens.Add(10);
+                        volumes.Add(10);
                         instr.Add(MainWindow.GetDefaultInstrument());
                         pan.Add(64);
                     }
-                    await Sound.PlayChordAsync(keys, lens, instr, pan);
+                    await Sound.PlayChordAsync(keys, volumes, instr, pan);
                 }
 
                 UpdateView();
@@ -713,13 +712,13 @@ namespace Solrivik
                         score, new CancellationTokenSource());
                     // The waveform is taken as 44100 samples per second, so a start at 2.5 seconds
                     // skips 110250 samples of each channel.
-                    int index = (int)(timeTable.Seconds[BucketModel.BarToTick(startBar, score)] * 44100);
-                    short[] left1250 = new short[left.Length - index];
-                    short[] right1250 = new short[right.Length - index];
-                    Array.Copy(left, index, left1250, 0, left1250.Length);
-                    Array.Copy(right, index, right1250, 0, right1250.Length);
+                    int index = (int)(timeTable.Seconds[BucketModel.BarToTick(startBar, score)] * SoundDriver.Frequency);
+                    short[] leftFromStart = new short[left.Length - index];
+                    short[] rightFromStart = new short[right.Length - index];
+                    Array.Copy(left, index, leftFromStart, 0, leftFromStart.Length);
+                    Array.Copy(right, index, rightFromStart, 0, rightFromStart.Length);
 
-                    await Sound.PlayWaveformAsync(left1250, right1250);
+                    await Sound.PlayWaveformAsync(leftFromStart, rightFromStart);
                 }
                 else
                 {
@@ -738,9 +737,9 @@ namespace Solrivik
                     // because this code runs off it.
                     while (playingProgression && DateTime.Now <= endTime) // Loop update cursor with sound
                     {
-                        double erapsedSeconds = (DateTime.Now - startTime).TotalSeconds;
+                        double elapsedSeconds = (DateTime.Now - startTime).TotalSeconds;
                         double at = timeTable.Seconds
-                            .Last(seconds => seconds <= erapsedSeconds + timeTable.Seconds[BucketModel.BarToTick(startBar, score)]);
+                            .Last(seconds => seconds <= elapsedSeconds + timeTable.Seconds[BucketModel.BarToTick(startBar, score)]);
                         int nextCursor = timeTable.Seconds.IndexOf(at);
 
                         _ = Dispatcher.BeginInvoke(() =>
@@ -968,13 +967,13 @@ namespace Solrivik
                     // PlayWaveform
                     (short[] left, short[] right) = await Sound.ScoreToWaveformAsync(
                         score, new CancellationTokenSource());
-                    int index = (int)(timeTable.Seconds[startPos] * 44100);
-                    short[] left1250 = new short[left.Length - index];
-                    short[] right1250 = new short[right.Length - index];
-                    Array.Copy(left, index, left1250, 0, left1250.Length);
-                    Array.Copy(right, index, right1250, 0, right1250.Length);
+                    int index = (int)(timeTable.Seconds[startPos] * SoundDriver.Frequency);
+                    short[] leftFromStart = new short[left.Length - index];
+                    short[] rightFromStart = new short[right.Length - index];
+                    Array.Copy(left, index, leftFromStart, 0, leftFromStart.Length);
+                    Array.Copy(right, index, rightFromStart, 0, rightFromStart.Length);
 
-                    await Sound.PlayWaveformAsync(left1250, right1250);
+                    await Sound.PlayWaveformAsync(leftFromStart, rightFromStart);
                 }
                 else
                 {
@@ -989,9 +988,9 @@ namespace Solrivik
                 {
                     while (playingConfirm && DateTime.Now <= endTime) // Loop update cursor with sound
                     {
-                        double erapsedSeconds = (DateTime.Now - startTime).TotalSeconds;
+                        double elapsedSeconds = (DateTime.Now - startTime).TotalSeconds;
                         double seconds = timeTable.Seconds
-                            .Last(seconds => seconds <= erapsedSeconds + timeTable.Seconds[startPos]);
+                            .Last(seconds => seconds <= elapsedSeconds + timeTable.Seconds[startPos]);
                         int nextCursor = timeTable.Seconds.IndexOf(seconds);
 
                         _ = Dispatcher.BeginInvoke(() =>
@@ -1345,7 +1344,7 @@ namespace Solrivik
                 default: throw new InvalidOperationException();
             }
         }
-        private Score CreateScore(List<Chord?> amountProgressions)
+        private Score CreateScore(List<Chord?> chords)
         {
             // The beat and tempo come from the main score at its editor cursor, so the preview
             // matches where the parts will be added.
@@ -1361,8 +1360,8 @@ namespace Solrivik
             };
 
             // Count playing part (root + dists)
-            int parts = amountProgressions.Max(c => c != null ? c.Distances.Count : 0) + 1;
-            int notes = amountProgressions.Count;
+            int parts = chords.Max(c => c != null ? c.Distances.Count : 0) + 1;
+            int notes = chords.Count;
 
             string instr = MainWindow.GetDefaultInstrument();
 
@@ -1401,17 +1400,17 @@ namespace Solrivik
             // Deploy chords into parts
             for (int i = 0; i < notes; i++)
             {
-                if (amountProgressions[i] != null)
+                if (chords[i] != null)
                 {
-                    score.Parts[0].Notes[i].Key = amountProgressions[i]!.Root;
+                    score.Parts[0].Notes[i].Key = chords[i]!.Root;
                     score.Parts[0].Notes[i].IsRest = false;
 
-                    int basis = amountProgressions[i]!.Root;
-                    for (int j = 0; j < amountProgressions[i]!.Distances.Count; j++)
+                    int basis = chords[i]!.Root;
+                    for (int j = 0; j < chords[i]!.Distances.Count; j++)
                     {
                         // Distances are cumulative, each measured from the previous tone. Root 60
                         // with distances 4 and 3 gives 60, 64 and 67.
-                        int key = basis + amountProgressions[i]!.Distances[j];
+                        int key = basis + chords[i]!.Distances[j];
                         score.Parts[j + 1].Notes[i].Key = key;
                         score.Parts[j + 1].Notes[i].IsRest = false;
                         basis = key;
@@ -1422,7 +1421,7 @@ namespace Solrivik
             return score;
         }
 
-        private void UpdateViewBars(List<Chord?> amountProgressions)
+        private void UpdateViewBars(List<Chord?> chords)
         {
             gridConfirmBar.Children.Clear();
             gridConfirmBar.ColumnDefinitions.Clear();
@@ -1433,7 +1432,7 @@ namespace Solrivik
             // with the score.
             float barSizeInPixels = beat.Value.ToBarSizeInTick() * CanvasPixelsToTickScale;
 
-            int count = amountProgressions.Count;
+            int count = chords.Count;
             for (int i = 0; i < count; i++)
             {
                 gridConfirmBar.ColumnDefinitions.Add(new() { Width = new(barSizeInPixels) });
