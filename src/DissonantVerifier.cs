@@ -137,11 +137,10 @@ namespace Solrivik
                 if (token.IsCancellationRequested) return null;
 
 
-                DissonantChords answers = new()
+                return new DissonantChords()
                 {
                     Locations = dissonants.ToList()
                 };
-                return answers;
 
             });
 
@@ -158,10 +157,10 @@ namespace Solrivik
 
             // This is the semitone distance between the relative keys. Any distance not in the
             // consonant list counts as a dissonance.
-            int answer = Math.Max(leftPitch, rightPitch) - Math.Min(leftPitch, rightPitch);
+            int distance = Math.Max(leftPitch, rightPitch) - Math.Min(leftPitch, rightPitch);
 
             //協和音の場合は不協和音ではないのでfalse
-            if (consonants.Contains(answer)) return false;
+            if (consonants.Contains(distance)) return false;
             else return true;
         }
 
