@@ -324,7 +324,7 @@ public class KeyDetection
 			}
 			// One flag per pitch class, set when any sampled note has that class. Only presence is
 			// recorded, not how often a pitch occurs.
-			bool[] keyBuckets = new bool[12];
+			bool[] keyBuckets = new bool[Pitch.NumKeysInOcturve];
 
 			// Parts run in parallel but only ever write true into the shared flags, so concurrent
 			// writes cannot change the outcome.
@@ -369,7 +369,7 @@ public class KeyDetection
 			int minorTransposeDeltaForMinor = 0;
 			// For each of the 12 shifts, counts how many present pitch classes land on non-sharp
 			// keys when shifted up (major) or down (minor). The shift with the most hits wins.
-			for (int transform = 0; transform < 12; transform++)
+			for (int transform = 0; transform < Pitch.NumKeysInOcturve; transform++)
 			{
 				if (t.IsCancellationRequested)
 				{
@@ -412,7 +412,7 @@ public class KeyDetection
 			{
 				// 107 is the starting value; any real note key found below it replaces it.
 				int firstNoteKey = 107;
-				int maxNoteCountOnFirstNoteKey = 0;
+				int latestNoteEnd = 0;
 				// Each part's last non-rest note and its end tick are tracked. A part whose last
 				// sounding note ends later than all earlier parts may lower the reference key.
 				foreach (var part in target.Parts)
@@ -422,7 +422,7 @@ public class KeyDetection
 						continue;
 					}
 					int currentNoteKey = 107;
-					int currentNoteCount = 0;
+					int currentNoteEnd = 0;
 					int tick = 0;
 					foreach (var note in part.Notes)
 					{
@@ -434,14 +434,14 @@ public class KeyDetection
 						if (!note.IsRest)
 						{
 							currentNoteKey = note.Key;
-							currentNoteCount = tick;
+							currentNoteEnd = tick;
 						}
 					}
 					// The key is only lowered, never raised, and only for parts that set a new
 					// maximum end tick, so part order affects the result.
-					if (currentNoteCount > maxNoteCountOnFirstNoteKey)
+					if (currentNoteEnd > latestNoteEnd)
 					{
-						maxNoteCountOnFirstNoteKey = currentNoteCount;
+						latestNoteEnd = currentNoteEnd;
 						if (currentNoteKey < firstNoteKey)
 						{
 							firstNoteKey = currentNoteKey;
@@ -452,10 +452,10 @@ public class KeyDetection
 				var relativeMinorTonicKey = Pitch.ToRelativeKey(Pitch.ToKeyInOcturve4(firstNoteKey - minorTransposeDeltaForMinor));
 				// Major is chosen when either tonic candidate falls on relative key 0, 4 or 7;
 				// otherwise the minor result is used.
-				bool useSharp =
+				bool useMajor =
 					(relativeMajorTonicKey is 0 or 4 or 7) ||
 					(relativeMinorTonicKey is 0 or 4 or 7);
-				if (useSharp)
+				if (useMajor)
 				{
 					// Major shifts are applied upward during scoring, so the key is built with the
 					// negated shift; minor uses the shift as is.
