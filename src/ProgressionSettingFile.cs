@@ -40,8 +40,7 @@ namespace Solrivik
                         int key;
                         // Only the pitch class of the root is stored; its octave is lost and
                         // Load puts every root back in octave 4 (48..59).
-                        var key1 = Pitch.ToRelativeKey(chord.Root);
-                        switch (key1)
+                        switch (Pitch.ToRelativeKey(chord.Root))
                         {
                             case 0: wr.Write("C"); break;
                             case 1: wr.Write("Db"); break;
@@ -68,8 +67,7 @@ namespace Solrivik
                             // or 12 is written as the same note name again.
                             while (key2 <= key)
                                 key2 = Pitch.ToUpperOcturve(key2);
-                            var key3 = Pitch.ToRelativeKey(key2);
-                            switch (key3)
+                            switch (Pitch.ToRelativeKey(key2))
                             {
                                 case 0: wr.Write(",C"); break;
                                 case 1: wr.Write(",Db"); break;
@@ -189,8 +187,7 @@ namespace Solrivik
                                 while (key2 <= key) key2 = Pitch.ToUpperOcturve(key2);
                                 // Always 1..12 because key2 was pushed strictly above key by at
                                 // most one octave.
-                                var sec = key2 - key;
-                                distances.Add(sec);
+                                distances.Add(key2 - key);
                                 key = key2;
                             }
 
