@@ -17,10 +17,10 @@ namespace Solrivik
         public ProgressionSettingModel Clone()
         {
             var result = new ProgressionSettingModel();
-            foreach (var pro in this.Progressions)
+            foreach (var progression in this.Progressions)
             {
                 // Each progression is deep-copied, down to its chords.
-                result.Progressions.Add(pro.Clone());
+                result.Progressions.Add(progression.Clone());
             }
             return result;
         }
