@@ -38,10 +38,10 @@ namespace Solrivik
 
                 // One part per chord tone: the root plus the longest Distances list. Chords with
                 // fewer tones leave the higher parts as rests for that bar.
-                int maxDistance = this.model.Progressions[index].Chords.Max(c => c.Distances.Count) + 1;
+                int toneCount = this.model.Progressions[index].Chords.Max(c => c.Distances.Count) + 1;
                 int barLength = this.model.Progressions[index].Chords.Count;
 
-                for (int i = 0; i < maxDistance; i++)
+                for (int i = 0; i < toneCount; i++)
                 {
                     Part newPart = new Part();
                     newPart.SetID();
@@ -218,14 +218,14 @@ namespace Solrivik
                     selection.IsChecked = true;
                 };
                 // 小節数
-                List<int> list = new List<int>();
+                List<int> barCounts = new List<int>();
                 for(int i = 1; i <= 32; i++)
                 {
-                    list.Add(i);
+                    barCounts.Add(i);
                 }
                 // The selector offers 1 to 32 bars; Chords.Count maps to index Count - 1, and any
                 // count outside that range shows no selection.
-                ComboBox bars = new ComboBox() { ItemsSource = list, SelectedIndex = progression.Chords.Count - 1, Margin = new Thickness(0, 2, 2, 0), VerticalAlignment = VerticalAlignment.Top };
+                ComboBox bars = new ComboBox() { ItemsSource = barCounts, SelectedIndex = progression.Chords.Count - 1, Margin = new Thickness(0, 2, 2, 0), VerticalAlignment = VerticalAlignment.Top };
                 Grid.SetColumn(bars, 2);
                 grid.Children.Add(bars);
                 bars.SelectionChanged += (object s, SelectionChangedEventArgs e) =>
@@ -368,7 +368,7 @@ namespace Solrivik
                         int key; // Root
                         // Only the root is range-checked (0 to 107); later tones are accepted as
                         // any integer, so a distance can be negative.
-                        if (int.TryParse(items[0], out key) == false || key < 0 || key >= 108) return false;
+                        if (int.TryParse(items[0], out key) == false || key < 0 || key >= Pitch.NumKeys) return false;
                         Chord newChord = new Chord() { Name = chordName, Root = key };
                         int currentKey = key;
                         for (int i = 1; i < items.Length; i++) // Distances
