@@ -46,17 +46,17 @@ public class AvoidNoteVerifier
                     Parallel.For(0, buckets.Count, p =>
                     {
                         if (token.IsCancellationRequested) return;
-                        var length2 = 0;
-                        for (var q = j; q < j + length; q += length2)
+                        var otherLength = 0;
+                        for (var q = j; q < j + length; q += otherLength)
                         {
                             var mayAvoidNote = buckets[p][q];
-                            length2 = BucketModel.GetNoteEndPosition(buckets[p], q) - q + 1;
+                            otherLength = BucketModel.GetNoteEndPosition(buckets[p], q) - q + 1;
                             if (mayAvoidNote == null || !IsAvoidNote(mayChordTone, mayAvoidNote, songKey.TransposeDelta))
                                 continue;
 
                             var start = q;
                             // Covers the overlap of the two notes, one tick past the shorter end.
-                            var thresholdLength = System.Math.Min(j + length, q + length2) - start + 1;
+                            var thresholdLength = System.Math.Min(j + length, q + otherLength) - start + 1;
                             var location = new AvoidNoteLocation
                             {
                                 Key = mayAvoidNote.Key,
