@@ -293,7 +293,7 @@ namespace Solrivik
 			/// <param name="cutoffFrequency">カットオフ周波数 f0 を Hz 単位で与えます。</param>
 			/// <param name="q">Q を与えます。</param>
 			/// <param name="gain">ゲイン G を与えます。</param>
-			public HiShelfFilter(Double samplingRate = 44100, Double cutoffFrequency = 1500, Double q = 0.707, Double gain = 4)
+			public HiShelfFilter(Double samplingRate = SoundDriver.Frequency, Double cutoffFrequency = 1500, Double q = 0.707, Double gain = 4)
 			{
 				// サンプリング周波数 Fs とカットオフ周波数 f0 、Q 、ゲイン G からフィルター係数を計算する
 				this.a0 = CalculateA0(samplingRate, cutoffFrequency, q, gain);
@@ -427,7 +427,7 @@ namespace Solrivik
 			/// <param name="samplingRate">サンプリング周波数 Fs を Hz 単位で与えます。</param>
 			/// <param name="cutoffFrequency">カットオフ周波数 f0 を Hz 単位で与えます。</param>
 			/// <param name="q">Q を与えます。</param>
-			public HiPassFilter(Double samplingRate = 44100, Double cutoffFrequency = 37.5, Double q = 0.86)
+			public HiPassFilter(Double samplingRate = SoundDriver.Frequency, Double cutoffFrequency = 37.5, Double q = 0.86)
 			{
 				// サンプリング周波数 Fs とカットオフ周波数 f0 からフィルター係数を計算する
 				this.a0 = CalculateA0(samplingRate, cutoffFrequency, q);

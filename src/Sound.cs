@@ -359,12 +359,12 @@ namespace Solrivik
 
             if (MainWindow.Model.OtherSetting.LowpassFilterEnabled)
             {
-                var filter = new LowPassFilter(44100, MainWindow.Model.OtherSetting.CutoffLowpass, 1 / Math.Sqrt(2));
+                var filter = new LowPassFilter(SoundDriver.Frequency, MainWindow.Model.OtherSetting.CutoffLowpass, 1 / Math.Sqrt(2));
                 src = filter.Execute(src, new());
             }
             if (MainWindow.Model.OtherSetting.HipassFilterEnabled)
             {
-                var filter = new HiPassFilter(44100, MainWindow.Model.OtherSetting.CutoffHipass, 1 / Math.Sqrt(2));
+                var filter = new HiPassFilter(SoundDriver.Frequency, MainWindow.Model.OtherSetting.CutoffHipass, 1 / Math.Sqrt(2));
                 src = filter.Execute(src, new());
             }
 
@@ -380,10 +380,10 @@ namespace Solrivik
 
         private static short[] PrepareNoteSoundSourceInternal(int key, int volume, double seconds, double strength)
         {
-            var length = 44100 * seconds;
-            var sustain = (int)(44100 * MainWindow.Model.OtherSetting.Sustain);
+            var length = SoundDriver.Frequency * seconds;
+            var sustain = (int)(SoundDriver.Frequency * MainWindow.Model.OtherSetting.Sustain);
 
-            var wave = GenerateSingleWave(440 * Math.Pow(2, (key - 45) / 12.0), (short)volume, (length + sustain) / 44100 * 1000, MainWindow.Model.InternalSoundSetting.OvertoneRatios, MainWindow.Model.InternalSoundSetting.DecayRatios);
+            var wave = GenerateSingleWave(440 * Math.Pow(2, (key - 45) / 12.0), (short)volume, (length + sustain) / SoundDriver.Frequency * 1000, MainWindow.Model.InternalSoundSetting.OvertoneRatios, MainWindow.Model.InternalSoundSetting.DecayRatios);
 
             // 音響なので原則0Aを含む。
             var max = Math.Max(Math.Abs(wave.Max()), Math.Abs(wave.Min())) / 2;
@@ -463,9 +463,9 @@ namespace Solrivik
         private static double[] GenerateSinWave(double frequency, double amplitude, double lengthInMiliSeconds)
         {
             var second = lengthInMiliSeconds / 1000;
-            var result = new double[(int)(44100 * second + 1)];
+            var result = new double[(int)(SoundDriver.Frequency * second + 1)];
 
-            var ratio = (Math.PI * 2) * frequency / 44100;
+            var ratio = (Math.PI * 2) * frequency / SoundDriver.Frequency;
             var theta = 0.0;
 
             for (var i = 0; i < result.Length; i++)
@@ -519,8 +519,8 @@ namespace Solrivik
 
         private static short[] PrepareNoteSoundSourceExternal(int key, int volume, string instrument, double seconds, double strength)
         {
-            var length = (int)Math.Ceiling(44100 * seconds);
-            var sustain = (int)(44100 * MainWindow.Model.OtherSetting.Sustain);
+            var length = (int)Math.Ceiling(SoundDriver.Frequency * seconds);
+            var sustain = (int)(SoundDriver.Frequency * MainWindow.Model.OtherSetting.Sustain);
 
             // 音がない場合は必要な長さ分無音を返す。
             if (volume == 0)
@@ -630,7 +630,7 @@ namespace Solrivik
             var wave = new Wave();
             wave.BodyLeft = l;
             wave.BodyRight = r;
-            wave.InitHeaderByBody(44100);
+            wave.InitHeaderByBody(SoundDriver.Frequency);
             await wave.WriteToAsync(buf);
 
             buf.Position = 0;
@@ -751,8 +751,8 @@ namespace Solrivik
                 var partsR = new short[score.Parts.Count][];
                 Parallel.For(0, partsL.Length, i =>
                 {
-                    partsL[i] = new short[(int)Math.Ceiling(timeTable.Seconds.Last() * 44100)];
-                    partsR[i] = new short[(int)Math.Ceiling(timeTable.Seconds.Last() * 44100)];
+                    partsL[i] = new short[(int)Math.Ceiling(timeTable.Seconds.Last() * SoundDriver.Frequency)];
+                    partsR[i] = new short[(int)Math.Ceiling(timeTable.Seconds.Last() * SoundDriver.Frequency)];
                     if (!score.Parts[i].Mute)
                     {
                         int position = 0;
@@ -764,13 +764,13 @@ namespace Solrivik
                             {
                                 var strengths = PanpotToStrength(score.Parts[i].Panpot);
                                 var sampleL = PrepareNoteSoundSource(note.Key, note.Volume, score.Parts[i].Instrument, timeTable.Seconds[position + note.Length] - timeTable.Seconds[position], strengths.leftStrength);
-                                for (int j = 0, p = (int)(timeTable.Seconds[position] * 44100); j < sampleL.Length && p < partsL[i].Length; j++, p++)
+                                for (int j = 0, p = (int)(timeTable.Seconds[position] * SoundDriver.Frequency); j < sampleL.Length && p < partsL[i].Length; j++, p++)
                                 {
                                     partsL[i][p] += sampleL[j];
                                 }
 
                                 var sampleR = PrepareNoteSoundSource(note.Key, note.Volume, score.Parts[i].Instrument, timeTable.Seconds[position + note.Length] - timeTable.Seconds[position], strengths.rightStrength);
-                                for (int j = 0, p = (int)(timeTable.Seconds[position] * 44100); j < sampleR.Length && p < partsR[i].Length; j++, p++)
+                                for (int j = 0, p = (int)(timeTable.Seconds[position] * SoundDriver.Frequency); j < sampleR.Length && p < partsR[i].Length; j++, p++)
                                 {
                                     partsR[i][p] += sampleR[j];
                                 }
@@ -864,7 +864,7 @@ namespace Solrivik
         {
             private readonly double a0, a1, a2, b0, b1, b2;
             private double in1, in2, out1, out2;
-            public LowPassFilter(double samplingRate = 44100, double cutoffFrequency = 37.5, double q = 0.86)
+            public LowPassFilter(double samplingRate = SoundDriver.Frequency, double cutoffFrequency = 37.5, double q = 0.86)
             {
                 var frequency_radian = 2 * Math.PI * cutoffFrequency / samplingRate;
                 var alpha = Math.Sin(frequency_radian) / (2 * q);
@@ -901,7 +901,7 @@ namespace Solrivik
         {
             private readonly double a0, a1, a2, b0, b1, b2;
             private double in1, in2, out1, out2;
-            public HiPassFilter(double samplingRate = 44100, double cutoffFrequency = 37.5, double q = 0.86)
+            public HiPassFilter(double samplingRate = SoundDriver.Frequency, double cutoffFrequency = 37.5, double q = 0.86)
             {
                 var frequency_radian = 2 * Math.PI * cutoffFrequency / samplingRate;
                 var alpha = Math.Sin(frequency_radian) / (2 * q);

@@ -17,7 +17,7 @@ namespace Solrivik
 
         public Wave()
         {
-            InitHeaderByBody(44100);
+            InitHeaderByBody(SoundDriver.Frequency);
         }
 
         /// <summary>

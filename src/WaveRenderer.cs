@@ -62,7 +62,7 @@ namespace Solrivik
 
                 // The window starts 0.2 s before the cursor. The sample index assumes 44100 Hz
                 // whatever the wave's real rate.
-                int cursor = (int)((timeTable.Seconds[target.Cursor] - 0.2) * 44100);
+                int cursor = (int)((timeTable.Seconds[target.Cursor] - 0.2) * SoundDriver.Frequency);
                 // 17640 samples is 0.4 s at 44100 Hz, so the cursor sits at the middle column,
                 // 120, marked by the blue line.
                 const int length = 17640;
@@ -147,7 +147,7 @@ namespace Solrivik
 
                 List<double> x = new();
 
-                int cursor = (int)((timeTable.Seconds[target.Cursor] - 0.2) * 44100);
+                int cursor = (int)((timeTable.Seconds[target.Cursor] - 0.2) * SoundDriver.Frequency);
                 const int length = 17640;
 
                 for (int i = 0; i < length - 1; i++)
