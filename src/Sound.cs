@@ -72,7 +72,7 @@ namespace Solrivik
             int bufferSize,
             IntPtr hwndCallback);
 
-        private static volatile List<(MidiNoteOnMessage message, DateTime end)> alivingMessages = new();
+        private static volatile List<(MidiNoteOnMessage message, DateTime end)> livingMessages = new();
         private static volatile IMidiOutPort? midioutPort;
 
         private static volatile string tempFilePath = "";
@@ -143,8 +143,7 @@ namespace Solrivik
                             {
                                 try
                                 {
-                                    var dls = Dls.Parse(file);
-                                    return dls;
+                                    return Dls.Parse(file);
                                 }
                                 catch { }
                                 return null;
@@ -206,17 +205,17 @@ namespace Solrivik
 
                 if (midioutPort != null)
                 {
-                    lock (alivingMessages)
+                    lock (livingMessages)
                     {
                         var now = DateTime.Now;
-                        foreach (var message in alivingMessages)
+                        foreach (var message in livingMessages)
                         {
                             if (now <= message.end)
                             {
                                 midioutPort.SendMessage(new MidiNoteOffMessage(message.message.Channel, message.message.Note, message.message.Velocity));
                             }
                         }
-                        alivingMessages.Clear();
+                        livingMessages.Clear();
                     }
                 }
 
@@ -265,18 +264,17 @@ namespace Solrivik
                         midioutPort.SendMessage(new MidiControlChangeMessage(0, 10, (byte)panpot));
 
                         var message = new MidiNoteOnMessage(0, (byte)Pitch.ToUpperOcturve(Pitch.ToUpperOcturve(key)), VelocityTable[volume]);
-                        var now = DateTime.Now;
-                        var end = now.AddSeconds(seconds);
-                        lock (alivingMessages)
+                        var end = DateTime.Now.AddSeconds(seconds);
+                        lock (livingMessages)
                         {
                             midioutPort.SendMessage(message);
-                            alivingMessages.Add((message, end));
+                            livingMessages.Add((message, end));
                         }
                         await Task.Delay((int)(seconds * 1000));
-                        lock (alivingMessages)
+                        lock (livingMessages)
                         {
                             // A stop has already sent this note-off; a second one would cut a newer note on the same key.
-                            if (alivingMessages.Remove((message, end)))
+                            if (livingMessages.Remove((message, end)))
                             {
                                 midioutPort.SendMessage(new MidiNoteOffMessage(message.Channel, message.Note, message.Velocity));
                             }
@@ -334,7 +332,7 @@ namespace Solrivik
             previousCutoffLowpass = MainWindow.Model.OtherSetting.CutoffLowpass;
             previousCutoffHipass = MainWindow.Model.OtherSetting.CutoffHipass;
 
-            var buf = new KnownNote()
+            var knownNote = new KnownNote()
             {
                 Key = key,
                 Volume = volume,
@@ -342,7 +340,7 @@ namespace Solrivik
                 Seconds = seconds,
                 Strength = strength,
             };
-            if (knownNotes.TryGetValue(buf, out var waveform))
+            if (knownNotes.TryGetValue(knownNote, out var waveform))
             {
                 return waveform;
             }
@@ -374,7 +372,7 @@ namespace Solrivik
             {
                 knownNotes.TryRemove(knownNotes.First());
             }
-            knownNotes.TryAdd(buf, soundSource);
+            knownNotes.TryAdd(knownNote, soundSource);
             return soundSource;
         }
 
@@ -500,18 +498,18 @@ namespace Solrivik
                 }
             }
 
-            var num = (int)(0.01 * list.Count);
-            var m = list[num - 1] / (num - 1);
-            for (var i = 0; i < num; i++)
+            var fadeInLength = (int)(0.01 * list.Count);
+            var fadeInSlope = list[fadeInLength - 1] / (fadeInLength - 1);
+            for (var i = 0; i < fadeInLength; i++)
             {
-                list[i] = m * i;
+                list[i] = fadeInSlope * i;
             }
 
-            var num2 = (int)(0.01 * list.Count);
-            var m2 = -list[list.Count - num2 - 1] / (num2 - 1);
-            for (var i = list.Count - num2; i < list.Count; i++)
+            var fadeOutLength = (int)(0.01 * list.Count);
+            var fadeOutSlope = -list[list.Count - fadeOutLength - 1] / (fadeOutLength - 1);
+            for (var i = list.Count - fadeOutLength; i < list.Count; i++)
             {
-                list[i] = m2 * (i - (list.Count - num2)) + list[list.Count - num2 - 1];
+                list[i] = fadeOutSlope * (i - (list.Count - fadeOutLength)) + list[list.Count - fadeOutLength - 1];
             }
 
             return list;
@@ -581,10 +579,10 @@ namespace Solrivik
             // 音量調整。
             if (volume > 15) { volume = 15; }
             if (volume < 0) { volume = 0; }
-            var l = VolumeTable[volume];
+            var volumeRatio = VolumeTable[volume];
             for (var i = 0; i < waveform.Length; i++)
             {
-                waveform[i] *= l;
+                waveform[i] *= volumeRatio;
             }
 
             // ソースを16bitに戻す。
@@ -661,8 +659,8 @@ namespace Solrivik
                 {
                     await Task.Run(async () =>
                     {
-                        var buf = PrepareChordSoundSource(keys, volumes, instruments, 2, panpots);
-                        await PlayWaveImpl(buf.leftWaveform, buf.rightWaveform);
+                        var waveforms = PrepareChordSoundSource(keys, volumes, instruments, 2, panpots);
+                        await PlayWaveImpl(waveforms.leftWaveform, waveforms.rightWaveform);
                     });
                 }
                 else if (mode == SourceMode.Midi && midioutPort != null)
@@ -683,24 +681,23 @@ namespace Solrivik
                             midioutPort.SendMessage(new MidiControlChangeMessage(channel, 10, (byte)panpots[i]));
 
                             var message = new MidiNoteOnMessage(channel, (byte)Pitch.ToUpperOcturve(Pitch.ToUpperOcturve(keys[i])), VelocityTable[volumes[i]]);
-                            var now = DateTime.Now;
-                            var end = now.AddSeconds(2);
-                            lock (alivingMessages)
+                            var end = DateTime.Now.AddSeconds(2);
+                            lock (livingMessages)
                             {
                                 midioutPort.SendMessage(message);
-                                alivingMessages.Add((message, end));
+                                livingMessages.Add((message, end));
                                 messages.Add((message, end));
                             }
                         }
                         await Task.Delay(2000);
-                        lock (alivingMessages)
+                        lock (livingMessages)
                         {
                             foreach (var message in messages)
                             {
-                                if (alivingMessages.Contains(message))
+                                if (livingMessages.Contains(message))
                                 {
                                     midioutPort.SendMessage(new MidiNoteOffMessage(message.message.Channel, message.message.Note, message.message.Velocity));
-                                    alivingMessages.Remove(message);
+                                    livingMessages.Remove(message);
                                 }
                             }
                         }
