@@ -690,7 +690,7 @@ namespace Solrivik
 				// and waveforms, and are awaited as a group.
 				var loudnessTask = Loudness.CalculateAsync(editor, waveformL, waveformR, token);
 				var waveTask = WaveRenderer.ExecuteWaveAsync(editor, waveformL, waveformR, token);
-				var spectrTask = WaveRenderer.ExecuteSpectrAsync(editor, waveformL, waveformR, token);
+				var spectrTask = WaveRenderer.ExecuteSpectrumAsync(editor, waveformL, waveformR, token);
 				await Task.WhenAll(loudnessTask, waveTask, spectrTask);
 				// All three results must be present, so the panel never shows a mix of new and old
 				// images.

@@ -35,12 +35,9 @@ namespace Solrivik
             if (waveformL == null || waveformR == null)
                 return null;
 
-            TimingTable? c = await TimingTable.FromAsync(target.Score, token);
-            TimingTable timeTable;
-            if (c == null)
+            TimingTable timeTable = await TimingTable.FromAsync(target.Score, token);
+            if (timeTable == null)
                 return null;
-            else
-                timeTable = (TimingTable)c;
 
             using var bitmap = await Task.Run(() =>
             {
@@ -55,7 +52,7 @@ namespace Solrivik
                 using var brush = new System.Drawing.Drawing2D.LinearGradientBrush(new System.Drawing.Rectangle(0, 0, Width, Height), System.Drawing.Color.FromArgb(0xff, 0x34, 0x34, 0x32), System.Drawing.Color.FromArgb(0xff, 0x20, 0x20, 0x1E), System.Drawing.Drawing2D.LinearGradientMode.Vertical);
                 g.FillRectangle(brush, 0, 0, Width, Height);
 
-                g.DrawLine(System.Drawing.Pens.Blue, 120, 0, 120, 35);
+                g.DrawLine(System.Drawing.Pens.Blue, 120, 0, 120, Height);
 
                 if (token.IsCancellationRequested)
                     return null;
@@ -72,8 +69,8 @@ namespace Solrivik
                     if (token.IsCancellationRequested)
                         return null;
 
-                    float x1 = (float)i / length * 240;
-                    float x2 = (float)(i + 1) / length * 240;
+                    float x1 = (float)i / length * Width;
+                    float x2 = (float)(i + 1) / length * Width;
 
                     // Samples outside the audio are skipped, leaving gaps at the start and end
                     // instead of throwing.
@@ -117,17 +114,14 @@ namespace Solrivik
         /// <summary>
         /// Same 0.4 s window as the waveform, but plots the magnitude spectrum of the channel mean.
         /// </summary>
-        public static async Task<BitmapSource> ExecuteSpectrAsync(EditorModel target, short[] waveformL, short[] waveformR, CancellationTokenSource token)
+        public static async Task<BitmapSource> ExecuteSpectrumAsync(EditorModel target, short[] waveformL, short[] waveformR, CancellationTokenSource token)
         {
             if (waveformL == null || waveformR == null)
                 return null;
 
-            TimingTable? c = await TimingTable.FromAsync(target.Score, token);
-            TimingTable timeTable;
-            if (c == null)
+            TimingTable timeTable = await TimingTable.FromAsync(target.Score, token);
+            if (timeTable == null)
                 return null;
-            else
-                timeTable = (TimingTable)c;
 
             using var bitmap = await Task.Run(() =>
             {
@@ -179,13 +173,13 @@ namespace Solrivik
                     if (token.IsCancellationRequested)
                         return null;
 
-                    float x1 = (float)i / spectrum.Length * 240;
-                    float x2 = (float)(i + 1) / spectrum.Length * 240;
+                    float x1 = (float)i / spectrum.Length * Width;
+                    float x2 = (float)(i + 1) / spectrum.Length * Width;
 
                     // The divisor is a fixed full-scale value, so louder bins draw higher. Values
                     // above it go off the top edge.
-                    float y1 = 35 - (float)(spectrum[i] / 2.0105409e14) * 35;
-                    float y2 = 35 - (float)(spectrum[i + 1] / 2.0105409e14) * 35;
+                    float y1 = Height - (float)(spectrum[i] / 2.0105409e14) * Height;
+                    float y2 = Height - (float)(spectrum[i + 1] / 2.0105409e14) * Height;
 
                     g.DrawLine(System.Drawing.Pens.WhiteSmoke, x1, y1, x2, y2);
                 }
