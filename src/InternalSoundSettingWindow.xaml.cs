@@ -17,7 +17,7 @@ namespace Solrivik
 		/// <para>[EN]</para>
 		/// <para>Acquire the slider for each overtone</para>
 		/// </summary>
-		private Slider[] Oovertones => new Slider[] { sliderKeynotePower, sliderOvertone2Power, sliderOvertone3Power, sliderOvertone4Power, sliderOvertone5Power, sliderOvertone6Power, sliderOvertone7Power, sliderOvertone8Power, sliderOvertone9Power, sliderOvertone10Power };
+		private Slider[] Overtones => new Slider[] { sliderKeynotePower, sliderOvertone2Power, sliderOvertone3Power, sliderOvertone4Power, sliderOvertone5Power, sliderOvertone6Power, sliderOvertone7Power, sliderOvertone8Power, sliderOvertone9Power, sliderOvertone10Power };
 
 		/// <summary>
 		/// <para>[JA]</para>
@@ -71,7 +71,7 @@ namespace Solrivik
 			model = MainWindow.Model.InternalSoundSetting.Clone();
 
 			// コールバックの割り当て
-			for (int nth = 0; nth < Oovertones.Length; nth++)
+			for (int nth = 0; nth < Overtones.Length; nth++)
 			{
 				// A copy of the loop index for the closure; capturing nth directly would give
 				// every handler the final value.
@@ -79,13 +79,13 @@ namespace Solrivik
 
 				// The value is set before the handler is attached, so loading it does not write
 				// back into the model.
-				Oovertones[nth].Value = MainWindow.Model.InternalSoundSetting.OvertoneRatios[nth];
+				Overtones[nth].Value = MainWindow.Model.InternalSoundSetting.OvertoneRatios[nth];
 
-				Oovertones[nth].ValueChanged += (s, e) =>
+				Overtones[nth].ValueChanged += (s, e) =>
 				{
 					// Slider changes go straight into the live settings, so Play can be heard
 					// before OK is pressed.
-					MainWindow.Model.InternalSoundSetting.OvertoneRatios[targetNth] = Oovertones[targetNth].Value;
+					MainWindow.Model.InternalSoundSetting.OvertoneRatios[targetNth] = Overtones[targetNth].Value;
 				};
 			}
 
