@@ -54,104 +54,104 @@ namespace Solrivik
         /// </summary>
         public static Wave ReadFrom(string filePath)
         {
-            Wave i = new Wave();
+            Wave wave = new Wave();
             using (FileStream fs = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 BinaryReader r = new BinaryReader(fs);
-                i.Header.RiffHeader = System.Text.Encoding.GetEncoding(20127).GetString(ReadBytes(r, 4));
-                i.Header.FileSize = BitConverter.ToInt32(ReadBytes(r, 4), 0);
-                i.Header.WaveHeader = System.Text.Encoding.GetEncoding(20127).GetString(ReadBytes(r, 4));
+                wave.Header.RiffHeader = System.Text.Encoding.GetEncoding(20127).GetString(ReadBytes(r, 4));
+                wave.Header.FileSize = BitConverter.ToInt32(ReadBytes(r, 4), 0);
+                wave.Header.WaveHeader = System.Text.Encoding.GetEncoding(20127).GetString(ReadBytes(r, 4));
                 bool formatChunkCompleted = false;
-                bool dataChuhnkCompleted = false;
+                bool dataChunkCompleted = false;
                 // A file lacking either chunk ends with the IOException from ReadBytes once the
                 // stream runs out, not with an endless loop.
-                while (!formatChunkCompleted || !dataChuhnkCompleted)
+                while (!formatChunkCompleted || !dataChunkCompleted)
                 {
-                    string ck = Encoding.GetEncoding(20127).GetString(ReadBytes(r, 4));
+                    string chunkId = Encoding.GetEncoding(20127).GetString(ReadBytes(r, 4));
                     // The chunk id is compared case-insensitively, but the original spelling is
                     // stored and written back.
-                    if (ck.ToLower() == "fmt ")
+                    if (chunkId.ToLower() == "fmt ")
                     {
-                        i.Header.FormatChunk = ck;
-                        i.Header.FormatChunkSize = BitConverter.ToInt32(ReadBytes(r, 4), 0);
-                        i.Header.FormatID = BitConverter.ToInt16(ReadBytes(r, 2), 0);
-                        i.Header.Channel = BitConverter.ToInt16(ReadBytes(r, 2), 0);
-                        i.Header.SamplingRate = BitConverter.ToInt32(ReadBytes(r, 4), 0);
-                        i.Header.BytePerSec = BitConverter.ToInt32(ReadBytes(r, 4), 0);
-                        i.Header.BlockSize = BitConverter.ToInt16(ReadBytes(r, 2), 0);
-                        i.Header.BitPerSample = BitConverter.ToInt16(ReadBytes(r, 2), 0);
+                        wave.Header.FormatChunk = chunkId;
+                        wave.Header.FormatChunkSize = BitConverter.ToInt32(ReadBytes(r, 4), 0);
+                        wave.Header.FormatID = BitConverter.ToInt16(ReadBytes(r, 2), 0);
+                        wave.Header.Channel = BitConverter.ToInt16(ReadBytes(r, 2), 0);
+                        wave.Header.SamplingRate = BitConverter.ToInt32(ReadBytes(r, 4), 0);
+                        wave.Header.BytePerSec = BitConverter.ToInt32(ReadBytes(r, 4), 0);
+                        wave.Header.BlockSize = BitConverter.ToInt16(ReadBytes(r, 2), 0);
+                        wave.Header.BitPerSample = BitConverter.ToInt16(ReadBytes(r, 2), 0);
 
                         // Extended fmt chunks longer than 16 bytes carry extra fields. These are
                         // skipped byte by byte so the next chunk id is read at the right offset.
-                        for (int j = 16; j < i.Header.FormatChunkSize; j++)
+                        for (int j = 16; j < wave.Header.FormatChunkSize; j++)
                             ReadBytes(r, 1);
 
                         formatChunkCompleted = true;
                     }
-                    else if (ck.ToLower() == "data")
+                    else if (chunkId.ToLower() == "data")
                     {
-                        i.Header.DataChunk = ck;
-                        i.Header.DataChunkSize = BitConverter.ToInt32(ReadBytes(r, 4), 0);
+                        wave.Header.DataChunk = chunkId;
+                        wave.Header.DataChunkSize = BitConverter.ToInt32(ReadBytes(r, 4), 0);
                         // This is bytes per frame. For example, 16-bit stereo gives 16 / 8 * 2 =
                         // 4. A zero channel count or a sample width under 8 bits gives 0 and is
                         // rejected.
-                        int frameSize = i.Header.BitPerSample / 8 * i.Header.Channel;
+                        int frameSize = wave.Header.BitPerSample / 8 * wave.Header.Channel;
                         // The size is checked against the bytes left in the stream before
                         // allocating, so a forged size cannot demand a huge array.
-                        if (frameSize <= 0 || i.Header.DataChunkSize < 0 || i.Header.DataChunkSize > r.BaseStream.Length - r.BaseStream.Position)
+                        if (frameSize <= 0 || wave.Header.DataChunkSize < 0 || wave.Header.DataChunkSize > r.BaseStream.Length - r.BaseStream.Position)
                             throw new InvalidDataException();
                         // One slot per frame for both channels. A trailing partial frame is
                         // dropped by integer division.
-                        i.BodyLeft = new short[i.Header.DataChunkSize / frameSize];
-                        i.BodyRight = new short[i.Header.DataChunkSize / frameSize];
+                        wave.BodyLeft = new short[wave.Header.DataChunkSize / frameSize];
+                        wave.BodyRight = new short[wave.Header.DataChunkSize / frameSize];
 
                         // Widths other than 8 and 16 bits leave the bodies zero-filled at the
                         // computed length. Channel counts other than 1 or 2 do the same.
-                        if (i.Header.BitPerSample == 16)
+                        if (wave.Header.BitPerSample == 16)
                         {
-                            byte[] data = ReadBytes(r, i.Header.DataChunkSize);
-                            if (i.Header.Channel == 1)
+                            byte[] data = ReadBytes(r, wave.Header.DataChunkSize);
+                            if (wave.Header.Channel == 1)
                             {
-                                for (int j = 0, k = 0; j < data.Length && k < i.BodyLeft.Length; j += 2, k++)
+                                for (int j = 0, k = 0; j < data.Length && k < wave.BodyLeft.Length; j += 2, k++)
                                 {
                                     // Mono is duplicated into both channels so the rest of the
                                     // program can always treat audio as stereo.
-                                    i.BodyLeft[k] = i.BodyRight[k] = BitConverter.ToInt16(data, j);
+                                    wave.BodyLeft[k] = wave.BodyRight[k] = BitConverter.ToInt16(data, j);
                                 }
                             }
-                            else if (i.Header.Channel == 2)
+                            else if (wave.Header.Channel == 2)
                             {
-                                for (int j = 0, k = 0; j < data.Length && k < i.BodyLeft.Length; j += 4, k++)
+                                for (int j = 0, k = 0; j < data.Length && k < wave.BodyLeft.Length; j += 4, k++)
                                 {
-                                    i.BodyLeft[k] = BitConverter.ToInt16(data, j);
+                                    wave.BodyLeft[k] = BitConverter.ToInt16(data, j);
                                 }
-                                for (int j = 2, k = 0; j < data.Length && k < i.BodyRight.Length; j += 4, k++)
+                                for (int j = 2, k = 0; j < data.Length && k < wave.BodyRight.Length; j += 4, k++)
                                 {
-                                    i.BodyRight[k] = BitConverter.ToInt16(data, j);
+                                    wave.BodyRight[k] = BitConverter.ToInt16(data, j);
                                 }
                             }
                         }
-                        else if (i.Header.BitPerSample == 8)
+                        else if (wave.Header.BitPerSample == 8)
                         {
-                            byte[] data = ReadBytes(r, i.Header.DataChunkSize);
-                            if (i.Header.Channel == 1)
+                            byte[] data = ReadBytes(r, wave.Header.DataChunkSize);
+                            if (wave.Header.Channel == 1)
                             {
-                                for (int j = 0, k = 0; j < data.Length && k < i.BodyLeft.Length; j++, k++)
+                                for (int j = 0, k = 0; j < data.Length && k < wave.BodyLeft.Length; j++, k++)
                                 {
                                     // 8-bit PCM bytes are stored as-is (0 to 255) and are not
                                     // rescaled to the 16-bit range.
-                                    i.BodyLeft[k] = i.BodyRight[k] = data[j];
+                                    wave.BodyLeft[k] = wave.BodyRight[k] = data[j];
                                 }
                             }
-                            else if (i.Header.Channel == 2)
+                            else if (wave.Header.Channel == 2)
                             {
-                                for (int j = 0, k = 0; j < data.Length && k < i.BodyLeft.Length; j += 2, k++)
+                                for (int j = 0, k = 0; j < data.Length && k < wave.BodyLeft.Length; j += 2, k++)
                                 {
-                                    i.BodyLeft[k] = data[j];
+                                    wave.BodyLeft[k] = data[j];
                                 }
-                                for (int j = 1, k = 0; j < data.Length && k < i.BodyRight.Length; j += 2, k++)
+                                for (int j = 1, k = 0; j < data.Length && k < wave.BodyRight.Length; j += 2, k++)
                                 {
-                                    i.BodyRight[k] = data[j];
+                                    wave.BodyRight[k] = data[j];
                                 }
                             }
                         }
@@ -159,25 +159,25 @@ namespace Solrivik
                         // Length in milliseconds. For example, 88200 frames at 44100 Hz give 2000.
                         // A zero sampling rate makes the division yield Infinity or NaN before the
                         // cast.
-                        i.Header.PlayTimeMsec = (int)((double)i.BodyLeft.Length / i.Header.SamplingRate * 1000);
-                        dataChuhnkCompleted = true;
+                        wave.Header.PlayTimeMsec = (int)((double)wave.BodyLeft.Length / wave.Header.SamplingRate * 1000);
+                        dataChunkCompleted = true;
                     }
                     else 
                     {
                         // An unknown chunk is skipped using its 4-byte size, plus the pad byte
                         // that follows an odd size. Non-positive sizes skip nothing, so the next
                         // 4 bytes are read as a chunk id.
-                        byte[] r2 = ReadBytes(r, 4);
-                        if (r2.Length == 4) 
+                        byte[] sizeBytes = ReadBytes(r, 4);
+                        if (sizeBytes.Length == 4) 
                         {
-                            int z = BitConverter.ToInt32(r2, 0);
-                            if (0 < z) 
-                                ReadBytes(r, z + z % 2);
+                            int size = BitConverter.ToInt32(sizeBytes, 0);
+                            if (0 < size) 
+                                ReadBytes(r, size + size % 2);
                         }
                     }
                 }
             }
-            return i;
+            return wave;
         }
 
         /// <summary>
