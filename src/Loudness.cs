@@ -174,14 +174,14 @@ namespace Solrivik
 			/// <param name="gain">ゲイン G を与えます。</param>
 			private static double CalculateA0(double samplingRate, double cutoffFrequency, double q, double gain)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				double v = Math.Pow(10, gain / 40);
 				double vRootQ = Math.Sqrt(v) / q;
 				return
 					v +
 					1 -
-					(v - 1) * Math.Cos(div) +
-					vRootQ * Math.Sin(div);
+					(v - 1) * Math.Cos(omega) +
+					vRootQ * Math.Sin(omega);
 			}
 			/// <summary>
 			/// サンプリング周波数 Fs とカットオフ周波数 f0 、Q 、ゲイン G から a1 を計算します。
@@ -191,13 +191,13 @@ namespace Solrivik
 			/// <param name="gain">ゲイン G を与えます。</param>
 			private static double CalculateA1(double samplingRate, double cutoffFrequency, double gain)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				double v = Math.Pow(10, gain / 40);
 				return
 					2 * (
 						v -
 						1 -
-						(v + 1) * Math.Cos(div)
+						(v + 1) * Math.Cos(omega)
 					);
 			}
 			/// <summary>
@@ -209,14 +209,14 @@ namespace Solrivik
 			/// <param name="gain">ゲイン G を与えます。</param>
 			private static double CalculateA2(double samplingRate, double cutoffFrequency, double q, double gain)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				double v = Math.Pow(10, gain / 40);
 				double vRootQ = Math.Sqrt(v) / q;
 				return
 					v +
 					1 -
-					(v - 1) * Math.Cos(div) -
-					vRootQ * Math.Sin(div);
+					(v - 1) * Math.Cos(omega) -
+					vRootQ * Math.Sin(omega);
 			}
 			/// <summary>
 			/// サンプリング周波数 Fs とカットオフ周波数 f0 、Q 、ゲイン G から b0 を計算します。
@@ -227,7 +227,7 @@ namespace Solrivik
 			/// <param name="gain">ゲイン G を与えます。</param>
 			private static double CalculateB0(double samplingRate, double cutoffFrequency, double q, double gain)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				double v = Math.Pow(10, gain / 40);
 				double vRootQ = Math.Sqrt(v) / q;
 				return
@@ -235,8 +235,8 @@ namespace Solrivik
 					(
 						v +
 						1 +
-						(v - 1) * Math.Cos(div) +
-						vRootQ * Math.Sin(div)
+						(v - 1) * Math.Cos(omega) +
+						vRootQ * Math.Sin(omega)
 					);
 			}
 			/// <summary>
@@ -247,7 +247,7 @@ namespace Solrivik
 			/// <param name="gain">ゲイン G を与えます。</param>
 			private static double CalculateB1(double samplingRate, double cutoffFrequency, double gain)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				double v = Math.Pow(10, gain / 40);
 				return
 					-2 *
@@ -255,7 +255,7 @@ namespace Solrivik
 					(
 						v -
 						1 +
-						(v + 1) * Math.Cos(div)
+						(v + 1) * Math.Cos(omega)
 					);
 			}
 			/// <summary>
@@ -267,7 +267,7 @@ namespace Solrivik
 			/// <param name="gain">ゲイン G を与えます。</param>
 			private static double CalculateB2(double samplingRate, double cutoffFrequency, double q, double gain)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				double v = Math.Pow(10, gain / 40);
 				double vRootQ = Math.Sqrt(v) / q;
 				return
@@ -275,8 +275,8 @@ namespace Solrivik
 					(
 						v +
 						1 +
-						(v - 1) * Math.Cos(div) -
-						vRootQ * Math.Sin(div)
+						(v - 1) * Math.Cos(omega) -
+						vRootQ * Math.Sin(omega)
 					);
 			}
 
@@ -351,10 +351,10 @@ namespace Solrivik
 			/// <param name="q">Q を与えます。</param>
 			private static double CalculateA0(double samplingRate, double cutoffFrequency, double q)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				return
 					1 +
-					(Math.Sin(div) / (2 * q));
+					(Math.Sin(omega) / (2 * q));
 			}
 			/// <summary>
 			/// サンプリング周波数 Fs とカットオフ周波数 f0 から a1 を計算します。
@@ -363,10 +363,10 @@ namespace Solrivik
 			/// <param name="cutoffFrequency">カットオフ周波数 f0 を Hz 単位で与えます。</param>
 			private static double CalculateA1(double samplingRate, double cutoffFrequency)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				return
 					-2 *
-					Math.Cos(div);
+					Math.Cos(omega);
 			}
 			/// <summary>
 			/// サンプリング周波数 Fs とカットオフ周波数 f0 から a2 を計算します。
@@ -376,10 +376,10 @@ namespace Solrivik
 			/// <param name="q">Q を与えます。</param>
 			private static double CalculateA2(double samplingRate, double cutoffFrequency, double q)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				return
 					1 -
-					(Math.Sin(div) / (2 * q));
+					(Math.Sin(omega) / (2 * q));
 			}
 			/// <summary>
 			/// サンプリング周波数 Fs とカットオフ周波数 f0 から b0 を計算します。
@@ -388,9 +388,9 @@ namespace Solrivik
 			/// <param name="cutoffFrequency">カットオフ周波数 f0 を Hz 単位で与えます。</param>
 			private static double CalculateB0(double samplingRate, double cutoffFrequency)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				return
-					(1 + Math.Cos(div)) / 2;
+					(1 + Math.Cos(omega)) / 2;
 			}
 			/// <summary>
 			/// サンプリング周波数 Fs とカットオフ周波数 f0 から b1 を計算します。
@@ -399,9 +399,9 @@ namespace Solrivik
 			/// <param name="cutoffFrequency">カットオフ周波数 f0 を Hz 単位で与えます。</param>
 			private static double CalculateB1(double samplingRate, double cutoffFrequency)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				return
-					-(1 + Math.Cos(div));
+					-(1 + Math.Cos(omega));
 			}
 			/// <summary>
 			/// サンプリング周波数 Fs とカットオフ周波数 f0 から b2 を計算します。
@@ -410,9 +410,9 @@ namespace Solrivik
 			/// <param name="cutoffFrequency">カットオフ周波数 f0 を Hz 単位で与えます。</param>
 			private static double CalculateB2(double samplingRate, double cutoffFrequency)
 			{
-				double div = 2 * Math.PI * cutoffFrequency / samplingRate;
+				double omega = 2 * Math.PI * cutoffFrequency / samplingRate;
 				return
-					(1 + Math.Cos(div)) / 2;
+					(1 + Math.Cos(omega)) / 2;
 			}
 
 			readonly Double a0;
