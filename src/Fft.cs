@@ -246,13 +246,13 @@ public class Fft
 			int oneAreaLength = halfAreaLength * 2;
 
 			// -2πk/n
-			double divider = -((2 * Math.PI) / oneAreaLength);
+			double angleStep = -((2 * Math.PI) / oneAreaLength);
 
 			// 区画内の各要素に対してバタフライ演算
 			for (int j = 0; j < halfAreaLength; j++)
 			{
 				// e^-2πkj/n
-				ComplexNumber turningFactor = new ComplexNumber(0, divider * j).PoweredE();
+				ComplexNumber turningFactor = new ComplexNumber(0, angleStep * j).PoweredE();
 
 				// 区画中の一組の要素に対してバタフライ演算
 				for (int k = j; k < basisLength; k += oneAreaLength)

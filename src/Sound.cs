@@ -420,9 +420,9 @@ namespace Solrivik
             var waves = new List<double[]>();
             for (var overtone = 0; overtone < overtoneRatios.Count; overtone++)
             {
-                var pitch = frequency * (overtone + 1);
+                var overtoneFrequency = frequency * (overtone + 1);
                 var ratio = overtoneRatios[overtone];
-                var wave = GenerateSinWave(pitch, ratio, lengthInMiliSeconds);
+                var wave = GenerateSinWave(overtoneFrequency, ratio, lengthInMiliSeconds);
                 if (wave == null)
                 {
                     return null;

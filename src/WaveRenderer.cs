@@ -155,8 +155,7 @@ namespace Solrivik
                     {
                         float l = waveformL[cursor + i];
                         float r = waveformR[cursor + i];
-                        float v = (l + r) / 2;
-                        x.Add(v);
+                        x.Add((l + r) / 2);
                     }
                 }
 
