@@ -32,7 +32,7 @@ namespace Solrivik
                     throw new Exception(Solrivik.Resources.Get("VersionNotSpecified"));
                 else if (ver == "1.0.0" || ver == "1.0.1" || ver == "2.0.0" || ver == "2.1.0")
                 {
-                    string DefaultInst = "Piano";
+                    string defaultInstrument = "Piano";
 
                     // 1.0.0 files name a sound source and a voice once for the whole song. These
                     // become the instrument of every part.
@@ -42,20 +42,20 @@ namespace Solrivik
                         //wdf仕様が変わったけどわざわざ今までのファイルを書き換えるのも徒労なので残してある
                         if (r.ReadLine() == null)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                        string? sar = r.ReadLine();
-                        if (sar == null)
+                        string? soundSource = r.ReadLine();
+                        if (soundSource == null)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                        else if (sar != "Dls")
-                            DefaultInst = Solrivik.Resources.Get("SolrivikInternalSoundSource");
+                        else if (soundSource != "Dls")
+                            defaultInstrument = Solrivik.Resources.Get("SolrivikInternalSoundSource");
 
                         //音色を決定する
                         if (r.ReadLine() == null)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                        string? sav = r.ReadLine();
-                        if (sav == null)
+                        string? voice = r.ReadLine();
+                        if (voice == null)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                        if (sar == "Dls")
-                            DefaultInst = sav;
+                        if (soundSource == "Dls")
+                            defaultInstrument = voice;
                     }
                     if (r.ReadLine() == null)
                         throw new Exception(Solrivik.Resources.Get("FileBroken"));
@@ -66,14 +66,14 @@ namespace Solrivik
                         throw new Exception(Solrivik.Resources.Get("FileBroken"));
                     for (int i = 0; i < count; i++)
                     {
-                        string? raw2 = r.ReadLine();
-                        if (raw2 == null)
+                        string? line = r.ReadLine();
+                        if (line == null)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                        string[] ray = raw2.Split(',');
-                        if (ray.Length != 3)
+                        string[] fields = line.Split(',');
+                        if (fields.Length != 3)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
                         
-                        if (!int.TryParse(ray[0], out int pos) || !int.TryParse(ray[1], out int num) || !int.TryParse(ray[2], out int den))
+                        if (!int.TryParse(fields[0], out int pos) || !int.TryParse(fields[1], out int num) || !int.TryParse(fields[2], out int den))
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
                         // Add throws on a duplicate position. The parsed numbers are cast to the
                         // enums without checking they are defined.
@@ -87,16 +87,16 @@ namespace Solrivik
                         throw new Exception(Solrivik.Resources.Get("FileBroken"));
                     for (int i = 0; i < count; i++)
                     {
-                        string? raw2 = r.ReadLine();
-                        if (raw2 == null)
+                        string? line = r.ReadLine();
+                        if (line == null)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                        string[] ray = raw2.Split(',');
-                        if (ray.Length != 2)
+                        string[] fields = line.Split(',');
+                        if (fields.Length != 2)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
 
-                        if (!int.TryParse(ray[0], out int pos) || !int.TryParse(ray[1], out int tem))
+                        if (!int.TryParse(fields[0], out int pos) || !int.TryParse(fields[1], out int tempo))
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                        wdf.Score.Tempos.Add(pos, tem);
+                        wdf.Score.Tempos.Add(pos, tempo);
                     }
                     // Comments first appear in 1.0.1.
                     if (ver == "1.0.1" || ver == "2.0.0" || ver == "2.1.0")
@@ -109,29 +109,29 @@ namespace Solrivik
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
                         for (int i = 0; i < count; i++)
                         {
-                            string? raw2 = r.ReadLine();
-                            if (raw2 == null)
+                            string? line = r.ReadLine();
+                            if (line == null)
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
 #pragma warning disable CS8602
-                            string[] ray = raw2.Split(',');
+                            string[] fields = line.Split(',');
 #pragma warning restore CS8602
-                            if (ray.Length < 2)
+                            if (fields.Length < 2)
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
 
-                            if (!int.TryParse(ray[0], out int pos))
+                            if (!int.TryParse(fields[0], out int pos))
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
 
                             // A comment may itself contain commas. The pieces after the position
                             // are joined back with commas.
-                            string raw3 = "";
-                            for (int j = 1; j < ray.Length; j++)
+                            string comment = "";
+                            for (int j = 1; j < fields.Length; j++)
                             {
-                                raw3 += ray[j];
-                                if (j + 1 < ray.Length)
-                                    raw3 += ",";
+                                comment += fields[j];
+                                if (j + 1 < fields.Length)
+                                    comment += ",";
                             }
 
-                            wdf.Score.Comments.Add(pos, raw3);
+                            wdf.Score.Comments.Add(pos, comment);
                         }
                     }
                     if (r.ReadLine() is null)
@@ -174,66 +174,66 @@ namespace Solrivik
 
                         if (ver == "1.0.0")
                         {
-                            part.Instrument = DefaultInst;
+                            part.Instrument = defaultInstrument;
                         }
                         else
                         {
                             if (r.ReadLine() == null)
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                            string? sax = r.ReadLine();
-                            if (sax == null)
+                            string? instrument = r.ReadLine();
+                            if (instrument == null)
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                            part.Instrument = sax;
+                            part.Instrument = instrument;
                         }
 
                         if (r.ReadLine() == null)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
                         if ((raw = r.ReadLine()) == null)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                        string[] clses = raw.Split(',');
-                        if (clses.Length != 3)
+                        string[] rgb = raw.Split(',');
+                        if (rgb.Length != 3)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                        if (!byte.TryParse(clses[0], out byte r2) || !byte.TryParse(clses[1], out byte g) || !byte.TryParse(clses[2], out byte b))
+                        if (!byte.TryParse(rgb[0], out byte red) || !byte.TryParse(rgb[1], out byte green) || !byte.TryParse(rgb[2], out byte blue))
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                        part.Color = new Rgb() { R = r2, G = g, B = b };
+                        part.Color = new Rgb() { R = red, G = green, B = blue };
 
                         if (r.ReadLine() == null)
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
                         raw = r.ReadLine();
-                        if (raw == null || !(int.TryParse(raw, out int nc)))
+                        if (raw == null || !(int.TryParse(raw, out int noteCount)))
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
 
                         List<Note> notes = new List<Note>();
-                        for (int j = 0; j < nc; j++)
+                        for (int j = 0; j < noteCount; j++)
                         {
-                            string? raw2 = r.ReadLine();
-                            if (raw2 == null)
+                            string? line = r.ReadLine();
+                            if (line == null)
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
 #pragma warning disable CS8602
-                            string[] d = raw2.Split(',');
+                            string[] fields = line.Split(',');
 #pragma warning restore CS8602
-                            if (d.Length < 2)
+                            if (fields.Length < 2)
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                            if (!int.TryParse(d[0], out int l))
+                            if (!int.TryParse(fields[0], out int length))
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
                             // A rest line has the form "length,r". Key -1 and volume 0 mark it as
                             // a rest.
-                            if (d[1] == "r")
+                            if (fields[1] == "r")
                             {
-                                notes.Add(new Note() { IsRest = true, Key = -1, Length = l, Volume = 0, Editing = false, Selected = false });
+                                notes.Add(new Note() { IsRest = true, Key = -1, Length = length, Volume = 0, Editing = false, Selected = false });
                                 continue;
                             }
-                            if (d.Length != 3)
+                            if (fields.Length != 3)
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                            if (!int.TryParse(d[1], out int k) || !int.TryParse(d[2], out int v))
+                            if (!int.TryParse(fields[1], out int key) || !int.TryParse(fields[2], out int volume))
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
                             // Keys are clamped into 0..107 instead of rejecting the file.
-                            if (k < 0)
-                                k = 0;
-                            if (k >= 108)
-                                k = 107;
+                            if (key < 0)
+                                key = 0;
+                            if (key >= 108)
+                                key = 107;
 
-                            notes.Add(new Note() { IsRest = false, Key = k, Length = l, Volume = v, Editing = false, Selected = false });
+                            notes.Add(new Note() { IsRest = false, Key = key, Length = length, Volume = volume, Editing = false, Selected = false });
                         }
                         part.Notes = notes;
 
@@ -245,13 +245,13 @@ namespace Solrivik
                             //パンポットを読み込む
                             if (r.ReadLine() == null)
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                            string? raw2 = r.ReadLine();
+                            string? line = r.ReadLine();
                             if (raw == null)
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
                             // The panpot must lie in 0..127, the MIDI controller range.
-                            if (!(int.TryParse(raw2, out int pn)) || pn < 0 || pn > 0x7F)
+                            if (!(int.TryParse(line, out int panpot)) || panpot < 0 || panpot > 0x7F)
                                 throw new Exception(Solrivik.Resources.Get("FileBroken"));
-                            part.Panpot = pn;
+                            part.Panpot = panpot;
                         }
 
                         wdf.Score.Parts.Add(part);
@@ -288,10 +288,10 @@ namespace Solrivik
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
 
                         raw = r.ReadLine();
-                        if (raw == null || !(int.TryParse(raw, out int cn)))
+                        if (raw == null || !(int.TryParse(raw, out int idCount)))
                             throw new Exception(Solrivik.Resources.Get("FileBroken"));
 
-                        for (int j = 0; j < cn; j++)
+                        for (int j = 0; j < idCount; j++)
                         {
                             raw = r.ReadLine();
                             if (raw == null)
@@ -322,70 +322,70 @@ namespace Solrivik
                 r.WriteLine("2.1.0");
                 r.WriteLine("beats");
                 r.WriteLine(Score.Beats.Count);
-                foreach (var x in Score.Beats)
+                foreach (var beat in Score.Beats)
                 {
-                    r.WriteLine($"{x.Key},{(int)x.Value.Numerator},{(int)x.Value.Denominator}");
+                    r.WriteLine($"{beat.Key},{(int)beat.Value.Numerator},{(int)beat.Value.Denominator}");
                 }
                 r.WriteLine("tempos");
                 r.WriteLine(Score.Tempos.Count);
-                foreach (var x in Score.Tempos)
+                foreach (var tempo in Score.Tempos)
                 {
-                    r.WriteLine($"{x.Key},{x.Value}");
+                    r.WriteLine($"{tempo.Key},{tempo.Value}");
                 }
                 r.WriteLine("comments");
                 r.WriteLine(Score.Comments.Count);
-                foreach (var x in Score.Comments)
+                foreach (var comment in Score.Comments)
                 {
                     // A comment containing a line break would split the record and break a later
                     // load.
-                    r.WriteLine($"{x.Key},{x.Value}");
+                    r.WriteLine($"{comment.Key},{comment.Value}");
                 }
                 r.WriteLine("parts");
                 r.WriteLine(Score.Parts.Count);
-                foreach (var x in Score.Parts)
+                foreach (var part in Score.Parts)
                 {
                     r.WriteLine("part");
                     r.WriteLine("id");
-                    r.WriteLine(x.ID);
+                    r.WriteLine(part.ID);
                     r.WriteLine("name");
-                    r.WriteLine(x.Name);
+                    r.WriteLine(part.Name);
                     r.WriteLine("type");
-                    r.WriteLine(x.Type);
+                    r.WriteLine(part.Type);
                     r.WriteLine("instrument");
-                    r.WriteLine(x.Instrument);
+                    r.WriteLine(part.Instrument);
                     r.WriteLine("color");
-                    r.WriteLine(x.Color.R + "," + x.Color.G + "," + x.Color.B);
+                    r.WriteLine(part.Color.R + "," + part.Color.G + "," + part.Color.B);
                     r.WriteLine("notes");
-                    r.WriteLine(x.Notes.Count);
-                    for (int i = 0; i < x.Notes.Count; i++)
+                    r.WriteLine(part.Notes.Count);
+                    for (int i = 0; i < part.Notes.Count; i++)
                     {
-                        r.Write(x.Notes[i].Length + ",");
-                        if (x.Notes[i].IsRest)
+                        r.Write(part.Notes[i].Length + ",");
+                        if (part.Notes[i].IsRest)
                             r.Write("r");
                         else
-                            r.Write(x.Notes[i].Key + "," + x.Notes[i].Volume);
+                            r.Write(part.Notes[i].Key + "," + part.Notes[i].Volume);
                         r.WriteLine();
                     }
                     r.WriteLine("panpot");
-                    r.WriteLine(x.Panpot);
+                    r.WriteLine(part.Panpot);
                 }
 
                 //「不正なパートの削除」コマンドと機能を統合
-                ExportSettingModel ev = Export.Clone();
-                ev.RemoveInvalidPartReferences(Score);
+                ExportSettingModel export = Export.Clone();
+                export.RemoveInvalidPartReferences(Score);
 
                 r.WriteLine("tracks");
-                r.WriteLine(ev.Tracks.Count);
-                foreach (var x in ev.Tracks)
+                r.WriteLine(export.Tracks.Count);
+                foreach (var track in export.Tracks)
                 {
                     r.WriteLine("track");
                     r.WriteLine("name");
-                    r.WriteLine(x.Name);
+                    r.WriteLine(track.Name);
                     r.WriteLine("ids");
-                    r.WriteLine(x.PartIDs.Count);
-                    foreach (var s in x.PartIDs)
+                    r.WriteLine(track.PartIDs.Count);
+                    foreach (var id in track.PartIDs)
                     {
-                        r.WriteLine(s);
+                        r.WriteLine(id);
                     }
                 }
             }
