@@ -575,13 +575,13 @@ namespace Solrivik
                 // parse as int before they are cast to the enums.
                 string[] kv = lines[i++].Split('=');
                 if (kv.Length != 2) throw new Exception(Resources.Get("FileBroken"));
-                string[] kv2 = kv[1].Split('/');
-                int before, after;
-                if (kv2.Length != 2 || !int.TryParse(kv2[0], out before) || !int.TryParse(kv2[1], out after))
+                string[] time = kv[1].Split('/');
+                int numerator, denominator;
+                if (time.Length != 2 || !int.TryParse(time[0], out numerator) || !int.TryParse(time[1], out denominator))
                 {
                     throw new Exception(Resources.Get("FileBroken"));
                 }
-                Beat beat = new Beat { Numerator = (Numerator)before, Denominator = (Denominator)after };
+                Beat beat = new Beat { Numerator = (Numerator)numerator, Denominator = (Denominator)denominator };
 
                 // The first signature always sits at measure 0, matching how Save writes it.
                 nmmsFile.Score.Beats.Add(0, beat);
@@ -601,14 +601,14 @@ namespace Solrivik
                         // accepted.
                         if (s != "")
                         {
-                            string[] kv3 = s.Split('T');
-                            int Measure, Value;
-                            if (kv3.Length != 2 || !int.TryParse(kv3[0], out Measure) || !int.TryParse(kv3[1], out Value))
+                            string[] measureAndTempo = s.Split('T');
+                            int measure, tempo;
+                            if (measureAndTempo.Length != 2 || !int.TryParse(measureAndTempo[0], out measure) || !int.TryParse(measureAndTempo[1], out tempo))
                             {
                                 throw new Exception(Resources.Get("FileBroken"));
                             }
 
-                            nmmsFile.Score.Tempos.Add(Measure, Value);
+                            nmmsFile.Score.Tempos.Add(measure, tempo);
                         }
                     }
                 }
@@ -629,7 +629,7 @@ namespace Solrivik
                     // Parts are typed by position: the first three are always chords, and a
                     // fourth, when present, is the chorus. This matches the three or four parts
                     // that Save writes.
-                    List<Part> parts = Mml.Parse(kv5[1], out System.Collections.Generic.SortedDictionary<int, int> mml);
+                    List<Part> parts = Mml.Parse(kv5[1], out System.Collections.Generic.SortedDictionary<int, int> tempos);
                     if (parts.Count >= 1)
                     {
                         parts[0].Type = PartType.Chord;
@@ -671,11 +671,11 @@ namespace Solrivik
                     // One program number is shared by the first three parts. The songProgram
                     // number that follows applies only to a fourth part; otherwise it is read and
                     // discarded.
-                    if (kv7.Length != 2 || !int.TryParse(kv7[1], out int Instrument1))
+                    if (kv7.Length != 2 || !int.TryParse(kv7[1], out int program))
                     {
                         throw new Exception(Resources.Get("FileBroken"));
                     }
-                    string instrument1 = NumberToInstrumentName(Instrument1);
+                    string instrument1 = NumberToInstrumentName(program);
                     if (parts.Count >= 1)
                         parts[0].Instrument = instrument1;
                     if (parts.Count >= 2)
@@ -685,11 +685,11 @@ namespace Solrivik
                     if (i >= lines.Length) throw new Exception(Resources.Get("FileBroken"));
 
                     string[] kv8 = lines[i++].Split('=');
-                    if (kv8.Length != 2 || !int.TryParse(kv8[1], out int Instrument2))
+                    if (kv8.Length != 2 || !int.TryParse(kv8[1], out int songProgram))
                     {
                         throw new Exception(Resources.Get("FileBroken"));
                     }
-                    string instrument2 = NumberToInstrumentName(Instrument2);
+                    string instrument2 = NumberToInstrumentName(songProgram);
                     if (parts.Count >= 4)
                         parts[3].Instrument = instrument2;
                     if (i >= lines.Length) throw new Exception(Resources.Get("FileBroken"));
@@ -719,7 +719,7 @@ namespace Solrivik
                     if (i >= lines.Length) break;
                     if (lines[i].StartsWith("[marker]"))
                     {
-                        string s = lines[i++];
+                        i++;
                         while (i < lines.Length && !lines[i].StartsWith("["))
                         {
                             string line = lines[i++];
@@ -739,7 +739,7 @@ namespace Solrivik
                     }
                     else if (lines[i].StartsWith("[time-signature]"))
                     {
-                        string s = lines[i++];
+                        i++;
                         while (i < lines.Length && !lines[i].StartsWith("["))
                         {
                             string line = lines[i++];
@@ -750,13 +750,13 @@ namespace Solrivik
                             {
                                 throw new Exception(Resources.Get("FileBroken"));
                             }
-                            string[] kv10 = kv9[1].Split('/');
-                            int before2, after2;
-                            if (kv10.Length != 2 || !int.TryParse(kv10[0], out before2) || !int.TryParse(kv10[1], out after2))
+                            string[] signature = kv9[1].Split('/');
+                            int signatureNumerator, signatureDenominator;
+                            if (signature.Length != 2 || !int.TryParse(signature[0], out signatureNumerator) || !int.TryParse(signature[1], out signatureDenominator))
                             {
                                 throw new Exception(Resources.Get("FileBroken"));
                             }
-                            nmmsFile.Score.Beats.Add(measure, new Beat { Numerator = (Numerator)before2, Denominator = (Denominator)after2 });
+                            nmmsFile.Score.Beats.Add(measure, new Beat { Numerator = (Numerator)signatureNumerator, Denominator = (Denominator)signatureDenominator });
                         }
                     }
                 }
