@@ -149,10 +149,10 @@ namespace Solrivik
                 var optionTrack = new RadioButton { GroupName = "g0", VerticalAlignment = VerticalAlignment.Center, IsChecked = selectedTrackIndex == t };
                 // A for loop shares one variable across all closures, so each handler needs its
                 // own copy of the index.
-                var tempTrack = t;
+                var trackIndex = t;
                 optionTrack.Checked += (_, _) =>
                 {
-                    selectedTrackIndex = tempTrack;
+                    selectedTrackIndex = trackIndex;
                     selectedPartIndex = -1;
                     InitView();
                 };
@@ -174,12 +174,11 @@ namespace Solrivik
                     // Tracks and parts use separate groups so that a part and its track can both
                     // show as checked.
                     var optionPart = new RadioButton { GroupName = "g1", VerticalAlignment = VerticalAlignment.Center, IsChecked = selectedPartIndex == i && selectedTrackIndex == t };
-                    var temp = i;
-                    var temp2 = t;
+                    var partIndex = i;
                     optionPart.Checked += (_, _) =>
                     {
-                        selectedPartIndex = temp;
-                        selectedTrackIndex = temp2;
+                        selectedPartIndex = partIndex;
+                        selectedTrackIndex = trackIndex;
                         InitView();
                     };
                     var comboPart = new ComboBox { Width = 200, VerticalAlignment = VerticalAlignment.Center };
@@ -188,20 +187,20 @@ namespace Solrivik
                     // the combo box empty and the ID unchanged.
                     comboPart.SelectionChanged += (_, _) =>
                     {
-                        track.PartIDs[temp] = ((comboPart.SelectedItem as StackPanel)!.Tag as string)!;
+                        track.PartIDs[partIndex] = ((comboPart.SelectedItem as StackPanel)!.Tag as string)!;
                     };
                     foreach (var part in MainWindow.Model.Editor.Score.Parts)
                     {
-                        var sp = new StackPanel { Orientation = Orientation.Horizontal };
-                        sp.Children.Add(new Ellipse { Width = 9, Height = 9, Fill = GradationBrush.From(part.Color), Margin = new Thickness(0, 0, 2, 0) });
-                        sp.Children.Add(new TextBlock { Text = part.Name + " / " + part.Instrument });
+                        var partItem = new StackPanel { Orientation = Orientation.Horizontal };
+                        partItem.Children.Add(new Ellipse { Width = 9, Height = 9, Fill = GradationBrush.From(part.Color), Margin = new Thickness(0, 0, 2, 0) });
+                        partItem.Children.Add(new TextBlock { Text = part.Name + " / " + part.Instrument });
                         // The Tag carries the part ID that the SelectionChanged handler reads
                         // back.
-                        sp.Tag = part.ID;
-                        comboPart.Items.Add(sp);
+                        partItem.Tag = part.ID;
+                        comboPart.Items.Add(partItem);
                         if (track.PartIDs[i] == part.ID)
                         {
-                            comboPart.SelectedItem = sp;
+                            comboPart.SelectedItem = partItem;
                         }
                     }
 
