@@ -1033,7 +1033,7 @@ namespace Solrivik
         /// </summary>
         private static KeyAndTicks ParseKey(int currentOcturve, int defaultLength, ref string mml)
         {
-            int relativeKey;
+            int key;
             if (mml.StartsWith("n"))
             {
                 mml = mml.Remove(0, 1);
@@ -1043,7 +1043,7 @@ namespace Solrivik
                     absoluteKeyText += mml[0];
                     mml = mml.Remove(0, 1);
                 }
-                if (!Int32.TryParse(absoluteKeyText, out relativeKey))
+                if (!Int32.TryParse(absoluteKeyText, out key))
                 {
                     throw new Exception(Resources.Get("UnknownMmlFormat"));
                 }
@@ -1071,85 +1071,85 @@ namespace Solrivik
                 switch (keyText)
                 {
                     case "c":
-                        relativeKey = 0;
+                        key = 0;
                         break;
                     case "c+":
-                        relativeKey = 1;
+                        key = 1;
                         break;
                     // Flats can go past the octave edge: "c-" is -1 and "b+" is 12.
                     // Pitch.ToAbsoluteKey receives these values as they are.
                     case "c-":
-                        relativeKey = -1;
+                        key = -1;
                         break;
                     case "d":
-                        relativeKey = 2;
+                        key = 2;
                         break;
                     case "d+":
-                        relativeKey = 3;
+                        key = 3;
                         break;
                     case "d-":
-                        relativeKey = 1;
+                        key = 1;
                         break;
                     case "e":
-                        relativeKey = 4;
+                        key = 4;
                         break;
                     case "e+":
-                        relativeKey = 5;
+                        key = 5;
                         break;
                     case "e-":
-                        relativeKey = 3;
+                        key = 3;
                         break;
                     case "f":
-                        relativeKey = 5;
+                        key = 5;
                         break;
                     case "f+":
-                        relativeKey = 6;
+                        key = 6;
                         break;
                     case "f-":
-                        relativeKey = 4;
+                        key = 4;
                         break;
                     case "g":
-                        relativeKey = 7;
+                        key = 7;
                         break;
                     case "g+":
-                        relativeKey = 8;
+                        key = 8;
                         break;
                     case "g-":
-                        relativeKey = 6;
+                        key = 6;
                         break;
                     case "a":
-                        relativeKey = 9;
+                        key = 9;
                         break;
                     case "a+":
-                        relativeKey = 10;
+                        key = 10;
                         break;
                     case "a-":
-                        relativeKey = 8;
+                        key = 8;
                         break;
                     case "b":
-                        relativeKey = 11;
+                        key = 11;
                         break;
                     case "b+":
-                        relativeKey = 12;
+                        key = 12;
                         break;
                     case "b-":
-                        relativeKey = 10;
+                        key = 10;
                         break;
                     default:
                         throw new Exception(Resources.Get("UnknownMmlFormat"));
                 }
-                relativeKey = Pitch.ToAbsoluteKey(currentOcturve, relativeKey);
+                key = Pitch.ToAbsoluteKey(currentOcturve, key);
             }
 
             // The range is clamped rather than rejected, so keys outside 0..107 become the nearest
             // end.
-            if (relativeKey < 0)
+            if (key < 0)
             {
-                relativeKey = 0;
+                key = 0;
             }
-            if (relativeKey >= 108)
+            if (key >= 108)
             {
-                relativeKey = 107;
+                key = 107;
             }
 
             var length = "";
@@ -1175,7 +1175,7 @@ namespace Solrivik
 
             return new KeyAndTicks()
             {
-                Key = relativeKey,
+                Key = key,
                 Ticks = (int)((length == String.Empty ? defaultLength : LengthToTicks(length)) * multiplyer)
             };
         }
