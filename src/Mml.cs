@@ -1147,7 +1147,7 @@ namespace Solrivik
             {
                 key = 0;
             }
-            if (key >= 108)
+            if (key >= Pitch.NumKeys)
             {
                 key = 107;
             }

@@ -68,9 +68,9 @@ namespace Solrivik.Ust
 
 				if (!values.TryGetValue("Length", out var lengthText) || !int.TryParse(lengthText, NumberStyles.None, CultureInfo.InvariantCulture, out int length))
 					throw new InvalidDataException(Resources.Get("FileBroken"));
-				int start = position * 96 / 480;
+				int start = position * MidiFile.TicksPerQuarter / 480;
 				position += length;
-				int end = position * 96 / 480;
+				int end = position * MidiFile.TicksPerQuarter / 480;
 				// A note shorter than one piano roll tick is dropped with its lyric.
 				if (end == start)
 					continue;

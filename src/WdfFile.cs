@@ -230,7 +230,7 @@ namespace Solrivik
                             // Keys are clamped into 0..107 instead of rejecting the file.
                             if (key < 0)
                                 key = 0;
-                            if (key >= 108)
+                            if (key >= Pitch.NumKeys)
                                 key = 107;
 
                             notes.Add(new Note() { IsRest = false, Key = key, Length = length, Volume = volume, Editing = false, Selected = false });
