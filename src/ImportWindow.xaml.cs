@@ -86,11 +86,11 @@ namespace Solrivik
 
 				for (int i = 2; i < lines.Length; i++)
 				{
-					var notes = lines[i];
+					var line = lines[i];
 
-					if (notes.Split(':').Length == 2)
+					if (line.Split(':').Length == 2)
 					{
-						mml += notes.Split(':')[1].Trim() + ",";
+						mml += line.Split(':')[1].Trim() + ",";
 					}
 				}
 
