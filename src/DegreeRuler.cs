@@ -9,14 +9,14 @@ namespace Solrivik {
     public class DegreeRuler {
         public static async Task<RulerResult> ExecuteAsync(
             Score model,
-            MenubarModel menubar,
+            MenubarModel mode,
             int transposeToC,
             System.Threading.CancellationTokenSource token) {
             return await Task.Run(() => {
                 var result = new RulerResult();
                 result.SetInitialValue();
 
-                if(!menubar.DegreeRulerEnabled) {
+                if(!mode.DegreeRulerEnabled) {
                     return result;
                 }
 
@@ -55,7 +55,7 @@ namespace Solrivik {
                     return null;
                 }
 
-                switch(menubar.RulerDegree) {
+                switch(mode.RulerDegree) {
                     case 2:
                         // For each degree, the code checks whether the next semitone above the
                         // minor interval, shifted by transposeToC, falls on a sharp key. If it
