@@ -857,17 +857,17 @@ namespace Solrivik
 
 			var token = new CancellationTokenSource();
 			this.mmlMeasureToken = token;
-			var measures = await MmlMeasure.ExecuteAsync(Model.Editor.Score.Clone(), token);
-			if (measures != null)
+			var sizes = await MmlMeasure.ExecuteAsync(Model.Editor.Score.Clone(), token);
+			if (sizes != null)
 			{
 				// Sizes are written back by index and only for parts covered by the result, so a
 				// part added while measuring keeps its old sizes.
 				for (int i = 0; i < Model.Editor.Score.Parts.Count; ++i)
 				{
-					if (i < measures.Count)
+					if (i < sizes.Count)
 					{
-						Model.Editor.Score.Parts[i].SizeWithoutTempo = measures[i].SizeWithoutTempo;
-						Model.Editor.Score.Parts[i].SizeWithTempo = measures[i].SizeWithTempo;
+						Model.Editor.Score.Parts[i].SizeWithoutTempo = sizes[i].SizeWithoutTempo;
+						Model.Editor.Score.Parts[i].SizeWithTempo = sizes[i].SizeWithTempo;
 					}
 				}
 
