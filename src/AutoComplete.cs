@@ -243,15 +243,15 @@ public class AutoComplete
             {
                 // Makes the keys rise in order, so later voices stack above earlier ones.
                 while (candidate.Keys[i] < candidate.Keys[i - 1])
-                    candidate.Keys[i] = Pitch.ToUpperOcturve(candidate.Keys[i]);
+                    candidate.Keys[i] = Pitch.ToUpperOctave(candidate.Keys[i]);
             }
 
         // Moves the whole chord up by octaves while one more octave would keep its top below the
         // lowest bar note, leaving it just under the existing notes.
         foreach (var candidate in candidates)
-            while (Pitch.ToUpperOcturve(candidate.Keys.Max()) < lowestNote)
+            while (Pitch.ToUpperOctave(candidate.Keys.Max()) < lowestNote)
                 for (var i = 0; i < candidate.Keys.Count; i++)
-                    candidate.Keys[i] = Pitch.ToUpperOcturve(candidate.Keys[i]);
+                    candidate.Keys[i] = Pitch.ToUpperOctave(candidate.Keys[i]);
 
         return candidates;
     }

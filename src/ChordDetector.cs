@@ -155,8 +155,8 @@ public class ChordDetector {
         foreach(var note in allNotes){
             // Notes that double a matched pitch class in another octave also count as members. For
             // example, 60 and 72 share 60 % 12 == 72 % 12.
-            if(chordMatch.Any(c=>target.Score.Parts[c.Part].Notes[c.Index].Key%Pitch.NumKeysInOcturve==target.Score.Parts[note.Part].Notes[note.Index].Key%Pitch.NumKeysInOcturve)&&!chordMatch.Contains(note))chordMatch.Add(note);
-            if(basicChordMatch.Any(c=>target.Score.Parts[c.Part].Notes[c.Index].Key%Pitch.NumKeysInOcturve==target.Score.Parts[note.Part].Notes[note.Index].Key%Pitch.NumKeysInOcturve)&&!basicChordMatch.Contains(note))basicChordMatch.Add(note);
+            if(chordMatch.Any(c=>target.Score.Parts[c.Part].Notes[c.Index].Key%Pitch.NumKeysInOctave==target.Score.Parts[note.Part].Notes[note.Index].Key%Pitch.NumKeysInOctave)&&!chordMatch.Contains(note))chordMatch.Add(note);
+            if(basicChordMatch.Any(c=>target.Score.Parts[c.Part].Notes[c.Index].Key%Pitch.NumKeysInOctave==target.Score.Parts[note.Part].Notes[note.Index].Key%Pitch.NumKeysInOctave)&&!basicChordMatch.Contains(note))basicChordMatch.Add(note);
         }
         if(token.IsCancellationRequested)return null;
         // Applies the on-chord (slash) form when the option is on, the lowest member is the root,

@@ -56,13 +56,13 @@ public partial class ChordEditWindow:Window {
             // least 48, and each later note is raised until it lies above the previous one, so
             // every distance is from 1 to 12.
             int root=(panel.Children[0] as ComboBox).SelectedIndex;
-            // A loop like this stops only if ToUpperOcturve increases its argument.
-            for(;root<48;root=Pitch.ToUpperOcturve(root));
+            // A loop like this stops only if ToUpperOctave increases its argument.
+            for(;root<48;root=Pitch.ToUpperOctave(root));
             chord.Root=root;
             int current=root;
             for(int j=1;j<panel.Children.Count;j++){
                 int next=(panel.Children[j] as ComboBox).SelectedIndex;
-                for(;next<=current;next=Pitch.ToUpperOcturve(next));
+                for(;next<=current;next=Pitch.ToUpperOctave(next));
                 int dist=next-current;
                 chord.Distances.Add(dist);
                 current=next;

@@ -25,7 +25,7 @@ namespace Solrivik
                 for (int n = 1; n <= explodedChord.Base.Distances.Count; n++)
                 {
                     // The lift is kept in keys, so the next inversion builds on this one.
-                    keys[n - 1] = Pitch.ToUpperOcturve(keys[n - 1]);
+                    keys[n - 1] = Pitch.ToUpperOctave(keys[n - 1]);
 
                     // The distances count from the lowest key, so the root is that tone.
                     explodedChord.Inversions.Add(new Chord
@@ -62,7 +62,7 @@ namespace Solrivik
                     List<int> keys = ToKeys(ommit.Distances, 0);
                     for (int n = 1; n <= ommit.Distances.Count; n++)
                     {
-                        keys[n - 1] = Pitch.ToUpperOcturve(keys[n - 1]);
+                        keys[n - 1] = Pitch.ToUpperOctave(keys[n - 1]);
 
                         ommitInversions.Add(new Chord
                         {

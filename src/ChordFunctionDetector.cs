@@ -8,7 +8,7 @@ namespace Solrivik
         /// </summary>
         public static ChordFunction GetValue(int root, int transposeToC)
         {
-            switch (Pitch.ToRelativeKey(Pitch.ToKeyInOcturve4(root + transposeToC)))
+            switch (Pitch.ToRelativeKey(Pitch.ToKeyInOctave4(root + transposeToC)))
             {
                 case 0: return ChordFunction.Tonic;
                 case 2: return ChordFunction.SubDominant;

@@ -55,7 +55,7 @@ public class ChordSearch
                 if (condition.FavoriteOnly && !chord.IsFavorite) continue;
 
                 var height = ChordWriter.ToKeys(0, chord.Distances).Max();
-                for (var root = 0; root < Pitch.NumKeysInOcturve; root++)
+                for (var root = 0; root < Pitch.NumKeysInOctave; root++)
                 {
                     var bass = bottom ?? top - height ??
                         (keys.Count == 0 ? Pitch.ToAbsoluteKey(4, root) : keys.Min() - Pitch.ToRelativeKey(keys.Min() - root));

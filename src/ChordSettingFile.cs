@@ -156,7 +156,7 @@ namespace Solrivik
             for (int n = 1; n < keys.Count; n++)
             {
                 int current = keys[n];
-                while (current <= before) current = Pitch.ToUpperOcturve(current);
+                while (current <= before) current = Pitch.ToUpperOctave(current);
                 int d = current - before;
                 distances.Add(d);
                 before = current;

@@ -60,7 +60,7 @@ public class ChordSuggestioner
         }
 
         // 鍵盤の打鍵状態を記録し、何個の鍵盤が押されているかカウントする。
-        bool[] isKeyDown = new bool[Pitch.NumKeysInOcturve];
+        bool[] isKeyDown = new bool[Pitch.NumKeysInOctave];
         foreach (Location note in notes)
         {
             isKeyDown[Pitch.ToRelativeKey(target.Score.Parts[note.Part].Notes[note.Index].Key)] = true;
@@ -98,7 +98,7 @@ public class ChordSuggestioner
                     {
                         // With the diatonic filter on, the candidate is shifted into C by
                         // transposeToC and dropped if it lands on a sharp.
-                        if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transposeToC)))
+                        if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOctave4(key + transposeToC)))
                         {
                             // 8度離れた位置にあるキー一覧を取得する
                             IEnumerable<int> keys = Pitch.GetPerfect8thKeys(key).Where(k => !knownKeys.Contains(k));
@@ -126,7 +126,7 @@ public class ChordSuggestioner
                         // このコードは成立しているか
                         if (Matches(inversion, notes, root, target, out int key))
                         {
-                            if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transposeToC)))
+                            if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOctave4(key + transposeToC)))
                             {
                                 // 8度離れた位置にあるキー一覧を取得する
                                 IEnumerable<int> keys = Pitch.GetPerfect8thKeys(key).Where(k => !knownKeys.Contains(k));
@@ -152,7 +152,7 @@ public class ChordSuggestioner
                         // このコードは成立しているか
                         if (Matches(omission, notes, root, target, out int key))
                         {
-                            if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transposeToC)))
+                            if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOctave4(key + transposeToC)))
                             {
                                 // 8度離れた位置にあるキー一覧を取得する
                                 IEnumerable<int> keys = Pitch.GetPerfect8thKeys(key).Where(k => !knownKeys.Contains(k));
@@ -262,7 +262,7 @@ public class ChordSuggestioner
         }
 
         // 12通りのキーを調べる
-        for (int testKey = 0; testKey < Pitch.NumKeysInOcturve; testKey++)
+        for (int testKey = 0; testKey < Pitch.NumKeysInOctave; testKey++)
         {
             // ルートの音符は確認済みとする
             HashSet<int> checkedKeys = new HashSet<int>();
@@ -376,7 +376,7 @@ public class ChordSuggestioner
                 {
                     if (Matches(config.Base, rootNotes, root, target, out int key))
                     {
-                        if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transposeToC)))
+                        if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOctave4(key + transposeToC)))
                         {
                             // 8度離れた位置にあるキー一覧を取得する
                             IEnumerable<int> keys = Pitch.GetPerfect8thKeys(key).Where(k => !knownKeys.Contains(k) && k > highestKey);
@@ -401,7 +401,7 @@ public class ChordSuggestioner
                         // このコードは成立しているか
                         if (Matches(inversion, rootNotes, root, target, out int key))
                         {
-                            if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transposeToC)))
+                            if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOctave4(key + transposeToC)))
                             {
                                 // 8度離れた位置にあるキー一覧を取得する
                                 IEnumerable<int> keys = Pitch.GetPerfect8thKeys(key).Where(k => !knownKeys.Contains(k) && k > highestKey);
@@ -427,7 +427,7 @@ public class ChordSuggestioner
                         // このコードは成立しているか
                         if (Matches(omission, rootNotes, root, target, out int key))
                         {
-                            if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transposeToC)))
+                            if (!mode.SuggestDiatonicChordOnly || !Pitch.IsSharp(Pitch.ToKeyInOctave4(key + transposeToC)))
                             {
                                 // 8度離れた位置にあるキー一覧を取得する
                                 IEnumerable<int> keys = Pitch.GetPerfect8thKeys(key).Where(k => !knownKeys.Contains(k) && k > highestKey);

@@ -30,7 +30,7 @@ public class ChromaticNoteVerifier
                             return;
                         }
 
-                        if (!target.Parts[p].Notes[n].IsRest && Pitch.IsSharp(Pitch.ToKeyInOcturve4(target.Parts[p].Notes[n].Key + transposeToC)))
+                        if (!target.Parts[p].Notes[n].IsRest && Pitch.IsSharp(Pitch.ToKeyInOctave4(target.Parts[p].Notes[n].Key + transposeToC)))
                         {
                             lock (result)
                             {

@@ -87,8 +87,8 @@ namespace Solrivik
                             continue;
                         // Folding both keys into octave 4 makes any octave or compound octave
                         // compare equal.
-                        int small = Pitch.ToKeyInOcturve4(m[0].note.Key);
-                        int large = Pitch.ToKeyInOcturve4(m[1].note.Key);
+                        int small = Pitch.ToKeyInOctave4(m[0].note.Key);
+                        int large = Pitch.ToKeyInOctave4(m[1].note.Key);
 
                         var column2 = new List<(Note note, int bucketIndex)>();
                         foreach (var m2 in buckets)
@@ -106,8 +106,8 @@ namespace Solrivik
                                 return null!;
                             if (m2[0].note.Key == m2[1].note.Key)
                                 continue;
-                            int small2 = Pitch.ToKeyInOcturve4(m2[0].note.Key);
-                            int large2 = Pitch.ToKeyInOcturve4(m2[1].note.Key);
+                            int small2 = Pitch.ToKeyInOctave4(m2[0].note.Key);
+                            int large2 = Pitch.ToKeyInOctave4(m2[1].note.Key);
                             if (small2 != large2)
                                 continue;
                             // Both pairs must join the same two voices in either order; otherwise
@@ -167,14 +167,14 @@ namespace Solrivik
                         if (small > large)
                         {
                             while (small > large)
-                                small = Pitch.ToLowerOcturve(small);
-                            small = Pitch.ToUpperOcturve(small);
+                                small = Pitch.ToLowerOctave(small);
+                            small = Pitch.ToUpperOctave(small);
                         }
                         else if (small < large)
                         {
                             while (small < large)
-                                small = Pitch.ToUpperOcturve(small);
-                            small = Pitch.ToLowerOcturve(small);
+                                small = Pitch.ToUpperOctave(small);
+                            small = Pitch.ToLowerOctave(small);
                         }
 
                         var column2 = new List<(Note note, int bucketIndex)>();
@@ -197,14 +197,14 @@ namespace Solrivik
                             if (small2 > large2)
                             {
                                 while (small2 > large2)
-                                    small2 = Pitch.ToLowerOcturve(small2);
-                                small2 = Pitch.ToUpperOcturve(small2);
+                                    small2 = Pitch.ToLowerOctave(small2);
+                                small2 = Pitch.ToUpperOctave(small2);
                             }
                             else if (small2 < large2)
                             {
                                 while (small2 < large2)
-                                    small2 = Pitch.ToUpperOcturve(small2);
-                                small2 = Pitch.ToLowerOcturve(small2);
+                                    small2 = Pitch.ToUpperOctave(small2);
+                                small2 = Pitch.ToLowerOctave(small2);
                             }
                             if (Math.Max(small2, large2) - Math.Min(small2, large2) != 7)
                                 continue;
@@ -277,7 +277,7 @@ namespace Solrivik
                             // Contrary or oblique motion cannot make a hidden interval.
                             if (!(IsRising(sopranoCurrent.Key, sopranoAfter.Key) && IsRising(bassCurrent.Key, bassAfter.Key) || IsDowning(sopranoCurrent.Key, sopranoAfter.Key) && IsDowning(bassCurrent.Key, bassAfter.Key)))
                                 break;
-                            if (Pitch.ToKeyInOcturve4(sopranoAfter.Key) != Pitch.ToKeyInOcturve4(bassAfter.Key))
+                            if (Pitch.ToKeyInOctave4(sopranoAfter.Key) != Pitch.ToKeyInOctave4(bassAfter.Key))
                                 break;
                             var location = new ConsecutiveHiddenLocation { Key1 = sopranoAfter.Key, Key2 = bassAfter.Key, Start1 = i + 1, Start2 = i + 1, Length1 = BucketModel.GetNoteEndPosition(buckets[sopranoAfterBucket].bucket, i + 1) - (i + 1) + 1, Length2 = BucketModel.GetNoteEndPosition(buckets[bassAfterBucket].bucket, i + 1) - (i + 1) + 1 };
                             // Relies on ConsecutiveHiddenLocation equality; an entry already found
@@ -330,8 +330,8 @@ namespace Solrivik
                             // at or below the bass, then goes up one octave, leaving a gap of 1 to
                             // 12.
                             while (key1 > key2)
-                                key1 = Pitch.ToLowerOcturve(key1);
-                            key1 = Pitch.ToUpperOcturve(key1);
+                                key1 = Pitch.ToLowerOctave(key1);
+                            key1 = Pitch.ToUpperOctave(key1);
                             if (key1 - key2 != 7)
                                 break;
                             var location = new ConsecutiveHiddenLocation { Key1 = sopranoAfter.Key, Key2 = bassAfter.Key, Start1 = i + 1, Start2 = i + 1, Length1 = BucketModel.GetNoteEndPosition(buckets[sopranoAfterBucket].bucket, i + 1) - (i + 1) + 1, Length2 = BucketModel.GetNoteEndPosition(buckets[bassAfterBucket].bucket, i + 1) - (i + 1) + 1 };

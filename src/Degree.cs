@@ -14,7 +14,7 @@ public class Degree
     /// </summary>
     public static int GetValue(int key, int transposeToC)
     {
-        switch (ToRelativeKey(ToKeyInOcturve4(key + transposeToC)))
+        switch (ToRelativeKey(ToKeyInOctave4(key + transposeToC)))
         {
             case 0: return 1;
             case 1: return -1;

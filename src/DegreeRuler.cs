@@ -63,19 +63,19 @@ namespace Solrivik {
                         // takes one or two semitones.
                         if(Pitch.IsSharp(pitch + transposeToC + 1)) {
                             result.Locations.Add(new() { Key = pitch + 2, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 2 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 2 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         } else {
                             result.Locations.Add(new() { Key = pitch + 1, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 1 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 1 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         }
                         break;
                     case 3:
                         if(Pitch.IsSharp(pitch + transposeToC + 3)) {
                             result.Locations.Add(new() { Key = pitch + 4, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 4 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 4 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         } else {
                             result.Locations.Add(new() { Key = pitch + 3, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 3 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 3 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         }
                         break;
                     case 4:
@@ -83,44 +83,44 @@ namespace Solrivik {
                         // (from the key's fourth step).
                         if(Pitch.IsSharp(pitch + transposeToC + 5)) {
                             result.Locations.Add(new() { Key = pitch + 6, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 6 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 6 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         } else {
                             result.Locations.Add(new() { Key = pitch + 5, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 5 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 5 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         }
                         break;
                     case 5:
                         if(Pitch.IsSharp(pitch + transposeToC + 6)) {
                             result.Locations.Add(new() { Key = pitch + 7, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 7 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 7 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         } else {
                             result.Locations.Add(new() { Key = pitch + 6, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 6 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 6 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         }
                         break;
                     case 6:
                         if(Pitch.IsSharp(pitch + transposeToC + 8)) {
                             result.Locations.Add(new() { Key = pitch + 9, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 9 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 9 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         } else {
                             result.Locations.Add(new() { Key = pitch + 8, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 8 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 8 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         }
                         break;
                     case 7:
                         if(Pitch.IsSharp(pitch + transposeToC + 10)) {
                             result.Locations.Add(new() { Key = pitch + 11, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 11 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 11 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         } else {
                             result.Locations.Add(new() { Key = pitch + 10, Start = start, Length = length });
-                            result.Locations.Add(new() { Key = pitch + 10 - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                            result.Locations.Add(new() { Key = pitch + 10 - Pitch.NumKeysInOctave, Start = start, Length = length });
                         }
                         break;
                     case 8:
                         // The octave is always twelve semitones, so no key check is made. Both
                         // locations are placed a full octave from the note, one above and one below.
-                        result.Locations.Add(new() { Key = pitch + Pitch.NumKeysInOcturve, Start = start, Length = length });
-                        result.Locations.Add(new() { Key = pitch - Pitch.NumKeysInOcturve, Start = start, Length = length });
+                        result.Locations.Add(new() { Key = pitch + Pitch.NumKeysInOctave, Start = start, Length = length });
+                        result.Locations.Add(new() { Key = pitch - Pitch.NumKeysInOctave, Start = start, Length = length });
                         break;
                     default:
                         // RulerDegree must lie in 2 to 8; any other value throws inside the task.
@@ -135,10 +135,10 @@ namespace Solrivik {
                 // the keyboard moves up and one above it moves down.
                 foreach(var l in result.Locations) {
                     while(l.Key < 0) {
-                        l.Key = Pitch.ToUpperOcturve(l.Key);
+                        l.Key = Pitch.ToUpperOctave(l.Key);
                     }
                     while(l.Key >= Pitch.NumKeys) {
-                        l.Key = Pitch.ToLowerOcturve(l.Key);
+                        l.Key = Pitch.ToLowerOctave(l.Key);
                     }
                 }
 

@@ -1034,7 +1034,7 @@ namespace Solrivik
             {
                 // One black line per twelve keys marks the bottom edge of each octave, nine
                 // octaves over 108 keys.
-                float y = (KeyToY(row * Pitch.NumKeysInOcturve, pixsNoteHeight) + pixsNoteHeight - 0.5f);
+                float y = (KeyToY(row * Pitch.NumKeysInOctave, pixsNoteHeight) + pixsNoteHeight - 0.5f);
                 g.DrawLine(Pens.Black, 0, y, width, y);
             }
 

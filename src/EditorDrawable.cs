@@ -86,7 +86,7 @@ public class EditorDrawable : IDrawable
         for (int c = 0; c < 9; c++)
         {
             // Lines sit at the bottom edge of each key that is a multiple of 12.
-            var linePosY = KeyToY(c * Pitch.NumKeysInOcturve, PixsOfNoteHeight) + PixsOfNoteHeight - 0.5f;
+            var linePosY = KeyToY(c * Pitch.NumKeysInOctave, PixsOfNoteHeight) + PixsOfNoteHeight - 0.5f;
             var bounds = new RectF(0, linePosY, width, 1);
             if (bounds.IntersectsWith(dirtyRect))
             {

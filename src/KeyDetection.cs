@@ -324,7 +324,7 @@ public class KeyDetection
 			}
 			// One flag per pitch class, set when any sampled note has that class. Only presence is
 			// recorded, not how often a pitch occurs.
-			bool[] keyBuckets = new bool[Pitch.NumKeysInOcturve];
+			bool[] keyBuckets = new bool[Pitch.NumKeysInOctave];
 
 			// Parts run in parallel but only ever write true into the shared flags, so concurrent
 			// writes cannot change the outcome.
@@ -369,7 +369,7 @@ public class KeyDetection
 			int minorTransposeDeltaForMinor = 0;
 			// For each of the 12 shifts, counts how many present pitch classes land on non-sharp
 			// keys when shifted up (major) or down (minor). The shift with the most hits wins.
-			for (int transform = 0; transform < Pitch.NumKeysInOcturve; transform++)
+			for (int transform = 0; transform < Pitch.NumKeysInOctave; transform++)
 			{
 				if (t.IsCancellationRequested)
 				{
@@ -381,11 +381,11 @@ public class KeyDetection
 				{
 					if (keyBuckets[key])
 					{
-						if (!Pitch.IsSharp(Pitch.ToKeyInOcturve4(key + transform)))
+						if (!Pitch.IsSharp(Pitch.ToKeyInOctave4(key + transform)))
 						{
 							majorCountOfThisTransform++;
 						}
-						if (!Pitch.IsSharp(Pitch.ToKeyInOcturve4(key - transform)))
+						if (!Pitch.IsSharp(Pitch.ToKeyInOctave4(key - transform)))
 						{
 							minorCountOfThisTransform++;
 						}
@@ -448,8 +448,8 @@ public class KeyDetection
 						}
 					}
 				}
-				var relativeMajorTonicKey = Pitch.ToRelativeKey(Pitch.ToKeyInOcturve4(firstNoteKey + majorTransposeDeltaForMajor));
-				var relativeMinorTonicKey = Pitch.ToRelativeKey(Pitch.ToKeyInOcturve4(firstNoteKey - minorTransposeDeltaForMinor));
+				var relativeMajorTonicKey = Pitch.ToRelativeKey(Pitch.ToKeyInOctave4(firstNoteKey + majorTransposeDeltaForMajor));
+				var relativeMinorTonicKey = Pitch.ToRelativeKey(Pitch.ToKeyInOctave4(firstNoteKey - minorTransposeDeltaForMinor));
 				// Major is chosen when either tonic candidate falls on relative key 0, 4 or 7;
 				// otherwise the minor result is used.
 				bool useMajor =

@@ -45,7 +45,7 @@ namespace Solrivik
 					{
 						// Rests are skipped because their Key is not a pitch. A note at 96 fails
 						// the check, since 96 + 12 = 108.
-						if (!note.IsRest && note.Selected && note.Key + Pitch.NumKeysInOcturve >= Pitch.NumKeys)
+						if (!note.IsRest && note.Selected && note.Key + Pitch.NumKeysInOctave >= Pitch.NumKeys)
 						{
 							// Several threads may write here, but they only ever write false, so
 							// the outcome does not depend on their order.
@@ -62,7 +62,7 @@ namespace Solrivik
 						{
 							if (!note.IsRest && note.Selected)
 							{
-								note.Key += Pitch.NumKeysInOcturve;
+								note.Key += Pitch.NumKeysInOctave;
 							}
 						}
 					}
@@ -132,7 +132,7 @@ namespace Solrivik
 					{
 						// A selected note below 12 blocks the whole downward shift, so no key goes
 						// below 0.
-						if (!note.IsRest && note.Selected && note.Key - Pitch.NumKeysInOcturve < 0)
+						if (!note.IsRest && note.Selected && note.Key - Pitch.NumKeysInOctave < 0)
 						{
 							// Every thread only writes false, so the race between writers cannot
 							// change the result.
@@ -149,7 +149,7 @@ namespace Solrivik
 						{
 							if (!note.IsRest && note.Selected)
 							{
-								note.Key -= Pitch.NumKeysInOcturve;
+								note.Key -= Pitch.NumKeysInOctave;
 							}
 						});
 					});

@@ -65,7 +65,7 @@ namespace Solrivik
                     var start = position;
                     position += note.Length;
                     var velocity = note.IsRest ? (byte)0 : Sound.VelocityTable[note.Volume];
-                    var key = Pitch.ToUpperOcturve(Pitch.ToUpperOcturve(note.Key));
+                    var key = Pitch.ToUpperOctave(Pitch.ToUpperOctave(note.Key));
                     // The top keys of the roll would pass note 127: they have no MIDI note.
                     if (velocity == 0 || position <= cursor || key > 127)
                     {

@@ -15,8 +15,8 @@ namespace Solrivik
         {
             try
             {
-                var currentOcturve = 4;
-                return ToMml(part, tempos, ref currentOcturve, true).Length;
+                var currentOctave = 4;
+                return ToMml(part, tempos, ref currentOctave, true).Length;
             }
             catch
             {
@@ -34,11 +34,11 @@ namespace Solrivik
 
             for (var i = 0; i < parts.Count; i++)
             {
-                var currentOcturve = 4;
+                var currentOctave = 4;
 
                 if (parts[i] != null)
                 {
-                    mml += ToMml(parts[i], temposPerPart[i], ref currentOcturve, optimize);
+                    mml += ToMml(parts[i], temposPerPart[i], ref currentOctave, optimize);
                 }
 
                 mml += ",";
@@ -60,8 +60,8 @@ namespace Solrivik
         /// </summary>
         public static string ToMmlEvent(Part part, bool optimize = false)
         {
-            var currentOcturve = 4;
-            return "MMLEVENT@" + ToMml(part, new SortedDictionary<int, int>(), ref currentOcturve, optimize);
+            var currentOctave = 4;
+            return "MMLEVENT@" + ToMml(part, new SortedDictionary<int, int>(), ref currentOctave, optimize);
         }
 
         /// <summary>
@@ -69,7 +69,7 @@ namespace Solrivik
         /// marks are emitted at the tick where they apply, and a rest that spans a tempo change is
         /// split at each change. Throws FormatException when a span is too short to write.
         /// </summary>
-        private static string ToMml(Part part, SortedDictionary<int, int> tempos, ref int currentOcturve, bool optimize)
+        private static string ToMml(Part part, SortedDictionary<int, int> tempos, ref int currentOctave, bool optimize)
         {
             var result = "";
             var bucket = BucketModel.PartToBucket(part.Notes);
@@ -100,7 +100,7 @@ namespace Solrivik
                     {
                         result += String.Concat("t", tempos[i].ToString());
                     }
-                    result += NoteToMml(bucket, i, BucketModel.GetNoteEndPosition(bucket, i), ref currentOcturve);
+                    result += NoteToMml(bucket, i, BucketModel.GetNoteEndPosition(bucket, i), ref currentOctave);
                 }
                 else
                 {
@@ -117,7 +117,7 @@ namespace Solrivik
                         {
                             result += String.Concat("t", tempos[i].ToString());
                         }
-                        result += NoteToMml(bucket, i, restEndPosition, ref currentOcturve);
+                        result += NoteToMml(bucket, i, restEndPosition, ref currentOctave);
                     }
                     else
                     {
@@ -128,19 +128,19 @@ namespace Solrivik
                         // The first piece runs up to the tick before the first change. Each later
                         // piece starts at a change and ends just before the next one, or at the
                         // rest's end.
-                        result += NoteToMml(bucket, i, remainedTempoChangeTimings[0] - 1, ref currentOcturve);
+                        result += NoteToMml(bucket, i, remainedTempoChangeTimings[0] - 1, ref currentOctave);
                         while (remainedTempoChangeTimings.Count > 0)
                         {
                             if (remainedTempoChangeTimings.Count == 1)
                             {
                                 result += String.Concat("t", tempos[remainedTempoChangeTimings[0]].ToString());
-                                result += NoteToMml(bucket, remainedTempoChangeTimings[0], restEndPosition, ref currentOcturve);
+                                result += NoteToMml(bucket, remainedTempoChangeTimings[0], restEndPosition, ref currentOctave);
                                 remainedTempoChangeTimings.RemoveAt(0);
                             }
                             else
                             {
                                 result += String.Concat("t", tempos[remainedTempoChangeTimings[0]].ToString());
-                                result += NoteToMml(bucket, remainedTempoChangeTimings[0], remainedTempoChangeTimings[1] - 1, ref currentOcturve);
+                                result += NoteToMml(bucket, remainedTempoChangeTimings[0], remainedTempoChangeTimings[1] - 1, ref currentOctave);
                                 remainedTempoChangeTimings.RemoveAt(0);
                             }
                         }
@@ -157,10 +157,10 @@ namespace Solrivik
 
         /// <summary>
         /// Writes the span of ticks start..end (both inclusive) as one note or rest, using tied
-        /// lengths. Moving between octaves emits '&lt;' or '&gt;' and updates currentOcturve for
+        /// lengths. Moving between octaves emits '&lt;' or '&gt;' and updates currentOctave for
         /// the caller. Notes always start with an explicit "v" volume.
         /// </summary>
-        private static string NoteToMml(List<Note> bucket, int start, int end, ref int currentOcturve)
+        private static string NoteToMml(List<Note> bucket, int start, int end, ref int currentOctave)
         {
             var lengths = TickToNoteLength(end - start + 1);
 
@@ -193,16 +193,16 @@ namespace Solrivik
                 result = String.Concat(result, "v", bucket[start].Volume.ToString());
                 // Octave shifts are emitted before the first length only. Tied pieces share one
                 // pitch, so no more shifts are needed.
-                var nextOcturve = Pitch.ToOcturve(bucket[start].Key);
-                for (var i = currentOcturve; i < nextOcturve; i++)
+                var nextOctave = Pitch.ToOctave(bucket[start].Key);
+                for (var i = currentOctave; i < nextOctave; i++)
                 {
                     result += ">";
                 }
-                for (var i = currentOcturve; i > nextOcturve; i--)
+                for (var i = currentOctave; i > nextOctave; i--)
                 {
                     result += "<";
                 }
-                currentOcturve = nextOcturve;
+                currentOctave = nextOctave;
                 for (var i = 0; i < lengths.Count; i++)
                 {
                     switch (Pitch.ToRelativeKey(bucket[start].Key))
@@ -792,10 +792,10 @@ namespace Solrivik
         {
             mmlEvent = mmlEvent.Remove(0, "MMLEVENT@".Length);
             var defaultLength = 96;
-            var currentOcturve = 4;
+            var currentOctave = 4;
             var currentVolume = 8;
             var tempos = new SortedDictionary<int, int>();
-            return ParsePart(ref mmlEvent, ref defaultLength, ref currentOcturve, ref currentVolume, ref tempos);
+            return ParsePart(ref mmlEvent, ref defaultLength, ref currentOctave, ref currentVolume, ref tempos);
         }
 
         /// <summary>
@@ -817,10 +817,10 @@ namespace Solrivik
                     streamMml = streamMml.Replace(";", "");
                 }
                 var defaultLength = 96;
-                var currentOcturve = 4;
+                var currentOctave = 4;
                 var currentVolume = 8;
                 var thisTempo = new SortedDictionary<int, int>();
-                buckets.Add(ParsePart(ref streamMml, ref defaultLength, ref currentOcturve, ref currentVolume, ref thisTempo));
+                buckets.Add(ParsePart(ref streamMml, ref defaultLength, ref currentOctave, ref currentVolume, ref thisTempo));
                 if (tempos == null)
                 {
                     tempos = thisTempo;
@@ -847,7 +847,7 @@ namespace Solrivik
         /// fills its ticks with one shared Note instance. Because of this, the repeated references
         /// mark the extent of the note for BucketModel.
         /// </summary>
-        private static List<Note> ParsePart(ref string mml, ref int defaultLength, ref int currentOcturve, ref int currentVolume, ref SortedDictionary<int, int> tempos)
+        private static List<Note> ParsePart(ref string mml, ref int defaultLength, ref int currentOctave, ref int currentVolume, ref SortedDictionary<int, int> tempos)
         {
             var bucket = new List<Note>();
             Note previousNote = null;
@@ -856,12 +856,12 @@ namespace Solrivik
             {
                 if (mml.StartsWith("<"))
                 {
-                    currentOcturve -= 1;
+                    currentOctave -= 1;
                     mml = mml.Remove(0, 1);
                 }
                 else if (mml.StartsWith(">"))
                 {
-                    currentOcturve += 1;
+                    currentOctave += 1;
                     mml = mml.Remove(0, 1);
                 }
                 else if (mml.StartsWith("v"))
@@ -888,11 +888,11 @@ namespace Solrivik
                 }
                 else if (mml.StartsWith("o"))
                 {
-                    currentOcturve = ParseOcturve(ref mml);
+                    currentOctave = ParseOctave(ref mml);
                 }
                 else if (mml.StartsWith("a") || mml.StartsWith("b") || mml.StartsWith("c") || mml.StartsWith("d") || mml.StartsWith("e") || mml.StartsWith("f") || mml.StartsWith("g") || mml.StartsWith("n"))
                 {
-                    var keyAndTick = ParseKey(currentOcturve, defaultLength, ref mml);
+                    var keyAndTick = ParseKey(currentOctave, defaultLength, ref mml);
                     // After '&', the ticks extend the previous note's instance. The pitch of the
                     // tied key is ignored.
                     if (continueNote)
@@ -1008,16 +1008,16 @@ namespace Solrivik
             return 384 / Int32.Parse(length);
         }
 
-        private static int ParseOcturve(ref string mml)
+        private static int ParseOctave(ref string mml)
         {
-            var octurve = "";
+            var octave = "";
             mml = mml.Remove(0, 1);
             while (mml.Length > 0 && Char.IsDigit(mml[0]))
             {
-                octurve += mml[0];
+                octave += mml[0];
                 mml = mml.Remove(0, 1);
             }
-            return Int32.Parse(octurve);
+            return Int32.Parse(octave);
         }
 
         private class KeyAndTicks
@@ -1031,7 +1031,7 @@ namespace Solrivik
         /// after "n" is used as the absolute key directly. Named keys are placed in the current
         /// octave. Both kinds are clamped to 0..107.
         /// </summary>
-        private static KeyAndTicks ParseKey(int currentOcturve, int defaultLength, ref string mml)
+        private static KeyAndTicks ParseKey(int currentOctave, int defaultLength, ref string mml)
         {
             int key;
             if (mml.StartsWith("n"))
@@ -1138,7 +1138,7 @@ namespace Solrivik
                     default:
                         throw new Exception(Resources.Get("UnknownMmlFormat"));
                 }
-                key = Pitch.ToAbsoluteKey(currentOcturve, key);
+                key = Pitch.ToAbsoluteKey(currentOctave, key);
             }
 
             // The range is clamped rather than rejected, so keys outside 0..107 become the nearest

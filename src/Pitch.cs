@@ -8,14 +8,14 @@ namespace Solrivik
 		/// <summary>
 		/// Keys are 0..107; 108 = 9 * 12.
 		/// </summary>
-		public const int NumKeys = 108; // 9 octurves
-		public const int NumKeysInOcturve = 12;
+		public const int NumKeys = 108; // 9 octaves
+		public const int NumKeysInOctave = 12;
 
 		/// <summary>
 		/// Truncation rounds toward zero, so negative keys -1..-11 give octave 0, not -1.
 		/// </summary>
-		public static int ToOcturve(int key)
-			=> (int)Math.Truncate(key / (double)NumKeysInOcturve);
+		public static int ToOctave(int key)
+			=> (int)Math.Truncate(key / (double)NumKeysInOctave);
 		/// <summary>
 		/// Lifts negative keys by whole octaves first because C# % keeps the sign; -1 becomes 11,
 		/// and 25 gives 1.
@@ -23,16 +23,16 @@ namespace Solrivik
 		public static int ToRelativeKey(int key)
 		{
 			while (key < 0)
-				key = ToUpperOcturve(key);
-			return key % NumKeysInOcturve;
+				key = ToUpperOctave(key);
+			return key % NumKeysInOctave;
 		}
-		public static int ToAbsoluteKey(int octurve, int relativeKey) => octurve * NumKeysInOcturve + relativeKey;
+		public static int ToAbsoluteKey(int octave, int relativeKey) => octave * NumKeysInOctave + relativeKey;
 		/// <summary>
 		/// Keeps the pitch class but moves it into octave 4, e.g. 61 becomes 48 + 1 = 49.
 		/// </summary>
-		public static int ToKeyInOcturve4(int key) => ToAbsoluteKey(4, ToRelativeKey(key));
-		public static int ToUpperOcturve(int key) => key + NumKeysInOcturve;
-		public static int ToLowerOcturve(int key) => key - NumKeysInOcturve;
+		public static int ToKeyInOctave4(int key) => ToAbsoluteKey(4, ToRelativeKey(key));
+		public static int ToUpperOctave(int key) => key + NumKeysInOctave;
+		public static int ToLowerOctave(int key) => key - NumKeysInOctave;
 
 		/// <summary>
 		/// Maps scale steps 0..6 to semitones 0,2,4,5,7,9,11 of a C major scale; step 9 is octave
@@ -241,9 +241,9 @@ namespace Solrivik
         {
 			List<int> keys = new List<int>() { key };
 			int down = key;
-			while ((down = ToLowerOcturve(down)) >= 0) keys.Add(down);
+			while ((down = ToLowerOctave(down)) >= 0) keys.Add(down);
 			int up = key;
-			while ((up = ToUpperOcturve(up)) < Pitch.NumKeys) keys.Add(up);
+			while ((up = ToUpperOctave(up)) < Pitch.NumKeys) keys.Add(up);
 			keys.Sort();
 			return keys;
 		}

@@ -66,7 +66,7 @@ namespace Solrivik
                             // the stored pitch classes rebuild a rising stack; a distance of 0
                             // or 12 is written as the same note name again.
                             while (key2 <= key)
-                                key2 = Pitch.ToUpperOcturve(key2);
+                                key2 = Pitch.ToUpperOctave(key2);
                             switch (Pitch.ToRelativeKey(key2))
                             {
                                 case 0: wr.Write(",C"); break;
@@ -184,7 +184,7 @@ namespace Solrivik
                                     // An unknown note name is skipped without advancing key.
                                     default: continue;
                                 }
-                                while (key2 <= key) key2 = Pitch.ToUpperOcturve(key2);
+                                while (key2 <= key) key2 = Pitch.ToUpperOctave(key2);
                                 // Always 1..12 because key2 was pushed strictly above key by at
                                 // most one octave.
                                 distances.Add(key2 - key);

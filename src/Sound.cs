@@ -263,7 +263,7 @@ namespace Solrivik
                         midioutPort.SendMessage(new MidiProgramChangeMessage(0, (byte)MidiProgramTable.NameToProgram(instrument)));
                         midioutPort.SendMessage(new MidiControlChangeMessage(0, 10, (byte)panpot));
 
-                        var message = new MidiNoteOnMessage(0, (byte)Pitch.ToUpperOcturve(Pitch.ToUpperOcturve(key)), VelocityTable[volume]);
+                        var message = new MidiNoteOnMessage(0, (byte)Pitch.ToUpperOctave(Pitch.ToUpperOctave(key)), VelocityTable[volume]);
                         var end = DateTime.Now.AddSeconds(seconds);
                         lock (livingMessages)
                         {
@@ -680,7 +680,7 @@ namespace Solrivik
                             midioutPort.SendMessage(new MidiProgramChangeMessage(channel, (byte)MidiProgramTable.NameToProgram(instruments[i])));
                             midioutPort.SendMessage(new MidiControlChangeMessage(channel, 10, (byte)panpots[i]));
 
-                            var message = new MidiNoteOnMessage(channel, (byte)Pitch.ToUpperOcturve(Pitch.ToUpperOcturve(keys[i])), VelocityTable[volumes[i]]);
+                            var message = new MidiNoteOnMessage(channel, (byte)Pitch.ToUpperOctave(Pitch.ToUpperOctave(keys[i])), VelocityTable[volumes[i]]);
                             var end = DateTime.Now.AddSeconds(2);
                             lock (livingMessages)
                             {
