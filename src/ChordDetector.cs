@@ -94,7 +94,7 @@ public class ChordDetector {
         foreach(var chord in setting.Chords){
             chords.Add((chord.Base,0));
             foreach(var inversion in chord.Inversions)chords.Add((inversion,1));
-            foreach(var ommit in chord.Ommits)chords.Add((ommit,2));
+            foreach(var omission in chord.Omissions)chords.Add((omission,2));
         }
         chords=chords.OrderByDescending(c=>c.Item1.Distances.Count).ToList();
         // First throws if setting has no chords.

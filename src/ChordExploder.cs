@@ -46,37 +46,37 @@ namespace Solrivik
                 // Each degree is a semitone value from C. Both 3 and 4 are labelled "3rd", and
                 // both 10 and 11 are labelled "7th", so a chord yields at most one variant for
                 // each of these pairs.
-                ExplodeOmmits(explodedChord, 0, "Root");
-                ExplodeOmmits(explodedChord, 3, "3rd");
-                ExplodeOmmits(explodedChord, 4, "3rd");
-                ExplodeOmmits(explodedChord, 7, "5th");
-                ExplodeOmmits(explodedChord, 10, "7th");
-                ExplodeOmmits(explodedChord, 11, "7th");
+                ExplodeOmissions(explodedChord, 0, "Root");
+                ExplodeOmissions(explodedChord, 3, "3rd");
+                ExplodeOmissions(explodedChord, 4, "3rd");
+                ExplodeOmissions(explodedChord, 7, "5th");
+                ExplodeOmissions(explodedChord, 10, "7th");
+                ExplodeOmissions(explodedChord, 11, "7th");
 
-                // Collected in a separate list because adding to Ommits while iterating it would
+                // Collected in a separate list because adding to Omissions while iterating it would
                 // throw.
-                List<Chord> ommitInversions = new List<Chord>();
-                foreach (Chord ommit in explodedChord.Ommits)
+                List<Chord> omissionInversions = new List<Chord>();
+                foreach (Chord omission in explodedChord.Omissions)
                 {
                     // Counted from the omission's lowest tone, its root, as 0.
-                    List<int> keys = ToKeys(ommit.Distances, 0);
-                    for (int n = 1; n <= ommit.Distances.Count; n++)
+                    List<int> keys = ToKeys(omission.Distances, 0);
+                    for (int n = 1; n <= omission.Distances.Count; n++)
                     {
                         keys[n - 1] = Pitch.ToUpperOctave(keys[n - 1]);
 
-                        ommitInversions.Add(new Chord
+                        omissionInversions.Add(new Chord
                         {
-                            Name = ommit.Name,
-                            IsFavorite = ommit.IsFavorite,
+                            Name = omission.Name,
+                            IsFavorite = omission.IsFavorite,
                             InversionNth = n,
-                            Root = Pitch.ToRelativeKey(ommit.Root + keys.Min()),
+                            Root = Pitch.ToRelativeKey(omission.Root + keys.Min()),
                             Distances = ToDistances(keys)
                         });
                     }
                 }
 
                 // Added after the loop, so these inversions of omissions are not exploded again.
-                explodedChord.Ommits.AddRange(ommitInversions);
+                explodedChord.Omissions.AddRange(omissionInversions);
             }
 
             return explodedChord;
@@ -122,7 +122,7 @@ namespace Solrivik
         /// Adds one variant with the given degree removed for the base chord and for each
         /// inversion. Inversions must already be built at this point.
         /// </summary>
-        private static void ExplodeOmmits(ExplodedChord chord, int degrees, string nth)
+        private static void ExplodeOmissions(ExplodedChord chord, int degrees, string nth)
         {
             List<int> baseKeys = ToKeys(chord.Base.Distances, chord.Base.Root);
             List<int> keys = baseKeys.ToList();
@@ -130,7 +130,7 @@ namespace Solrivik
             // a relative key.
             if (keys.Remove(degrees))
             {
-                chord.Ommits.Add(new Chord
+                chord.Omissions.Add(new Chord
                 {
                     Name = chord.Base.Name + " -" + nth,
                     IsFavorite = chord.Base.IsFavorite,
@@ -147,7 +147,7 @@ namespace Solrivik
                 // InversionNth, so the degree is counted from it too.
                 if (keys.Remove(Pitch.ToRelativeKey(degrees - baseKeys[inversion.InversionNth])))
                 {
-                    chord.Ommits.Add(new Chord
+                    chord.Omissions.Add(new Chord
                     {
                         Name = inversion.Name + " -" + nth,
                         IsFavorite = inversion.IsFavorite,

@@ -49,7 +49,7 @@ public class ChordSearch
         var result = new List<ChordWithKey>();
         foreach (var exploded in setting.Chords)
         {
-            foreach (var chord in new[] { exploded.Base }.Concat(exploded.Inversions).Concat(exploded.Ommits))
+            foreach (var chord in new[] { exploded.Base }.Concat(exploded.Inversions).Concat(exploded.Omissions))
             {
                 if (chord.Distances.Count + 1 != condition.NumNotes) continue;
                 if (condition.FavoriteOnly && !chord.IsFavorite) continue;

@@ -76,14 +76,14 @@ namespace Solrivik
     {
         public volatile Chord Base = new Chord();
         public volatile List<Chord> Inversions = new List<Chord>();
-        public volatile List<Chord> Ommits = new List<Chord>();
+        public volatile List<Chord> Omissions = new List<Chord>();
 
         public void SetInitialValue()
         {
             // The Base instance is reset in place and not replaced.
             Base.SetInitialValue();
             Inversions.Clear();
-            Ommits.Clear();
+            Omissions.Clear();
         }
 
         public ExplodedChord Clone()
@@ -96,9 +96,9 @@ namespace Solrivik
             {
                 chord.Inversions.Add(inv.Clone());
             }
-            foreach (var omm in this.Ommits)
+            foreach (var omm in this.Omissions)
             {
-                chord.Ommits.Add(omm.Clone());
+                chord.Omissions.Add(omm.Clone());
             }
             return chord;
         }
@@ -119,7 +119,7 @@ namespace Solrivik
             // 要素数が違うなら、中身を調べずfalseを返す
             if (!target.Base.Equals(Base)
                 || target.Inversions.Count != Inversions.Count
-                || target.Ommits.Count != this.Ommits.Count
+                || target.Omissions.Count != this.Omissions.Count
             )
             {
                 return false;
@@ -132,9 +132,9 @@ namespace Solrivik
                     return false;
                 }
             }
-            for(int i = 0; i < target.Ommits.Count; i++)
+            for(int i = 0; i < target.Omissions.Count; i++)
             {
-                if (!target.Ommits[i].Equals(this.Ommits[i]))
+                if (!target.Omissions[i].Equals(this.Omissions[i]))
                 {
                     return false;
                 }
@@ -145,8 +145,8 @@ namespace Solrivik
         public override int GetHashCode()
         {
             // Only the base chord and the list sizes feed the hash, so a change inside Inversions
-            // or Ommits leaves it unchanged. This is still consistent with Equals.
-            return this.Base.GetHashCode() ^ this.Inversions.Count.GetHashCode() ^ this.Ommits.Count.GetHashCode();
+            // or Omissions leaves it unchanged. This is still consistent with Equals.
+            return this.Base.GetHashCode() ^ this.Inversions.Count.GetHashCode() ^ this.Omissions.Count.GetHashCode();
         }
     }
 

@@ -142,7 +142,7 @@ public class ChordSuggestioner
             }
 
             // 省略型で試す
-            foreach (Chord omission in config.Ommits)
+            foreach (Chord omission in config.Omissions)
             {
                 // 個数が合わなければスキップ
                 if (omission.Distances.Count == pressedKeyCount)
@@ -417,7 +417,7 @@ public class ChordSuggestioner
             }
 
             // 省略型で試す
-            foreach (Chord omission in config.Ommits)
+            foreach (Chord omission in config.Omissions)
             {
                 // 個数が合わなければスキップ
                 if (omission.Distances.Count == 1)

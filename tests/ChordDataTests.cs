@@ -24,7 +24,7 @@ public class ChordDataTests
             Assert.Equal(0, c.Base.Root);
             Assert.InRange(c.Base.Distances.Sum(), 1, 11);
             Assert.Equal(c.Base.Distances.Count > 1 ? c.Base.Distances.Count : 0, c.Inversions.Count);
-            Assert.Equal(c.Base.Distances.Count > 2, c.Ommits.Count > 0);
+            Assert.Equal(c.Base.Distances.Count > 2, c.Omissions.Count > 0);
         });
     }
 
@@ -72,11 +72,11 @@ public class ChordDataTests
         File.Delete(file);
 
         // The first inversion is E G Bb C: each label names the tone that is left out.
-        var firstInversion = chord.Ommits.Where(o => o.InversionNth == 1).Take(4).Select(o => o.Name + " " + string.Join(",", o.Distances));
+        var firstInversion = chord.Omissions.Where(o => o.InversionNth == 1).Take(4).Select(o => o.Name + " " + string.Join(",", o.Distances));
         Assert.Equal(["7 -Root 3,3", "7 -3rd 3,2", "7 -5th 6,2", "7 -7th 3,5"], firstInversion);
         // Each inversion and omission stacks its distances on its root, its own lowest tone, so
         // it sounds tones of C7 only.
-        Assert.All(chord.Inversions.Concat(chord.Ommits), c =>
+        Assert.All(chord.Inversions.Concat(chord.Omissions), c =>
             Assert.Subset(new HashSet<int> { 0, 4, 7, 10 }, ChordWriter.ToKeys(c.Root, c.Distances).Select(Pitch.ToRelativeKey).ToHashSet()));
     }
 
