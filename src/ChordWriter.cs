@@ -37,7 +37,7 @@ public class ChordWriter
         template.Notes.Clear();
         template.Name = Resources.Get("NewPart");
         template.Panpot = 64;
-        template.Imvisible = false;
+        template.Invisible = false;
         for (var i = 0; i < count; i++)
         {
             var newPart = template.Clone();

@@ -1371,7 +1371,7 @@ namespace Solrivik
                 Part part = new()
                 {
                     Color = PartColor.Generate(),
-                    Imvisible = false,
+                    Invisible = false,
                     Instrument = instr,
                     Mute = false,
                     Name = Resources.Get("NewPart"),

@@ -249,7 +249,7 @@ public class EditorDrawable : IDrawable
     /// </summary>
     private void RenderPart(Part part, int partIndex, bool selection, ICanvas canvas, RectF dirtyRect)
     {
-        if (part.Imvisible)
+        if (part.Invisible)
             return;
 
         var noteColor = new LinearGradientPaint

@@ -128,7 +128,7 @@ namespace Solrivik
 				part.Instrument = MainWindow.GetDefaultInstrument();
 				part.Mute = false;
 				part.Color = PartColor.Generate();
-				part.Imvisible = false;
+				part.Invisible = false;
 				part.Name = Solrivik.Resources.Get("NewPart");
 				part.Type = PartType.Chord;
 			}

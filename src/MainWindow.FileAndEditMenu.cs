@@ -601,7 +601,7 @@ namespace Solrivik
                             Instrument = GetDefaultInstrument(),
                             Color = PartColor.Generate(),
                             Mute = false,
-                            Imvisible = false
+                            Invisible = false
                         };
                         partAdd.SetID();
                         Model.Editor.Score.Parts.Add( partAdd );

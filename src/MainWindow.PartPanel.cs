@@ -109,7 +109,7 @@ public partial class MainWindow : Window
             }
 
             var tag = (int)(sender as RoundButton).Tag;
-            Model.Editor.Score.Parts[tag].Imvisible = !Model.Editor.Score.Parts[tag].Imvisible;
+            Model.Editor.Score.Parts[tag].Invisible = !Model.Editor.Score.Parts[tag].Invisible;
 
             await semaphoreView.WaitAsync();
             try

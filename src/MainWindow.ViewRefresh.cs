@@ -365,16 +365,16 @@ namespace Solrivik
 
                     Grid.SetColumn(mute, 3);
 
-                    RoundButton imvisible = new()
+                    RoundButton invisible = new()
                     {
-                        Content = new System.Windows.Controls.Image() { Source = (Model.Editor.Score.Parts[i].Imvisible) ? Resources.GetIcon(@"imvisible.png") : Resources.GetIcon(@"visible.png"), Margin = new Thickness(2) },
+                        Content = new System.Windows.Controls.Image() { Source = (Model.Editor.Score.Parts[i].Invisible) ? Resources.GetIcon(@"imvisible.png") : Resources.GetIcon(@"visible.png"), Margin = new Thickness(2) },
                         Width = 24,
                         Height = 24,
                         Margin = new Thickness(0, 0, 5, 0),
                         Tag = i,
                     };
 
-                    Grid.SetColumn(imvisible, 4);
+                    Grid.SetColumn(invisible, 4);
 
                     RoundButton palette = new()
                     {
@@ -406,7 +406,7 @@ namespace Solrivik
                             part,
                             color,
                             mute,
-                            imvisible,
+                            invisible,
                             palette,
                             numberDisp,
                         },

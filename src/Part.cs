@@ -17,7 +17,7 @@ namespace Solrivik
 		public volatile string Instrument = string.Empty;
 		public volatile Rgb Color = new Rgb();
 		public volatile bool Mute;
-		public volatile bool Imvisible;
+		public volatile bool Invisible;
 		public volatile List<Note> Notes = new List<Note>();
 		public volatile int Panpot;
 		public volatile int SizeWithoutTempo;
@@ -39,7 +39,7 @@ namespace Solrivik
 			Instrument = Resources.Get("SolrivikInternalSoundSource");
 			Color.SetInitialValue();
 			Mute = false;
-			Imvisible = false;
+			Invisible = false;
 			Panpot = 64;
 			SizeWithoutTempo = 0;
 			SizeWithTempo = 0;
@@ -59,7 +59,7 @@ namespace Solrivik
 			clone.Instrument = Instrument;
 			clone.Color = Color.Clone();
 			clone.Mute = Mute;
-			clone.Imvisible = Imvisible;
+			clone.Invisible = Invisible;
 			clone.Panpot = Panpot;
 			clone.SizeWithoutTempo = SizeWithoutTempo;
 			clone.SizeWithTempo = SizeWithTempo;
@@ -84,7 +84,7 @@ namespace Solrivik
 				other.Instrument != Instrument ||
 				!other.Color.Equals(Color) ||
 				other.Mute != Mute ||
-				other.Imvisible != Imvisible ||
+				other.Invisible != Invisible ||
 				other.Notes.Count != Notes.Count ||
 				other.Panpot != Panpot ||
 				other.SizeWithoutTempo != SizeWithoutTempo ||

@@ -86,7 +86,7 @@ namespace Solrivik
                     PartType.NoScale,
                 Instrument = comboInstrument.SelectedItem.ToString(),
                 Color = color,
-                Imvisible = false,
+                Invisible = false,
                 Mute = false,
                 Panpot = (int)sliderPanpot.Value,
             };

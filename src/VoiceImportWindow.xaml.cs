@@ -76,7 +76,7 @@ namespace Solrivik.Ust
 				Instrument = MainWindow.GetDefaultInstrument(),
 				Color = PartColor.Generate(),
 				Mute = false,
-				Imvisible = false,
+				Invisible = false,
 				Panpot = 64,
 			};
 			part.SetID();
