@@ -92,7 +92,7 @@ public class ChordSuggestioner
             {
                 // 基本形で試す
                 // ベースとなるコード表記がチェックを通っているかしらべる
-                if (config.Base.IsFavorite || !mode.SuggestFavariteChordOnly)
+                if (config.Base.IsFavorite || !mode.SuggestFavoriteChordOnly)
                 {
                     if (Matches(config.Base, notes, root, target, out int key))
                     {
@@ -121,7 +121,7 @@ public class ChordSuggestioner
                 // 個数が合わなければスキップ
                 if (inversion.Distances.Count == pressedKeyCount)
                 {
-                    if (inversion.IsFavorite || !mode.SuggestFavariteChordOnly)
+                    if (inversion.IsFavorite || !mode.SuggestFavoriteChordOnly)
                     {
                         // このコードは成立しているか
                         if (Matches(inversion, notes, root, target, out int key))
@@ -147,7 +147,7 @@ public class ChordSuggestioner
                 // 個数が合わなければスキップ
                 if (omission.Distances.Count == pressedKeyCount)
                 {
-                    if (omission.IsFavorite || !mode.SuggestFavariteChordOnly)
+                    if (omission.IsFavorite || !mode.SuggestFavoriteChordOnly)
                     {
                         // このコードは成立しているか
                         if (Matches(omission, notes, root, target, out int key))
@@ -372,7 +372,7 @@ public class ChordSuggestioner
             {
                 // 基本形で試す
                 // ベースとなるコード表記がチェックを通っているかしらべる
-                if (config.Base.IsFavorite || !mode.SuggestFavariteChordOnly)
+                if (config.Base.IsFavorite || !mode.SuggestFavoriteChordOnly)
                 {
                     if (Matches(config.Base, rootNotes, root, target, out int key))
                     {
@@ -396,7 +396,7 @@ public class ChordSuggestioner
                 // 個数が合わなければスキップ
                 if (inversion.Distances.Count == 1)
                 {
-                    if (inversion.IsFavorite || !mode.SuggestFavariteChordOnly)
+                    if (inversion.IsFavorite || !mode.SuggestFavoriteChordOnly)
                     {
                         // このコードは成立しているか
                         if (Matches(inversion, rootNotes, root, target, out int key))
@@ -422,7 +422,7 @@ public class ChordSuggestioner
                 // 個数が合わなければスキップ
                 if (omission.Distances.Count == 1)
                 {
-                    if (omission.IsFavorite || !mode.SuggestFavariteChordOnly)
+                    if (omission.IsFavorite || !mode.SuggestFavoriteChordOnly)
                     {
                         // このコードは成立しているか
                         if (Matches(omission, rootNotes, root, target, out int key))

@@ -363,7 +363,7 @@ namespace Solrivik {
                     UpdateViewMenubar();
                     return;
                 }
-                Model.Menubar.SuggestFavariteChordOnly = menuFavoriteOnly.IsChecked ?? false;
+                Model.Menubar.SuggestFavoriteChordOnly = menuFavoriteOnly.IsChecked ?? false;
                 ExecuteChordSuggestionAndUpdateView();
             } finally {
                 semaphoreEvent.Release();

@@ -344,7 +344,7 @@ namespace Solrivik
             Dispatcher.Invoke(() =>
             {
                 menuSuggestionMode.SelectedIndex = (int)Model.Menubar.SuggestionMode;
-                menuFavoriteOnly.IsChecked = Model.Menubar.SuggestFavariteChordOnly;
+                menuFavoriteOnly.IsChecked = Model.Menubar.SuggestFavoriteChordOnly;
                 menuDiatonicOnly.IsChecked = Model.Menubar.SuggestDiatonicChordOnly;
                 menuCheckDegreeRuler.IsChecked = Model.Menubar.DegreeRulerEnabled;
                 // The combo list starts at degree 2, so a RulerDegree of 3 selects index 1.

@@ -8,7 +8,7 @@ namespace Solrivik
 	public class MenubarModel
 	{
 		public volatile ChordSuggestionMode SuggestionMode;
-		public volatile bool SuggestFavariteChordOnly;
+		public volatile bool SuggestFavoriteChordOnly;
 		public volatile bool SuggestDiatonicChordOnly;
 		public volatile bool DegreeRulerEnabled;
 		public volatile int RulerDegree;
@@ -30,7 +30,7 @@ namespace Solrivik
 		public void SetInitialValue()
 		{
 			SuggestionMode = ChordSuggestionMode.Intersect;
-			SuggestFavariteChordOnly = false;
+			SuggestFavoriteChordOnly = false;
 			SuggestDiatonicChordOnly = false;
 			DegreeRulerEnabled = false;
 			RulerDegree = 3;
@@ -50,7 +50,7 @@ namespace Solrivik
 		{
 			var clone = new MenubarModel();
 			clone.SuggestionMode = SuggestionMode;
-			clone.SuggestFavariteChordOnly = SuggestFavariteChordOnly;
+			clone.SuggestFavoriteChordOnly = SuggestFavoriteChordOnly;
 			clone.SuggestDiatonicChordOnly = SuggestDiatonicChordOnly;
 			clone.DegreeRulerEnabled = DegreeRulerEnabled;
 			clone.RulerDegree = RulerDegree;
@@ -77,7 +77,7 @@ namespace Solrivik
 				return false;
 
 			return other.SuggestionMode == SuggestionMode &&
-				other.SuggestFavariteChordOnly == SuggestFavariteChordOnly &&
+				other.SuggestFavoriteChordOnly == SuggestFavoriteChordOnly &&
 				other.SuggestDiatonicChordOnly == SuggestDiatonicChordOnly &&
 				other.DegreeRulerEnabled == DegreeRulerEnabled &&
 				other.RulerDegree == RulerDegree &&

@@ -47,7 +47,7 @@ public class OtherSettingFile
                 sw.WriteLine("diatonicOnly");
                 sw.WriteLine(this.Menu.SuggestDiatonicChordOnly);
                 sw.WriteLine("favoriteOnly");
-                sw.WriteLine(this.Menu.SuggestFavariteChordOnly);
+                sw.WriteLine(this.Menu.SuggestFavoriteChordOnly);
                 sw.WriteLine("degreeRuler");
                 sw.WriteLine(this.Menu.DegreeRulerEnabled);
                 sw.WriteLine("movableDo");
@@ -179,7 +179,7 @@ public class OtherSettingFile
                             {
                                 break;
                             }
-                            setting.Menu.SuggestFavariteChordOnly = favoriteOnly;
+                            setting.Menu.SuggestFavoriteChordOnly = favoriteOnly;
                             break;
                         case "degreeRuler":
                             if (!bool.TryParse(content, out bool degreeRuler))
