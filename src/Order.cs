@@ -14,7 +14,7 @@ namespace Solrivik
 	/// </summary>
 	public static class EnumExtension
 	{
-		public static T GetAttrubute<T>(this Enum e) where T : Attribute
+		public static T GetAttribute<T>(this Enum e) where T : Attribute
 		{
 			// Returns null when the member has no such attribute; a value that is not a defined
 			// member makes GetField return null and throws here.
@@ -26,7 +26,7 @@ namespace Solrivik
 		/// </summary>
 		public static int GetOrder(this Enum enumKey)
 		{
-			var attr = GetAttrubute<OrderAttribute>(enumKey);
+			var attr = GetAttribute<OrderAttribute>(enumKey);
 			if (attr != null)
 				return attr.Value;
 			else
